@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV054SelfTest { public static void Run() { if(StocktakeAdjustmentBatchStatusPolicy.Resolve(true,"Reversed",false,null)!="NeedsReview") throw new InvalidOperationException("Reversed adjustment must reopen stocktake attention state.");}}}

@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV056SelfTest { public static void Run() { if(new InventoryVarianceReadinessReport{Items={new InventoryVarianceReadinessItem{Code="X",Severity="Blocker",Pass=false}}}.Ready) throw new InvalidOperationException("Readiness blocker failed.");}}}

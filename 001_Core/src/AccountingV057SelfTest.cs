@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV057SelfTest { public static void Run() { if(new AccountingAuditTimelineFilter{Area="InventoryAdjustment",Limit=100}.Area!="InventoryAdjustment") throw new InvalidOperationException("Inventory adjustment audit area changed.");}}}

@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV082SelfTest { public static void Run() { if(new FixedAssetRegisterRow{GrossCostMinor=1320,AccumulatedDepreciationMinor=325}.NetBookValueMinor!=995) throw new InvalidOperationException("FixedAsset NBV read model is invalid.");} } }

@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV084SelfTest { public static void Run() { if(!FixedAssetDocumentTypes.IsFixedAsset("FixedAssetDisposal")) throw new InvalidOperationException("FixedAsset document catalog incomplete.");} } }

@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV087SelfTest { public static void Run() { if(CounterpartyBankIdentityPolicy.NormalizeIban("UA12 3456789012345")!="UA123456789012345") throw new InvalidOperationException("IBAN normalization failed.");} } }

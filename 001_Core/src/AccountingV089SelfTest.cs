@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV089SelfTest { public static void Run() { BankMatchDecisionPolicy.Demand(new BankMatchDecisionDraft{BankStatementLineId=1,DecisionKind="Accept",Classification="SupplierPayment",CounterpartyId=2,Reason="Exact IBAN"});} } }

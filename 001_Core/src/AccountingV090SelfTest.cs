@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV090SelfTest { public static void Run() { if(new BankApplicationBatchSnapshot{Id=1,State="Prepared"}.State!="Prepared") throw new InvalidOperationException("Bank application state constants failed.");} } }

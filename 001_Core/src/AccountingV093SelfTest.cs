@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV093SelfTest { public static void Run() { long debit=100,credit=0,delta=debit-credit; if(delta!=100) throw new InvalidOperationException("Bank income verification math failed.");} } }

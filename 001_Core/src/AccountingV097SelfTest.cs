@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV097SelfTest { public static void Run() { if(!new BankHealthReport{Issues={new BankHealthIssue{Severity="Blocker",Count=1}}}.HasBlockers) throw new InvalidOperationException("Bank health blocker aggregation failed.");} } }

@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV098SelfTest { public static void Run() { if(new BankWorkbenchSnapshot{Year=2026,Month=8,Lines={new BankWorkbenchLine{LineState="Posted",HasVerifiedEvidence=false}}}.AttentionCount!=1) throw new InvalidOperationException("Bank workbench attention count failed.");} } }

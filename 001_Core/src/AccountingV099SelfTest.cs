@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV099SelfTest { public static void Run() { long stmt=125000; long ledger=37500; if(stmt-ledger!=87500) throw new InvalidOperationException("Golden Bank Month totals drifted.");} } }

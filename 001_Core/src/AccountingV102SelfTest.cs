@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV102SelfTest { public static void Run() { if(CashCountPolicy.Demand(new CashCountDraft{CashDaySessionId=1,CountedTotalMinor=150,Denominations={new CashDenominationCountDraft{DenominationMinor=50,Quantity=3}}})!=150) throw new InvalidOperationException("Cash count policy failed.");} } }

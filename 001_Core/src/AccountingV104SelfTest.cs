@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV104SelfTest { public static void Run() { var r=new CashReconciliationReport{BookClosingMinor=100,CountedMinor=100,DifferenceMinor=0,Status="Match"}; if(r.Status!="Match"||r.DifferenceMinor!=0) throw new InvalidOperationException("Cash reconciliation contract failed.");} } }

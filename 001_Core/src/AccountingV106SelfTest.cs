@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV106SelfTest { public static void Run() { var d=CashBankTransferProjection.Build(1,new DateTime(2026,8,25),100,"CashAccount","C","BankAccount","B","x"); if(d.Components.Count!=2||d.DocumentType!="CashBankTransfer") throw new InvalidOperationException("Cash-bank projection failed.");} } }

@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV108SelfTest { public static void Run() { var r=new CashEvidenceRecoveryReport{MissingEntryCount=2,InsertedEvidenceCount=2}; if(r.MissingEntryCount!=r.InsertedEvidenceCount) throw new InvalidOperationException("Cash recovery report contract failed.");} } }

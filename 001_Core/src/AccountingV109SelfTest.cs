@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV109SelfTest { public static void Run() { if(!new CashHealthReport{Issues={new CashHealthIssue{Severity="Blocker",Count=1}}}.HasBlockers) throw new InvalidOperationException("Cash health blocker policy failed.");} } }

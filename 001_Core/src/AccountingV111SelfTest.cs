@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV111SelfTest { public static void Run() { var s=new CashWorkbenchSnapshot{OpeningMinor=100,ReceiptMinor=50,ExpenseMinor=20,ClosingMinor=130}; if(s.ClosingMinor!=s.OpeningMinor+s.ReceiptMinor-s.ExpenseMinor) throw new InvalidOperationException("Cash workbench totals failed.");} } }

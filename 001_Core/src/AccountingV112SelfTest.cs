@@ -1,0 +1,1 @@
+using System; namespace NorvaFen.Accounting.Core { public static class AccountingV112SelfTest { public static void Run() { if(new CashAuditTimeline{Items={new CashAuditItem{Kind="CashDay",State="Opened",CreatedAtUtc=DateTime.UtcNow}}}.Items.Count!=1) throw new InvalidOperationException("Cash audit contract failed.");} } }

@@ -1,0 +1,1 @@
+using System;namespace NorvaFen.Accounting.Core{public static class AccountingV208SelfTest{public static void Run(){if(Array.IndexOf(AccountingDefaultPostingHandlers.ExpectedHandlerKeys(),"PayrollAccrualV1")<0)throw new InvalidOperationException("Payroll handler missing.");}}}

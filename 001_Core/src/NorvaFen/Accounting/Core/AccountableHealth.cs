@@ -1,0 +1,2 @@
+using System.Collections.Generic;
+namespace NorvaFen.Accounting.Core { public sealed class AccountableHealthItem{public string Code{get;set;}public string Severity{get;set;}public long Count{get;set;}public string Message{get;set;}} public sealed class AccountableHealthReport{public List<AccountableHealthItem> Items{get;}=new List<AccountableHealthItem>(); public bool HasBlockers{get{foreach(AccountableHealthItem x in Items)if(x.Severity=="Blocker"&&x.Count>0)return true;return false;}}} }

@@ -1,0 +1,3 @@
+using System;
+using System.Collections.Generic;
+namespace NorvaFen.Accounting.Core { public sealed class AccountableOutstandingRow{public long AccountablePersonId{get;set;}public string PersonCode{get;set;}public string PersonName{get;set;}public long AdvanceOutstandingMinor{get;set;}public long PayableOutstandingMinor{get;set;}public DateTime? OldestAdvanceDateLocal{get;set;}public DateTime? AdvanceDueDateLocal{get;set;}public bool AdvanceOverdue{get;set;}} public sealed class AccountableOutstandingReport{public List<AccountableOutstandingRow> Rows{get;}=new List<AccountableOutstandingRow>();public long TotalAdvanceMinor{get;set;}public long TotalPayableMinor{get;set;}public int OverdueAdvanceCount{get;set;}} }

@@ -1,0 +1,2 @@
+using System;using System.Collections.Generic;
+namespace NorvaFen.Accounting.Core{public static class AccountingV114SelfTest{public static void Run(){AccountablePersonPolicy.DemandCode("EMP-1");if(AccountRoleCatalog.DemandKnown("AccountableAdvance")!="AccountableAdvance"||AccountRoleCatalog.DemandKnown("AccountablePayable")!="AccountablePayable")throw new InvalidOperationException("Accountable roles missing.");}}}

@@ -1,0 +1,2 @@
+using System;
+namespace NorvaFen.Accounting.Core{public static class AccountingV117SelfTest{public static void Run(){AccountableExpensePolicy.DemandLine(new AccountableExpenseLineDraft{CategoryCode="OFFICE",ExpenseDateLocal=DateTime.Today,AmountMinor=1});if(AccountableExpensePolicy.RoleComponent("OperatingExpense")!="ExpenseRole:OperatingExpense")throw new InvalidOperationException("Expense role component failed.");}}}

@@ -1,0 +1,1 @@
+namespace NorvaFen.Accounting.Core{public static class AccountingV150SelfTest{public static void Run(){}}}

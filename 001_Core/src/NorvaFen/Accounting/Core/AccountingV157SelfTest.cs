@@ -1,0 +1,1 @@
+namespace NorvaFen.Accounting.Core{public static class AccountingV157SelfTest{public static void Run(){AccrualSchedulePolicy.DemandDraft(new AccrualScheduleDraft{OrganizationId=1,StableUid="S",Code="C",Name="N",Kind="PrepaidExpense",CurrencyCode="UAH",TotalMinor=100,StartYear=2026,StartMonth=8,PeriodCount=3});}}}

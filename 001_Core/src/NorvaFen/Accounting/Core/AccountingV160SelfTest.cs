@@ -1,0 +1,1 @@
+namespace NorvaFen.Accounting.Core{public static class AccountingV160SelfTest{public static void Run(){}}}

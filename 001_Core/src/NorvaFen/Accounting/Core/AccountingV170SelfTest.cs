@@ -1,0 +1,2 @@
+using System;
+namespace NorvaFen.Accounting.Core{public static class AccountingV170SelfTest{public static void Run(){FinancingInstrumentPolicy.DemandDraft(new FinancingInstrumentDraft{OrganizationId=1,StableUid="FIN-1",Code="L-1",Name="Loan",Kind="Borrowing",CounterpartyId=2,CurrencyCode="UAH",StartDateLocal=new DateTime(2026,1,1),MaturityDateLocal=new DateTime(2027,1,1),CommittedPrincipalMinor=100000});if(AccountRoleCatalog.DemandKnown("FinancingInterestExpense")!="FinancingInterestExpense")throw new InvalidOperationException("Financing role registration failed.");}}}

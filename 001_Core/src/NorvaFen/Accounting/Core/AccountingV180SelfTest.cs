@@ -1,0 +1,2 @@
+using System;
+namespace NorvaFen.Accounting.Core{public static class AccountingV180SelfTest{public static void Run(){var x=new FinancingReconciliationResult{PrincipalSubledgerMinor=10,PrincipalLedgerMinor=10,InterestSubledgerMinor=2,InterestLedgerMinor=2,Status="Match"};if(x.PrincipalDifferenceMinor!=0||x.InterestDifferenceMinor!=0)throw new InvalidOperationException("Financing reconciliation math failed.");}}}

@@ -1,0 +1,1 @@
+namespace NorvaFen.Accounting.Core{public static class AccountingV204SelfTest{public static void Run(){PayrollPolicyRulePolicy.Demand(new PayrollRuleSnapshot{RuleCode="D1",RuleKind="EmployeeDeduction",BasisKind="Gross",RateNumerator=1,RateDenominator=10});}}}

@@ -1,0 +1,2 @@
+using System;
+namespace NorvaFen.Accounting.Core{public static class AccountingV206SelfTest{public static void Run(){var r=PayrollCalculationPolicy.Calculate(10000,new[]{new PayrollRuleSnapshot{RuleCode="D",RuleKind="EmployeeDeduction",BasisKind="Gross",RateNumerator=1,RateDenominator=10},new PayrollRuleSnapshot{RuleCode="E",RuleKind="EmployerContribution",BasisKind="Gross",RateNumerator=1,RateDenominator=5}});if(r.EmployeeDeductionsMinor!=1000||r.EmployerContributionsMinor!=2000||r.NetPayMinor!=9000)throw new InvalidOperationException("Payroll calculation changed.");}}}

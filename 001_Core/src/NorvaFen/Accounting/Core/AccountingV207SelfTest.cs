@@ -1,0 +1,2 @@
+using System;
+namespace NorvaFen.Accounting.Core{public static class AccountingV207SelfTest{public static void Run(){var snap=new PayrollCalculationEvidenceSnapshot{GrossMinor=100,EmployeeDeductionsMinor=10,EmployerContributionsMinor=20,NetPayMinor=90,ContentSha256=new string('a',64)};if(snap.NetPayMinor!=90||snap.ContentSha256.Length!=64)throw new InvalidOperationException("Payroll calculation evidence model failed.");}}}

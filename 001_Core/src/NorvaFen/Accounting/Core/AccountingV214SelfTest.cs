@@ -1,0 +1,1 @@
+namespace NorvaFen.Accounting.Core{public static class AccountingV214SelfTest{public static void Run(){PayrollAdjustmentPolicy.Demand(new PayrollAdjustmentDraft{Kind="Increase",GrossDeltaMinor=100,DeductionDeltaMinor=10,NetDeltaMinor=90,Reason="Correction"});}}}

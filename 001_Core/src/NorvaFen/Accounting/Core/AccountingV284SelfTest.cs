@@ -1,0 +1,12 @@
+using System;
+namespace NorvaFen.Accounting.Core
+{
+    public static class AccountingV284SelfTest
+    {
+        public static void Run()
+        {
+            // A 64-character hex string must be accepted at full length.
+            if (MonthEndControlPolicy.DemandSha(new string('b', 64)).Length != 64) throw new InvalidOperationException("Month-end close evidence seal policy failed.");
+        }
+    }
+}

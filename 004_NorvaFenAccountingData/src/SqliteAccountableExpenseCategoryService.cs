@@ -1,0 +1,18 @@
+using System;
+using System.Data;
+using Microsoft.Data.Sqlite;
+using NorvaFen.Accounting.Core;
+namespace NorvaFen.Accounting.Data{public sealed class ResolvedAnalyticDimension{public long DimensionTypeId{get;set;} public long DimensionValueId{get;set;}}
+public sealed class SqliteAccountableExpenseCategoryService{private readonly IAccountingConnectionFactory _c; public SqliteAccountableExpenseCategoryService(IAccountingConnectionFactory c){_c=c??throw new ArgumentNullException("c");}
+/// <summary>
+/// Category and first revision are written in one immediate transaction, so a category never exists
+/// without an approved revision 1 effective from the given date.
+/// </summary>
+public long Create(long org,string code,string name,string role,DateTime effective,long? user,DateTime now){if(org<=0||string.IsNullOrWhiteSpace(code)||string.IsNullOrWhiteSpace(name))throw new InvalidOperationException("Expense category fields required.");role=AccountRoleCatalog.DemandKnown(role);using(SqliteConnection k=_c.Open()){using(SqliteTransaction t=SqliteAccountingConnectionFactory.BeginImmediate(k)){long id;using(SqliteCommand q=k.CreateCommand()){q.Transaction=t;q.CommandText="INSERT INTO accountable_expense_categories(stable_uid,organization_id,code,name,is_active,created_at_utc,updated_at_utc) VALUES(@uid,@o,@code,@name,1,@now,@now);SELECT last_insert_rowid();";q.Parameters.AddWithValue("@uid",Guid.NewGuid().ToString("D").ToUpperInvariant());q.Parameters.AddWithValue("@o",org);q.Parameters.AddWithValue("@code",code.Trim());q.Parameters.AddWithValue("@name",name.Trim());q.Parameters.AddWithValue("@now",now.ToUniversalTime().ToString("o"));id=Convert.ToInt64(q.ExecuteScalar());} using(SqliteCommand q=k.CreateCommand()){q.Transaction=t;q.CommandText="INSERT INTO accountable_expense_category_revisions(category_id,revision_no,account_role_code,effective_from,is_approved,approved_at_utc,approved_by_user_id,created_at_utc,created_by_user_id) VALUES(@id,1,@role,@from,1,@now,@u,@now,@u);";q.Parameters.AddWithValue("@id",id);q.Parameters.AddWithValue("@role",role);q.Parameters.AddWithValue("@from",effective.ToString("yyyy-MM-dd"));q.Parameters.AddWithValue("@now",now.ToUniversalTime().ToString("o"));q.Parameters.AddWithValue("@u",user.HasValue?(object)user.Value:DBNull.Value);q.ExecuteNonQuery();} t.Commit();return id;}}}
+/// <summary>
+/// LIMIT 2 reads just enough rows to detect overlap: one row resolves the category, a second
+/// approved revision valid on the same date throws instead of picking one silently.
+/// </summary>
+public AccountableExpenseCategoryResolution Resolve(long org,string code,DateTime date){using(SqliteConnection k=_c.Open()){using(SqliteCommand q=k.CreateCommand()){q.CommandText="SELECT r.id,c.code,r.account_role_code FROM accountable_expense_categories c JOIN accountable_expense_category_revisions r ON r.category_id=c.id WHERE c.organization_id=@o AND c.code=@code AND c.is_active=1 AND r.is_approved=1 AND r.effective_from<=@date AND (r.effective_to IS NULL OR r.effective_to>=@date) ORDER BY r.effective_from DESC,r.id DESC LIMIT 2;";q.Parameters.AddWithValue("@o",org);q.Parameters.AddWithValue("@code",code.Trim());q.Parameters.AddWithValue("@date",date.ToString("yyyy-MM-dd"));using(SqliteDataReader r=q.ExecuteReader()){if(!r.Read())throw new InvalidOperationException("No approved expense-category revision.");var x=new AccountableExpenseCategoryResolution{RevisionId=r.GetInt64(0),CategoryCode=r.GetString(1),AccountRoleCode=AccountRoleCatalog.DemandKnown(r.GetString(2))};if(r.Read())throw new InvalidOperationException("Overlapping expense-category revisions.");return x;}}}}
+}
+}

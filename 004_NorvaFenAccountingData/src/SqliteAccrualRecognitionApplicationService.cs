@@ -1,0 +1,30 @@
+using System;
+using Microsoft.Data.Sqlite;
+using NorvaFen.Accounting.Core;
+namespace NorvaFen.Accounting.Data{public sealed class SqliteAccrualRecognitionApplicationService{private readonly IAccountingConnectionFactory _c;private readonly IAccountingDocumentRepository _docs;private readonly SqliteAccountingPostingService _posting;public SqliteAccrualRecognitionApplicationService(IAccountingConnectionFactory c,IAccountingDocumentRepository docs,SqliteAccountingPostingService posting){_c=c??throw new ArgumentNullException("c");_docs=docs??throw new ArgumentNullException("docs");_posting=posting??throw new ArgumentNullException("posting");}public void Apply(long runId,long? user,DateTime utc){
+// Only Pending and NeedsReview items are processed, so rerunning a run skips items already
+// Applied. A new draft is linked before posting, so a later failure reuses that document instead
+// of creating a duplicate. The document is dated on the last day of the installment month, e.g.
+// 2024-02 gives Feb 29. Only drafts are posted, letting a retry continue after a post that
+// succeeded. Any failure marks the item NeedsReview with the message, and the run carries on.
+using(var k=_c.Open())using(var c=k.CreateCommand()){c.CommandText="SELECT ri.id,ri.installment_id,ri.amount_minor,s.organization_id,s.stable_uid,s.kind,s.currency_code,i.year,i.month,ri.accounting_document_id FROM accrual_recognition_run_items ri JOIN accrual_schedule_installments i ON i.id=ri.installment_id JOIN accrual_schedules s ON s.id=i.schedule_id WHERE ri.run_id=@r AND ri.state IN('Pending','NeedsReview') ORDER BY ri.id;";c.Parameters.AddWithValue("@r",runId);using(var rd=c.ExecuteReader())while(rd.Read()){var item=rd.GetInt64(0);var inst=rd.GetInt64(1);var amt=rd.GetInt64(2);var org=rd.GetInt64(3);var sid=rd.GetString(4);var kind=rd.GetString(5);var cur=rd.GetString(6);var y=rd.GetInt32(7);var m=rd.GetInt32(8);long? doc=rd.IsDBNull(9)?(long?)null:rd.GetInt64(9);try{if(doc==null){var type=TypeFor(kind);var dd=new DateTime(y,m,1).AddMonths(1).AddDays(-1);var snap=_docs.CreateDraft(AccrualPostingPolicy.Draft(org,type,dd,amt,cur,sid,"Scheduled accrual/deferral recognition"),user,utc);doc=snap.Id;Link(item,doc,null);}if(_docs.Get(doc.Value).Status=="Draft")_posting.Post(doc.Value,user,utc);WriteEvidence(inst,doc.Value,amt,utc);Link(item,doc,"Applied");}catch(Exception x){Link(item,doc,"NeedsReview",x.Message);}}}FinalizeRun(runId,utc);}
+/// <summary>
+/// Unknown kinds throw, which the caller records as NeedsReview for that item.
+/// </summary>
+static string TypeFor(string kind){if(kind=="PrepaidExpense")return "PrepaidExpenseRecognition";if(kind=="AccruedExpense")return "AccruedExpenseRecognition";if(kind=="DeferredRevenue")return "DeferredRevenueRecognition";if(kind=="AccruedRevenue")return "AccruedRevenueRecognition";throw new InvalidOperationException("Unknown accrual schedule kind.");}
+/// <summary>
+/// An existing document link is never overwritten; a null state keeps the current one, while the
+/// error text is always replaced, so a success clears an earlier error.
+/// </summary>
+void Link(long item,long? doc,string state,string error=null){using(var k=_c.Open())using(var c=k.CreateCommand()){c.CommandText="UPDATE accrual_recognition_run_items SET accounting_document_id=COALESCE(accounting_document_id,@d),state=COALESCE(@s,state),error_text=@e WHERE id=@id;";c.Parameters.AddWithValue("@d",doc??(object)DBNull.Value);c.Parameters.AddWithValue("@s",state??(object)DBNull.Value);c.Parameters.AddWithValue("@e",error??(object)DBNull.Value);c.Parameters.AddWithValue("@id",item);c.ExecuteNonQuery();}}
+/// <summary>
+/// Evidence is written only for a posted document whose organization and currency match the
+/// schedule. When the insert adds no row, exactly one existing row for this installment and
+/// document counts as already written; otherwise it throws.
+/// </summary>
+void WriteEvidence(long installment,long doc,long amount,DateTime utc){using(var k=_c.Open())using(var c=k.CreateCommand()){c.CommandText="INSERT OR IGNORE INTO accrual_recognition_evidence(stable_uid,organization_id,schedule_id,installment_id,accounting_document_id,amount_minor,year,month,currency_code,created_at_utc) SELECT upper(hex(randomblob(16))),s.organization_id,s.id,i.id,@d,@a,i.year,i.month,s.currency_code,@now FROM accrual_schedule_installments i JOIN accrual_schedules s ON s.id=i.schedule_id JOIN accounting_documents d ON d.id=@d WHERE i.id=@i AND d.status='Posted' AND d.organization_id=s.organization_id AND d.currency_code=s.currency_code;";c.Parameters.AddWithValue("@i",installment);c.Parameters.AddWithValue("@d",doc);c.Parameters.AddWithValue("@a",amount);c.Parameters.AddWithValue("@now",utc.ToUniversalTime().ToString("o"));if(c.ExecuteNonQuery()!=1){using(var q=k.CreateCommand()){q.CommandText="SELECT COUNT(*) FROM accrual_recognition_evidence WHERE installment_id=@i AND accounting_document_id=@d;";q.Parameters.AddWithValue("@i",installment);q.Parameters.AddWithValue("@d",doc);if(Convert.ToInt64(q.ExecuteScalar())!=1)throw new InvalidOperationException("Recognition evidence could not be written.");}}}}
+/// <summary>
+/// Any NeedsReview item makes the run NeedsReview, ahead of PartiallyApplied for Pending items.
+/// applied_at_utc is set only once nothing is Pending or NeedsReview.
+/// </summary>
+void FinalizeRun(long run,DateTime utc){using(var k=_c.Open())using(var c=k.CreateCommand()){c.CommandText="UPDATE accrual_recognition_runs SET state=CASE WHEN EXISTS(SELECT 1 FROM accrual_recognition_run_items WHERE run_id=@r AND state='NeedsReview') THEN 'NeedsReview' WHEN EXISTS(SELECT 1 FROM accrual_recognition_run_items WHERE run_id=@r AND state='Pending') THEN 'PartiallyApplied' ELSE 'Applied' END,applied_at_utc=CASE WHEN NOT EXISTS(SELECT 1 FROM accrual_recognition_run_items WHERE run_id=@r AND state IN('Pending','NeedsReview')) THEN @now ELSE applied_at_utc END WHERE id=@r;";c.Parameters.AddWithValue("@r",run);c.Parameters.AddWithValue("@now",utc.ToUniversalTime().ToString("o"));c.ExecuteNonQuery();}}}}

@@ -1,0 +1,17 @@
+using System;
+using Microsoft.Data.Sqlite;
+using NorvaFen.Accounting.Core;
+namespace NorvaFen.Accounting.Data{public sealed class SqliteEquityStatementService{private readonly IAccountingConnectionFactory _c;public SqliteEquityStatementService(IAccountingConnectionFactory c){_c=c??throw new ArgumentNullException(nameof(c));}public EquityStatementReport Build(long org,int year,int month){var r=new EquityStatementReport{OrganizationId=org,Year=year,Month=month};var f=new DateTime(year,month,1);var t=new DateTime(year,month,DateTime.DaysInMonth(year,month),23,59,59);using(var c=_c.Open()){var begin=Equity(c,org,f.AddMilliseconds(-1));var resultBegin=Result(c,org,f.AddMilliseconds(-1));r.OpeningEquityMinor=checked(begin+resultBegin);var closeEquity=Equity(c,org,t);r.EquityTransactionsMinor=checked(closeEquity-begin);using(var q=c.CreateCommand()){q.CommandText="SELECT COALESCE(SUM(CASE a.account_type WHEN 'Revenue' THEN l.credit_minor-l.debit_minor WHEN 'Expense' THEN l.credit_minor-l.debit_minor ELSE 0 END),0) FROM journal_entries e JOIN journal_entry_lines l ON l.journal_entry_id=e.id JOIN accounts a ON a.id=l.account_id WHERE e.organization_id=@o AND e.state IN('Posted','Reversed') AND e.entry_date_local>=@f AND e.entry_date_local<=@t AND a.account_type IN('Revenue','Expense');";q.Parameters.AddWithValue("@o",org);q.Parameters.AddWithValue("@f",f.ToString("yyyy-MM-ddTHH:mm:ss.fff"));q.Parameters.AddWithValue("@t",t.ToString("yyyy-MM-ddTHH:mm:ss.fff"));r.CurrentPeriodResultMinor=Convert.ToInt64(q.ExecuteScalar());}r.ClosingEquityIncludingResultMinor=checked(closeEquity+r.CurrentPeriodResultMinor);return r;}}
+/// <summary>
+/// Result is the running profit or loss: revenue and expense lines both sum as credit minus debit,
+/// so a loss comes out negative. Adding it to the equity balance before the month folds earlier
+/// results not yet booked to equity into opening equity.
+/// </summary>
+private long Result(SqliteConnection c,long o,DateTime d){using(var q=c.CreateCommand()){q.CommandText="SELECT COALESCE(SUM(CASE a.account_type WHEN 'Revenue' THEN l.credit_minor-l.debit_minor WHEN 'Expense' THEN l.credit_minor-l.debit_minor ELSE 0 END),0) FROM journal_entries e JOIN journal_entry_lines l ON l.journal_entry_id=e.id JOIN accounts a ON a.id=l.account_id WHERE e.organization_id=@o AND e.state IN('Posted','Reversed') AND e.entry_date_local<=@d AND a.account_type IN('Revenue','Expense');";q.Parameters.AddWithValue("@o",o);q.Parameters.AddWithValue("@d",d.ToString("yyyy-MM-ddTHH:mm:ss.fff"));return Convert.ToInt64(q.ExecuteScalar());}}
+/// <summary>
+/// Equity is the credit-minus-debit balance of Equity accounts dated up to and including d; Build
+/// passes one millisecond before the month for the opening figure and the last second of the month
+/// for the closing one. The string comparison depends on entry_date_local using the same
+/// yyyy-MM-ddTHH:mm:ss.fff text format.
+/// </summary>
+private long Equity(SqliteConnection c,long o,DateTime d){using(var q=c.CreateCommand()){q.CommandText="SELECT COALESCE(SUM(l.credit_minor-l.debit_minor),0) FROM journal_entries e JOIN journal_entry_lines l ON l.journal_entry_id=e.id JOIN accounts a ON a.id=l.account_id WHERE e.organization_id=@o AND e.state IN('Posted','Reversed') AND e.entry_date_local<=@d AND a.account_type='Equity';";q.Parameters.AddWithValue("@o",o);q.Parameters.AddWithValue("@d",d.ToString("yyyy-MM-ddTHH:mm:ss.fff"));return Convert.ToInt64(q.ExecuteScalar());}}}}
