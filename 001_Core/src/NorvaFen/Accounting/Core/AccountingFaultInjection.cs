@@ -2,6 +2,9 @@ using System;
 
 namespace NorvaFen.Accounting.Core
 {
+    /// <summary>
+    /// Hit is called at a named checkpoint so a run can be interrupted there to exercise recovery.
+    /// </summary>
     public interface IAccountingFaultInjector
     {
         void Hit(string checkpoint);

@@ -564,10 +564,6 @@ public static class OpeningBalanceSides
         public const long CustomerIncomeMinor = 100000L, SupplierExpenseMinor = 60000L, AcquiringNetMinor = 48500L, AcquiringFeeMinor = 1500L;
         public const long BankFeeMinor = 1000L, InternalTransferMinor = 20000L, BankAClosingMovementMinor = 67500L, BankBClosingMovementMinor = 20000L, CombinedBankMovementMinor = 87500L;
     }
-    /// <summary>
-    /// Hit is called at a named checkpoint so a run can be interrupted there to exercise recovery.
-    /// </summary>
-    public interface IAccountingFaultInjector { void Hit(string checkpoint); }
     public static class AccountingFaultCheckpoints
     {
         /// <summary>

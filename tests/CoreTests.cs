@@ -1,0 +1,48 @@
+using System;
+using NorvaFen.Accounting.Core;
+using Xunit;
+
+namespace NorvaFen.Tests
+{
+    public class CoreTests
+    {
+        private static BankStatementLineDraft Line(string direction = "Income", long amount = 12500) => new BankStatementLineDraft
+        {
+            RowNo = 1, ExternalTransactionId = " tx-1 ", TransactionDateLocal = new DateTime(2026, 3, 5, 10, 0, 0),
+            Direction = direction, AmountMinor = amount, CurrencyCode = "uah", Purpose = "Оплата",
+            ExactSourceSha256 = new string('a', 64)
+        };
+
+        [Fact]
+        public void BankIdentityIgnoresCaseAndSpacesButNotAmount()
+        {
+            string first = BankTransactionIdentityPolicy.Compute(Line());
+            var same = Line(); same.ExternalTransactionId = "TX-1"; same.CurrencyCode = "UAH";
+            Assert.Equal(64, first.Length);
+            Assert.Equal(first, BankTransactionIdentityPolicy.Compute(same));
+            Assert.NotEqual(first, BankTransactionIdentityPolicy.Compute(Line(amount: 12501)));
+        }
+
+        [Fact]
+        public void BankLineWithUnknownDirectionOrNoAmountIsRefused()
+        {
+            Assert.Throws<InvalidOperationException>(() => BankTransactionIdentityPolicy.Compute(Line(direction: "Credit")));
+            Assert.Throws<InvalidOperationException>(() => BankTransactionIdentityPolicy.Compute(Line(amount: 0)));
+        }
+
+        [Fact]
+        public void CashCountBlankIsNotZeroAndDenominationsMustAddUp()
+        {
+            var draft = new CashCountDraft { CashDaySessionId = 7 };
+            Assert.Throws<InvalidOperationException>(() => CashCountPolicy.Demand(draft));
+            draft.CountedTotalMinor = 0;
+            Assert.Equal(0, CashCountPolicy.Demand(draft));
+            draft.CountedTotalMinor = 17000;
+            draft.Denominations.Add(new CashDenominationCountDraft { DenominationMinor = 5000, Quantity = 3 });
+            draft.Denominations.Add(new CashDenominationCountDraft { DenominationMinor = 1000, Quantity = 1 });
+            Assert.Throws<InvalidOperationException>(() => CashCountPolicy.Demand(draft));
+            draft.Denominations[1].Quantity = 2;
+            Assert.Equal(17000, CashCountPolicy.Demand(draft));
+        }
+    }
+}
