@@ -3,9 +3,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using MigraDoc.DocumentObjectModel;
-using MigraDoc.DocumentObjectModel.Tables;
-using MigraDoc.Rendering;
+using MigraDocCore.DocumentObjectModel;
+using MigraDocCore.DocumentObjectModel.Tables;
+using MigraDocCore.Rendering;
 using NorvaFen.Accounting.Core;
 
 namespace NorvaFen.Accounting.Desktop
@@ -75,24 +75,24 @@ namespace NorvaFen.Accounting.Desktop
             doc.Info.Title = DocumentTitle(d) + " " + d.DocumentNumber;
             // Body text inherits Arial 8.5 pt from the Normal style. Fragments that set their own
             // font and size override it.
-            MigraDoc.DocumentObjectModel.Style normal = doc.Styles["Normal"];
+            MigraDocCore.DocumentObjectModel.Style normal = doc.Styles["Normal"];
             normal.Font.Name = FontName;
             normal.Font.Size = 8.5;
-            normal.ParagraphFormat.SpaceAfter = MigraDoc.DocumentObjectModel.Unit.FromPoint(2);
+            normal.ParagraphFormat.SpaceAfter = MigraDocCore.DocumentObjectModel.Unit.FromPoint(2);
             Section section = doc.AddSection();
             section.PageSetup.PageFormat = PageFormat.A4;
-            section.PageSetup.Orientation = MigraDoc.DocumentObjectModel.Orientation.Portrait;
-            section.PageSetup.TopMargin = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1.25);
-            section.PageSetup.BottomMargin = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1.35);
-            section.PageSetup.LeftMargin = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1.35);
-            section.PageSetup.RightMargin = MigraDoc.DocumentObjectModel.Unit.FromCentimeter(1.35);
+            section.PageSetup.Orientation = MigraDocCore.DocumentObjectModel.Orientation.Portrait;
+            section.PageSetup.TopMargin = MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(1.25);
+            section.PageSetup.BottomMargin = MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(1.35);
+            section.PageSetup.LeftMargin = MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(1.35);
+            section.PageSetup.RightMargin = MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(1.35);
 
             // The primary footer repeats on every page of the section. The page and page-count
             // fields are filled in at render time, giving for example "Сторінка 2 з 3".
             Paragraph footer = section.Footers.Primary.AddParagraph();
             footer.Format.Font.Name = FontName;
             footer.Format.Font.Size = 6.5;
-            footer.Format.Font.Color = MigraDoc.DocumentObjectModel.Colors.DimGray;
+            footer.Format.Font.Color = MigraDocCore.DocumentObjectModel.Colors.DimGray;
             footer.Format.Alignment = ParagraphAlignment.Center;
             footer.AddText("NorvaFen Бухгалтерія | Шаблон GeneralUa v1 | Source SHA-256: " + snapshot.SourceSha256 + " | Сторінка ");
             footer.AddPageField();
@@ -103,39 +103,39 @@ namespace NorvaFen.Accounting.Desktop
             stamp.Format.Alignment = ParagraphAlignment.Right;
             stamp.Format.Font.Name = FontName;
             stamp.Format.Font.Size = 7;
-            stamp.Format.Font.Color = MigraDoc.DocumentObjectModel.Colors.DimGray;
+            stamp.Format.Font.Color = MigraDocCore.DocumentObjectModel.Colors.DimGray;
             stamp.AddText("NorvaFen Бухгалтерія - контрольована друкована форма");
 
             Paragraph title = section.AddParagraph();
             title.Format.Alignment = ParagraphAlignment.Center;
-            title.Format.SpaceBefore = MigraDoc.DocumentObjectModel.Unit.FromPoint(4);
-            title.Format.SpaceAfter = MigraDoc.DocumentObjectModel.Unit.FromPoint(2);
+            title.Format.SpaceBefore = MigraDocCore.DocumentObjectModel.Unit.FromPoint(4);
+            title.Format.SpaceAfter = MigraDocCore.DocumentObjectModel.Unit.FromPoint(2);
             FormattedText titleText = title.AddFormattedText(DocumentTitle(d).ToUpperInvariant(), TextFormat.Bold);
             titleText.Font.Name = FontName;
             titleText.Font.Size = 15;
 
             Paragraph number = section.AddParagraph();
             number.Format.Alignment = ParagraphAlignment.Center;
-            number.Format.SpaceAfter = MigraDoc.DocumentObjectModel.Unit.FromPoint(5);
+            number.Format.SpaceAfter = MigraDocCore.DocumentObjectModel.Unit.FromPoint(5);
             FormattedText numberText = number.AddFormattedText("№ " + Safe(d.DocumentNumber) + " від " + d.DocumentDateLocal.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture), TextFormat.Bold);
             numberText.Font.Name = FontName;
             numberText.Font.Size = 11;
 
             Paragraph status = section.AddParagraph();
             status.Format.Alignment = ParagraphAlignment.Center;
-            status.Format.SpaceAfter = MigraDoc.DocumentObjectModel.Unit.FromPoint(7);
+            status.Format.SpaceAfter = MigraDocCore.DocumentObjectModel.Unit.FromPoint(7);
             FormattedText statusText = status.AddFormattedText(StatusText(d.Status), TextFormat.Bold);
             statusText.Font.Name = FontName;
             statusText.Font.Size = 10;
             // Posted prints green and Draft prints orange. Every other status, including Reversed,
             // Cancelled and unknown values, prints dark red.
-            statusText.Font.Color = d.Status == "Posted" ? MigraDoc.DocumentObjectModel.Colors.DarkGreen : (d.Status == "Draft" ? MigraDoc.DocumentObjectModel.Colors.DarkOrange : MigraDoc.DocumentObjectModel.Colors.DarkRed);
+            statusText.Font.Color = d.Status == "Posted" ? MigraDocCore.DocumentObjectModel.Colors.DarkGreen : (d.Status == "Draft" ? MigraDocCore.DocumentObjectModel.Colors.DarkOrange : MigraDocCore.DocumentObjectModel.Colors.DarkRed);
 
             AddHeading(section, "Організація та реквізити");
             Table info = section.AddTable();
             SetupTable(info);
-            info.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(4.1));
-            info.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(12.9));
+            info.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(4.1));
+            info.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(12.9));
             AddKeyValue(info, "Організація", Coalesce(d.OrganizationLegalName, d.OrganizationName));
             // If either the legal form or the tax id is blank, only the other one is shown. If
             // both are blank, AddKeyValue drops the row.
@@ -159,7 +159,7 @@ namespace NorvaFen.Accounting.Desktop
             AddHeading(section, "Підсумок");
             Paragraph total = section.AddParagraph();
             total.Format.Alignment = ParagraphAlignment.Right;
-            total.Format.SpaceAfter = MigraDoc.DocumentObjectModel.Unit.FromPoint(8);
+            total.Format.SpaceAfter = MigraDocCore.DocumentObjectModel.Unit.FromPoint(8);
             FormattedText totalText = total.AddFormattedText("Разом: " + Money(d.TotalMinor, d.CurrencyCode), TextFormat.Bold);
             totalText.Font.Name = FontName;
             totalText.Font.Size = 12;
@@ -171,10 +171,10 @@ namespace NorvaFen.Accounting.Desktop
             AddSignatures(section, d);
 
             Paragraph notice = section.AddParagraph();
-            notice.Format.SpaceBefore = MigraDoc.DocumentObjectModel.Unit.FromPoint(8);
+            notice.Format.SpaceBefore = MigraDocCore.DocumentObjectModel.Unit.FromPoint(8);
             notice.Format.Font.Name = FontName;
             notice.Format.Font.Size = 6.5;
-            notice.Format.Font.Color = MigraDoc.DocumentObjectModel.Colors.DimGray;
+            notice.Format.Font.Color = MigraDocCore.DocumentObjectModel.Colors.DimGray;
             notice.AddText("Внутрішня бухгалтерська друкована форма. Вона відтворює зафіксований стан даних NorvaFen Бухгалтерії та не замінює регламентовану форму, податкову накладну або перевірку КЕП, якщо закон чи договір вимагає окремий документ. Сформовано UTC: " + generatedAtUtc.ToString("u", CultureInfo.InvariantCulture) + ". Stable UID: " + Safe(d.StableUid) + ".");
             return doc;
         }
@@ -187,7 +187,7 @@ namespace NorvaFen.Accounting.Desktop
             // Column widths total 15.7 cm. Page-wide tables here use up to 17 cm, which is A4 (21
             // cm) minus the two 1.35 cm side margins, about 18.3 cm.
             double[] widths = { 0.7, 2.5, 5.2, 1.1, 1.6, 2.2, 2.4 };
-            foreach (double w in widths) t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(w));
+            foreach (double w in widths) t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(w));
             AddHeader(t, "№", "Код", "Назва", "Од.", "Кількість", "Ціна", "Сума");
             // Lines are sorted by LineNo so the row order does not depend on the order of the
             // source collection.
@@ -210,7 +210,7 @@ namespace NorvaFen.Accounting.Desktop
             Table t = section.AddTable();
             SetupTable(t);
             double[] widths = { 0.8, 4.2, 3.0, 4.5, 4.5 };
-            foreach (double w in widths) t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(w));
+            foreach (double w in widths) t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(w));
             AddHeader(t, "№", "Тип", "Сума", "Аналітика", "Примітка");
             foreach (AccountingDocumentDetailPayment p in d.Payments.OrderBy(x => x.LineNo))
             {
@@ -225,7 +225,7 @@ namespace NorvaFen.Accounting.Desktop
             Table t = section.AddTable();
             SetupTable(t);
             double[] widths = { 4.0, 3.0, 5.0, 5.0 };
-            foreach (double w in widths) t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(w));
+            foreach (double w in widths) t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(w));
             AddHeader(t, "Код", "Сума", "Аналітика", "Примітка");
             // Components have no line number, so they are sorted by code using ordinal comparison,
             // which gives the same order under any culture.
@@ -239,7 +239,7 @@ namespace NorvaFen.Accounting.Desktop
             Table t = section.AddTable();
             SetupTable(t);
             double[] widths = { 0.7, 1.5, 4.8, 2.4, 2.4, 5.2 };
-            foreach (double w in widths) t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(w));
+            foreach (double w in widths) t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(w));
             AddHeader(t, "№", "Рах.", "Назва", "Дебет", "Кредит", "Аналітика / примітка");
             foreach (AccountingDocumentDirectLineDetail l in d.DirectLines.OrderBy(x => x.LineNo))
                 AddRow(t,
@@ -257,7 +257,7 @@ namespace NorvaFen.Accounting.Desktop
             Table t = section.AddTable();
             SetupTable(t);
             double[] widths = { 1.1, 1.4, 4.2, 2.3, 2.3, 5.7 };
-            foreach (double w in widths) t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(w));
+            foreach (double w in widths) t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(w));
             AddHeader(t, "Запис", "Рах.", "Назва", "Дебет", "Кредит", "Аналітика / примітка");
             // Entries are sorted by Id and lines within an entry by LineNo. Each line is formatted
             // in its own CurrencyCode, not the document's.
@@ -277,8 +277,8 @@ namespace NorvaFen.Accounting.Desktop
             AddHeading(section, "Походження та докази");
             Table t = section.AddTable();
             SetupTable(t);
-            t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(4.1));
-            t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(12.9));
+            t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(4.1));
+            t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(12.9));
             AddKeyValue(t, "Тип джерела", SourceKindText(d.SourceKind));
             // The source and application-evidence rows appear only when those objects exist. A
             // blank combined value is still dropped by AddKeyValue.
@@ -304,10 +304,10 @@ namespace NorvaFen.Accounting.Desktop
             Table t = section.AddTable();
             // The signature grid has no borders. Three columns of 5.65 cm total 16.95 cm and fit
             // within the text width.
-            t.Borders.Width = MigraDoc.DocumentObjectModel.Unit.FromPoint(0);
-            t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(5.65));
-            t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(5.65));
-            t.AddColumn(MigraDoc.DocumentObjectModel.Unit.FromCentimeter(5.65));
+            t.Borders.Width = MigraDocCore.DocumentObjectModel.Unit.FromPoint(0);
+            t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(5.65));
+            t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(5.65));
+            t.AddColumn(MigraDocCore.DocumentObjectModel.Unit.FromCentimeter(5.65));
             Row row = t.AddRow();
             AddSignature(row.Cells[0], "Склав(ла)", d.OrganizationAccountantName);
             // The reviewer name is deliberately blank, so only the signature line prints under
@@ -329,29 +329,29 @@ namespace NorvaFen.Accounting.Desktop
             Paragraph fio = cell.AddParagraph();
             fio.Format.Font.Name = FontName;
             fio.Format.Font.Size = 7;
-            fio.Format.Font.Color = MigraDoc.DocumentObjectModel.Colors.DimGray;
+            fio.Format.Font.Color = MigraDocCore.DocumentObjectModel.Colors.DimGray;
             fio.AddText(Safe(name));
         }
 
         private static void AddHeading(Section section, string text)
         {
             Paragraph p = section.AddParagraph();
-            p.Format.SpaceBefore = MigraDoc.DocumentObjectModel.Unit.FromPoint(7);
-            p.Format.SpaceAfter = MigraDoc.DocumentObjectModel.Unit.FromPoint(3);
+            p.Format.SpaceBefore = MigraDocCore.DocumentObjectModel.Unit.FromPoint(7);
+            p.Format.SpaceAfter = MigraDocCore.DocumentObjectModel.Unit.FromPoint(3);
             FormattedText headingText = p.AddFormattedText(text, TextFormat.Bold);
             headingText.Font.Name = FontName;
             headingText.Font.Size = 9.5;
-            headingText.Font.Color = MigraDoc.DocumentObjectModel.Colors.DarkSlateGray;
+            headingText.Font.Color = MigraDocCore.DocumentObjectModel.Colors.DarkSlateGray;
         }
 
         private static void SetupTable(Table table)
         {
-            table.Borders.Width = MigraDoc.DocumentObjectModel.Unit.FromPoint(0.35);
-            table.Borders.Color = MigraDoc.DocumentObjectModel.Colors.Gray;
-            table.Rows.LeftIndent = MigraDoc.DocumentObjectModel.Unit.FromPoint(0);
+            table.Borders.Width = MigraDocCore.DocumentObjectModel.Unit.FromPoint(0.35);
+            table.Borders.Color = MigraDocCore.DocumentObjectModel.Colors.Gray;
+            table.Rows.LeftIndent = MigraDocCore.DocumentObjectModel.Unit.FromPoint(0);
             table.Format.Font.Name = FontName;
             table.Format.Font.Size = 7.5;
-            table.Format.SpaceAfter = MigraDoc.DocumentObjectModel.Unit.FromPoint(1.5);
+            table.Format.SpaceAfter = MigraDocCore.DocumentObjectModel.Unit.FromPoint(1.5);
         }
 
         private static void AddHeader(Table table, params string[] values)
@@ -361,7 +361,7 @@ namespace NorvaFen.Accounting.Desktop
             // pages.
             row.HeadingFormat = true;
             row.Format.Font.Bold = true;
-            row.Shading.Color = MigraDoc.DocumentObjectModel.Colors.LightGray;
+            row.Shading.Color = MigraDocCore.DocumentObjectModel.Colors.LightGray;
             // The number of values must not exceed the table's column count, otherwise the Cells
             // index is out of range. Any missing trailing cells stay empty.
             for (int i = 0; i < values.Length; i++)
@@ -382,7 +382,7 @@ namespace NorvaFen.Accounting.Desktop
             // behind.
             if (string.IsNullOrWhiteSpace(value)) return;
             Row row = table.AddRow();
-            row.Cells[0].Shading.Color = MigraDoc.DocumentObjectModel.Colors.WhiteSmoke;
+            row.Cells[0].Shading.Color = MigraDocCore.DocumentObjectModel.Colors.WhiteSmoke;
             row.Cells[0].Format.Font.Bold = true;
             row.Cells[0].AddParagraph(Safe(name));
             row.Cells[1].AddParagraph(Safe(value));

@@ -89,7 +89,7 @@ namespace NorvaFen.Accounting.Desktop
         public IList<AccountingReadinessItem> ReadinessItems { get; set; } = new List<AccountingReadinessItem>();
     }
 
-    public sealed class AccountingStatusBadge
+    public sealed class AccountingDashboardIndicator
     {
         public string Code { get; set; }
         public string Text { get; set; }
@@ -103,19 +103,19 @@ namespace NorvaFen.Accounting.Desktop
     /// </summary>
     public static class AccountingDashboardStatusPolicy
     {
-        public static IList<AccountingStatusBadge> Build(AccountingDashboardSnapshot value)
+        public static IList<AccountingDashboardIndicator> Build(AccountingDashboardSnapshot value)
         {
             // A null snapshot is rejected; every field of a non-null snapshot is read as it
             // stands.
             if (value == null) throw new ArgumentNullException("value");
-            var r = new List<AccountingStatusBadge>();
-            r.Add(new AccountingStatusBadge{Code="PERIOD",Text=value.PeriodOpen?"Період відкритий":"Період закритий/відсутній",Severity=value.PeriodOpen?"Ok":"Error"});
-            if (value.DraftDocuments > 0) r.Add(new AccountingStatusBadge{Code="DRAFTS",Text="Чернеток: "+value.DraftDocuments,Severity="Warning"});
-            if (value.UnresolvedBankLines > 0) r.Add(new AccountingStatusBadge { Code = "BANK", Text = "Банк потребує уваги: " + value.UnresolvedBankLines, Severity = "Warning" });
+            var r = new List<AccountingDashboardIndicator>();
+            r.Add(new AccountingDashboardIndicator{Code="PERIOD",Text=value.PeriodOpen?"Період відкритий":"Період закритий/відсутній",Severity=value.PeriodOpen?"Ok":"Error"});
+            if (value.DraftDocuments > 0) r.Add(new AccountingDashboardIndicator{Code="DRAFTS",Text="Чернеток: "+value.DraftDocuments,Severity="Warning"});
+            if (value.UnresolvedBankLines > 0) r.Add(new AccountingDashboardIndicator { Code = "BANK", Text = "Банк потребує уваги: " + value.UnresolvedBankLines, Severity = "Warning" });
             if (value.UnresolvedIntegrationEvents > 0)
-                r.Add(new AccountingStatusBadge { Code = "INTEGRATION", Text = "Необроблених подій NorvaFen: " + value.UnresolvedIntegrationEvents, Severity = "Warning" });
-            if (value.ReviewBlockers > 0) r.Add(new AccountingStatusBadge{Code="REVIEW",Text="Потребує уваги: "+value.ReviewBlockers,Severity="Error"});
-            if (value.CanAttemptClose) r.Add(new AccountingStatusBadge { Code = "CLOSE", Text = "Місяць попередньо готовий до закриття", Severity = "Ok" });
+                r.Add(new AccountingDashboardIndicator { Code = "INTEGRATION", Text = "Необроблених подій NorvaFen: " + value.UnresolvedIntegrationEvents, Severity = "Warning" });
+            if (value.ReviewBlockers > 0) r.Add(new AccountingDashboardIndicator{Code="REVIEW",Text="Потребує уваги: "+value.ReviewBlockers,Severity="Error"});
+            if (value.CanAttemptClose) r.Add(new AccountingDashboardIndicator { Code = "CLOSE", Text = "Місяць попередньо готовий до закриття", Severity = "Ok" });
             return r;
         }
     }

@@ -151,7 +151,7 @@ namespace NorvaFen.Accounting.Desktop
                     // The run is asked to confirm before it starts, because it is recorded as an
                     // immutable run. Unresolved lines or a difference with the ledger give a
                     // Mismatch result, not an exception.
-                    var run = _runtime.BankReconciliationRuns.Run(organizationId, bankAccount.Id, periodStart, periodEndExclusive, actorUserId: null, DateTime.UtcNow);
+                    var run = _runtime.BankReconciliationRuns.Run(organizationId, bankAccount.Id, periodStart, periodEndExclusive, null, DateTime.UtcNow);
                     reload();
                     MessageBox.Show($"Reconciliation run #{run.RunId}: {run.Status}\nРядків: {run.Items.Count}\nНевирішених: {run.UnresolvedLineCount}\nВиписка: {SignedMoney(run.StatementSignedMinor)}\nVerified: {SignedMoney(run.VerifiedSignedMinor)}\nГоловна книга: {SignedMoney(run.LedgerSignedMinor)}\nРізниця: {SignedMoney(run.DifferenceMinor)}", "Результат банківської звірки", MessageBoxButton.OK, run.Status == "Match" ? MessageBoxImage.Information : MessageBoxImage.Warning);
                 }
@@ -278,7 +278,7 @@ namespace NorvaFen.Accounting.Desktop
                 {
                     // This retries posting only for the existing batch. No new decision or batch
                     // is created.
-                    var documentId = _runtime.BankApplicationPosting.Apply(workbenchLine.BatchId.Value, actorUserId: null, DateTime.UtcNow);
+                    var documentId = _runtime.BankApplicationPosting.Apply(workbenchLine.BatchId.Value, null, DateTime.UtcNow);
                     reload();
                     MessageBox.Show($"Проведення відновлено. Документ #{documentId}.", "Банк", MessageBoxButton.OK, MessageBoxImage.Information);
                 }
@@ -311,7 +311,7 @@ namespace NorvaFen.Accounting.Desktop
             // that line can be finished later with the retry button.
             var decisionId = _runtime.BankMatchDecisions.Append(decision, null, DateTime.UtcNow);
             var batchId = _runtime.BankApplicationBatches.Prepare(decisionId, DateTime.UtcNow);
-            var documentId = _runtime.BankApplicationPosting.Apply(batchId, actorUserId: null, DateTime.UtcNow);
+            var documentId = _runtime.BankApplicationPosting.Apply(batchId, null, DateTime.UtcNow);
             reload();
             MessageBox.Show($"Рішення #{decisionId} застосовано.\nBatch #{batchId}.\nБухгалтерський документ #{documentId} проведено, evidence перевірено.", "Банківську операцію оброблено", MessageBoxButton.OK, MessageBoxImage.Information);
         }
@@ -329,7 +329,7 @@ namespace NorvaFen.Accounting.Desktop
                 // Only the lines that passed validation are imported. When the service reports
                 // AlreadyImported, it has recognised the file as an earlier import and added no
                 // lines.
-                var result = _runtime.BankStatementBatchImport.Import(preview.BuildImport(organizationId, bank.Id), preview.ValidLines(), actorUserId: null, DateTime.UtcNow);
+                var result = _runtime.BankStatementBatchImport.Import(preview.BuildImport(organizationId, bank.Id), preview.ValidLines(), null, DateTime.UtcNow);
                 reload();
                 MessageBox.Show(result.AlreadyImported ? $"Цей файл уже був імпортований як пакет #{result.ImportId}. Повторних рядків не створено." : $"Імпорт #{result.ImportId} завершено атомарно. Додано рядків: {result.LineCount}.", "Імпорт банківської виписки", MessageBoxButton.OK, MessageBoxImage.Information);
             }

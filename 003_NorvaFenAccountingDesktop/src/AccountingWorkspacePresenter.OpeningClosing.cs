@@ -175,9 +175,9 @@ public sealed partial class AccountingWorkspacePresenter
         selectors.Children.Add(month);
         var refresh = Button("Оновити стан");
         selectors.Children.Add(refresh);
-        Grid.SetRow(selectors, 0); grid.Children.Add(selectors);
+        System.Windows.Controls.Grid.SetRow(selectors, 0); grid.Children.Add(selectors);
         var host = new ContentControl();
-        Grid.SetRow(host, 1); grid.Children.Add(host);
+        System.Windows.Controls.Grid.SetRow(host, 1); grid.Children.Add(host);
         Action reload = null;
         // Declared first and assigned after, so the lambda can pass itself to
         // BuildPeriodCloseBody, which lets the body trigger a reload of the same selection.

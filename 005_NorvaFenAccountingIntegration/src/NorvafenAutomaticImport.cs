@@ -40,7 +40,7 @@ namespace NorvaFen.Accounting.Integration
         private readonly TimeSpan _poll,_idleLimit; private int _running;
         public NorvafenAutomaticImport(Func<NorvafenDatabaseImportBatchResult> import,TimeSpan? poll=null,TimeSpan? idleLimit=null)
         {_import=import??throw new ArgumentNullException(nameof(import));_poll=poll??TimeSpan.FromSeconds(2);_idleLimit=idleLimit??TimeSpan.FromMinutes(2);if(_poll<=TimeSpan.Zero||_idleLimit<=TimeSpan.Zero)throw new ArgumentOutOfRangeException(nameof(poll));}
-        public async Task<NorvafenAutomaticImportProgress> RunAsync(long initialCursor,long knownMaximum,IProgress<NorvafenAutomaticImportProgress> progress,CancellationToken cancellation)
+        public async Task<NorvafenAutomaticImportProgress> RunAsync(long initialCursor,long knownMaximum,IProgress<NorvafenAutomaticImportProgress> progress=null,CancellationToken cancellation=default)
         {
             if(initialCursor<0||knownMaximum<0)throw new ArgumentOutOfRangeException(nameof(initialCursor));
             // The flag is set atomically, so a second concurrent call fails at once instead of

@@ -80,6 +80,9 @@ namespace NorvaFen.Accounting.Core
         public DateTime? LatestReconciliationAtUtc { get; set; }
         public bool LatestReconciliationIsCurrent { get; set; }
         public int AttentionCount { get { return Lines.Count(x => x.NeedsAttention); } }
+        public int PostedCount { get { return Lines.Count(x => x.LineState == "Posted" && !x.NeedsAttention); } }
+        public long IncomeMinor { get { return Lines.Where(x => x.Direction == "Income").Sum(x => x.AmountMinor); } }
+        public long ExpenseMinor { get { return Lines.Where(x => x.Direction == "Expense").Sum(x => x.AmountMinor); } }
     }
 
     /// <summary>
