@@ -5,20 +5,6 @@ using System.Text;
 
 namespace NorvaFen.Infrastructure.Prro
 {
-    /// <summary>
-    /// Trusted composition-root boundary for protocol-verified TEST dependencies.
-    /// Defaults are always unverified and fail closed.
-    /// </summary>
-    public sealed class UnverifiedPrroSaleReturnXmlEmitter : IPrroSaleReturnXmlEmitter
-    {
-        /// <summary>
-        /// Always unverified, so the sale/return emitter reports as not verified until a verified
-        /// one is registered.
-        /// </summary>
-        public bool IsVerified { get { return false; } }
-        public string ProtocolRevision { get { return "SZZD_RRO_2.1.7"; } }
-    }
-
     public sealed class UnverifiedPrroRegularLocalNumberRule
         : IPrroRegularLocalNumberRule
     {

@@ -1,0 +1,11 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using NorvaFen.Models;
+
+namespace NorvaFen.Infrastructure.Prro
+{
+    public interface IPrroDpsTestEndpointBoundRuntime
+    {
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using NorvaFen.Models;
+
+namespace NorvaFen.Infrastructure.Prro
+{
+    public interface IPrroFiscalNumberResolver
+    {
+        string ResolveOperationalNativeFiscalNumber(long fiscalProfileId);
+    }
+}

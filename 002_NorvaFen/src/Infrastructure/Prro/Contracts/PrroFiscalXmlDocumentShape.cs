@@ -1,0 +1,13 @@
+using System;
+using System.Threading;
+using System.Threading.Tasks;
+using NorvaFen.Models;
+
+namespace NorvaFen.Infrastructure.Prro
+{
+    public enum PrroFiscalXmlDocumentShape
+    {
+        HeadOnly,
+        CompleteCheck
+    }
+}

@@ -1,0 +1,88 @@
+using System;
+using Com.Programika.Rro.Ws.Chk;
+using Google.Protobuf;
+
+namespace NorvaFen.Services
+{
+    /// <summary>
+    /// Protobuf wire codec for the raw-bytes DPS TEST calls: builds Check / CheckRequest bytes and
+    /// reads CheckResponse / statusRro replies, through the messages generated from chk.proto.
+    /// </summary>
+    public static class DpsGrpcProtoCodec
+    {
+        public sealed class CheckWireInput
+        {
+            public string RroFiscalNumber { get; set; }
+            public long DateTimeWireValue { get; set; }
+            public byte[] CheckSign { get; set; }
+            public int LocalNumber { get; set; }
+            public int CheckType { get; set; }
+            public string OfflineId { get; set; }
+            public string CancelId { get; set; }
+        }
+
+        public sealed class CheckResponseWire
+        {
+            public string Id { get; set; }
+            public int Status { get; set; }
+            public byte[] IdSign { get; set; }
+            public byte[] DataSign { get; set; }
+            public string ErrorMessage { get; set; }
+        }
+
+        public sealed class StatusResponseWire
+        {
+            public int Status { get; set; }
+            public bool OpenShift { get; set; }
+            public bool Online { get; set; }
+            public string LastSigner { get; set; }
+            public string ErrorMessage { get; set; }
+        }
+
+        public static byte[] EncodeCheck(CheckWireInput input)
+        {
+            if (input == null) throw new ArgumentNullException(nameof(input));
+            return new Check
+            {
+                RroFn = input.RroFiscalNumber ?? string.Empty,
+                DateTime = input.DateTimeWireValue,
+                CheckSign = ByteString.CopyFrom(input.CheckSign ?? Array.Empty<byte>()),
+                LocalNumber = input.LocalNumber,
+                CheckType = (Check.Types.Type)input.CheckType,
+                IdOffline = input.OfflineId ?? string.Empty,
+                IdCancel = input.CancelId ?? string.Empty
+            }.ToByteArray();
+        }
+
+        public static byte[] EncodeCheckRequest(byte[] rroFnSign)
+        {
+            return new CheckRequest { RroFnSign = ByteString.CopyFrom(rroFnSign ?? Array.Empty<byte>()) }.ToByteArray();
+        }
+
+        public static CheckResponseWire DecodeCheckResponse(byte[] payload)
+        {
+            var response = CheckResponse.Parser.ParseFrom(payload ?? Array.Empty<byte>());
+            return new CheckResponseWire
+            {
+                Id = response.Id,
+                Status = (int)response.Status,
+                IdSign = response.IdSign.ToByteArray(),
+                DataSign = response.DataSign.ToByteArray(),
+                ErrorMessage = response.ErrorMessage
+            };
+        }
+
+        public static StatusResponseWire DecodeStatusResponse(byte[] payload)
+        {
+            var response = StatusRroResponse.Parser.ParseFrom(payload ?? Array.Empty<byte>());
+            return new StatusResponseWire
+            {
+                Status = (int)response.Status,
+                OpenShift = response.OpenShift,
+                Online = response.Online,
+                LastSigner = response.LastSigner,
+                ErrorMessage = response.ErrorMessage
+            };
+        }
+    }
+}
