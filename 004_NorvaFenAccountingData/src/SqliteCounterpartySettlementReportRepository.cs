@@ -40,7 +40,7 @@ namespace NorvaFen.Accounting.Data
                 // SplitNet fills net and netPayable for this row from the two balances, and both
                 // totals add up those netted values.
                 CounterpartySettlementPolicy.SplitNet(receivable,payable,
-                    ref net,ref netPayable);
+                    out net,out netPayable);
                 var row=new CounterpartySettlementRow
                 {
                     CounterpartyStableUid=reader.GetString(0),
