@@ -1060,6 +1060,11 @@ namespace NorvaFen.Accounting.Desktop
         public SqliteNorvafenDatabaseImportService NorvafenDatabaseImport { get; private set; }
 
         /// <summary>
+        /// Gets the NorvaFen background import schedule and run log.
+        /// </summary>
+        public SqliteNorvafenBackgroundImportService NorvafenBackgroundImports { get; private set; }
+
+        /// <summary>
         /// Gets the Accounting-owned NorvaFen mapping editor.
         /// </summary>
         public SqliteAccountingIntegrationMappingEditor IntegrationMappingEditor { get; private set; }
@@ -1415,6 +1420,7 @@ namespace NorvaFen.Accounting.Desktop
                 IntegrationInbox = new SqliteIntegrationInboxRepository(connections),
                 NorvafenDatabases = new SqliteNorvafenDatabaseConnectionService(connections),
                 NorvafenDatabaseImport = new SqliteNorvafenDatabaseImportService(connections, handlers),
+                NorvafenBackgroundImports = new SqliteNorvafenBackgroundImportService(connections),
                 IntegrationMappingEditor = new SqliteAccountingIntegrationMappingEditor(connections),
                 IntegrationMappings = new SqliteNorvafenIntegrationMappingRepository(connections),
                 IntegrationCoordinator = new SqliteNorvafenAccountingEventCoordinator(connections, handlers),
