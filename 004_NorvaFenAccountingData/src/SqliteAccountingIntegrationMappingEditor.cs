@@ -490,6 +490,154 @@ namespace NorvaFen.Accounting.Data
             }
         }
 
+        /// <summary>
+        /// Earliest local date of a NeedsReview event that failed only for want of this mapping
+        /// and falls before its current start; null when there is none.
+        /// </summary>
+        public DateTime? FindEarliestNeedsReviewOrganizationDate(long mappingId)
+        {
+            using (SqliteConnection connection = _connections.Open())
+            {
+                NorvafenOrganizationMappingRow mapping = LoadOrganizationMapping(connection, null, mappingId);
+                using (var cmd = connection.CreateCommand())
+                {
+                    cmd.CommandText =
+                        "SELECT MIN(substr(document_local_time,1,10)) FROM integration_inbox\n" +
+                        "WHERE connection_id=@connection AND organization_external_key=@key\n" +
+                        "  AND state='NeedsReview' AND last_error LIKE 'No active Accounting organization mapping%'\n" +
+                        "  AND substr(document_local_time,1,10)<@from;";
+                    cmd.Parameters.AddWithValue("@connection", mapping.ConnectionId);
+                    cmd.Parameters.AddWithValue("@key", mapping.SourceOrganizationKey);
+                    cmd.Parameters.AddWithValue("@from", NormalizeDate(mapping.EffectiveFrom));
+                    object value = cmd.ExecuteScalar();
+                    return value == null || value is DBNull ? (DateTime?)null : ParseDate(Convert.ToString(value));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Shows which NeedsReview events an earlier start would cover; nothing is written. The new
+        /// start must be earlier than the current one and must not reach another active interval.
+        /// </summary>
+        public NorvafenOrganizationMappingBackdatePreview PreviewOrganizationMappingBackdate(long mappingId, DateTime effectiveFrom)
+        {
+            using (SqliteConnection connection = _connections.Open())
+                return BuildBackdatePreview(connection, null, mappingId, effectiveFrom);
+        }
+
+        /// <summary>
+        /// Moves the mapping's start to the earlier date with an audit row in one transaction.
+        /// Inbox events stay NeedsReview for manual handling.
+        /// </summary>
+        public NorvafenOrganizationMappingBackdatePreview BackdateOrganizationMapping(
+            long mappingId, DateTime effectiveFrom, string reason, long? userId, DateTime utcNow)
+        {
+            string normalizedReason = AccountingConfigurationChangePolicy.DemandReason(reason);
+            using (SqliteConnection connection = _connections.Open())
+            using (SqliteTransaction tx = SqliteAccountingConnectionFactory.BeginImmediate(connection))
+            {
+                NorvafenOrganizationMappingBackdatePreview preview = BuildBackdatePreview(connection, tx, mappingId, effectiveFrom);
+                string fromKey = NormalizeDate(preview.RequestedEffectiveFrom);
+                using (var cmd = connection.CreateCommand())
+                {
+                    cmd.Transaction = tx;
+                    cmd.CommandText = "UPDATE integration_organization_map SET effective_from=@from WHERE id=@id AND is_active=1;";
+                    cmd.Parameters.AddWithValue("@from", fromKey);
+                    cmd.Parameters.AddWithValue("@id", mappingId);
+                    if (cmd.ExecuteNonQuery() != 1)
+                        throw new InvalidOperationException("Organization mapping backdate failed.");
+                }
+                InsertAudit(connection, tx, preview.Mapping.OrganizationId, userId,
+                    "INTEGRATION_ORG_MAP_BACKDATE", "IntegrationOrganizationMap",
+                    mappingId.ToString(CultureInfo.InvariantCulture), normalizedReason,
+                    "{\"previousEffectiveFrom\":\"" + NormalizeDate(preview.Mapping.EffectiveFrom) +
+                    "\",\"effectiveFrom\":\"" + fromKey + "\",\"affectedNeedsReview\":" +
+                    preview.AffectedNeedsReviewCount.ToString(CultureInfo.InvariantCulture) + "}",
+                    utcNow);
+                tx.Commit();
+                return preview;
+            }
+        }
+
+        private static NorvafenOrganizationMappingBackdatePreview BuildBackdatePreview(
+            SqliteConnection connection, SqliteTransaction tx, long mappingId, DateTime effectiveFrom)
+        {
+            NorvafenOrganizationMappingRow mapping = LoadOrganizationMapping(connection, tx, mappingId);
+            if (!mapping.IsActive)
+                throw new InvalidOperationException("Only an active organization mapping can be backdated.");
+            string fromKey = NormalizeDate(effectiveFrom);
+            string currentKey = NormalizeDate(mapping.EffectiveFrom);
+            if (string.CompareOrdinal(fromKey, currentKey) >= 0)
+                throw new InvalidOperationException("The new organization mapping start must be earlier than the current one.");
+            using (var cmd = connection.CreateCommand())
+            {
+                cmd.Transaction = tx;
+                cmd.CommandText =
+                    "SELECT COUNT(*) FROM integration_organization_map\n" +
+                    "WHERE connection_id=@connection AND source_organization_key=@key AND id<>@id AND is_active=1\n" +
+                    "  AND effective_from<@current AND COALESCE(effective_to,'9999-12-31')>=@from;";
+                cmd.Parameters.AddWithValue("@connection", mapping.ConnectionId);
+                cmd.Parameters.AddWithValue("@key", mapping.SourceOrganizationKey);
+                cmd.Parameters.AddWithValue("@id", mappingId);
+                cmd.Parameters.AddWithValue("@current", currentKey);
+                cmd.Parameters.AddWithValue("@from", fromKey);
+                if (Convert.ToInt64(cmd.ExecuteScalar()) != 0L)
+                    throw new InvalidOperationException("Organization mapping backdate overlaps an existing active interval.");
+            }
+            var preview = new NorvafenOrganizationMappingBackdatePreview { Mapping = mapping, RequestedEffectiveFrom = ParseDate(fromKey) };
+            using (var cmd = connection.CreateCommand())
+            {
+                cmd.Transaction = tx;
+                cmd.CommandText =
+                    "SELECT event_type,COUNT(*) FROM integration_inbox\n" +
+                    "WHERE connection_id=@connection AND organization_external_key=@key\n" +
+                    "  AND state='NeedsReview' AND last_error LIKE 'No active Accounting organization mapping%'\n" +
+                    "  AND substr(document_local_time,1,10)>=@from AND substr(document_local_time,1,10)<@current\n" +
+                    "GROUP BY event_type ORDER BY event_type;";
+                cmd.Parameters.AddWithValue("@connection", mapping.ConnectionId);
+                cmd.Parameters.AddWithValue("@key", mapping.SourceOrganizationKey);
+                cmd.Parameters.AddWithValue("@from", fromKey);
+                cmd.Parameters.AddWithValue("@current", currentKey);
+                using (SqliteDataReader reader = cmd.ExecuteReader())
+                    while (reader.Read())
+                        preview.Impact.Add(new NorvafenOrganizationMappingBackdateImpactRow { EventType = reader.GetString(0), Count = reader.GetInt32(1) });
+            }
+            return preview;
+        }
+
+        private static NorvafenOrganizationMappingRow LoadOrganizationMapping(
+            SqliteConnection connection, SqliteTransaction tx, long mappingId)
+        {
+            if (mappingId <= 0L)
+                throw new ArgumentOutOfRangeException("mappingId");
+            using (var cmd = connection.CreateCommand())
+            {
+                cmd.Transaction = tx;
+                cmd.CommandText =
+                    "SELECT m.id,m.connection_id,m.source_organization_key,m.organization_id,o.display_name,\n" +
+                    "m.effective_from,m.effective_to,m.is_active\n" +
+                    "FROM integration_organization_map m JOIN organizations o ON o.id=m.organization_id\n" +
+                    "WHERE m.id=@id;";
+                cmd.Parameters.AddWithValue("@id", mappingId);
+                using (SqliteDataReader reader = cmd.ExecuteReader())
+                {
+                    if (!reader.Read())
+                        throw new InvalidOperationException("Organization mapping not found.");
+                    return new NorvafenOrganizationMappingRow
+                    {
+                        MappingId = reader.GetInt64(0),
+                        ConnectionId = reader.GetInt64(1),
+                        SourceOrganizationKey = reader.GetString(2),
+                        OrganizationId = reader.GetInt64(3),
+                        OrganizationName = reader.GetString(4),
+                        EffectiveFrom = ParseDate(reader.GetString(5)),
+                        EffectiveTo = reader.IsDBNull(6) ? (DateTime?)null : ParseDate(reader.GetString(6)),
+                        IsActive = reader.GetInt32(7) != 0
+                    };
+                }
+            }
+        }
+
         private static void ListOrganizations(
             SqliteConnection connection,
             long connectionId,
