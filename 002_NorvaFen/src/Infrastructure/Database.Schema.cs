@@ -35,6 +35,8 @@ namespace NorvaFen.Infrastructure
                         command.CommandText = Seed;
                         command.Parameters.AddWithValue("@now", DateTime.Now.ToString("O", CultureInfo.InvariantCulture));
                         command.Parameters.AddWithValue("@version", SchemaVersion);
+                        command.Parameters.AddWithValue("@company", Guid.NewGuid().ToString("D"));
+                        command.Parameters.AddWithValue("@store", Guid.NewGuid().ToString("D"));
                         command.ExecuteNonQuery();
                     }
                     tx.Commit();
@@ -55,6 +57,8 @@ INSERT OR IGNORE INTO roles(id,name,code) VALUES(3,'Гість','Guest');
 INSERT OR IGNORE INTO roles(id,name,code) VALUES(4,'Власні права','Custom');
 INSERT OR IGNORE INTO users(id,login,password_hash,display_name,role_id,is_active,is_super_admin,created_at)
 VALUES(1,'admin','','Головний адміністратор',1,1,1,@now);
+INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at) VALUES('Company',1,@company,1,@now);
+INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at) VALUES('Store',1,@store,1,@now);
 ";
 
         private const string Schema = @"
@@ -87,7 +91,7 @@ CREATE TABLE IF NOT EXISTS cash_movements(id INTEGER PRIMARY KEY, cash_shift_id 
 CREATE TABLE IF NOT EXISTS stock_movements(id INTEGER PRIMARY KEY, product_id INTEGER NOT NULL REFERENCES products(id), warehouse_id INTEGER NOT NULL REFERENCES warehouses(id), movement_type TEXT NOT NULL, quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL DEFAULT 0, reference_type TEXT, reference_id INTEGER, comment TEXT, created_by INTEGER, created_at TEXT NOT NULL, user_id INTEGER);
 CREATE TABLE IF NOT EXISTS audit_log(id INTEGER PRIMARY KEY, user_id INTEGER, action TEXT NOT NULL, entity_type TEXT, entity_id INTEGER, details TEXT, created_at TEXT NOT NULL);
 CREATE TABLE IF NOT EXISTS sync_entity_identity(entity_type TEXT NOT NULL, local_id INTEGER NOT NULL, global_id TEXT NOT NULL UNIQUE, revision INTEGER NOT NULL DEFAULT 1, updated_at TEXT, deleted_at TEXT, PRIMARY KEY(entity_type, local_id));
-CREATE TABLE IF NOT EXISTS sync_outbox(id INTEGER PRIMARY KEY, event_id TEXT NOT NULL UNIQUE, device_id TEXT, entity_type TEXT NOT NULL, entity_global_id TEXT NOT NULL, operation TEXT NOT NULL, revision INTEGER NOT NULL, payload_json TEXT, occurred_at TEXT NOT NULL, business_date TEXT, store_global_id TEXT, payload_sha256 TEXT, event_type TEXT, contract_name TEXT, source_entity_type TEXT, contract_version TEXT, source_entity_id INTEGER, source_installation_id INTEGER, source_entity_version TEXT, document_local_time TEXT);
+CREATE TABLE IF NOT EXISTS sync_outbox(id INTEGER PRIMARY KEY, event_id TEXT NOT NULL UNIQUE, device_id TEXT, entity_type TEXT NOT NULL, entity_global_id TEXT NOT NULL, operation TEXT NOT NULL, revision INTEGER NOT NULL, payload_json TEXT, occurred_at TEXT NOT NULL, business_date TEXT, store_global_id TEXT, payload_sha256 TEXT, status TEXT NOT NULL DEFAULT 'Pending', attempt_count INTEGER NOT NULL DEFAULT 0, last_error TEXT, event_type TEXT, contract_name TEXT, source_entity_type TEXT, contract_version INTEGER, source_entity_id INTEGER, source_installation_id TEXT, source_entity_version INTEGER, document_local_time TEXT);
 CREATE TABLE IF NOT EXISTS prro_category_fiscal_settings(id INTEGER PRIMARY KEY, store_id INTEGER, category_id INTEGER, tax_group_id INTEGER, uktzed TEXT, marking_mode TEXT, inherit_tax_group TEXT, inherit_uktzed TEXT, inherit_marking_mode TEXT, updated_at TEXT, created_at TEXT);
 CREATE TABLE IF NOT EXISTS prro_store_fiscal_defaults(id INTEGER PRIMARY KEY, store_id INTEGER UNIQUE, tax_group_id INTEGER, marking_mode TEXT, updated_at TEXT, created_at TEXT);
 CREATE TABLE IF NOT EXISTS prro_fiscal_jobs(id INTEGER PRIMARY KEY, operation_type TEXT, fiscal_profile_id INTEGER, status TEXT, last_error TEXT, external_request_id INTEGER, legal_entity_id INTEGER, sale_leg_id INTEGER, fiscal_number TEXT, fiscal_code TEXT, last_transition_note TEXT, provider_type TEXT, preparing_at TEXT, send_started_at TEXT, updated_at TEXT, attempt_count INTEGER, return_leg_id INTEGER, idempotency_key TEXT UNIQUE, fiscal_receipt_number TEXT, created_at TEXT, provider_config_key TEXT, completed_at TEXT);
@@ -122,6 +126,7 @@ CREATE TABLE IF NOT EXISTS supplier_order_items(id INTEGER PRIMARY KEY, supplier
 CREATE TABLE IF NOT EXISTS fiscal_shifts(id INTEGER PRIMARY KEY, provider TEXT, local_cash_shift_id INTEGER, provider_shift_id INTEGER, status TEXT, created_at TEXT, updated_at TEXT);
 CREATE TABLE IF NOT EXISTS accounting_history_backfill_runs(id INTEGER PRIMARY KEY, preview_id INTEGER, state TEXT, source_installation_id INTEGER, result_sha256 TEXT, error_message TEXT, store_global_id INTEGER, completed_at TEXT, from_date_local TEXT, sale_count INTEGER, return_count INTEGER, purchase_count INTEGER, supplier_payment_count INTEGER, debt_payment_count INTEGER, cash_movement_count INTEGER, max_sale_id INTEGER, max_return_id INTEGER, max_purchase_session_id INTEGER, max_supplier_payment_id INTEGER, max_debt_transaction_id INTEGER, max_cash_movement_id INTEGER, preview_sha256 TEXT, backup_path TEXT, started_by INTEGER, started_at TEXT);
 CREATE TABLE IF NOT EXISTS stock_transfers(id INTEGER PRIMARY KEY, number TEXT);
+CREATE TABLE IF NOT EXISTS sync_inbox(id INTEGER PRIMARY KEY, event_id TEXT NOT NULL UNIQUE, entity_type TEXT, payload_json TEXT, status TEXT NOT NULL DEFAULT 'Received', received_at TEXT NOT NULL);
 CREATE INDEX IF NOT EXISTS ix_sale_items_sale ON sale_items(sale_id);
 CREATE INDEX IF NOT EXISTS ix_payments_sale ON payments(sale_id);
 CREATE INDEX IF NOT EXISTS ix_stock_movements_product ON stock_movements(product_id, warehouse_id);

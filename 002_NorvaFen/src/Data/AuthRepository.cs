@@ -1,0 +1,74 @@
+using System;
+using System.Globalization;
+using NorvaFen.Infrastructure;
+using NorvaFen.Models;
+using NorvaFen.Security;
+
+namespace NorvaFen.Data
+{
+    /// <summary>
+    /// Sign-in. It reads through the authentication-only connection, so whatever the trial state
+    /// a login can only record last_login_at; roles and credentials stay as they are.
+    /// </summary>
+    public sealed class AuthRepository
+    {
+        public User Authenticate(string login, string pin)
+        {
+            string name = (login ?? string.Empty).Trim();
+            if (name.Length == 0 || string.IsNullOrEmpty(pin)) return null;
+            using (var connection = Database.OpenAuthenticationMetadataConnection())
+            {
+                string hash;
+                long id;
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = "SELECT id,password_hash FROM users WHERE login=@login AND is_active=1;";
+                    command.Parameters.AddWithValue("@login", name);
+                    using (var reader = command.ExecuteReader())
+                    {
+                        if (!reader.Read()) return null;
+                        id = reader.GetInt64(0);
+                        hash = reader.GetString(1);
+                    }
+                }
+                if (!PasswordHasher.Verify(pin, hash)) return null;
+                using (var command = connection.CreateCommand())
+                {
+                    command.CommandText = "UPDATE users SET last_login_at=@now WHERE id=@id;";
+                    command.Parameters.AddWithValue("@now", DateTime.Now.ToString("O", CultureInfo.InvariantCulture));
+                    command.Parameters.AddWithValue("@id", id);
+                    command.ExecuteNonQuery();
+                }
+                return UserRepository.Read(connection, UserRepository.SelectUser + "WHERE u.id=@value;", id);
+            }
+        }
+
+        /// <summary>True for an active user whose PIN was never set: the administrator of a new data folder.</summary>
+        public bool NeedsInitialPin(string login)
+        {
+            using (var connection = Database.OpenAuthenticationMetadataConnection())
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "SELECT COUNT(*) FROM users WHERE login=@login AND is_active=1 AND password_hash='';";
+                command.Parameters.AddWithValue("@login", (login ?? string.Empty).Trim());
+                return Convert.ToInt64(command.ExecuteScalar()) == 1;
+            }
+        }
+
+        /// <summary>First sign-in: sets a PIN that was never set, then signs in with it.</summary>
+        public User SetInitialPin(string login, string pin)
+        {
+            string hash = PasswordHasher.Hash(pin);
+            using (var connection = Database.OpenInitialCredentialConnection())
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "UPDATE users SET password_hash=@hash WHERE login=@login AND is_active=1 AND password_hash='';";
+                command.Parameters.AddWithValue("@hash", hash);
+                command.Parameters.AddWithValue("@login", (login ?? string.Empty).Trim());
+                if (command.ExecuteNonQuery() != 1)
+                    throw new InvalidOperationException(LocalizationService.T("PIN цього користувача вже встановлено."));
+            }
+            return Authenticate(login, pin);
+        }
+    }
+}
