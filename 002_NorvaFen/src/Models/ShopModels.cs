@@ -7,7 +7,7 @@ namespace NorvaFen.Models;
 public sealed partial class User
 {
     public string DisplayName { get; set; } = "";
-    public long? Id { get; set; }
+    public long Id { get; set; }
     public bool IsActive { get; set; }
     public bool IsSuperAdmin { get; set; }
     public string Login { get; set; } = "";
@@ -29,7 +29,7 @@ public sealed partial class Sale
     public string FiscalLastError { get; set; } = "";
     public long FiscalRequestId { get; set; }
     public string FiscalStatus { get; set; } = "";
-    public long? Id { get; set; }
+    public long Id { get; set; }
     public List<SaleItem> Items { get; set; } = new();
     public int LoyaltySettingsRevision { get; set; }
     public string LoyaltySpendRequested { get; set; } = "";
@@ -67,7 +67,7 @@ public sealed partial class SaleItem
     public decimal PromotionDiscountAmount { get; set; }
     public long? PromotionId { get; set; }
     public string PromotionName { get; set; } = "";
-    public decimal? Quantity { get; set; }
+    public decimal Quantity { get; set; }
     public string Sku { get; set; } = "";
     public decimal UnitCost { get; set; }
     public string UnitName { get; set; } = "";
@@ -78,7 +78,7 @@ public sealed partial class SaleReturn
 {
     public long CashRegisterId { get; set; }
     public long CustomerId { get; set; }
-    public long? Id { get; set; }
+    public long Id { get; set; }
     public List<SaleReturnItem> Items { get; set; } = new();
     public string Number { get; set; } = "";
     public List<ReturnPayment> Payments { get; set; } = new();
@@ -98,7 +98,7 @@ public sealed partial class SaleReturnItem
     public decimal OriginalLineTotal { get; set; }
     public long ProductId { get; set; }
     public string ProductName { get; set; } = "";
-    public decimal? Quantity { get; set; }
+    public decimal Quantity { get; set; }
     public long SaleItemId { get; set; }
     public decimal SoldQuantity { get; set; }
     public string UnitName { get; set; } = "";
@@ -318,7 +318,7 @@ public sealed partial class BatchEntry
     public DateTime? ExpiryDate { get; set; }
     public string ExpiryDisplay { get; set; } = "";
     public BatchGroup Group { get; set; }
-    public long? Id { get; set; }
+    public long Id { get; set; }
     public string InternalCode { get; set; } = "";
     public bool IsArchived { get; set; }
     public bool IsLegacy { get; set; }
@@ -326,7 +326,7 @@ public sealed partial class BatchEntry
     public string ProductName { get; set; } = "";
     public long? PurchaseItemId { get; set; }
     public long? PurchaseSessionId { get; set; }
-    public decimal? Quantity { get; set; }
+    public decimal Quantity { get; set; }
     public string QuantityDisplay { get; set; } = "";
     public int Revision { get; set; }
     public string SessionNumber { get; set; } = "";
@@ -337,7 +337,7 @@ public sealed partial class BatchEntry
     public long? SupplierId { get; set; }
     public string SupplierName { get; set; } = "";
     public string TransferSource { get; set; } = "";
-    public decimal? UnitCost { get; set; }
+    public decimal UnitCost { get; set; }
     public string UnitName { get; set; } = "";
     public DateTime? VerifiedAt { get; set; }
     public int VerifiedRevision { get; set; }
@@ -350,7 +350,7 @@ public sealed partial class BatchSaveRequest
     public string Comment { get; set; } = "";
     public DateTime? ExpiryDate { get; set; }
     public int GroupRevision { get; set; }
-    public long? Id { get; set; }
+    public long Id { get; set; }
     public long OperationId { get; set; }
     public long ProductId { get; set; }
     public long? PurchaseSessionId { get; set; }
@@ -387,7 +387,7 @@ public sealed partial class BatchHistoryRow
 public sealed partial class BatchSource
 {
     public DateTime Date { get; set; }
-    public long? Id { get; set; }
+    public long Id { get; set; }
     public string Number { get; set; } = "";
     public bool PriceAmbiguous { get; set; }
     public decimal Quantity { get; set; }
