@@ -128,6 +128,7 @@ CREATE TABLE IF NOT EXISTS fiscal_shifts(id INTEGER PRIMARY KEY, provider TEXT, 
 CREATE TABLE IF NOT EXISTS accounting_history_backfill_runs(id INTEGER PRIMARY KEY, preview_id INTEGER, state TEXT, source_installation_id INTEGER, result_sha256 TEXT, error_message TEXT, store_global_id INTEGER, completed_at TEXT, from_date_local TEXT, sale_count INTEGER, return_count INTEGER, purchase_count INTEGER, supplier_payment_count INTEGER, debt_payment_count INTEGER, cash_movement_count INTEGER, max_sale_id INTEGER, max_return_id INTEGER, max_purchase_session_id INTEGER, max_supplier_payment_id INTEGER, max_debt_transaction_id INTEGER, max_cash_movement_id INTEGER, preview_sha256 TEXT, backup_path TEXT, started_by INTEGER, started_at TEXT);
 CREATE TABLE IF NOT EXISTS stock_transfers(id INTEGER PRIMARY KEY, number TEXT);
 CREATE TABLE IF NOT EXISTS sync_inbox(id INTEGER PRIMARY KEY, event_id TEXT NOT NULL UNIQUE, entity_type TEXT, payload_json TEXT, status TEXT NOT NULL DEFAULT 'Received', received_at TEXT NOT NULL);
+CREATE TABLE IF NOT EXISTS negative_stock_exceptions(id INTEGER PRIMARY KEY, scope_type TEXT NOT NULL, scope_id INTEGER NOT NULL, created_by INTEGER, created_at TEXT, UNIQUE(scope_type, scope_id));
 CREATE INDEX IF NOT EXISTS ix_sale_items_sale ON sale_items(sale_id);
 CREATE INDEX IF NOT EXISTS ix_payments_sale ON payments(sale_id);
 CREATE INDEX IF NOT EXISTS ix_stock_movements_product ON stock_movements(product_id, warehouse_id);

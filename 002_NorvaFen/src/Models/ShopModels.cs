@@ -494,11 +494,3 @@ public sealed partial class SaleLineTotalRecalculation
 public sealed partial class Warehouse
 {
 }
-
-public sealed partial class NegativeStockEvaluation
-{
-}
-
-public sealed partial class NegativeStockEvaluationRow
-{
-}
