@@ -1,5 +1,6 @@
 using System;
 using NorvaFen.Accounting.Core;
+using NorvaFen.Accounting.Data;
 
 namespace NorvaFen.Accounting.Desktop
 {

@@ -131,12 +131,12 @@ public static class AccountingDesktopV398SelfTest
 
             // Prepare takes the preview's plan hash, so the drafts are tied to the exact plan that
             // was previewed; each later step uses a later timestamp so events order strictly.
-            var batch = runtime.OpeningBalances.Prepare(request, plan.PlanSha256, occurredAtUtc: occurred.AddSeconds(1));
+            var batch = runtime.OpeningBalances.Prepare(request, plan.PlanSha256, null, occurred.AddSeconds(1));
             if (batch.Status != "Prepared" || batch.Documents.Count != 4 ||
                 batch.Documents.Any(x => !x.AccountingDocumentId.HasValue || x.DocumentStatus != "Draft"))
                 throw new InvalidOperationException("Opening-balance drafts were not prepared exactly.");
 
-            var applied = runtime.OpeningBalanceApplication.Apply(batch.Id, occurredAtUtc: occurred.AddSeconds(2));
+            var applied = runtime.OpeningBalanceApplication.Apply(batch.Id, null, occurred.AddSeconds(2));
             // Re-read the batch after Apply so the event count reflects the application, not the
             // state captured at Prepare.
             batch = runtime.OpeningBalances.Get(batch.Id);
@@ -153,7 +153,7 @@ public static class AccountingDesktopV398SelfTest
 
             // A second Apply on the same batch must post nothing and produce no new evidence while
             // reconciliation still matches, proving posting happens once.
-            var replay = runtime.OpeningBalanceApplication.Apply(batch.Id, occurredAtUtc: occurred.AddSeconds(3));
+            var replay = runtime.OpeningBalanceApplication.Apply(batch.Id, null, occurred.AddSeconds(3));
             if (replay.PostedDocumentCount != 0 || replay.SettlementEvidenceCount != 0 ||
                 replay.ReconciliationStatus != "Match")
                 throw new InvalidOperationException("Opening-balance replay was not idempotent.");
@@ -187,7 +187,7 @@ public static class AccountingDesktopV398SelfTest
             if (!tamperRejected)
                 throw new InvalidOperationException("Immutable opening-balance line accepted an update.");
             // Recovery must find nothing to resume for a batch that is already applied.
-            if (runtime.OpeningBalanceRecovery.RecoverPending(100, occurredAtUtc: occurred.AddSeconds(4)).Items.Count != 0)
+            if (runtime.OpeningBalanceRecovery.RecoverPending(100, null, occurred.AddSeconds(4)).Items.Count != 0)
                 throw new InvalidOperationException("Applied opening batch remained in recovery queue.");
         }
         finally

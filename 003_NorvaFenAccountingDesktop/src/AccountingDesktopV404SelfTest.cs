@@ -99,8 +99,8 @@ SELECT last_insert_rowid();";
                     sourceId,
                     enabled: true,
                     intervalMinutes: 15,
-                    actorDisplayName: "Фоновий імпорт self-test",
-                    actorUserId: null,
+                    reason: "Фоновий імпорт self-test",
+                    userId: null,
                     utcNow: now);
                 var row = runtime.NorvafenBackgroundImports.List().Single(x => x.ConnectionId == sourceId);
                 if (!row.IsEnabled || row.IntervalMinutes != 15 ||
@@ -137,8 +137,8 @@ SELECT last_insert_rowid();";
                     sourceId,
                     enabled: true,
                     intervalMinutes: 30,
-                    actorDisplayName: "Повторне ввімкнення після перевірки",
-                    actorUserId: null,
+                    reason: "Повторне ввімкнення після перевірки",
+                    userId: null,
                     utcNow: now.AddSeconds(6));
                 if (runtime.NorvafenBackgroundImports.BeginRun(sourceId, now.AddSeconds(6)) <= 0)
                     throw new InvalidOperationException("Recovered run was not started.");

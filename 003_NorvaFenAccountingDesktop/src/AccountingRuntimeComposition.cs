@@ -1065,6 +1065,11 @@ namespace NorvaFen.Accounting.Desktop
         public SqliteNorvafenBackgroundImportService NorvafenBackgroundImports { get; private set; }
 
         /// <summary>
+        /// Gets the guard that lets one NorvaFen import run per connection at a time.
+        /// </summary>
+        public NorvaFen.Accounting.Integration.NorvafenImportExecutionCoordinator NorvafenImportCoordinator { get; private set; }
+
+        /// <summary>
         /// Gets the Accounting-owned NorvaFen mapping editor.
         /// </summary>
         public SqliteAccountingIntegrationMappingEditor IntegrationMappingEditor { get; private set; }
@@ -1421,6 +1426,7 @@ namespace NorvaFen.Accounting.Desktop
                 NorvafenDatabases = new SqliteNorvafenDatabaseConnectionService(connections),
                 NorvafenDatabaseImport = new SqliteNorvafenDatabaseImportService(connections, handlers),
                 NorvafenBackgroundImports = new SqliteNorvafenBackgroundImportService(connections),
+                NorvafenImportCoordinator = new NorvaFen.Accounting.Integration.NorvafenImportExecutionCoordinator(),
                 IntegrationMappingEditor = new SqliteAccountingIntegrationMappingEditor(connections),
                 IntegrationMappings = new SqliteNorvafenIntegrationMappingRepository(connections),
                 IntegrationCoordinator = new SqliteNorvafenAccountingEventCoordinator(connections, handlers),

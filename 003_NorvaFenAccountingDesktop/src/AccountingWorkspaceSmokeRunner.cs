@@ -9,6 +9,7 @@ using System.Linq;
 using System.Text;
 using Microsoft.Data.Sqlite;
 using NorvaFen.Accounting.Core;
+using NorvaFen.Accounting.Data;
 
 namespace NorvaFen.Accounting.Desktop
 {
