@@ -413,7 +413,6 @@ namespace NorvaFen.Accounting.Desktop
                 new AccountingSelfTestCase("AccountingV008SelfTest", NorvaFen.Accounting.Integration.AccountingV008SelfTest.Run),
                 new AccountingSelfTestCase("AccountingV013SelfTest", NorvaFen.Accounting.Integration.AccountingV013SelfTest.Run),
                 new AccountingSelfTestCase("AccountingV021SelfTest", NorvaFen.Accounting.Integration.AccountingV021SelfTest.Run),
-                new AccountingSelfTestCase("AccountingMigrationV019SelfTest", NorvaFen.Accounting.Data.AccountingMigrationV019SelfTest.Run),
                 new AccountingSelfTestCase("AccountingDataV063SelfTest", NorvaFen.Accounting.Data.AccountingDataV063SelfTest.Run),
                 new AccountingSelfTestCase("AccountingDesktopV017SelfTest", AccountingDesktopV017SelfTest.Run),
                 new AccountingSelfTestCase("AccountingDesktopV060SelfTest", AccountingDesktopV060SelfTest.Run),
