@@ -17,6 +17,29 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
+        public void NormalStartPathsPassPreflightAndStrayPathsAreRefused()
+        {
+            string root = NewRoot();
+            string old = Environment.GetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT");
+            Environment.SetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT", root);
+            try
+            {
+                // The same arguments App.OnStartup hands to the path preflight.
+                AccountingStartupPathReport report = AccountingStartupPathPreflight.Run(AccountingAppPaths.DataRoot, AccountingAppPaths.DatabasePath, AccountingAppPaths.BackupRoot);
+                AccountingStartupPathPreflight.DemandPassed(report);
+                Assert.Equal(Path.Combine(root, "Accounting.db"), report.DatabasePath);
+            }
+            finally { Environment.SetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT", old); }
+
+            var outside = AccountingStartupPathPreflight.Run(root, Path.Combine(root + "-other", "Accounting.db"), Path.Combine(root, "Backups"));
+            Assert.Contains(outside.Items, i => i.Code == "DATABASE_IN_DATA_ROOT" && !i.Passed);
+            Assert.Throws<InvalidOperationException>(() => AccountingStartupPathPreflight.DemandPassed(outside));
+            var renamed = AccountingStartupPathPreflight.Run(root, Path.Combine(root, "Other.db"), Path.Combine(root, "Backups"));
+            Assert.Contains(renamed.Items, i => i.Code == "DATABASE_FILE_NAME" && !i.Passed);
+            Assert.False(renamed.Passed);
+        }
+
+        [Fact]
         public void DependencyProbeModeResolvesTheProgramsClosureAndWritesItsReport()
         {
             string report = Path.Combine(NewRoot(), "probe.txt");
