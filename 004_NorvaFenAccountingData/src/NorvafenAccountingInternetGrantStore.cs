@@ -271,7 +271,7 @@ namespace NorvaFen.Accounting.Data
         /// <summary>
         /// Copies every field except the access token, so the returned info never exposes it.
         /// </summary>
-        private static NorvafenAccountingInternetGrantInfo Public(
+        internal static NorvafenAccountingInternetGrantInfo Public(
             NorvafenAccountingInternetGrantSecret grant)
         {
             return new NorvafenAccountingInternetGrantInfo

@@ -18,7 +18,8 @@ namespace NorvaFen.Infrastructure.Accounting
     {
         private const long MaximumLogBytes = 2 * 1024 * 1024;
         private static readonly object Sync = new object();
-        public static void Write(string state,string detail,Exception error)
+        public static void Write(string state,Exception details){ Write(state,null,details); }
+        public static void Write(string state,string detail,Exception error=null)
         {
             try
             {

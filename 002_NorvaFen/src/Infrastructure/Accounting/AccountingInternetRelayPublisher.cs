@@ -604,7 +604,7 @@ namespace NorvaFen.Infrastructure.Accounting
             string token,
             string deviceId)
         {
-            HttpRequestMessage request = new HttpRequestMessage(method, "https://sync-api.example" + path);
+            HttpRequestMessage request = new HttpRequestMessage(method, AccountingInternetPairingClient.ServiceUrl.TrimEnd('/') + path);
             request.Headers.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
             request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
             request.Headers.TryAddWithoutValidation("X-NorvaFen-Device-Id", deviceId);
