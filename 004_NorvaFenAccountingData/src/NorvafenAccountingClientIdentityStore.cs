@@ -77,7 +77,7 @@ namespace NorvaFen.Accounting.Data
 
         private static string ClientName()
         {
-            string name = "NorvaFen Бухгалтерія · " + Environment.MachineName;
+            string name = "NorvaFen Accounting on " + Environment.MachineName;
             return name.Length <= 120 ? name : name.Substring(0, 120);
         }
 
