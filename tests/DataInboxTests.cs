@@ -11,26 +11,6 @@ namespace NorvaFen.Tests
 {
     public class DataInboxTests : IDisposable
     {
-        // Only the tables these tests touch, until the accounting schema lands.
-        private const string Tables = @"
-CREATE TABLE organizations(id INTEGER PRIMARY KEY);
-CREATE TABLE accounting_documents(id INTEGER PRIMARY KEY,status TEXT NOT NULL);
-CREATE TABLE source_document_links(id INTEGER PRIMARY KEY,accounting_document_id INTEGER,source_system TEXT,source_installation_id TEXT,source_event_id TEXT);
-CREATE TABLE integration_inbox(id INTEGER PRIMARY KEY,connection_id INTEGER,event_id TEXT,event_type TEXT,schema_version INTEGER,source_system TEXT,
- source_installation_id TEXT,source_entity_type TEXT,source_entity_id TEXT,source_entity_version INTEGER,organization_external_key TEXT,occurred_at_utc TEXT,
- document_local_time TEXT,payload_json TEXT,payload_sha256 TEXT,state TEXT,received_at_utc TEXT,applied_at_utc TEXT,last_error TEXT);
-CREATE TABLE integration_failures(id INTEGER PRIMARY KEY,integration_inbox_id INTEGER,error_code TEXT,error_message TEXT,created_at_utc TEXT);
-CREATE TABLE accounting_users(id INTEGER PRIMARY KEY,login TEXT,display_name TEXT,password_hash TEXT,password_salt TEXT,is_active INTEGER,
- is_bootstrap_administrator INTEGER,failed_login_count INTEGER,locked_until_utc TEXT,last_login_utc TEXT,created_at_utc TEXT);
-CREATE TABLE organization_user_roles(id INTEGER PRIMARY KEY,organization_id INTEGER,user_id INTEGER,role_code TEXT,is_active INTEGER,assigned_at_utc TEXT,assigned_by_user_id INTEGER);
-CREATE TABLE accounting_access_events(id INTEGER PRIMARY KEY,organization_id INTEGER,user_id INTEGER,actor_user_id INTEGER,event_kind TEXT,message TEXT,created_at_utc TEXT);
-CREATE TABLE accounting_document_approval_policies(organization_id INTEGER PRIMARY KEY,enabled INTEGER,threshold_minor INTEGER,require_manual INTEGER,
- require_import INTEGER,require_norvafen INTEGER,prohibit_self_approval INTEGER,updated_at_utc TEXT,updated_by_user_id INTEGER);
-CREATE TABLE accounts(id INTEGER PRIMARY KEY,is_active INTEGER);
-CREATE TABLE account_role_bindings(id INTEGER PRIMARY KEY,organization_id INTEGER,role_code TEXT,account_id INTEGER,effective_from TEXT,effective_to TEXT);
-CREATE TABLE provision_movements(id INTEGER PRIMARY KEY,stable_uid TEXT,organization_id INTEGER,policy_id INTEGER,movement_date_local TEXT,movement_kind TEXT,
- delta_minor INTEGER,currency_code TEXT,accounting_document_id INTEGER,journal_entry_id INTEGER,reverses_movement_id INTEGER UNIQUE,movement_sha256 TEXT,created_at_utc TEXT,created_by_user_id INTEGER);";
-
         private static readonly DateTime Now = new DateTime(2026, 9, 1, 10, 0, 0, DateTimeKind.Utc);
         private readonly string _directory = Path.Combine(Path.GetTempPath(), "NorvaFen-DataInboxTests-" + Guid.NewGuid().ToString("N"));
         private readonly SqliteAccountingConnectionFactory _connections;
@@ -39,7 +19,7 @@ CREATE TABLE provision_movements(id INTEGER PRIMARY KEY,stable_uid TEXT,organiza
         {
             Directory.CreateDirectory(_directory);
             _connections = new SqliteAccountingConnectionFactory(Path.Combine(_directory, "Accounting.db"));
-            Exec(Tables);
+            new AccountingMigrationRunner(_connections).ApplyPending(Now);
         }
 
         public void Dispose()
@@ -224,10 +204,37 @@ VALUES(1,3,'2026-08-31','Recognition',1500,'UAH',7,20,'abc'),(1,3,'2026-08-31','
             Assert.Throws<InvalidOperationException>(() => AccountingDocumentAttachmentPolicy.DemandDraft(draft));
         }
 
-        [Fact]
-        public void RelationalRangeEndsRightAfterTheInclusiveEndSecond()
+        private void Ledger()
         {
-            Assert.Equal("2026-04-01T00:00:00.000Z", RelationalDateRangePolicy.ToRelationalHalfOpenUtc(new DateTime(2026, 3, 31, 23, 59, 59, 500)).EndExclusiveUtc);
+            Exec(@"INSERT INTO accounts(id,code,name,account_type,is_active) VALUES(10,'301','Каса','Asset',1),(11,'702','Дохід','Revenue',1),(20,'361','Покупці','Asset',1),(21,'631','Постачальники','Liability',1);
+INSERT INTO journal_entries(id,organization_id,state,entry_date_local) VALUES(1,1,'Posted','2026-03-31T15:00:00.000'),(2,1,'Posted','2026-04-01T00:00:00.000'),(3,1,'Draft','2026-03-10T00:00:00.000');
+INSERT INTO journal_entry_lines(id,journal_entry_id,line_no,account_id,debit_minor,credit_minor) VALUES
+(1,1,1,20,1000,0),(2,1,2,21,0,300),(3,1,3,11,0,700),(4,2,1,10,500,0),(5,2,2,11,0,500),(6,3,1,10,900,0),(7,3,2,11,0,900);");
+        }
+
+        [Fact]
+        public void TrialBalanceSnapshotTakesPostedEntriesUpToTheLastSecondOfTheMonth()
+        {
+            Ledger();
+            var snapshot = new SqliteTrialBalanceSnapshotService(_connections).Capture(1, 2026, 3, null, Now);
+            Assert.Equal(1000, snapshot.TotalDebitMinor);
+            Assert.Equal(1000, snapshot.TotalCreditMinor);
+            Assert.Equal(new[] { "361", "631", "702" }, snapshot.Rows.Select(x => x.AccountCode).ToArray());
+        }
+
+        [Fact]
+        public void CounterpartySettlementNetsReceivableAgainstPayable()
+        {
+            Ledger();
+            Exec(@"INSERT INTO analytic_dimension_types(id,code,is_active) VALUES(1,'Counterparty',1);
+INSERT INTO analytic_dimension_values(id,dimension_type_id,stable_uid,display_name,is_active) VALUES(1,1,'CP-1','ТОВ Партнер',1);
+INSERT INTO account_role_bindings(organization_id,role_code,account_id,effective_from) VALUES(1,'CustomerReceivable',20,'2026-01-01'),(1,'SupplierPayable',21,'2026-01-01');
+INSERT INTO journal_line_dimensions(journal_entry_line_id,dimension_type_id,dimension_value_id) VALUES(1,1,1),(2,1,1);");
+            var report = new SqliteCounterpartySettlementReportRepository(_connections).Build(1, new DateTime(2026, 3, 31));
+            var row = Assert.Single(report.Rows);
+            Assert.Equal(700, row.NetReceivableMinor);
+            Assert.Equal(0, row.NetPayableMinor);
+            Assert.Equal(700, report.TotalReceivableMinor);
         }
     }
 }

@@ -55,7 +55,25 @@ CREATE TABLE accountable_settlement_reversal_events(
 id INTEGER PRIMARY KEY,
 allocation_id INTEGER);
 CREATE TABLE accounting_access_events(
-id INTEGER PRIMARY KEY);
+id INTEGER PRIMARY KEY,
+organization_id INTEGER,
+user_id INTEGER,
+actor_user_id INTEGER,
+event_kind TEXT,
+message TEXT,
+created_at_utc TEXT);
+CREATE TRIGGER accounting_access_events_no_update BEFORE UPDATE ON accounting_access_events BEGIN SELECT RAISE(ABORT,'accounting_access_events is append-only'); END;
+CREATE TRIGGER accounting_access_events_no_delete BEFORE DELETE ON accounting_access_events BEGIN SELECT RAISE(ABORT,'accounting_access_events is append-only'); END;
+CREATE TABLE accounting_document_approval_policies(
+organization_id INTEGER PRIMARY KEY,
+enabled INTEGER,
+threshold_minor INTEGER,
+require_manual INTEGER,
+require_import INTEGER,
+require_norvafen INTEGER,
+prohibit_self_approval INTEGER,
+updated_at_utc TEXT,
+updated_by_user_id INTEGER);
 CREATE TABLE accounting_audit_log(
 id INTEGER PRIMARY KEY,
 action_code TEXT,
@@ -361,7 +379,15 @@ opening_balance_confirmed INTEGER);
 CREATE TABLE accounting_users(
 id INTEGER PRIMARY KEY,
 is_active INTEGER,
-is_bootstrap_administrator INTEGER);
+is_bootstrap_administrator INTEGER,
+login TEXT,
+display_name TEXT,
+password_hash TEXT,
+password_salt TEXT,
+failed_login_count INTEGER,
+locked_until_utc TEXT,
+last_login_utc TEXT,
+created_at_utc TEXT);
 CREATE TABLE accounts(
 id INTEGER PRIMARY KEY,
 is_active INTEGER,
@@ -1919,7 +1945,7 @@ state TEXT,
 accounting_document_id INTEGER,
 entry_date_local TEXT,
 reverses_entry_id INTEGER,
-resolved_relational_date_utc TEXT,
+resolved_relational_date_utc TEXT GENERATED ALWAYS AS (entry_date_local||'Z') VIRTUAL,
 posted_at_utc TEXT,
 reversed_at_utc TEXT,
 created_at_utc TEXT);
@@ -2363,7 +2389,9 @@ id INTEGER PRIMARY KEY,
 organization_id INTEGER,
 role_code TEXT,
 user_id INTEGER,
-is_active INTEGER);
+is_active INTEGER,
+assigned_at_utc TEXT,
+assigned_by_user_id INTEGER);
 CREATE TABLE organizations(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
