@@ -11,9 +11,9 @@ namespace NorvaFen.Accounting.Desktop
             var first = AccountingSingleInstanceGuard.BuildMutexName(Path.Combine(Path.GetTempPath(), "norvafen-a"));
             var second = AccountingSingleInstanceGuard.BuildMutexName(Path.Combine(Path.GetTempPath(), "norvafen-b"));
 
-            // The length 49 is the 25-character "Local\NorvaFen.Accounting." prefix plus a
+            // The length 50 is the 26-character "Local\NorvaFen.Accounting." prefix plus a
             // 24-character suffix; changing the suffix scheme breaks this.
-            if (!first.StartsWith(@"Local\NorvaFen.Accounting.", StringComparison.Ordinal) || first.Length != 49)
+            if (!first.StartsWith(@"Local\NorvaFen.Accounting.", StringComparison.Ordinal) || first.Length != 50)
             {
                 throw new InvalidOperationException("Single-instance mutex name contract changed.");
             }
