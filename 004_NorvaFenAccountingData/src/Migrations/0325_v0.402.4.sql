@@ -1,6 +1,6 @@
 CREATE TABLE account_role_bindings(
 id INTEGER PRIMARY KEY,
-account_id INTEGER,
+account_id INTEGER NOT NULL REFERENCES accounts(id),
 organization_id INTEGER,
 effective_to TEXT,
 role_code TEXT,
@@ -24,10 +24,10 @@ account_role_code TEXT,
 effective_from TEXT,
 is_approved INTEGER,
 approved_at_utc TEXT,
-effective_to TEXT,
 approved_by_user_id INTEGER,
 created_at_utc TEXT,
-created_by_user_id INTEGER);
+created_by_user_id INTEGER,
+effective_to TEXT);
 CREATE TABLE accountable_persons(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -55,7 +55,13 @@ CREATE TABLE accountable_settlement_reversal_events(
 id INTEGER PRIMARY KEY,
 allocation_id INTEGER);
 CREATE TABLE accounting_access_events(
-id INTEGER PRIMARY KEY);
+id INTEGER PRIMARY KEY,
+organization_id INTEGER,
+user_id INTEGER,
+actor_user_id INTEGER,
+event_type TEXT,
+message TEXT,
+created_at_utc TEXT);
 CREATE TABLE accounting_audit_log(
 id INTEGER PRIMARY KEY,
 action_code TEXT,
@@ -79,7 +85,7 @@ file_sha256 TEXT,
 migration_count INTEGER);
 CREATE TABLE accounting_document_approval_events(
 id INTEGER PRIMARY KEY,
-request_id INTEGER,
+request_id INTEGER NOT NULL REFERENCES accounting_document_approval_requests(id),
 event_kind TEXT,
 message TEXT,
 created_at_utc TEXT,
@@ -138,7 +144,7 @@ created_at_utc TEXT,
 created_by_user_id INTEGER);
 CREATE TABLE accounting_document_components(
 id INTEGER PRIMARY KEY,
-accounting_document_id INTEGER,
+accounting_document_id INTEGER NOT NULL REFERENCES accounting_documents(id),
 component_code TEXT,
 amount_minor INTEGER,
 dimension_value_stable_uid TEXT,
@@ -146,12 +152,12 @@ dimension_type_code TEXT,
 memo TEXT);
 CREATE TABLE accounting_document_direct_line_dimensions(
 id INTEGER PRIMARY KEY,
-direct_line_id INTEGER,
+direct_line_id INTEGER NOT NULL REFERENCES accounting_document_direct_lines(id),
 dimension_type_code TEXT,
 dimension_value_stable_uid TEXT);
 CREATE TABLE accounting_document_direct_lines(
 id INTEGER PRIMARY KEY,
-accounting_document_id INTEGER,
+accounting_document_id INTEGER NOT NULL REFERENCES accounting_documents(id),
 account_id INTEGER,
 line_no INTEGER,
 debit_minor INTEGER,
@@ -159,7 +165,7 @@ credit_minor INTEGER,
 memo TEXT);
 CREATE TABLE accounting_document_lines(
 id INTEGER PRIMARY KEY,
-accounting_document_id INTEGER,
+accounting_document_id INTEGER NOT NULL REFERENCES accounting_documents(id),
 external_product_key TEXT,
 line_no INTEGER,
 product_name_snapshot TEXT,
@@ -172,7 +178,7 @@ memo TEXT);
 CREATE TABLE accounting_document_payments(
 id INTEGER PRIMARY KEY,
 payment_type TEXT,
-accounting_document_id INTEGER,
+accounting_document_id INTEGER NOT NULL REFERENCES accounting_documents(id),
 line_no INTEGER,
 amount_minor INTEGER,
 dimension_type_code TEXT,
@@ -217,7 +223,7 @@ verified_by_user_id INTEGER);
 CREATE TABLE accounting_documents(
 id INTEGER PRIMARY KEY,
 document_type TEXT,
-organization_id INTEGER,
+organization_id INTEGER NOT NULL REFERENCES organizations(id),
 status TEXT,
 document_number TEXT,
 stable_uid TEXT,
@@ -360,8 +366,18 @@ created_at_utc TEXT,
 opening_balance_confirmed INTEGER);
 CREATE TABLE accounting_users(
 id INTEGER PRIMARY KEY,
-is_active INTEGER,
-is_bootstrap_administrator INTEGER);
+is_active INTEGER NOT NULL DEFAULT 1,
+is_bootstrap_administrator INTEGER NOT NULL DEFAULT 0,
+login TEXT NOT NULL COLLATE NOCASE UNIQUE,
+display_name TEXT NOT NULL,
+password_hash TEXT,
+password_salt TEXT,
+password_iterations INTEGER,
+failed_login_count INTEGER NOT NULL DEFAULT 0,
+locked_until_utc TEXT,
+last_login_utc TEXT,
+created_at_utc TEXT,
+updated_at_utc TEXT);
 CREATE TABLE accounts(
 id INTEGER PRIMARY KEY,
 is_active INTEGER,
@@ -371,7 +387,7 @@ stable_uid TEXT,
 name TEXT,
 allow_manual_posting INTEGER,
 normal_balance TEXT,
-parent_account_id INTEGER,
+parent_account_id INTEGER REFERENCES accounts(id),
 is_system INTEGER,
 updated_at_utc TEXT,
 created_at_utc TEXT);
@@ -405,16 +421,15 @@ error_text TEXT,
 created_at_utc TEXT);
 CREATE TABLE accrual_recognition_runs(
 id INTEGER PRIMARY KEY,
-run_id INTEGER,
 organization_id INTEGER,
 stable_uid TEXT,
 state TEXT,
 year INTEGER,
-applied_at_utc TEXT,
 month INTEGER,
 source_max_installment_id INTEGER,
 prepared_at_utc TEXT,
-created_by_user_id INTEGER);
+created_by_user_id INTEGER,
+applied_at_utc TEXT);
 CREATE TABLE accrual_reconciliation_runs(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -496,7 +511,7 @@ is_active INTEGER,
 name TEXT);
 CREATE TABLE analytic_dimension_values(
 id INTEGER PRIMARY KEY,
-dimension_type_id INTEGER,
+dimension_type_id INTEGER NOT NULL REFERENCES analytic_dimension_types(id),
 display_name TEXT,
 stable_uid TEXT,
 is_active INTEGER,
@@ -521,11 +536,11 @@ organization_id INTEGER,
 bank_match_decision_id INTEGER,
 stable_uid TEXT,
 last_error TEXT,
-application_token TEXT,
 attempt_count INTEGER,
 created_at_utc TEXT,
 updated_at_utc TEXT,
-completed_at_utc TEXT);
+completed_at_utc TEXT,
+application_token TEXT);
 CREATE TABLE bank_application_events(
 id INTEGER PRIMARY KEY,
 bank_application_batch_id INTEGER,
@@ -604,7 +619,7 @@ CREATE TABLE bank_statement_lines(
 id INTEGER PRIMARY KEY,
 state TEXT,
 transaction_date_local TEXT,
-import_id INTEGER,
+import_id INTEGER NOT NULL REFERENCES bank_statement_imports(id),
 row_no INTEGER,
 direction TEXT,
 accounting_document_id INTEGER,
@@ -858,7 +873,7 @@ activity_type TEXT,
 sort_order INTEGER,
 created_at_utc TEXT,
 created_by_user_id INTEGER,
-is_active INTEGER);
+is_active INTEGER NOT NULL DEFAULT 1);
 CREATE TABLE cash_flow_document_type_mappings(
 id INTEGER PRIMARY KEY,
 document_type TEXT,
@@ -933,8 +948,8 @@ organization_id INTEGER,
 effective_from TEXT,
 state TEXT,
 created_at_utc TEXT,
-effective_to TEXT,
-created_by_user_id INTEGER);
+created_by_user_id INTEGER,
+effective_to TEXT);
 CREATE TABLE consolidation_groups(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -1013,7 +1028,6 @@ created_at_utc TEXT,
 created_by_user_id INTEGER);
 CREATE TABLE counterparty_settlement_obligation_reversals(
 id INTEGER PRIMARY KEY,
-source_id INTEGER,
 obligation_id INTEGER);
 CREATE TABLE counterparty_settlement_obligations(
 id INTEGER PRIMARY KEY,
@@ -1235,24 +1249,22 @@ already_accrued_minor INTEGER,
 created_at_utc TEXT);
 CREATE TABLE financing_interest_runs(
 id INTEGER PRIMARY KEY,
-run_id INTEGER,
 organization_id INTEGER,
 stable_uid TEXT,
 state TEXT,
 year INTEGER,
 month INTEGER,
-applied_at_utc TEXT,
 source_max_principal_evidence_id INTEGER,
 source_max_terms_revision_id INTEGER,
 prepared_at_utc TEXT,
-created_by_user_id INTEGER);
+created_by_user_id INTEGER,
+applied_at_utc TEXT);
 CREATE TABLE financing_interest_settlement_evidence(
 id INTEGER PRIMARY KEY,
 amount_minor INTEGER,
 organization_id INTEGER,
 stable_uid TEXT,
 accounting_document_id INTEGER,
-delta_minor INTEGER,
 currency_code TEXT,
 instrument_id INTEGER,
 settlement_date_local TEXT,
@@ -1691,10 +1703,8 @@ id INTEGER PRIMARY KEY,
 stable_uid TEXT,
 state TEXT,
 organization_id INTEGER,
-target_organization_id INTEGER,
 linked_organization_id INTEGER,
 effective_to TEXT,
-transfer_date_local TEXT,
 counterparty_id INTEGER,
 updated_at_utc TEXT,
 dimension_value_id INTEGER,
@@ -1835,7 +1845,7 @@ message TEXT,
 inventory_count_session_id INTEGER);
 CREATE TABLE inventory_count_lines(
 id INTEGER PRIMARY KEY,
-session_id INTEGER,
+session_id INTEGER NOT NULL REFERENCES inventory_count_sessions(id),
 line_no INTEGER,
 counted_quantity_microunits INTEGER,
 expected_quantity_microunits INTEGER,
@@ -1916,19 +1926,19 @@ id INTEGER PRIMARY KEY,
 organization_id INTEGER,
 stable_uid TEXT,
 state TEXT,
-accounting_document_id INTEGER,
+accounting_document_id INTEGER REFERENCES accounting_documents(id),
 entry_date_local TEXT,
-reverses_entry_id INTEGER,
-resolved_relational_date_utc TEXT,
+reverses_entry_id INTEGER REFERENCES journal_entries(id),
+resolved_relational_date_utc TEXT GENERATED ALWAYS AS (datetime(entry_date_local)) VIRTUAL,
 posted_at_utc TEXT,
 reversed_at_utc TEXT,
 created_at_utc TEXT);
 CREATE TABLE journal_entry_lines(
 id INTEGER PRIMARY KEY,
-account_id INTEGER,
+account_id INTEGER NOT NULL REFERENCES accounts(id),
 debit_minor INTEGER,
 credit_minor INTEGER,
-journal_entry_id INTEGER,
+journal_entry_id INTEGER NOT NULL REFERENCES journal_entries(id),
 line_no INTEGER,
 currency_code TEXT,
 memo TEXT);
@@ -2271,7 +2281,7 @@ payload_sha256 TEXT,
 paid_minor INTEGER);
 CREATE TABLE opening_balance_batch_documents(
 id INTEGER PRIMARY KEY,
-batch_id INTEGER,
+batch_id INTEGER NOT NULL REFERENCES opening_balance_batches(id),
 document_role TEXT,
 accounting_document_id INTEGER,
 group_key TEXT,
@@ -2280,17 +2290,17 @@ display_name TEXT,
 created_at_utc TEXT);
 CREATE TABLE opening_balance_batch_events(
 id INTEGER PRIMARY KEY,
+batch_id INTEGER NOT NULL REFERENCES opening_balance_batches(id),
 event_no INTEGER,
 event_kind TEXT,
 previous_state TEXT,
 new_state TEXT,
 message TEXT,
-created_at_utc TEXT,
-batch_id INTEGER);
+created_at_utc TEXT);
 CREATE TABLE opening_balance_batch_lines(
 id INTEGER PRIMARY KEY,
 amount_minor INTEGER,
-batch_id INTEGER,
+batch_id INTEGER NOT NULL REFERENCES opening_balance_batches(id),
 line_kind TEXT,
 line_no INTEGER,
 account_id INTEGER,
@@ -2360,10 +2370,12 @@ updated_at_utc TEXT,
 updated_by_user_id INTEGER);
 CREATE TABLE organization_user_roles(
 id INTEGER PRIMARY KEY,
-organization_id INTEGER,
-role_code TEXT,
-user_id INTEGER,
-is_active INTEGER);
+organization_id INTEGER NOT NULL REFERENCES organizations(id),
+role_code TEXT NOT NULL CHECK(role_code IN('Administrator','Accountant','Approver','Auditor')),
+user_id INTEGER NOT NULL REFERENCES accounting_users(id),
+is_active INTEGER NOT NULL DEFAULT 1,
+assigned_at_utc TEXT,
+assigned_by_user_id INTEGER);
 CREATE TABLE organizations(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -2452,8 +2464,8 @@ approved_at_utc TEXT,
 effective_from TEXT,
 approved_by_user_id INTEGER,
 created_at_utc TEXT,
-effective_to TEXT,
-created_by_user_id INTEGER);
+created_by_user_id INTEGER,
+effective_to TEXT);
 CREATE TABLE payroll_policy_rules(
 id INTEGER PRIMARY KEY,
 rule_code TEXT,
@@ -2524,14 +2536,13 @@ id INTEGER PRIMARY KEY,
 stable_uid TEXT,
 organization_id INTEGER,
 state TEXT,
-run_id INTEGER,
 year INTEGER,
 calculated_at_utc TEXT,
-applied_at_utc TEXT,
 currency_code TEXT,
 month INTEGER,
 created_at_utc TEXT,
-created_by_user_id INTEGER);
+created_by_user_id INTEGER,
+applied_at_utc TEXT);
 CREATE TABLE payroll_settlement_evidence(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -2634,10 +2645,10 @@ organization_id INTEGER,
 movement_date_local TEXT,
 movement_kind TEXT,
 accounting_document_id INTEGER,
-reverses_movement_id INTEGER,
 movement_sha256 TEXT,
 created_at_utc TEXT,
-created_by_user_id INTEGER);
+created_by_user_id INTEGER,
+reverses_movement_id INTEGER);
 CREATE TABLE provision_policies(
 id INTEGER PRIMARY KEY,
 currency_code TEXT,
@@ -2797,8 +2808,75 @@ created_at_utc TEXT,
 created_by_user_id INTEGER);
 CREATE UNIQUE INDEX ux_accounting_norvafen_background_import_settings_connection_id ON accounting_norvafen_background_import_settings(connection_id);
 CREATE UNIQUE INDEX ux_accounting_internet_counterparties_connection_id_source_entity_type_source_entity_id ON accounting_internet_counterparties(connection_id,source_entity_type,source_entity_id);
-CREATE UNIQUE INDEX ux_norvafen_payroll_employee_map_source_installation_id_source_organization_key_employee_sour ON norvafen_payroll_employee_map(source_installation_id,source_organization_key,employee_source_id,organization_id);
+CREATE UNIQUE INDEX ux_norvafen_payroll_employee_map_source_installation_id_source_organization_key_employee_source_id_organization_id ON norvafen_payroll_employee_map(source_installation_id,source_organization_key,employee_source_id,organization_id);
 CREATE UNIQUE INDEX ux_integration_connection_internet_relay_connection_id ON integration_connection_internet_relay(connection_id);
 CREATE UNIQUE INDEX ux_counterparty_settlement_profiles_organization_id_counterparty_id_currency_code ON counterparty_settlement_profiles(organization_id,counterparty_id,currency_code);
 CREATE UNIQUE INDEX ux_organization_details_organization_id ON organization_details(organization_id);
 CREATE UNIQUE INDEX ux_counterparty_details_counterparty_id ON counterparty_details(counterparty_id);
+CREATE UNIQUE INDEX ux_analytic_dimension_values_dimension_type_id_stable_uid ON analytic_dimension_values(dimension_type_id,stable_uid);
+CREATE UNIQUE INDEX ux_accrual_recognition_evidence_installment_id ON accrual_recognition_evidence(installment_id);
+CREATE UNIQUE INDEX ux_intercompany_posting_evidence_pair_id_side ON intercompany_posting_evidence(pair_id,side);
+CREATE UNIQUE INDEX ux_accrual_recognition_reversal_events_recognition_evidence_id ON accrual_recognition_reversal_events(recognition_evidence_id);
+CREATE UNIQUE INDEX ux_accrual_settlement_reversal_events_settlement_evidence_id ON accrual_settlement_reversal_events(settlement_evidence_id);
+CREATE UNIQUE INDEX ux_financing_principal_reversal_events_principal_evidence_id ON financing_principal_reversal_events(principal_evidence_id);
+CREATE UNIQUE INDEX ux_financing_interest_reversal_events_interest_evidence_id ON financing_interest_reversal_events(interest_evidence_id);
+CREATE UNIQUE INDEX ux_financing_interest_settlement_reversal_events_settlement_evidence_id ON financing_interest_settlement_reversal_events(settlement_evidence_id);
+CREATE UNIQUE INDEX ux_financial_statement_lines_organization_id_statement_code_line_code ON financial_statement_lines(organization_id,statement_code,line_code);
+CREATE UNIQUE INDEX ux_trial_balance_snapshots_organization_id_year_month_source_max_journal_entry_id_source_max_journal_line_id ON trial_balance_snapshots(organization_id,year,month,source_max_journal_entry_id,source_max_journal_line_id);
+CREATE UNIQUE INDEX ux_trial_balance_snapshot_rows_snapshot_id_account_id ON trial_balance_snapshot_rows(snapshot_id,account_id);
+CREATE UNIQUE INDEX ux_accounting_internet_relay_ack_outbox_connection_id_batch_id ON accounting_internet_relay_ack_outbox(connection_id,batch_id);
+CREATE UNIQUE INDEX ux_financing_interest_evidence_accounting_document_id ON financing_interest_evidence(accounting_document_id);
+CREATE UNIQUE INDEX ux_financing_interest_settlement_evidence_accounting_document_id ON financing_interest_settlement_evidence(accounting_document_id);
+CREATE UNIQUE INDEX ux_financing_principal_evidence_accounting_document_id ON financing_principal_evidence(accounting_document_id);
+CREATE UNIQUE INDEX ux_management_cost_allocation_runs_rule_revision_id_period_ym_source_snapshot_id_driver_snapshot_id ON management_cost_allocation_runs(rule_revision_id,period_ym,source_snapshot_id,driver_snapshot_id);
+CREATE UNIQUE INDEX ux_provision_runs_policy_revision_id_period_ym_measurement_snapshot_id ON provision_runs(policy_revision_id,period_ym,measurement_snapshot_id);
+CREATE UNIQUE INDEX ux_payroll_reversal_events_evidence_kind_evidence_id ON payroll_reversal_events(evidence_kind,evidence_id);
+CREATE UNIQUE INDEX ux_intercompany_reversal_events_evidence_kind_evidence_id ON intercompany_reversal_events(evidence_kind,evidence_id);
+CREATE UNIQUE INDEX ux_accrual_settlement_evidence_accounting_document_id ON accrual_settlement_evidence(accounting_document_id);
+CREATE UNIQUE INDEX ux_payroll_application_items_calculation_id ON payroll_application_items(calculation_id);
+CREATE UNIQUE INDEX ux_payroll_posting_evidence_calculation_id ON payroll_posting_evidence(calculation_id);
+CREATE UNIQUE INDEX ux_financial_statement_packs_organization_id_year_month_trial_balance_snapshot_id ON financial_statement_packs(organization_id,year,month,trial_balance_snapshot_id);
+CREATE UNIQUE INDEX ux_financial_statement_pack_items_pack_id_statement_code_line_code ON financial_statement_pack_items(pack_id,statement_code,line_code);
+CREATE UNIQUE INDEX ux_provision_posting_evidence_run_id ON provision_posting_evidence(run_id);
+CREATE UNIQUE INDEX ux_provision_movements_movement_sha256 ON provision_movements(movement_sha256);
+CREATE UNIQUE INDEX ux_counterparty_settlement_obligations_source_journal_entry_line_id ON counterparty_settlement_obligations(source_journal_entry_line_id);
+CREATE UNIQUE INDEX ux_counterparty_settlement_sources_source_journal_entry_line_id ON counterparty_settlement_sources(source_journal_entry_line_id);
+CREATE UNIQUE INDEX ux_indirect_tax_movements_reverses_movement_id ON indirect_tax_movements(reverses_movement_id);
+CREATE UNIQUE INDEX ux_indirect_tax_reversal_evidence_original_movement_id ON indirect_tax_reversal_evidence(original_movement_id);
+CREATE UNIQUE INDEX ux_accounting_document_attachments_accounting_document_id_content_sha256 ON accounting_document_attachments(accounting_document_id,content_sha256);
+CREATE UNIQUE INDEX ux_bank_transaction_evidence_organization_id_bank_account_id_identity_sha256 ON bank_transaction_evidence(organization_id,bank_account_id,identity_sha256);
+CREATE UNIQUE INDEX ux_integration_inbox_event_id ON integration_inbox(event_id);
+CREATE UNIQUE INDEX ux_accounts_code ON accounts(code);
+CREATE UNIQUE INDEX ux_analytic_dimension_types_code ON analytic_dimension_types(code);
+CREATE UNIQUE INDEX ux_posting_rules_code ON posting_rules(code);
+CREATE UNIQUE INDEX ux_accounting_periods_organization_id_year_month ON accounting_periods(organization_id,year,month);
+CREATE UNIQUE INDEX ux_organization_user_roles_organization_id_user_id_role_code ON organization_user_roles(organization_id,user_id,role_code);
+CREATE UNIQUE INDEX ux_approval_requests_submitted ON accounting_document_approval_requests(accounting_document_id) WHERE state='Submitted';
+CREATE TABLE accounting_document_approval_policies(
+organization_id INTEGER PRIMARY KEY REFERENCES organizations(id),
+enabled INTEGER NOT NULL DEFAULT 0,
+threshold_minor INTEGER NOT NULL DEFAULT 0,
+require_manual INTEGER NOT NULL DEFAULT 1,
+require_import INTEGER NOT NULL DEFAULT 0,
+require_norvafen INTEGER NOT NULL DEFAULT 0,
+prohibit_self_approval INTEGER NOT NULL DEFAULT 1,
+updated_at_utc TEXT NOT NULL,
+updated_by_user_id INTEGER);
+CREATE TRIGGER trg_access_events_no_update BEFORE UPDATE ON accounting_access_events BEGIN SELECT RAISE(ABORT,'accounting_access_events is append-only'); END;
+CREATE TRIGGER trg_access_events_no_delete BEFORE DELETE ON accounting_access_events BEGIN SELECT RAISE(ABORT,'accounting_access_events is append-only'); END;
+CREATE TRIGGER trg_print_artifacts_no_update BEFORE UPDATE ON accounting_document_print_artifacts BEGIN SELECT RAISE(ABORT,'accounting_document_print_artifacts is immutable'); END;
+CREATE TRIGGER trg_print_artifacts_no_delete BEFORE DELETE ON accounting_document_print_artifacts BEGIN SELECT RAISE(ABORT,'accounting_document_print_artifacts is immutable'); END;
+CREATE TRIGGER trg_attachments_no_update BEFORE UPDATE OF stable_uid,organization_id,accounting_document_id,original_file_name,content_type,content_size_bytes,content_sha256,content_blob,memo,retention_kind,retain_until_date_local,created_at_utc,created_by_user_id ON accounting_document_attachments BEGIN SELECT RAISE(ABORT,'accounting_document_attachments content is immutable'); END;
+CREATE TRIGGER trg_attachments_no_delete BEFORE DELETE ON accounting_document_attachments BEGIN SELECT RAISE(ABORT,'accounting_document_attachments is append-only'); END;
+CREATE TRIGGER trg_opening_lines_no_update BEFORE UPDATE ON opening_balance_batch_lines BEGIN SELECT RAISE(ABORT,'opening_balance_batch_lines is immutable'); END;
+CREATE TRIGGER trg_opening_lines_no_delete BEFORE DELETE ON opening_balance_batch_lines BEGIN SELECT RAISE(ABORT,'opening_balance_batch_lines is immutable'); END;
+CREATE TRIGGER trg_approval_request_submitted AFTER INSERT ON accounting_document_approval_requests BEGIN INSERT INTO accounting_document_approval_events(request_id,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,NEW.state,NEW.submission_reason,NEW.submitted_at_utc,NEW.submitted_by_user_id); END;
+CREATE TRIGGER trg_approval_request_decided AFTER UPDATE OF state ON accounting_document_approval_requests WHEN NEW.state IS NOT OLD.state BEGIN INSERT INTO accounting_document_approval_events(request_id,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,NEW.state,NEW.decision_reason,NEW.decided_at_utc,NEW.decided_by_user_id); END;
+CREATE TRIGGER trg_opening_batch_created AFTER INSERT ON opening_balance_batches BEGIN INSERT INTO opening_balance_batch_events(batch_id,event_no,event_kind,previous_state,new_state,message,created_at_utc) VALUES(NEW.id,1,'Created',NULL,NEW.status,NEW.memo,NEW.created_at_utc); END;
+CREATE TRIGGER trg_opening_batch_status AFTER UPDATE OF status ON opening_balance_batches WHEN NEW.status IS NOT OLD.status BEGIN INSERT INTO opening_balance_batch_events(batch_id,event_no,event_kind,previous_state,new_state,message,created_at_utc) VALUES(NEW.id,(SELECT COALESCE(MAX(event_no),0)+1 FROM opening_balance_batch_events WHERE batch_id=NEW.id),'StatusChanged',OLD.status,NEW.status,NEW.last_error,NEW.updated_at_utc); END;
+CREATE TRIGGER trg_opening_batch_document_linked AFTER UPDATE OF accounting_document_id ON opening_balance_batch_documents WHEN NEW.accounting_document_id IS NOT NULL AND OLD.accounting_document_id IS NULL BEGIN INSERT INTO opening_balance_batch_events(batch_id,event_no,event_kind,previous_state,new_state,message,created_at_utc) VALUES(NEW.batch_id,(SELECT COALESCE(MAX(event_no),0)+1 FROM opening_balance_batch_events WHERE batch_id=NEW.batch_id),'DocumentLinked',NULL,NULL,NEW.document_role||' #'||NEW.accounting_document_id,NEW.linked_at_utc); END;
+CREATE TRIGGER trg_inventory_count_session_created AFTER INSERT ON inventory_count_sessions BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.id,NULL,'Created',NULL,NEW.status,NEW.memo,NEW.created_by_user_id,NEW.created_at_utc); END;
+CREATE TRIGGER trg_inventory_count_session_status AFTER UPDATE OF status ON inventory_count_sessions WHEN NEW.status IS NOT OLD.status BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.id,NULL,'StatusChanged',OLD.status,NEW.status,COALESCE(NEW.cancel_reason,NEW.review_reason),COALESCE(NEW.cancelled_by_user_id,NEW.reviewed_by_user_id),COALESCE(NEW.cancelled_at_utc,NEW.reviewed_at_utc,NEW.frozen_at_utc,NEW.started_at_utc,strftime('%Y-%m-%dT%H:%M:%fZ','now'))); END;
+CREATE TRIGGER trg_inventory_count_line_counted AFTER UPDATE OF counted_quantity_microunits ON inventory_count_lines WHEN NEW.counted_quantity_microunits IS NOT OLD.counted_quantity_microunits BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.session_id,NEW.id,'Counted',CAST(OLD.counted_quantity_microunits AS TEXT),CAST(NEW.counted_quantity_microunits AS TEXT),NULL,NEW.counted_by_user_id,NEW.counted_at_utc); END;
+CREATE TRIGGER trg_stocktake_adjustment_created AFTER INSERT ON inventory_count_adjustment_batches BEGIN INSERT INTO inventory_count_adjustment_events(organization_id,user_id,batch_id,event_type,previous_state,new_state,message,created_at_utc) VALUES(NEW.organization_id,NEW.created_by_user_id,NEW.id,'Created',NULL,NEW.status,NULL,NEW.created_at_utc); END;
+CREATE TRIGGER trg_stocktake_adjustment_status AFTER UPDATE OF status ON inventory_count_adjustment_batches WHEN NEW.status IS NOT OLD.status BEGIN INSERT INTO inventory_count_adjustment_events(organization_id,user_id,batch_id,event_type,previous_state,new_state,message,created_at_utc) VALUES(NEW.organization_id,NULL,NEW.id,'StatusChanged',OLD.status,NEW.status,NEW.last_error,NEW.updated_at_utc); END;
