@@ -80,7 +80,7 @@ namespace NorvaFen.Tests
             Assert.Throws<InvalidOperationException>(() => inbox.BeginProcessing(unlinked));
             inbox.BeginProcessing(posted);
             Assert.Throws<InvalidOperationException>(() => inbox.MarkApplied(posted, Now));
-            Exec("INSERT INTO accounting_documents(id,status) VALUES(5,'Posted');INSERT INTO source_document_links(accounting_document_id,source_system,source_installation_id,source_event_id) VALUES(5,'NorvaFen','"
+            Exec("INSERT INTO organizations(id) VALUES(1);INSERT INTO accounting_documents(id,organization_id,status) VALUES(5,1,'Posted');INSERT INTO source_document_links(accounting_document_id,source_system,source_installation_id,source_event_id) VALUES(5,'NorvaFen','"
                 + postedEnvelope.SourceInstallationId.ToString("D").ToUpperInvariant() + "','" + postedEnvelope.EventId.ToString("D").ToUpperInvariant() + "');");
             var report = inbox.RecoverInterruptedProcessing(1, Now);
             Assert.Equal(2, report.ProcessingRows);

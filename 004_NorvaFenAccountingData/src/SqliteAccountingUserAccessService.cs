@@ -289,7 +289,7 @@ VALUES(@login,@name,@hash,@salt,1,@bootstrap,0,@now);SELECT last_insert_rowid();
 
         private static void Event(SqliteConnection c, SqliteTransaction tx, long? organizationId, long? userId, long? actorUserId, string kind, string message, DateTime nowUtc)
         {
-            using (SqliteCommand q = Q(c, tx, "INSERT INTO accounting_access_events(organization_id,user_id,actor_user_id,event_kind,message,created_at_utc) VALUES(@org,@user,@actor,@kind,@message,@now);",
+            using (SqliteCommand q = Q(c, tx, "INSERT INTO accounting_access_events(organization_id,user_id,actor_user_id,event_type,message,created_at_utc) VALUES(@org,@user,@actor,@kind,@message,@now);",
                 "@org", organizationId, "@user", userId, "@actor", actorUserId, "@kind", kind, "@message", message, "@now", Utc(nowUtc)))
                 q.ExecuteNonQuery();
         }

@@ -14,16 +14,16 @@ namespace NorvaFen.Accounting.Core
 
     /// <summary>
     /// Accounting dates are zone-less wall-clock values. The relational form keeps the wall-clock
-    /// figures unshifted and writes them as UTC text ("yyyy-MM-ddTHH:mm:ss.fffZ"), so text order is
-    /// date order.
+    /// figures unshifted in SQLite's datetime() text ("yyyy-MM-dd HH:mm:ss"), which is how journal
+    /// entries resolve entry_date_local, so text order is date order.
     /// </summary>
     public static class RelationalDateRangePolicy
     {
-        public const string Format = "yyyy-MM-ddTHH:mm:ss.fff'Z'";
+        public const string Format = "yyyy-MM-dd HH:mm:ss";
 
         /// <summary>
         /// The inclusive end second becomes the exclusive end one second later: 2026-03-31 23:59:59
-        /// gives "2026-04-01T00:00:00.000Z".
+        /// gives "2026-04-01 00:00:00".
         /// </summary>
         public static RelationalDateRange ToRelationalHalfOpenUtc(DateTime inclusiveEndLocal)
         {
