@@ -159,6 +159,28 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
+        public void ApprovalRequiredByPolicyLetsOnlyAnotherApproverClearPosting()
+        {
+            Exec(@"INSERT INTO organizations(id,display_name) VALUES(1,'Org');
+INSERT INTO accounting_documents(id,stable_uid,organization_id,document_type,document_number,document_date_local,accounting_date_local,status,currency_code,total_minor,source_kind)
+VALUES(5,'D-5',1,'ManualOperation','MO-1','2026-09-01T00:00:00.000','2026-09-01T00:00:00.000','Draft','UAH',10000,'Manual');");
+            var access = new SqliteAccountingUserAccessService(_connections);
+            var admin = access.CreateInitialAdministrator("admin", "Адміністратор", "AdminPass401!", Now);
+            var accountant = access.CreateUser(1, "acc", "Бухгалтер", "AccountPass401!", "Accountant", admin.UserId, Now);
+            access.AssignRole(1, accountant.Id, "Approver", admin.UserId, Now);
+            var approver = access.CreateUser(1, "appr", "Погоджувач", "ApprovePass401!", "Approver", admin.UserId, Now);
+            var auditor = access.CreateUser(1, "aud", "Аудитор", "AuditPass401!", "Auditor", admin.UserId, Now);
+            access.SaveApprovalPolicy(new AccountingDocumentApprovalPolicy { OrganizationId = 1, Enabled = true, RequireManual = true, ProhibitSelfApproval = true }, admin.UserId, Now);
+            var approvals = new SqliteAccountingDocumentApprovalService(_connections, new SqliteAccountingDocumentDetailRepository(_connections), new SqliteAccountingDocumentAttachmentService(_connections), access);
+            Assert.Throws<InvalidOperationException>(() => approvals.DemandCanPost(5, accountant.Id));
+            long request = approvals.Submit(5, accountant.Id, "Перевірити операцію", Now);
+            Assert.Contains("Самопогодження", Assert.Throws<InvalidOperationException>(() => approvals.Approve(request, accountant.Id, "Власне рішення", Now)).Message);
+            approvals.Approve(request, approver.Id, "Суми перевірено", Now);
+            approvals.DemandCanPost(5, accountant.Id);
+            Assert.Throws<UnauthorizedAccessException>(() => approvals.DemandCanPost(5, auditor.Id));
+        }
+
+        [Fact]
         public void RoleResolverFindsTheOneBindingValidOnTheDate()
         {
             Exec(@"INSERT INTO accounts(id,is_active) VALUES(10,1),(11,1),(12,0);
@@ -185,6 +207,22 @@ VALUES(1,3,'2026-08-31','Recognition',1500,'UAH',7,20,'abc'),(1,3,'2026-08-31','
             }
             Assert.Equal(900, Exec("SELECT SUM(delta_minor) FROM provision_movements;"));
             Assert.Equal(30, Exec("SELECT journal_entry_id FROM provision_movements WHERE movement_kind='Reversal';"));
+        }
+
+        [Fact]
+        public void AttachmentIsStoredOnceWithItsHashAndVerifiedOnRead()
+        {
+            Exec("INSERT INTO organizations(id) VALUES(1);INSERT INTO accounting_documents(id,organization_id,status) VALUES(5,1,'Draft');");
+            var attachments = new SqliteAccountingDocumentAttachmentService(_connections);
+            byte[] content = System.Text.Encoding.UTF8.GetBytes("акт звірки");
+            var added = attachments.Add(new AccountingDocumentAttachmentDraft { AccountingDocumentId = 5, OriginalFileName = "акт.pdf", Content = content }, null, Now);
+            Assert.Equal(AccountingDocumentAttachmentPolicy.Sha256(content), added.ContentSha256);
+            Assert.Equal("application/pdf", added.ContentType);
+            Assert.Equal("Match", added.LatestVerificationStatus);
+            Assert.Equal(content, attachments.ReadVerified(added.Id, null, Now).Content);
+            Assert.Throws<InvalidOperationException>(() => attachments.Add(new AccountingDocumentAttachmentDraft { AccountingDocumentId = 5, OriginalFileName = "copy.pdf", Content = content }, null, Now));
+            Assert.Throws<InvalidOperationException>(() => attachments.Add(new AccountingDocumentAttachmentDraft { AccountingDocumentId = 5, OriginalFileName = "run.exe", Content = new byte[] { 1 } }, null, Now));
+            Assert.Single(attachments.List(5));
         }
 
         [Fact]
