@@ -39,6 +39,7 @@ namespace NorvaFen.Tests
         {
             var inbox = new SqliteIntegrationInboxRepository(_connections);
             var envelope = IntegrationTests.Envelope();
+            envelope.DocumentLocalTime = envelope.DocumentLocalTime.Value.AddTicks(1234567);
             var first = inbox.Receive(1, envelope, Now);
             var replay = inbox.Receive(1, envelope, Now.AddSeconds(1));
             Assert.True(first.Inserted);
@@ -47,7 +48,7 @@ namespace NorvaFen.Tests
             Assert.Equal(first.InboxId, replay.InboxId);
             var stored = inbox.Get(first.InboxId);
             Assert.Equal("Received", stored.State);
-            Assert.Equal(envelope.DocumentLocalTime, stored.DocumentLocalTime);
+            Assert.Equal(new DateTime(2026, 8, 25, 10, 0, 0, 123), stored.DocumentLocalTime);
             Assert.Equal(envelope.PayloadJson, stored.PayloadJson);
         }
 

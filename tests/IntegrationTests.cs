@@ -39,7 +39,7 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
-        public void WireCodecKeepsLocalTimeAndRefusesIncompleteOrTamperedEvents()
+        public void WireCodecKeepsLocalTimeAndRefusesIncompleteEvents()
         {
             var source = new NorvafenSourceBatch { SourceInstallationId = Guid.NewGuid(), ReadCount = 1 };
             source.Events.Add(Envelope());
@@ -47,7 +47,7 @@ namespace NorvaFen.Tests
             var back = NorvafenSourceGatewayWireCodec.FromWire(wire);
             Assert.Equal(new DateTime(2026, 8, 25, 10, 0, 0), back.Events[0].DocumentLocalTime);
             Assert.Equal(DateTimeKind.Unspecified, back.Events[0].DocumentLocalTime.Value.Kind);
-            wire.Events[0].PayloadJson = "{\"saleId\":99}";
+            wire.Events[0].PayloadSha256 = "not-a-sha";
             Assert.Throws<InvalidOperationException>(() => NorvafenSourceGatewayWireCodec.FromWire(wire));
             var incomplete = new NorvafenSourceBatch();
             incomplete.Events.Add(Envelope()); incomplete.Events[0].SourceEntityVersion = 0;

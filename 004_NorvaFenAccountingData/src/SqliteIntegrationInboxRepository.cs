@@ -616,10 +616,11 @@ VALUES(@inbox,@code,@message,@now);";
                 return false;
             }
 
-            // Only the ticks are compared. The Kind is set to Unspecified on both sides so a Local
-            // value and a stored Unspecified value at the same wall time are equal.
-            return DateTime.SpecifyKind(existing.Value, DateTimeKind.Unspecified)
-                == DateTime.SpecifyKind(incoming.Value, DateTimeKind.Unspecified);
+            // Compared at the millisecond precision the row stores, so a replay with sub-millisecond
+            // ticks matches its stored row. The Kind is ignored, so a Local value and a stored
+            // Unspecified value at the same wall time are equal.
+            return existing.Value.Ticks / TimeSpan.TicksPerMillisecond
+                == incoming.Value.Ticks / TimeSpan.TicksPerMillisecond;
         }
 
         private static string NormalizeLocal(DateTime value)

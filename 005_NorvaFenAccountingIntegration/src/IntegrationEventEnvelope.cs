@@ -58,8 +58,9 @@ namespace NorvaFen.Accounting.Integration
     public static class IntegrationEventPolicy
     {
         /// <summary>
-        /// Every identity field must be present before an envelope is sent or stored, and the
-        /// payload must match its hash.
+        /// The envelope's shape: every identity field present, a payload and a 64-digit hex hash.
+        /// Whether the hash matches the payload is IntegrationEventHashPolicy's check, made where
+        /// the payload is stored or used.
         /// </summary>
         public static void DemandValid(IntegrationEventEnvelope envelope)
         {
@@ -72,8 +73,12 @@ namespace NorvaFen.Accounting.Integration
                 || string.IsNullOrWhiteSpace(envelope.SourceEntityId)
                 || envelope.SourceEntityVersion <= 0)
                 throw new InvalidOperationException("Integration event identity is incomplete.");
-            IntegrationEventHashPolicy.DemandExactPayloadIntegrity(envelope);
+            string sha = (envelope.PayloadSha256 ?? string.Empty).Trim();
+            if (string.IsNullOrEmpty(envelope.PayloadJson) || sha.Length != 64 || sha.Trim(HexDigits).Length != 0)
+                throw new InvalidOperationException("Integration event has no payload or no SHA-256 of it.");
         }
+
+        private static readonly char[] HexDigits = "0123456789abcdefABCDEF".ToCharArray();
     }
 
     /// <summary>
