@@ -37,7 +37,7 @@ namespace NorvaFen.Tests
         [Fact]
         public void BankCsvDebitIsExpenseAndCreditIsIncome()
         {
-            var preview = Parse("Date,Debit,Credit,Currency\n29.08.2026,10.00,,UAH\n2026-08-30,,5,UAH\n");
+            var preview = Parse("Дата,Дебет,Кредит,Валюта\n29.08.2026,10.00,,UAH\n2026-08-30,,5,UAH\n");
             Assert.Equal(new[] { "Expense", "Income" }, preview.ValidLines().Select(x => x.Direction));
             Assert.Equal(1000L, preview.ExpenseMinor);
             Assert.Equal(500L, preview.IncomeMinor);

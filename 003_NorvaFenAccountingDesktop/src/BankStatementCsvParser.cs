@@ -61,7 +61,7 @@ namespace NorvaFen.Accounting.Desktop
     /// </summary>
     public sealed class BankStatementCsvParser
     {
-        private static readonly string[] DateFormats = { "dd.MM.yyyy", "d.M.yyyy", "dd.MM.yy", "yyyy-MM-dd", "dd/MM/yyyy", "dd.MM.yyyy HH:mm", "dd.MM.yyyy HH:mm:ss", "yyyy-MM-dd HH:mm:ss" };
+        private static readonly string[] DateFormats = { "dd.MM.yyyy", "d.M.yyyy", "yyyy-MM-dd", "dd/MM/yyyy" };
 
         public BankStatementCsvPreview Parse(byte[] content, string fileName, string sourceName)
         {
@@ -72,8 +72,8 @@ namespace NorvaFen.Accounting.Desktop
             if (lines.Count == 0) { preview.Error = "Файл порожній."; return preview; }
             char separator = new[] { ';', '\t', ',' }.OrderByDescending(x => lines[0].Count(c => c == x)).First();
             List<string> header = Split(lines[0], separator).Select(x => x.Trim().ToLowerInvariant()).ToList();
-            int date = Column(header, "дата", "date"), amount = Column(header, "сума", "amount"), debit = Column(header, "дебет", "debit"), credit = Column(header, "кредит", "credit");
-            int currency = Column(header, "валюта", "currency"), name = Column(header, "контрагент", "counterparty"), iban = Column(header, "iban контрагента", "iban"), purpose = Column(header, "призначення", "purpose"), id = Column(header, "id операції", "id");
+            int date = header.IndexOf("дата"), amount = header.IndexOf("сума"), debit = header.IndexOf("дебет"), credit = header.IndexOf("кредит");
+            int currency = header.IndexOf("валюта"), name = header.IndexOf("контрагент"), iban = header.IndexOf("iban контрагента"), purpose = header.IndexOf("призначення"), id = header.IndexOf("id операції");
             if (date < 0 || (amount < 0 && debit < 0 && credit < 0)) { preview.Error = "Заголовок має містити колонки «Дата» і «Сума» або «Дебет»/«Кредит»."; return preview; }
             for (int i = 1; i < lines.Count; i++)
             {
@@ -125,12 +125,6 @@ namespace NorvaFen.Accounting.Desktop
             decimal amount;
             if (!decimal.TryParse(text, NumberStyles.AllowLeadingSign | NumberStyles.AllowDecimalPoint, CultureInfo.InvariantCulture, out amount)) throw new FormatException("Невірна сума «" + value + "».");
             return decimal.ToInt64(amount * 100m);
-        }
-
-        private static int Column(List<string> header, params string[] names)
-        {
-            foreach (string name in names) { int index = header.IndexOf(name); if (index >= 0) return index; }
-            return -1;
         }
 
         private static List<string> Split(string line, char separator)
