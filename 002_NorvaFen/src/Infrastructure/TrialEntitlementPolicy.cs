@@ -35,7 +35,7 @@ namespace NorvaFen.Infrastructure
             // is TrialExpired, as the self-test requires.
             var remaining=expires-effective;
             // Remaining is clamped at zero, so an expired decision never reports negative time.
-            return new TrialAccessDecision{State=remaining>TimeSpan.Zero?TrialAccessState.Active:TrialAccessState.TrialExpired,
+            return new TrialAccessDecision{State=remaining>TimeSpan.Zero?TrialAccessState.TrialActive:TrialAccessState.TrialExpired,
                 ExpiresAtUtc=expires,Remaining=remaining>TimeSpan.Zero?remaining:TimeSpan.Zero};
         }
     }

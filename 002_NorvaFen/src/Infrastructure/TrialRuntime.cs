@@ -134,7 +134,7 @@ namespace NorvaFen.Infrastructure
     /// Gives wall, process-monotonic and boot-monotonic time. The boot identity separates reboots
     /// from tick-count rewinds.
     /// </summary>
-    internal sealed class TrialSystemClock:ITrialBootClock
+    internal sealed class TrialSystemClock:ITrialClock,ITrialBootClock
     {
         [System.Runtime.InteropServices.DllImport("kernel32.dll")]
         static extern ulong GetTickCount64();
