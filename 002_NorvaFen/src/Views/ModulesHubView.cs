@@ -1,0 +1,74 @@
+using System;
+using System.Collections.Generic;
+using System.Windows;
+using System.Windows.Controls;
+using NorvaFen.Infrastructure;
+using NorvaFen.Models;
+
+namespace NorvaFen.Views
+{
+    /// <summary>
+    /// One tab per enabled optional module; a tab's workspace is built when the tab is first
+    /// selected, and a failure shows in the state card instead of the workspace.
+    /// </summary>
+    public sealed class ModulesHubView : UserControl
+    {
+        private readonly User _user;
+        private readonly TabControl _tabs = new TabControl();
+        private readonly Border _stateCard = new Border { Padding = new Thickness(10), Margin = new Thickness(0, 0, 0, 8), Visibility = Visibility.Collapsed, BorderThickness = new Thickness(1) };
+        private readonly TextBlock _stateText = new TextBlock { TextWrapping = TextWrapping.Wrap };
+        private readonly Dictionary<TabItem, Func<FrameworkElement>> _factories = new Dictionary<TabItem, Func<FrameworkElement>>();
+
+        public ModulesHubView(User user)
+        {
+            _user = user;
+            var modules = new List<Tuple<string, string, Func<FrameworkElement>>>
+            {
+                Tuple.Create<string, string, Func<FrameworkElement>>("purchase-orders", "Замовлення постачальникам", () => Note("Замовлення постачальникам створюються та приймаються в розділі «Закупівлі».")),
+                Tuple.Create<string, string, Func<FrameworkElement>>("auto-replenishment", "Автопоповнення", () => Note("Пропозиції поповнення формуються із залишків і мінімумів товарів у розділі «Закупівлі».")),
+                Tuple.Create<string, string, Func<FrameworkElement>>("multi-location-transfers", "Переміщення", () => new StockTransferWorkspaceView(_user)),
+                Tuple.Create<string, string, Func<FrameworkElement>>("promotions-loyalty", "Акції та бонуси", () => new PromotionsLoyaltyWorkspaceView(_user)),
+                Tuple.Create<string, string, Func<FrameworkElement>>("labels-printing", "Етикетки", () => new LabelWorkspaceView(_user)),
+                Tuple.Create<string, string, Func<FrameworkElement>>("batch-expiry", "Партії та терміни", () => new BatchExpiryWorkspaceView(_user)),
+                Tuple.Create<string, string, Func<FrameworkElement>>("advanced-analytics", "Аналітика", () => new AnalyticsWorkspaceView(_user)),
+                Tuple.Create<string, string, Func<FrameworkElement>>("director-network", "Кабінет директора", () => new DirectorWorkspaceView(_user))
+            };
+            foreach (var module in modules)
+                if (ModuleRuntime.IsEnabled(module.Item1))
+                {
+                    var tab = new TabItem { Header = module.Item2, Tag = module.Item1 };
+                    _factories.Add(tab, module.Item3);
+                    _tabs.Items.Add(tab);
+                }
+            _tabs.SelectionChanged += (s, e) => { if (e.OriginalSource == _tabs) LoadSelected(); };
+            _stateCard.Child = _stateText;
+            var root = new DockPanel { Margin = new Thickness(8) };
+            DockPanel.SetDock(_stateCard, Dock.Top);
+            root.Children.Add(_stateCard);
+            if (_tabs.Items.Count == 0) root.Children.Add(Note("Додаткові модулі вимкнені. Увімкнути їх можна в «Налаштування → Модулі»."));
+            else root.Children.Add(_tabs);
+            Content = root;
+            NameScope.SetNameScope(this, new NameScope());
+            RegisterName("ModulesTabs", _tabs);
+            RegisterName("ModulesStateCard", _stateCard);
+            Loaded += (_, __) => { if (_tabs.SelectedIndex < 0 && _tabs.Items.Count > 0) _tabs.SelectedIndex = 0; else LoadSelected(); };
+        }
+
+        private void LoadSelected()
+        {
+            if (!(_tabs.SelectedItem is TabItem tab) || tab.Content != null) { _stateCard.Visibility = Visibility.Collapsed; return; }
+            try
+            {
+                tab.Content = _factories[tab]();
+                _stateCard.Visibility = Visibility.Collapsed;
+            }
+            catch (Exception ex)
+            {
+                _stateText.Text = "Модуль «" + tab.Header + "» не вдалося відкрити: " + ex.Message;
+                _stateCard.Visibility = Visibility.Visible;
+            }
+        }
+
+        private static FrameworkElement Note(string text) => new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(12) };
+    }
+}
