@@ -753,10 +753,6 @@ category TEXT,
 message TEXT,
 source_kind TEXT,
 source_ref TEXT);
-CREATE TABLE business_month_acceptance_freshness(
-id INTEGER PRIMARY KEY,
-run_id INTEGER,
-is_fresh INTEGER);
 CREATE TABLE business_month_acceptance_runs(
 id INTEGER PRIMARY KEY,
 state TEXT,
@@ -908,10 +904,6 @@ difference_minor INTEGER,
 cash_count_snapshot_id INTEGER,
 created_at_utc TEXT,
 created_by_user_id INTEGER);
-CREATE TABLE consolidated_statement_freshness(
-id INTEGER PRIMARY KEY,
-snapshot_id INTEGER,
-is_fresh INTEGER);
 CREATE TABLE consolidated_statement_snapshots(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -1305,10 +1297,6 @@ reversal_journal_entry_id INTEGER,
 reason TEXT,
 created_at_utc TEXT,
 created_by_user_id INTEGER);
-CREATE TABLE financing_reconciliation_freshness(
-id INTEGER PRIMARY KEY,
-is_fresh INTEGER,
-run_id INTEGER);
 CREATE TABLE financing_reconciliation_runs(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -1491,9 +1479,6 @@ state TEXT,
 created_at_utc TEXT,
 created_by_user_id INTEGER,
 updated_at_utc TEXT);
-CREATE TABLE indirect_tax_evidence_gaps(
-id INTEGER PRIMARY KEY,
-organization_id INTEGER);
 CREATE TABLE indirect_tax_movements(
 id INTEGER PRIMARY KEY,
 input_delta_minor INTEGER,
@@ -1532,10 +1517,6 @@ direction TEXT,
 currency_code TEXT,
 created_at_utc TEXT,
 created_by_user_id INTEGER);
-CREATE TABLE indirect_tax_reconciliation_freshness(
-id INTEGER PRIMARY KEY,
-is_fresh INTEGER,
-run_id INTEGER);
 CREATE TABLE indirect_tax_reconciliation_runs(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -1726,10 +1707,6 @@ journal_entry_id INTEGER,
 pair_kind TEXT,
 created_at_utc TEXT,
 created_by_user_id INTEGER);
-CREATE TABLE intercompany_reconciliation_freshness(
-id INTEGER PRIMARY KEY,
-is_fresh INTEGER,
-run_id INTEGER);
 CREATE TABLE intercompany_reconciliation_runs(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -2007,10 +1984,6 @@ id INTEGER PRIMARY KEY,
 rule_revision_id INTEGER,
 sequence_no INTEGER,
 target_dimension_value_id INTEGER);
-CREATE TABLE management_allocation_run_freshness(
-id INTEGER PRIMARY KEY,
-is_fresh INTEGER,
-run_id INTEGER);
 CREATE TABLE management_allocation_source_snapshot_lines(
 id INTEGER PRIMARY KEY,
 snapshot_id INTEGER,
@@ -2114,16 +2087,6 @@ dimension_value_id INTEGER,
 is_active INTEGER,
 created_at_utc TEXT,
 updated_at_utc TEXT);
-CREATE TABLE month_end_checklist_freshness(
-id INTEGER PRIMARY KEY,
-run_id INTEGER,
-is_fresh INTEGER,
-source_max_document_id INTEGER,
-current_max_document_id INTEGER,
-source_max_journal_entry_id INTEGER,
-current_max_journal_entry_id INTEGER,
-source_max_journal_line_id INTEGER,
-current_max_journal_line_id INTEGER);
 CREATE TABLE month_end_checklist_revision_tasks(
 id INTEGER PRIMARY KEY,
 revision_id INTEGER,
@@ -2212,10 +2175,6 @@ pack_id INTEGER,
 reason TEXT,
 created_at_utc TEXT,
 created_by_user_id INTEGER);
-CREATE TABLE month_end_close_pack_status(
-id INTEGER PRIMARY KEY,
-evidence_state TEXT,
-pack_id INTEGER);
 CREATE TABLE month_end_close_packs(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -2490,10 +2449,6 @@ journal_entry_id INTEGER,
 gross_minor INTEGER,
 created_at_utc TEXT,
 created_by_user_id INTEGER);
-CREATE TABLE payroll_reconciliation_freshness(
-id INTEGER PRIMARY KEY,
-is_fresh INTEGER,
-run_id INTEGER);
 CREATE TABLE payroll_reconciliation_runs(
 id INTEGER PRIMARY KEY,
 stable_uid TEXT,
@@ -2602,12 +2557,6 @@ rate_bps INTEGER,
 revision_id INTEGER,
 min_days INTEGER,
 max_days INTEGER);
-CREATE TABLE provision_document_evidence_gaps(
-id INTEGER PRIMARY KEY,
-organization_id INTEGER,
-document_id INTEGER,
-accounting_date_local TEXT,
-policy_stable_uid TEXT);
 CREATE TABLE provision_measurement_lines(
 id INTEGER PRIMARY KEY,
 snapshot_id INTEGER,
@@ -2880,3 +2829,69 @@ CREATE TRIGGER trg_inventory_count_session_status AFTER UPDATE OF status ON inve
 CREATE TRIGGER trg_inventory_count_line_counted AFTER UPDATE OF counted_quantity_microunits ON inventory_count_lines WHEN NEW.counted_quantity_microunits IS NOT OLD.counted_quantity_microunits BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.session_id,NEW.id,'Counted',CAST(OLD.counted_quantity_microunits AS TEXT),CAST(NEW.counted_quantity_microunits AS TEXT),NULL,NEW.counted_by_user_id,NEW.counted_at_utc); END;
 CREATE TRIGGER trg_stocktake_adjustment_created AFTER INSERT ON inventory_count_adjustment_batches BEGIN INSERT INTO inventory_count_adjustment_events(organization_id,user_id,batch_id,event_type,previous_state,new_state,message,created_at_utc) VALUES(NEW.organization_id,NEW.created_by_user_id,NEW.id,'Created',NULL,NEW.status,NULL,NEW.created_at_utc); END;
 CREATE TRIGGER trg_stocktake_adjustment_status AFTER UPDATE OF status ON inventory_count_adjustment_batches WHEN NEW.status IS NOT OLD.status BEGIN INSERT INTO inventory_count_adjustment_events(organization_id,user_id,batch_id,event_type,previous_state,new_state,message,created_at_utc) VALUES(NEW.organization_id,NULL,NEW.id,'StatusChanged',OLD.status,NEW.status,NEW.last_error,NEW.updated_at_utc); END;
+CREATE VIEW month_end_checklist_freshness AS
+SELECT x.*,CASE WHEN x.state='Finalized' AND x.source_max_document_id=x.current_max_document_id AND x.source_max_journal_entry_id=x.current_max_journal_entry_id AND x.source_max_journal_line_id=x.current_max_journal_line_id THEN 1 ELSE 0 END AS is_fresh FROM (
+SELECT r.id AS run_id,r.state,r.source_max_document_id,r.source_max_journal_entry_id,r.source_max_journal_line_id,
+(SELECT COALESCE(MAX(d.id),0) FROM accounting_documents d WHERE d.organization_id=r.organization_id AND date(d.accounting_date_local)<=date(printf('%04d-%02d-01',r.year,r.month),'+1 month','-1 day')) AS current_max_document_id,
+(SELECT COALESCE(MAX(e.id),0) FROM journal_entries e WHERE e.organization_id=r.organization_id AND date(e.entry_date_local)<=date(printf('%04d-%02d-01',r.year,r.month),'+1 month','-1 day')) AS current_max_journal_entry_id,
+(SELECT COALESCE(MAX(l.id),0) FROM journal_entry_lines l JOIN journal_entries e ON e.id=l.journal_entry_id WHERE e.organization_id=r.organization_id AND date(e.entry_date_local)<=date(printf('%04d-%02d-01',r.year,r.month),'+1 month','-1 day')) AS current_max_journal_line_id
+FROM month_end_checklist_runs r) x;
+CREATE VIEW business_month_acceptance_freshness AS
+SELECT r.id AS run_id,CASE WHEN
+r.source_max_document_id=(SELECT COALESCE(MAX(d.id),0) FROM accounting_documents d WHERE d.organization_id=r.organization_id AND date(d.accounting_date_local)<=date(printf('%04d-%02d-01',r.year,r.month),'+1 month','-1 day'))
+AND r.source_max_journal_entry_id=(SELECT COALESCE(MAX(e.id),0) FROM journal_entries e WHERE e.organization_id=r.organization_id AND date(e.entry_date_local)<=date(printf('%04d-%02d-01',r.year,r.month),'+1 month','-1 day'))
+AND r.source_max_journal_line_id=(SELECT COALESCE(MAX(l.id),0) FROM journal_entry_lines l JOIN journal_entries e ON e.id=l.journal_entry_id WHERE e.organization_id=r.organization_id AND date(e.entry_date_local)<=date(printf('%04d-%02d-01',r.year,r.month),'+1 month','-1 day'))
+AND r.source_period_state IS (SELECT p.status FROM accounting_periods p WHERE p.organization_id=r.organization_id AND p.year=r.year AND p.month=r.month)
+AND r.source_period_close_run_id IS (SELECT c.id FROM period_close_runs c WHERE c.organization_id=r.organization_id AND c.year=r.year AND c.month=r.month AND c.state='Completed' ORDER BY c.id DESC LIMIT 1)
+THEN 1 ELSE 0 END AS is_fresh FROM business_month_acceptance_runs r;
+CREATE VIEW intercompany_reconciliation_freshness AS
+SELECT r.id AS run_id,CASE WHEN
+r.source_max_posting_evidence_id=(SELECT COALESCE(MAX(e.id),0) FROM intercompany_posting_evidence e JOIN accounting_documents ad ON ad.id=e.accounting_document_id WHERE e.organization_id=r.organization_id AND e.partner_id=r.partner_id AND e.currency_code=r.currency_code AND date(ad.accounting_date_local)<=date(r.as_of_date_local))
+AND r.source_max_opening_evidence_id=(SELECT COALESCE(MAX(id),0) FROM intercompany_opening_balance_evidence o WHERE o.organization_id=r.organization_id AND o.partner_id=r.partner_id AND o.currency_code=r.currency_code AND date(o.as_of_date_local)<=date(r.as_of_date_local))
+AND r.source_max_reversal_event_id=(SELECT COALESCE(MAX(rv.id),0) FROM intercompany_reversal_events rv JOIN journal_entries j ON j.id=rv.reversal_journal_entry_id WHERE rv.organization_id=r.organization_id AND date(j.entry_date_local)<=date(r.as_of_date_local) AND ((rv.evidence_kind='Posting' AND EXISTS(SELECT 1 FROM intercompany_posting_evidence e WHERE e.id=rv.evidence_id AND e.partner_id=r.partner_id)) OR (rv.evidence_kind='Opening' AND EXISTS(SELECT 1 FROM intercompany_opening_balance_evidence e WHERE e.id=rv.evidence_id AND e.partner_id=r.partner_id))))
+AND r.source_max_journal_line_id=(SELECT COALESCE(MAX(l.id),0) FROM journal_entries j JOIN journal_entry_lines l ON l.journal_entry_id=j.id JOIN account_role_bindings b ON b.organization_id=j.organization_id AND b.account_id=l.account_id AND b.role_code IN('IntercompanyDueFrom','IntercompanyDueTo') AND date(b.effective_from)<=date(j.entry_date_local) AND (b.effective_to IS NULL OR date(b.effective_to)>=date(j.entry_date_local)) JOIN journal_line_dimensions ld ON ld.journal_entry_line_id=l.id JOIN intercompany_partners ip ON ip.dimension_value_id=ld.dimension_value_id WHERE j.organization_id=r.organization_id AND ip.id=r.partner_id AND j.state IN('Posted','Reversed') AND l.currency_code=r.currency_code AND date(j.entry_date_local)<=date(r.as_of_date_local))
+THEN 1 ELSE 0 END AS is_fresh FROM intercompany_reconciliation_runs r;
+CREATE VIEW financing_reconciliation_freshness AS
+SELECT r.id AS run_id,CASE WHEN
+r.source_max_principal_evidence_id=(SELECT COALESCE(MAX(e.id),0) FROM financing_principal_evidence e JOIN financing_instruments f ON f.id=e.instrument_id WHERE e.organization_id=r.organization_id AND f.kind=r.kind AND e.currency_code=r.currency_code AND date(e.movement_date_local)<=date(r.as_of_date_local))
+AND r.source_max_interest_evidence_id=(SELECT COALESCE(MAX(e.id),0) FROM financing_interest_evidence e JOIN financing_instruments f ON f.id=e.instrument_id JOIN accounting_documents x ON x.id=e.accounting_document_id WHERE e.organization_id=r.organization_id AND f.kind=r.kind AND e.currency_code=r.currency_code AND date(x.accounting_date_local)<=date(r.as_of_date_local))
+AND r.source_max_settlement_evidence_id=(SELECT COALESCE(MAX(e.id),0) FROM financing_interest_settlement_evidence e JOIN financing_instruments f ON f.id=e.instrument_id WHERE e.organization_id=r.organization_id AND f.kind=r.kind AND e.currency_code=r.currency_code AND date(e.settlement_date_local)<=date(r.as_of_date_local))
+AND r.source_max_principal_reversal_id=(SELECT COALESCE(MAX(rv.id),0) FROM financing_principal_reversal_events rv JOIN financing_principal_evidence e ON e.id=rv.principal_evidence_id JOIN financing_instruments f ON f.id=e.instrument_id WHERE e.organization_id=r.organization_id AND f.kind=r.kind AND e.currency_code=r.currency_code AND date(e.movement_date_local)<=date(r.as_of_date_local))
+AND r.source_max_interest_reversal_id=(SELECT COALESCE(MAX(rv.id),0) FROM financing_interest_reversal_events rv JOIN financing_interest_evidence e ON e.id=rv.interest_evidence_id JOIN financing_instruments f ON f.id=e.instrument_id JOIN accounting_documents x ON x.id=e.accounting_document_id WHERE e.organization_id=r.organization_id AND f.kind=r.kind AND e.currency_code=r.currency_code AND date(x.accounting_date_local)<=date(r.as_of_date_local))
+AND r.source_max_settlement_reversal_id=(SELECT COALESCE(MAX(rv.id),0) FROM financing_interest_settlement_reversal_events rv JOIN financing_interest_settlement_evidence e ON e.id=rv.settlement_evidence_id JOIN financing_instruments f ON f.id=e.instrument_id WHERE e.organization_id=r.organization_id AND f.kind=r.kind AND e.currency_code=r.currency_code AND date(e.settlement_date_local)<=date(r.as_of_date_local))
+AND r.source_max_journal_line_id=(SELECT COALESCE(MAX(l.id),0) FROM journal_entries e JOIN journal_entry_lines l ON l.journal_entry_id=e.id JOIN account_role_bindings b ON b.organization_id=e.organization_id AND b.account_id=l.account_id AND b.role_code IN(CASE WHEN r.kind='Borrowing' THEN 'FinancingBorrowingPrincipal' ELSE 'FinancingLoanReceivable' END,CASE WHEN r.kind='Borrowing' THEN 'FinancingAccruedInterestPayable' ELSE 'FinancingAccruedInterestReceivable' END) AND b.effective_from<=substr(e.entry_date_local,1,10) AND (b.effective_to IS NULL OR b.effective_to>=substr(e.entry_date_local,1,10)) WHERE e.organization_id=r.organization_id AND e.state IN('Posted','Reversed') AND l.currency_code=r.currency_code AND date(e.entry_date_local)<=date(r.as_of_date_local))
+THEN 1 ELSE 0 END AS is_fresh FROM financing_reconciliation_runs r;
+CREATE VIEW indirect_tax_reconciliation_freshness AS
+SELECT r.id AS run_id,CASE WHEN
+r.source_max_movement_id=(SELECT COALESCE(MAX(m.id),0) FROM indirect_tax_movements m WHERE m.organization_id=r.organization_id AND m.currency_code=r.currency_code AND date(m.movement_date_local)<=date(r.as_of_date_local))
+AND r.source_max_journal_line_id=(SELECT COALESCE(MAX(l.id),0) FROM journal_entries e JOIN journal_entry_lines l ON l.journal_entry_id=e.id JOIN account_role_bindings b ON b.organization_id=e.organization_id AND b.account_id=l.account_id AND b.role_code IN('InputTaxRecoverable','OutputTaxLiability') AND date(b.effective_from)<=date(e.entry_date_local) AND (b.effective_to IS NULL OR date(b.effective_to)>=date(e.entry_date_local)) WHERE e.organization_id=r.organization_id AND e.state IN('Posted','Reversed') AND l.currency_code=r.currency_code AND date(e.entry_date_local)<=date(r.as_of_date_local))
+THEN 1 ELSE 0 END AS is_fresh FROM indirect_tax_reconciliation_runs r;
+CREATE VIEW payroll_reconciliation_freshness AS
+SELECT r.id AS run_id,CASE WHEN
+r.source_max_posting_evidence_id=(SELECT COALESCE(MAX(p.id),0) FROM payroll_posting_evidence p JOIN payroll_calculation_evidence ce ON ce.id=p.calculation_id JOIN payroll_runs pr ON pr.id=ce.run_id WHERE pr.organization_id=r.organization_id AND p.currency_code=r.currency_code AND date(printf('%04d-%02d-01',pr.year,pr.month),'start of month','+1 month','-1 day')<=date(r.as_of_date_local))
+AND r.source_max_opening_evidence_id=(SELECT COALESCE(MAX(o.id),0) FROM payroll_opening_balance_evidence o WHERE o.organization_id=r.organization_id AND o.currency_code=r.currency_code AND date(o.as_of_date_local)<=date(r.as_of_date_local))
+AND r.source_max_settlement_evidence_id=(SELECT COALESCE(MAX(s.id),0) FROM payroll_settlement_evidence s WHERE s.organization_id=r.organization_id AND s.currency_code=r.currency_code AND date(s.settlement_date_local)<=date(r.as_of_date_local))
+AND r.source_max_reversal_event_id=(SELECT COALESCE(MAX(x.id),0) FROM payroll_reversal_events x JOIN journal_entries j ON j.id=x.reversal_journal_entry_id WHERE x.organization_id=r.organization_id AND date(j.entry_date_local)<=date(r.as_of_date_local))
+AND r.source_max_journal_line_id=(SELECT COALESCE(MAX(l.id),0) FROM journal_entries e JOIN journal_entry_lines l ON l.journal_entry_id=e.id JOIN account_role_bindings b ON b.organization_id=e.organization_id AND b.account_id=l.account_id AND b.role_code IN('PayrollEmployeePayable','PayrollEmployeeDeductionLiability','PayrollEmployerContributionLiability') AND date(b.effective_from)<=date(e.entry_date_local) AND (b.effective_to IS NULL OR date(b.effective_to)>=date(e.entry_date_local)) WHERE e.organization_id=r.organization_id AND e.state IN('Posted','Reversed') AND l.currency_code=r.currency_code AND date(e.entry_date_local)<=date(r.as_of_date_local))
+THEN 1 ELSE 0 END AS is_fresh FROM payroll_reconciliation_runs r;
+CREATE VIEW management_allocation_run_freshness AS
+SELECT r.id AS run_id,CASE WHEN s.journal_watermark_entry_id=(SELECT COALESCE(MAX(e.id),0) FROM journal_entries e JOIN journal_entry_lines l ON l.journal_entry_id=e.id WHERE e.organization_id=rv.organization_id AND e.state IN('Posted','Reversed') AND date(e.entry_date_local)>=date(s.period_ym||'-01') AND date(e.entry_date_local)<=date(s.period_ym||'-01','+1 month','-1 day') AND l.account_id=rv.source_account_id AND l.currency_code=s.currency_code AND NOT EXISTS(SELECT 1 FROM journal_line_dimensions d WHERE d.journal_entry_line_id=l.id AND d.dimension_type_id=rv.target_dimension_type_id))
+THEN 1 ELSE 0 END AS is_fresh FROM management_cost_allocation_runs r JOIN management_allocation_source_snapshots s ON s.id=r.source_snapshot_id JOIN management_allocation_rule_revisions rv ON rv.id=s.rule_revision_id;
+CREATE VIEW consolidated_statement_freshness AS
+SELECT cs.id AS snapshot_id,CASE WHEN NOT EXISTS(SELECT 1 FROM consolidated_statement_sources src JOIN financial_statement_packs p ON p.id=src.financial_statement_pack_id WHERE src.snapshot_id=cs.id AND (
+p.source_max_journal_entry_id<>(SELECT COALESCE(MAX(e.id),0) FROM journal_entries e WHERE e.organization_id=src.organization_id AND date(e.entry_date_local)<=date(printf('%04d-%02d-01',cs.year,cs.month),'start of month','+1 month','-1 day'))
+OR p.source_max_journal_line_id<>(SELECT COALESCE(MAX(l.id),0) FROM journal_entry_lines l JOIN journal_entries e ON e.id=l.journal_entry_id WHERE e.organization_id=src.organization_id AND date(e.entry_date_local)<=date(printf('%04d-%02d-01',cs.year,cs.month),'start of month','+1 month','-1 day'))
+OR src.source_intercompany_reconciliation_max_id<>(SELECT COALESCE(MAX(rr.id),0) FROM intercompany_reconciliation_runs rr JOIN intercompany_reconciliation_freshness f ON f.run_id=rr.id JOIN intercompany_partners ip ON ip.id=rr.partner_id WHERE rr.organization_id=src.organization_id AND rr.currency_code=cs.currency_code AND date(rr.as_of_date_local)=date(printf('%04d-%02d-01',cs.year,cs.month),'start of month','+1 month','-1 day') AND rr.status='Match' AND f.is_fresh=1 AND ip.linked_organization_id IN(SELECT m.organization_id FROM consolidation_group_members m WHERE m.group_id=cs.group_id AND m.state='Active' AND date(m.effective_from)<=date(printf('%04d-%02d-01',cs.year,cs.month),'start of month','+1 month','-1 day') AND (m.effective_to IS NULL OR date(m.effective_to)>=date(printf('%04d-%02d-01',cs.year,cs.month),'start of month','+1 month','-1 day'))))))
+THEN 1 ELSE 0 END AS is_fresh FROM consolidated_statement_snapshots cs;
+CREATE VIEW month_end_close_pack_status AS
+SELECT p.id AS pack_id,CASE WHEN EXISTS(SELECT 1 FROM month_end_close_pack_reopen_events e WHERE e.pack_id=p.id) THEN 'SupersededByReopen'
+WHEN EXISTS(SELECT 1 FROM month_end_close_packs x WHERE x.organization_id=p.organization_id AND x.year=p.year AND x.month=p.month AND x.id>p.id) THEN 'Superseded'
+ELSE 'CurrentCloseEvidence' END AS evidence_state FROM month_end_close_packs p;
+CREATE VIEW provision_document_evidence_gaps AS
+SELECT d.organization_id,d.id AS document_id,d.accounting_date_local,(SELECT c.dimension_value_stable_uid FROM accounting_document_components c WHERE c.accounting_document_id=d.id AND c.component_code='ProvisionPolicy' AND c.dimension_type_code='ProvisionPolicy' ORDER BY c.id LIMIT 1) AS policy_stable_uid
+FROM accounting_documents d WHERE d.status='Posted' AND d.document_type IN('ExpenseProvisionUse','ReceivableAllowanceWriteOff','ExpenseProvisionOpeningBalance','ReceivableAllowanceOpeningBalance')
+AND (NOT EXISTS(SELECT 1 FROM provision_movements m WHERE m.accounting_document_id=d.id) OR (d.document_type IN('ExpenseProvisionUse','ReceivableAllowanceWriteOff') AND NOT EXISTS(SELECT 1 FROM provision_usage_evidence u WHERE u.accounting_document_id=d.id)));
+CREATE VIEW indirect_tax_evidence_gaps AS
+SELECT d.organization_id,d.id AS document_id,d.document_type FROM accounting_documents d WHERE d.status='Posted'
+AND d.document_type IN('IndirectTaxInputRecognition','IndirectTaxOutputRecognition','IndirectTaxInputOpeningBalance','IndirectTaxOutputOpeningBalance','IndirectTaxNetting','IndirectTaxPayment','IndirectTaxRefund')
+AND NOT EXISTS(SELECT 1 FROM indirect_tax_movements m WHERE m.accounting_document_id=d.id);
