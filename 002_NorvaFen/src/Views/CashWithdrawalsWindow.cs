@@ -38,7 +38,7 @@ namespace NorvaFen.Views
                 {
                     decimal? value = DialogUi.Amount(amount.Text);
                     if (value == null || value <= 0) throw new InvalidOperationException("Вкажіть суму вилучення більшу за нуль.");
-                    new CashRepository().AddCashOut(1L, value.Value, comment.Text.Trim(), user.Id ?? 0);
+                    new CashRepository().AddCashOut(1L, value.Value, comment.Text.Trim(), user.Id);
                     amount.Clear(); comment.Clear();
                     Reload();
                 }

@@ -42,7 +42,7 @@ namespace NorvaFen.Views
                 Product.PurchasePrice = purchasePrice.Value; Product.RetailPrice = retailPrice.Value; Product.MinimumStock = minimum.Value;
                 Product.Barcodes = barcodes.Text.Split(',').Select(x => x.Trim()).Where(x => x.Length > 0).Distinct().ToList();
                 Product.IsActive = active.IsChecked == true;
-                Product.Id = new ProductRepository().Save(Product, user.Id ?? 0, "ProductEdit");
+                Product.Id = new ProductRepository().Save(Product, user.Id, "ProductEdit");
                 return true;
             });
         }

@@ -42,7 +42,7 @@ namespace NorvaFen.Views
                 p.DiscountType = Discounts[Math.Max(0, type.SelectedIndex)];
                 p.DiscountValue = Number(value.Text); p.MinimumQuantity = Number(minimum.Text);
                 p.StartsAt = (starts.SelectedDate ?? DateTime.Today).Date; p.EndsAt = ends.SelectedDate?.Date;
-                new PromotionManagementRepository().Save(p, user.Id ?? 0);
+                new PromotionManagementRepository().Save(p, user.Id);
                 return true;
             });
         }

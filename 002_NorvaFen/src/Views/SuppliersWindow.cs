@@ -28,7 +28,7 @@ namespace NorvaFen.Views
             add.Click += (_, __) => Run(() =>
             {
                 if (string.IsNullOrWhiteSpace(name.Text)) throw new InvalidOperationException("Вкажіть назву постачальника.");
-                new SupplierRepository().Save(new Supplier { Name = name.Text.Trim(), IsActive = true }, user.Id ?? 0);
+                new SupplierRepository().Save(new Supplier { Name = name.Text.Trim(), IsActive = true }, user.Id);
                 name.Clear();
             });
             pay.Click += (_, __) => Run(() =>
@@ -38,7 +38,7 @@ namespace NorvaFen.Views
                 if (supplier == null || supplier.Debt <= 0.004m) throw new InvalidOperationException("Борг цього постачальника вже погашено.");
                 var dialog = new SupplierPaymentWindow(supplier) { Owner = this };
                 if (dialog.ShowDialog() != true) return;
-                new SupplierRepository().AddPayment(supplier.Id, dialog.Amount, dialog.PaymentMethod, dialog.Comment, user.Id ?? 0, 1L);
+                new SupplierRepository().AddPayment(supplier.Id, dialog.Amount, dialog.PaymentMethod, dialog.Comment, user.Id, 1L);
             });
             var commands = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 0, 0, 8) };
             commands.Children.Add(name); commands.Children.Add(add); commands.Children.Add(pay);

@@ -79,7 +79,7 @@ namespace NorvaFen.Views
                 var user = _editing ?? new User();
                 user.Login = _login.Text.Trim(); user.DisplayName = _name.Text.Trim(); user.RoleCode = (string)_role.SelectedItem; user.IsActive = _active.IsChecked == true;
                 var permissions = _permissions.Items.Cast<CheckBox>().Where(x => x.IsChecked == true).Select(x => (string)x.Tag).ToList();
-                new UserRepository().Save(user, pin.Length == 0 ? null : pin, permissions, _actor.Id ?? 0);
+                new UserRepository().Save(user, pin.Length == 0 ? null : pin, permissions, _actor.Id);
                 _grid.ItemsSource = new UserRepository().GetAll();
                 Edit(null);
             }
