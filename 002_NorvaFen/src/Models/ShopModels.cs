@@ -121,7 +121,7 @@ public sealed partial class Purchase
     public string Number { get; set; } = "";
     public decimal PaidAmount { get; set; }
     public int SessionCount { get; set; }
-    public long SupplierId { get; set; }
+    public long? SupplierId { get; set; }
     public string SupplierName { get; set; } = "";
     public decimal TotalCost { get; set; }
     public decimal TotalRetail { get; set; }
@@ -131,8 +131,8 @@ public sealed partial class Purchase
 
 public sealed partial class PurchaseItem
 {
-    public decimal ActualStockQuantity { get; set; }
-    public decimal BookStockQuantity { get; set; }
+    public decimal? ActualStockQuantity { get; set; }
+    public decimal? BookStockQuantity { get; set; }
     public decimal CurrentRetailPrice { get; set; }
     public string InternalCode { get; set; } = "";
     public decimal LineTotal { get; set; }

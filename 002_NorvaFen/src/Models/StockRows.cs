@@ -61,3 +61,29 @@ namespace NorvaFen.Models
         public decimal PaidAmount { get; set; }
     }
 }
+
+namespace NorvaFen.Models
+{
+    public sealed partial class Purchase
+    {
+        public long Id { get; set; }
+    }
+
+    public sealed partial class PurchaseSession
+    {
+        public long PurchaseId { get; set; }
+        public long? SupplierId { get; set; }
+        public long WarehouseId { get; set; }
+        public decimal PaidAmount { get; set; }
+        public decimal DebtAmount { get; set; }
+    }
+
+    public sealed partial class Warehouse
+    {
+        public long Id { get; set; }
+        public long StoreId { get; set; }
+        public string Name { get; set; } = "";
+        public bool IsActive { get; set; } = true;
+        public override string ToString() => Name;
+    }
+}

@@ -260,7 +260,7 @@ namespace NorvaFen.Views
         private void WarehouseSetupButton_OnClick(object sender, RoutedEventArgs e)
         {
             if (!RequirePermission("products.edit", "налаштування складів")) return;
-            var warehouses = new StockTransferRepository().GetWarehouses();
+            var warehouses = new PurchaseRepository().GetWarehouses();
             MessageBox.Show(Window.GetWindow(this), string.Join("\n", warehouses.Select(x => x.Name)), LocalizationService.T("Склади"), MessageBoxButton.OK, MessageBoxImage.Information);
         }
 
