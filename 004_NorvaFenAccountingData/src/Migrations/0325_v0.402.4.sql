@@ -59,7 +59,7 @@ id INTEGER PRIMARY KEY,
 organization_id INTEGER,
 user_id INTEGER,
 actor_user_id INTEGER,
-event_kind TEXT,
+event_type TEXT,
 message TEXT,
 created_at_utc TEXT);
 CREATE TABLE accounting_audit_log(
