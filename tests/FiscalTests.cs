@@ -1,0 +1,97 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using NorvaFen.Infrastructure;
+using NorvaFen.Models;
+using NorvaFen.Stubs;
+using Xunit;
+
+namespace NorvaFen.Tests
+{
+    public class FiscalTests
+    {
+        public static IEnumerable<object[]> PrroSelfTests()
+        {
+            Type[] types;
+            // Under Mono the WPF types of the shop assembly do not load; the self-tests do.
+            try { types = typeof(MiniT400ProtocolClient).Assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException ex) { types = ex.Types; }
+            return types
+                .Where(t => t != null && System.Text.RegularExpressions.Regex.IsMatch(t.Name, @"^PrroV\d+SelfTest$"))
+                .OrderBy(t => t.Name)
+                .Select(t => new object[] { t.FullName });
+        }
+
+        [Theory]
+        [MemberData(nameof(PrroSelfTests))]
+        public void PrroSelfTestPasses(string typeName)
+        {
+            var run = typeof(MiniT400ProtocolClient).Assembly.GetType(typeName).GetMethod("Run", BindingFlags.Public | BindingFlags.Static);
+            object failures;
+            try { failures = run.Invoke(null, null); }
+            catch (TargetInvocationException ex) { throw ex.InnerException; }
+            Assert.Empty(failures as IEnumerable<string> ?? new string[0]);
+        }
+
+        private static MiniT400Settings Settings(MiniT400DeviceStandIn device) => new MiniT400Settings
+        {
+            Enabled = true, FiscalizeSales = true, PortName = device.PortName, ReadTimeoutMs = 2000, WriteTimeoutMs = 2000
+        };
+
+        [Fact]
+        public void MiniT400ReceiptClosesOnlyWhenPaymentsReachTheTotal()
+        {
+            using (var device = new MiniT400DeviceStandIn())
+            using (var client = new MiniT400ProtocolClient(Settings(device)))
+            {
+                device.AddCard(101, "Хліб", 2550, 1);
+                client.RegisterCashier(1, 0);
+                client.OpenSaleReceipt(false);
+                Assert.Equal(51.00m, client.AddSaleItem(101, 2m, false));
+                client.ApplyPositionAdjustment(1.00m, true);
+                Assert.Equal(-10.00m, client.Pay(0, 40m));
+                Assert.True(client.GetStatus().ReceiptOpen);
+                Assert.Equal(0m, client.Pay(1, 10m));
+                var status = client.GetStatus();
+                Assert.False(status.ReceiptOpen);
+                Assert.Equal(1u, status.LastClosedReceiptNumber);
+            }
+        }
+
+        [Fact]
+        public void MiniT400RefusedCommandIsAProtocolErrorAndLeavesTheCounter()
+        {
+            using (var device = new MiniT400DeviceStandIn())
+            using (var client = new MiniT400ProtocolClient(Settings(device)))
+            {
+                device.RefuseCommand = "OB";
+                var ex = Assert.Throws<MiniT400ProtocolException>(() => client.OpenSaleReceipt(false));
+                Assert.False(ex.Retryable);
+                Assert.Equal(17, client.GetCommandErrorState(true).ErrorNumber);
+                Assert.Equal(0, client.GetCommandErrorState(false).ErrorNumber);
+                Assert.Equal(0u, client.GetStatus().LastClosedReceiptNumber);
+            }
+        }
+
+        [Fact]
+        public void MiniT400CardUpdateKeepsTheDeviceFieldsItDoesNotOwn()
+        {
+            using (var device = new MiniT400DeviceStandIn())
+            using (var client = new MiniT400ProtocolClient(Settings(device)))
+            {
+                device.AddCard(7, "Сир", 10000, 0x41);
+                var card = client.ReadProducts(7, 7).Single();
+                client.UpdateExistingProductForNorvafen(card, 123.45m, true, 3);
+                var updated = client.ReadProducts(1, 100).Single();
+                Assert.Equal(12345u, updated.PriceKopecks);
+                Assert.True(updated.IsWeighted);
+                Assert.Equal(2, updated.TaxGroup);
+                Assert.Equal(0x40, updated.AdditionalFlags & 0xF0);
+                Assert.Equal("Сир", updated.Name);
+                Assert.True(MiniT400ProtocolClient.ProductMatchesWriteData(updated,
+                    MiniT400ProtocolClient.BuildExistingProductUpdateData(card, 123.45m, true, 3)));
+            }
+        }
+    }
+}
