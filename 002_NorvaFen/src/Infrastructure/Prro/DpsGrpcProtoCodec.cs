@@ -2,8 +2,24 @@ using System;
 using Com.Programika.Rro.Ws.Chk;
 using Google.Protobuf;
 
+// The DPS adapters import this namespace; the codec they use lives beside them.
 namespace NorvaFen.Services
 {
+}
+
+namespace NorvaFen.Infrastructure.Prro
+{
+    /// <summary>Check.type values of the DPS protocol.</summary>
+    public static class PrroDpsCheckType
+    {
+        public const int Sale = 1;
+        public const int Return = 2;
+        public const int ServiceIn = 3;
+        public const int ServiceOut = 4;
+        public const int Indifferent = 5;
+        public const int CurrencyExchange = 6;
+    }
+
     /// <summary>
     /// Protobuf wire codec for the raw-bytes DPS TEST calls: builds Check / CheckRequest bytes and
     /// reads CheckResponse / statusRro replies, through the messages generated from chk.proto.
@@ -57,6 +73,30 @@ namespace NorvaFen.Services
         public static byte[] EncodeCheckRequest(byte[] rroFnSign)
         {
             return new CheckRequest { RroFnSign = ByteString.CopyFrom(rroFnSign ?? Array.Empty<byte>()) }.ToByteArray();
+        }
+
+        public static byte[] EncodeCheckResponseForTest(string id, int status, byte[] idSign, byte[] dataSign, string errorMessage)
+        {
+            return new CheckResponse
+            {
+                Id = id ?? string.Empty,
+                Status = (Status)status,
+                IdSign = ByteString.CopyFrom(idSign ?? Array.Empty<byte>()),
+                DataSign = ByteString.CopyFrom(dataSign ?? Array.Empty<byte>()),
+                ErrorMessage = errorMessage ?? string.Empty
+            }.ToByteArray();
+        }
+
+        public static byte[] EncodeStatusResponseForTest(bool openShift, bool online, string lastSigner, int status, string errorMessage)
+        {
+            return new StatusRroResponse
+            {
+                OpenShift = openShift,
+                Online = online,
+                LastSigner = lastSigner ?? string.Empty,
+                Status = (Status)status,
+                ErrorMessage = errorMessage ?? string.Empty
+            }.ToByteArray();
         }
 
         public static CheckResponseWire DecodeCheckResponse(byte[] payload)

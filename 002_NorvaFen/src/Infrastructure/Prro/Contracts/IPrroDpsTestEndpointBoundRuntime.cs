@@ -7,5 +7,7 @@ namespace NorvaFen.Infrastructure.Prro
 {
     public interface IPrroDpsTestEndpointBoundRuntime
     {
+        bool IsTestOnlyBoundaryVerified { get; }
+        string EndpointDisplay { get; }
     }
 }

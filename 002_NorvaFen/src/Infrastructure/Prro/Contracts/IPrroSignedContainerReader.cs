@@ -7,6 +7,7 @@ namespace NorvaFen.Infrastructure.Prro
 {
     public interface IPrroSignedContainerReader
     {
+        bool IsConfigured { get; }
         Task<byte[]> ExtractPayloadAsync(byte[] signedContainer, CancellationToken cancellationToken);
     }
 }

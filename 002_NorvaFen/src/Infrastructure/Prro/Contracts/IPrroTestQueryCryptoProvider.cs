@@ -9,6 +9,7 @@ namespace NorvaFen.Infrastructure.Prro
     {
         bool IsConfigured { get; }
         string ProviderId { get; }
+        string ConfigurationMessage { get; }
         Task<PrroTestCheckRequestMaterial> CreateCheckRequestMaterialAsync(long fiscalProfileId, CancellationToken cancellationToken);
         Task<PrroTestLastChkInspection> VerifyAndInspectLastChkAsync(long fiscalProfileId, byte[] dataSign, string expectedPreviousXmlSha256, CancellationToken cancellationToken);
     }

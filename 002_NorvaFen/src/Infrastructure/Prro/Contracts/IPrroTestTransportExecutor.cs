@@ -11,6 +11,7 @@ namespace NorvaFen.Infrastructure.Prro
         bool IsTestOnlyBoundaryVerified { get; }
         string ExecutorId { get; }
         string EndpointDisplay { get; }
+        string ConfigurationMessage { get; }
         Task<PrroTestPreparedTransportRequest> PrepareAsync(PrroTestTransportExecutionContext context, CancellationToken cancellationToken);
         Task<PrroTestTransportResult> SendAsync(PrroTestPreparedTransportRequest request, CancellationToken cancellationToken);
     }
