@@ -15,6 +15,7 @@ namespace NorvaFen.Infrastructure
     public static class PrroFiscalDocumentPolicy
     {
         public const string ProtocolRevision = "SZZD_RRO_2.1.7";
+        public const string FrozenStatus = "Frozen";
 
         public static string NormalizeTaxMode(string value)
         {

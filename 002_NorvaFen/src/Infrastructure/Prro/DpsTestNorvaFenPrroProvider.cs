@@ -110,10 +110,10 @@ namespace NorvaFen.Infrastructure.Prro
                 jobId: request.JobId,
                 fiscalProfileId: request.FiscalProfileId,
                 attemptNumber: GetAttemptNumber(request.JobId),
-                operationType: request.OperationType,
+                operationName: request.OperationType,
                 localNumber: prepared.LocalNumber,
                 requestSha256: requestSha256,
-                signedDataSha256: signedSha256);
+                signedSha256: signedSha256);
 
             var envelope = new PrroDpsCheckEnvelope
             {

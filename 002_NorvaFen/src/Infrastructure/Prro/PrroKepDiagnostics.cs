@@ -63,8 +63,8 @@ ORDER BY le.name COLLATE NOCASE,fp.id;";
                     {
                         var id = reader.GetInt64(0);
                         var entity = reader.GetString(3);
-                        var tax = (reader.GetString(4) ?? string.Empty).Trim();
-                        var fiscal = (reader.GetString(5) ?? string.Empty).Trim();
+                        string tax = (reader.GetString(4) ?? string.Empty).Trim();
+                        string fiscal = (reader.GetString(5) ?? string.Empty).Trim();
                         // A profile starts as ready and only a failed check clears it; the row is
                         // still added so the UI can show why.
                         var ready = true; var status = "Публічні дані профілю готові до перевірки КЕП.";

@@ -9,5 +9,6 @@ namespace NorvaFen.Infrastructure.Prro
     {
         bool IsVerified { get; }
         string ProtocolRevision { get; }
+        byte[] BuildXml(PrroFiscalPayloadSnapshot snapshot);
     }
 }

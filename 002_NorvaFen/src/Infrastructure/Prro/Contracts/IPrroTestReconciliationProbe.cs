@@ -11,6 +11,7 @@ namespace NorvaFen.Infrastructure.Prro
         bool IsTestOnlyBoundaryVerified { get; }
         string AdapterId { get; }
         string EndpointDisplay { get; }
+        string ConfigurationMessage { get; }
         Task<PrroTestReconciliationProbeResult> ProbeAsync(PrroTestReconciliationProbeRequest request, CancellationToken cancellationToken);
     }
 }
