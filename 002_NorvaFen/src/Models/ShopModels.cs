@@ -253,7 +253,7 @@ public sealed partial class CashShift
 public sealed partial class InventoryItem
 {
     public decimal ActualQuantity { get; set; }
-    public List<string> AllBarcodes { get; set; } = new();
+    public string AllBarcodes { get; set; } = "";
     public long? CategoryId { get; set; }
     public int ExpectedAtCount { get; set; }
     public bool HasDifference { get; set; }
@@ -276,7 +276,7 @@ public sealed partial class BatchGroup
 {
     public bool Active { get; set; }
     public bool AllowUnknown { get; set; }
-    public List<string> Barcodes { get; set; } = new();
+    public string Barcodes { get; set; } = "";
     public long? CategoryId { get; set; }
     public string CategoryName { get; set; } = "";
     public List<BatchEntry> Entries { get; set; } = new();
