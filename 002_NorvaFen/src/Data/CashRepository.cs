@@ -91,6 +91,9 @@ FROM cash_shifts s WHERE s.cash_register_id=@r AND s.status='Open' ORDER BY s.id
                 if (signedAmount < 0 && ExpectedBalance(connection, tx, cashRegisterId) + signedAmount < 0)
                     throw new InvalidOperationException(LocalizationService.T("У касі недостатньо готівки."));
                 InsertMovement(connection, tx, shift, cashRegisterId, type, signedAmount, null, null, comment, userId, Sql.Now());
+                long movement = Convert.ToInt64(Sql.Scalar(connection, tx, "SELECT last_insert_rowid();"));
+                TransactionIntegrity.EnsureCashMovement(connection, tx, movement, shift, cashRegisterId, type, signedAmount, null);
+                Infrastructure.Accounting.AccountingOutboxWriter.EnqueueCashMovementPosted(connection, tx, movement);
                 tx.Commit();
             }
         }

@@ -206,6 +206,7 @@ VALUES(@p,@w,'Purchase',@q,@cost,'PurchaseSession',@s,@u,@now);", "@p", item.Pro
                 Sql.Execute(connection, tx, "INSERT INTO audit_log(user_id,action,entity_type,entity_id,details,created_at) VALUES(@u,'PURCHASE_SESSION_POSTED','PurchaseSession',@s,@d,@now);",
                     "@u", userId, "@s", sessionId, "@d", session.Number + "; " + total.ToString(CultureInfo.InvariantCulture) + "; corrections=" + corrections.Count, "@now", now);
                 BatchFlowRepository.CreatePurchase(connection, tx, before, sessionId, userId, now);
+                Infrastructure.Accounting.AccountingOutboxWriter.EnqueuePurchaseSessionPosted(connection, tx, sessionId);
                 tx.Commit();
             }
         }

@@ -75,6 +75,7 @@ namespace NorvaFen.Data
 VALUES(@s,@session,@amount,@method,@movement,@comment,@user,@now)", "@s", supplierId, "@session", sessionId, "@amount", amount, "@method", paymentMethod ?? "Other",
                 "@movement", movement, "@comment", comment, "@user", userId, "@now", now);
             if (movement.HasValue) Sql.Execute(connection, tx, "UPDATE cash_movements SET reference_id=@p WHERE id=@id;", "@p", id, "@id", movement);
+            Infrastructure.Accounting.AccountingOutboxWriter.EnqueueSupplierPaymentPosted(connection, tx, id);
             return id;
         }
 

@@ -55,8 +55,8 @@ FROM purchase_sessions s WHERE s.status='Posted' AND ABS(CAST(s.total_cost AS RE
             ("CASH_SHIFT_MULTIPLE_OPEN", true, "SELECT 'Каса #'||cash_register_id, COUNT(*)||' відкритих змін' FROM cash_shifts WHERE status='Open' GROUP BY cash_register_id HAVING COUNT(*)>1"),
             ("CASH_SHIFT_NEGATIVE_BALANCE", false, @"SELECT 'Зміна #'||s.id, 'очікувано '||(CAST(s.opening_balance AS REAL)+COALESCE((SELECT SUM(CAST(amount AS REAL)) FROM cash_movements m WHERE m.cash_shift_id=s.id),0))
 FROM cash_shifts s WHERE CAST(s.opening_balance AS REAL)+COALESCE((SELECT SUM(CAST(amount AS REAL)) FROM cash_movements m WHERE m.cash_shift_id=s.id),0)<-0.005"),
-            ("CUSTOMER_DEBT_NEGATIVE", false, @"SELECT 'Покупець #'||c.id||' '||c.name, 'борг '||SUM(CASE WHEN d.transaction_type='DebtPayment' THEN -CAST(d.amount AS REAL) ELSE CAST(d.amount AS REAL) END)
-FROM customer_debt_transactions d JOIN customers c ON c.id=d.customer_id GROUP BY c.id HAVING SUM(CASE WHEN d.transaction_type='DebtPayment' THEN -CAST(d.amount AS REAL) ELSE CAST(d.amount AS REAL) END)<-0.005")
+            ("CUSTOMER_DEBT_NEGATIVE", false, @"SELECT 'Покупець #'||c.id||' '||c.name, 'борг '||SUM(d.amount)
+FROM customer_debt_transactions d JOIN customers c ON c.id=d.customer_id GROUP BY c.id HAVING SUM(CAST(d.amount AS REAL))<-0.005")
         };
 
         public BusinessLogicAuditReport CheckWorkingDatabase(bool writeReport)

@@ -4,9 +4,6 @@ using System.Linq;
 
 namespace NorvaFen.Models;
 
-public enum ReceiptBand { Header, Item, Footer }
-public enum ReceiptFieldKind { Text, Attribute, Barcode, Qr, Image, Shape }
-public enum ReceiptAlignment { Left, Center, Right }
 
 public sealed class ReceiptField
 {

@@ -77,7 +77,7 @@ public sealed partial class SaleItem
 public sealed partial class SaleReturn
 {
     public long CashRegisterId { get; set; }
-    public long CustomerId { get; set; }
+    public long? CustomerId { get; set; }
     public long Id { get; set; }
     public List<SaleReturnItem> Items { get; set; } = new();
     public string Number { get; set; } = "";
@@ -91,7 +91,7 @@ public sealed partial class SaleReturn
 public sealed partial class SaleReturnItem
 {
     public decimal AlreadyReturnedAmount { get; set; }
-    public string AvailableToReturn { get; set; } = "";
+    public decimal AvailableToReturn { get; set; }
     public decimal DiscountAmount { get; set; }
     public long Id { get; set; }
     public decimal LineTotal { get; set; }
