@@ -131,6 +131,8 @@ VALUES(@p,@w,'Return',@q,@cost,'SaleReturn',@ret,@u,@now);", "@p", item.ProductI
                     Sql.Execute(connection, tx, @"INSERT INTO customer_debt_transactions(customer_id,transaction_type,amount,sale_id,payment_type,comment,user_id,created_at)
 VALUES(@c,'SaleReturn',@amount,@sale,'Debt',@comment,@u,@now);", "@c", customer, "@amount", -debt, "@sale", document.SaleId, "@comment", number, "@u", userId, "@now", now);
                 BatchFlowRepository.ApplyReturn(connection, tx, batches, document.Items, id, userId, now);
+                MiniT400DebtRepository.InvalidateReturn(connection, tx, document.SaleId);
+                if (debt > 0) MiniT400DebtRepository.InvalidateAdjustments(connection, tx, customer.Value);
                 if (enqueueFiscalReceipt) FiscalRepository.EnqueueSale(connection, tx, document.SaleId, id, now);
                 if (enqueueMiniT400Receipt) MiniT400Repository.EnqueueReturn(connection, tx, id, document.SaleId, now);
                 Sql.Execute(connection, tx, "INSERT INTO audit_log(user_id,action,entity_type,entity_id,details,created_at) VALUES(@u,'SALE_RETURN_POSTED','SaleReturn',@id,@d,@now);",

@@ -87,3 +87,11 @@ namespace NorvaFen.Models
         public override string ToString() => Name;
     }
 }
+
+namespace NorvaFen.Models
+{
+    public sealed partial class Customer
+    {
+        public decimal CurrentDebt { get; set; }
+    }
+}
