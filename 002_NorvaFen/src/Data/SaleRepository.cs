@@ -169,6 +169,7 @@ namespace NorvaFen.Data
                         negativeRows,
                         x => x.ProductName + " (" + x.CurrentStock.ToString("0.###") + " → " + x.ProjectedStock.ToString("0.###") + ")" + (x.IsException ? " [" + x.ExceptionSource + "]" : string.Empty)));
 
+                    BatchFlowRepository.SalePlan batchPlan = BatchFlowRepository.PlanSale(connection, tx, sale.Items, sale.WarehouseId);
                     foreach (SaleItem item in sale.Items)
                     {
                         // This lookup also serves as the existence check. A missing or inactive
@@ -305,6 +306,8 @@ VALUES(@productId, @warehouseId, 'Sale', @quantity, @unitCost,
                                 stock.ExecuteNonQuery();
                             }
                         }
+
+                        BatchFlowRepository.ApplySale(connection, tx, batchPlan, saleId, userId, nowText);
 
                         // A promotion is recorded only when the line's discount equals its
                         // promotion discount to within about one cent. Lines whose discount was
