@@ -9,7 +9,11 @@ namespace NorvaFen.Tests
     /// The link between the shop and the accounting program: same-PC discovery and import, the
     /// LAN/VPN Gateway pulled with paired credentials, and the encrypted Internet relay.
     /// </summary>
-    [Collection("Shop data directory")]
+    /// <summary>The link tests set process-wide data roots, so they run alone.</summary>
+    [CollectionDefinition("Link", DisableParallelization = true)]
+    public class LinkCollection { }
+
+    [Collection("Link")]
     public class LinkTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "NorvaFen-LinkTests-" + Guid.NewGuid().ToString("N"));

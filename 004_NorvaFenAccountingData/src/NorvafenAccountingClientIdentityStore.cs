@@ -20,7 +20,7 @@ namespace NorvaFen.Accounting.Data
 
     /// <summary>
     /// Keeps the client identity in a DPAPI-protected file under the accounting data root
-    /// (NORVAFEN_ACCOUNTING_DATA_ROOT, else the user's local application data).
+    /// (NORVAFEN_ACCOUNTING_DATA_ROOT, else %USERPROFILE%\NorvaFen_Accounting_Data).
     /// </summary>
     public static class NorvafenAccountingClientIdentityStore
     {
@@ -31,7 +31,7 @@ namespace NorvaFen.Accounting.Data
         {
             string root = Environment.GetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT");
             if (string.IsNullOrWhiteSpace(root))
-                root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorvaFen Accounting");
+                root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "NorvaFen_Accounting_Data");
             return Path.GetFullPath(root);
         }
 
