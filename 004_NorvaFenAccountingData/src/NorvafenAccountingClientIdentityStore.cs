@@ -77,7 +77,8 @@ namespace NorvaFen.Accounting.Data
 
         private static string ClientName()
         {
-            string name = "NorvaFen Accounting on " + Environment.MachineName;
+            // Header values must be printable ASCII, so other characters of the machine name become '_'.
+            string name = "NorvaFen Accounting on " + new string(Array.ConvertAll(Environment.MachineName.ToCharArray(), ch => ch < ' ' || ch > '~' ? '_' : ch));
             return name.Length <= 120 ? name : name.Substring(0, 120);
         }
 
