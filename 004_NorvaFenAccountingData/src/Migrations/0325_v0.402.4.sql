@@ -53,6 +53,8 @@ created_at_utc TEXT,
 created_by_user_id INTEGER);
 CREATE TABLE accountable_settlement_reversal_events(
 id INTEGER PRIMARY KEY,
+reversal_document_id INTEGER,
+created_at_utc TEXT,
 allocation_id INTEGER);
 CREATE TABLE accounting_access_events(
 id INTEGER PRIMARY KEY,
@@ -1004,6 +1006,8 @@ terms_source TEXT,
 created_at_utc TEXT);
 CREATE TABLE counterparty_settlement_allocation_reversals(
 id INTEGER PRIMARY KEY,
+reason TEXT,
+created_at_utc TEXT,
 allocation_id INTEGER);
 CREATE TABLE counterparty_settlement_allocations(
 id INTEGER PRIMARY KEY,
@@ -1018,6 +1022,8 @@ created_at_utc TEXT,
 created_by_user_id INTEGER);
 CREATE TABLE counterparty_settlement_obligation_reversals(
 id INTEGER PRIMARY KEY,
+reversal_journal_entry_id INTEGER,
+created_at_utc TEXT,
 obligation_id INTEGER);
 CREATE TABLE counterparty_settlement_obligations(
 id INTEGER PRIMARY KEY,
@@ -1066,6 +1072,8 @@ created_at_utc TEXT,
 created_by_user_id INTEGER);
 CREATE TABLE counterparty_settlement_source_reversals(
 id INTEGER PRIMARY KEY,
+reversal_journal_entry_id INTEGER,
+created_at_utc TEXT,
 source_id INTEGER);
 CREATE TABLE counterparty_settlement_sources(
 id INTEGER PRIMARY KEY,
@@ -2799,6 +2807,10 @@ CREATE UNIQUE INDEX ux_posting_rules_code ON posting_rules(code);
 CREATE UNIQUE INDEX ux_accounting_periods_organization_id_year_month ON accounting_periods(organization_id,year,month);
 CREATE UNIQUE INDEX ux_organization_user_roles_organization_id_user_id_role_code ON organization_user_roles(organization_id,user_id,role_code);
 CREATE UNIQUE INDEX ux_cash_flow_categories_stable_uid ON cash_flow_categories(stable_uid);
+CREATE UNIQUE INDEX ux_counterparty_settlement_source_reversals_source_id ON counterparty_settlement_source_reversals(source_id);
+CREATE UNIQUE INDEX ux_counterparty_settlement_obligation_reversals_obligation_id ON counterparty_settlement_obligation_reversals(obligation_id);
+CREATE UNIQUE INDEX ux_counterparty_settlement_allocation_reversals_allocation_id ON counterparty_settlement_allocation_reversals(allocation_id);
+CREATE UNIQUE INDEX ux_accountable_settlement_reversal_events_allocation_id ON accountable_settlement_reversal_events(allocation_id);
 CREATE UNIQUE INDEX ux_accounting_document_attachment_events_attachment_id_event_no ON accounting_document_attachment_events(attachment_id,event_no);
 CREATE UNIQUE INDEX ux_accounting_document_print_events_artifact_id_event_no ON accounting_document_print_events(artifact_id,event_no);
 CREATE UNIQUE INDEX ux_opening_balance_batch_events_batch_id_event_no ON opening_balance_batch_events(batch_id,event_no);
@@ -2835,6 +2847,10 @@ CREATE TRIGGER trg_opening_lines_no_delete BEFORE DELETE ON opening_balance_batc
 CREATE TRIGGER trg_attachment_added AFTER INSERT ON accounting_document_attachments BEGIN INSERT INTO accounting_document_attachment_events(attachment_id,event_no,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,1,'Added',NEW.original_file_name,NEW.created_at_utc,NEW.created_by_user_id); END;
 CREATE TRIGGER trg_attachment_state AFTER UPDATE OF state ON accounting_document_attachments WHEN NEW.state IS NOT OLD.state BEGIN INSERT INTO accounting_document_attachment_events(attachment_id,event_no,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,(SELECT COALESCE(MAX(event_no),0)+1 FROM accounting_document_attachment_events WHERE attachment_id=NEW.id),NEW.state,NEW.withdrawal_reason,NEW.withdrawn_at_utc,NEW.withdrawn_by_user_id); END;
 CREATE TRIGGER trg_print_artifact_generated AFTER INSERT ON accounting_document_print_artifacts BEGIN INSERT INTO accounting_document_print_events(artifact_id,event_no,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,1,'Generated',NEW.output_file_name,NEW.created_at_utc,NEW.created_by_user_id); END;
+CREATE TRIGGER trg_journal_entry_reversed_settlement AFTER UPDATE OF state ON journal_entries WHEN NEW.state='Reversed' AND OLD.state<>'Reversed' BEGIN INSERT INTO counterparty_settlement_source_reversals(source_id,reversal_journal_entry_id,created_at_utc) SELECT s.id,(SELECT MAX(r.id) FROM journal_entries r WHERE r.reverses_entry_id=NEW.id),NEW.reversed_at_utc FROM counterparty_settlement_sources s JOIN journal_entry_lines l ON l.id=s.source_journal_entry_line_id WHERE l.journal_entry_id=NEW.id AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_source_reversals x WHERE x.source_id=s.id); INSERT INTO counterparty_settlement_obligation_reversals(obligation_id,reversal_journal_entry_id,created_at_utc) SELECT o.id,(SELECT MAX(r.id) FROM journal_entries r WHERE r.reverses_entry_id=NEW.id),NEW.reversed_at_utc FROM counterparty_settlement_obligations o JOIN journal_entry_lines l ON l.id=o.source_journal_entry_line_id WHERE l.journal_entry_id=NEW.id AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_obligation_reversals x WHERE x.obligation_id=o.id); END;
+CREATE TRIGGER trg_settlement_source_reversed AFTER INSERT ON counterparty_settlement_source_reversals BEGIN INSERT INTO counterparty_settlement_allocation_reversals(allocation_id,reason,created_at_utc) SELECT a.id,'SourceReversed',NEW.created_at_utc FROM counterparty_settlement_allocations a WHERE a.source_id=NEW.source_id AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_allocation_reversals x WHERE x.allocation_id=a.id); END;
+CREATE TRIGGER trg_settlement_obligation_reversed AFTER INSERT ON counterparty_settlement_obligation_reversals BEGIN INSERT INTO counterparty_settlement_allocation_reversals(allocation_id,reason,created_at_utc) SELECT a.id,'ObligationReversed',NEW.created_at_utc FROM counterparty_settlement_allocations a WHERE a.obligation_id=NEW.obligation_id AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_allocation_reversals x WHERE x.allocation_id=a.id); END;
+CREATE TRIGGER trg_document_reversed_accountable AFTER UPDATE OF status ON accounting_documents WHEN NEW.status='Reversed' AND OLD.status<>'Reversed' BEGIN INSERT INTO accountable_settlement_reversal_events(allocation_id,reversal_document_id,created_at_utc) SELECT a.id,NEW.id,NEW.reversed_at_utc FROM accountable_settlement_allocations a WHERE (a.source_document_id=NEW.id OR a.settlement_document_id=NEW.id) AND NOT EXISTS(SELECT 1 FROM accountable_settlement_reversal_events x WHERE x.allocation_id=a.id); END;
 CREATE TRIGGER trg_approval_request_submitted AFTER INSERT ON accounting_document_approval_requests BEGIN INSERT INTO accounting_document_approval_events(request_id,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,NEW.state,NEW.submission_reason,NEW.submitted_at_utc,NEW.submitted_by_user_id); END;
 CREATE TRIGGER trg_approval_request_decided AFTER UPDATE OF state ON accounting_document_approval_requests WHEN NEW.state IS NOT OLD.state BEGIN INSERT INTO accounting_document_approval_events(request_id,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,NEW.state,NEW.decision_reason,NEW.decided_at_utc,NEW.decided_by_user_id); END;
 CREATE TRIGGER trg_opening_batch_created AFTER INSERT ON opening_balance_batches BEGIN INSERT INTO opening_balance_batch_events(batch_id,event_no,event_kind,previous_state,new_state,message,created_at_utc) VALUES(NEW.id,1,'Created',NULL,NEW.status,NEW.memo,NEW.created_at_utc); END;
@@ -2842,7 +2858,7 @@ CREATE TRIGGER trg_opening_batch_status AFTER UPDATE OF status ON opening_balanc
 CREATE TRIGGER trg_opening_batch_document_linked AFTER UPDATE OF accounting_document_id ON opening_balance_batch_documents WHEN NEW.accounting_document_id IS NOT NULL AND OLD.accounting_document_id IS NULL BEGIN INSERT INTO opening_balance_batch_events(batch_id,event_no,event_kind,previous_state,new_state,message,created_at_utc) VALUES(NEW.batch_id,(SELECT COALESCE(MAX(event_no),0)+1 FROM opening_balance_batch_events WHERE batch_id=NEW.batch_id),'DocumentLinked',NULL,NULL,NEW.document_role||' #'||NEW.accounting_document_id,NEW.linked_at_utc); END;
 CREATE TRIGGER trg_inventory_count_session_created AFTER INSERT ON inventory_count_sessions BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.id,NULL,'Created',NULL,NEW.status,NEW.memo,NEW.created_by_user_id,NEW.created_at_utc); END;
 CREATE TRIGGER trg_inventory_count_session_status AFTER UPDATE OF status ON inventory_count_sessions WHEN NEW.status IS NOT OLD.status BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.id,NULL,'StatusChanged',OLD.status,NEW.status,COALESCE(NEW.cancel_reason,NEW.review_reason),COALESCE(NEW.cancelled_by_user_id,NEW.reviewed_by_user_id),COALESCE(NEW.cancelled_at_utc,NEW.reviewed_at_utc,NEW.frozen_at_utc,NEW.started_at_utc,strftime('%Y-%m-%dT%H:%M:%fZ','now'))); END;
-CREATE TRIGGER trg_inventory_count_line_counted AFTER UPDATE OF counted_quantity_microunits ON inventory_count_lines WHEN NEW.counted_quantity_microunits IS NOT OLD.counted_quantity_microunits BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.session_id,NEW.id,'Counted',CAST(OLD.counted_quantity_microunits AS TEXT),CAST(NEW.counted_quantity_microunits AS TEXT),NULL,NEW.counted_by_user_id,NEW.counted_at_utc); END;
+CREATE TRIGGER trg_inventory_count_line_counted AFTER UPDATE OF counted_quantity_microunits ON inventory_count_lines WHEN NEW.counted_quantity_microunits IS NOT OLD.counted_quantity_microunits BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.session_id,NEW.id,'LineCounted',CAST(OLD.counted_quantity_microunits AS TEXT),CAST(NEW.counted_quantity_microunits AS TEXT),NULL,NEW.counted_by_user_id,NEW.counted_at_utc); END;
 CREATE TRIGGER trg_stocktake_adjustment_created AFTER INSERT ON inventory_count_adjustment_batches BEGIN INSERT INTO inventory_count_adjustment_events(organization_id,user_id,batch_id,event_type,previous_state,new_state,message,created_at_utc) VALUES(NEW.organization_id,NEW.created_by_user_id,NEW.id,'Created',NULL,NEW.status,NULL,NEW.created_at_utc); END;
 CREATE TRIGGER trg_stocktake_adjustment_status AFTER UPDATE OF status ON inventory_count_adjustment_batches WHEN NEW.status IS NOT OLD.status BEGIN INSERT INTO inventory_count_adjustment_events(organization_id,user_id,batch_id,event_type,previous_state,new_state,message,created_at_utc) VALUES(NEW.organization_id,NULL,NEW.id,'StatusChanged',OLD.status,NEW.status,NEW.last_error,NEW.updated_at_utc); END;
 CREATE VIEW month_end_checklist_freshness AS
