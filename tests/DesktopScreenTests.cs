@@ -127,5 +127,19 @@ namespace NorvaFen.Tests
             Assert.Equal(700, snapshot.IncomeMinor);
             Assert.Equal(350, snapshot.ExpenseMinor);
         }
+
+        [Fact]
+        public void DocumentCardActionsAndReversalTarget()
+        {
+            Assert.True(AccountingDocumentWorkbenchPolicy.CanEdit("Draft", "Manual", "GoodsReceipt"));
+            Assert.False(AccountingDocumentWorkbenchPolicy.CanEdit("Draft", "Norvafen", "GoodsReceipt"));
+            Assert.False(AccountingDocumentWorkbenchPolicy.CanEdit("Draft", "Manual", "RetailSale"));
+            Assert.True(AccountingDocumentWorkbenchPolicy.CanReverse("Posted") && !AccountingDocumentWorkbenchPolicy.CanPost("Posted"));
+            var detail = new AccountingDocumentDetail();
+            detail.JournalEntries.Add(new AccountingJournalEntryDetail { Id = 5, State = "Posted", ReversesEntryId = 2 });
+            Assert.Throws<InvalidOperationException>(() => AccountingDocumentWorkbenchPolicy.FindOriginalPostedJournalEntryId(detail));
+            detail.JournalEntries.Add(new AccountingJournalEntryDetail { Id = 7, State = "Posted" });
+            Assert.Equal(7, AccountingDocumentWorkbenchPolicy.FindOriginalPostedJournalEntryId(detail));
+        }
     }
 }
