@@ -141,5 +141,30 @@ namespace NorvaFen.Tests
             detail.JournalEntries.Add(new AccountingJournalEntryDetail { Id = 7, State = "Posted" });
             Assert.Equal(7, AccountingDocumentWorkbenchPolicy.FindOriginalPostedJournalEntryId(detail));
         }
+
+        [Fact]
+        public void BankCsvImportsOnceIntoTheBankWorkbench()
+        {
+            string folder = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "norvafen-screen-test-" + Guid.NewGuid().ToString("N"));
+            System.IO.Directory.CreateDirectory(folder);
+            try
+            {
+                var now = new DateTime(2026, 8, 31, 9, 0, 0, DateTimeKind.Utc);
+                var runtime = AccountingRuntimeComposition.Create(System.IO.Path.Combine(folder, "Accounting.db"));
+                runtime.Migrations.ApplyPending(now);
+                long organization = runtime.BusinessDirectory.CreateOrganization(new OrganizationDirectoryDraft { DisplayName = "ФОП Тест", LegalName = "ФОП Тест", LegalForm = "FOP", TaxId = "0000000000", DefaultCurrencyCode = "UAH" }, "test", null, now);
+                long bank = runtime.MoneyDirectory.CreateBank(new BankAccountDirectoryDraft { OrganizationId = organization, Iban = "UA123456789012345678901234567", BankName = "Банк", CurrencyCode = "UAH" }, "test", null, now);
+                var preview = Parse("Дата;Сума;Валюта;Контрагент;Призначення;ID операції\n30.08.2026;-250,00;UAH;Постачальник;Оплата;TX-9\n");
+                var first = runtime.BankStatementBatchImport.Import(preview.BuildImport(organization, bank), preview.ValidLines(), null, now);
+                var again = runtime.BankStatementBatchImport.Import(preview.BuildImport(organization, bank), preview.ValidLines(), null, now.AddMinutes(1));
+                Assert.False(first.AlreadyImported);
+                Assert.True(again.AlreadyImported && again.ImportId == first.ImportId);
+                var workbench = runtime.BankWorkbench.Load(organization, bank, 2026, 8);
+                Assert.Equal(1, workbench.AttentionCount);
+                Assert.Equal(25000, workbench.ExpenseMinor);
+                Assert.Single(workbench.Imports);
+            }
+            finally { Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools(); System.IO.Directory.Delete(folder, true); }
+        }
     }
 }
