@@ -311,8 +311,8 @@ namespace NorvaFen.Accounting.Desktop
             }
 
             // The key name, such as "F1", is mapped to a screen key; keys with no mapping pass
-            // through unhandled.
-            var target = AccountingKeyboardPolicy.ResolveNavigationTarget(e.Key.ToString());
+            // through unhandled. WPF reports F10 as Key.System with the key in SystemKey.
+            var target = AccountingKeyboardPolicy.ResolveNavigationTarget((e.Key == Key.System ? e.SystemKey : e.Key).ToString());
             if (String.IsNullOrWhiteSpace(target))
             {
                 return;
