@@ -406,6 +406,8 @@ namespace NorvaFen.Accounting.Desktop
                 new AccountingSelfTestCase("AccountingDesktopV401SelfTest", AccountingDesktopV401SelfTest.Run),
                 new AccountingSelfTestCase("AccountingDesktopV402SelfTest", AccountingDesktopV402SelfTest.Run),
                 new AccountingSelfTestCase("AccountingDesktopV403SelfTest", AccountingDesktopV403SelfTest.Run),
+                new AccountingSelfTestCase("AccountingDesktopV404SelfTest", AccountingDesktopV404SelfTest.Run),
+                new AccountingSelfTestCase("AccountingDesktopV405SelfTest", AccountingDesktopV405SelfTest.Run),
                 new AccountingSelfTestCase("AccountingDataV403SelfTest", NorvaFen.Accounting.Data.AccountingDataV403SelfTest.Run),
                 new AccountingSelfTestCase("AccountingBridgeV020SelfTest", NorvaFen.Accounting.Integration.AccountingBridgeV020SelfTest.Run),
                 new AccountingSelfTestCase("AccountingV006SelfTest", NorvaFen.Accounting.Integration.AccountingV006SelfTest.Run),
