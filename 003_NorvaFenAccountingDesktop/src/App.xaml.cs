@@ -12,6 +12,7 @@ namespace NorvaFen.Accounting.Desktop
         private bool _handlingUnhandled;
         private AccountingStartupRunMarkerReport _startupMarker;
         private string _designPreviewRoot;
+        private AccountingBackgroundImportScheduler _backgroundImports;
         /// <summary>
         /// Startup order matters: test and preview modes exit before the path check, the
         /// single-instance lock and the startup marker, so they never touch the live data root.
@@ -114,6 +115,9 @@ namespace NorvaFen.Accounting.Desktop
                 MainWindow = window;
                 window.Show();
                 ShutdownMode = ShutdownMode.OnMainWindowClose;
+                // Scheduled NorvaFen imports run only beside the signed-in main window.
+                _backgroundImports = new AccountingBackgroundImportScheduler(startup.Runtime);
+                _backgroundImports.Start();
                 _startupStage = "RUNNING";
             }
             catch (Exception ex)
@@ -135,6 +139,7 @@ namespace NorvaFen.Accounting.Desktop
             AppDomain.CurrentDomain.UnhandledException -= OnDomainUnhandledException;
             try
             {
+                if (_backgroundImports != null) _backgroundImports.Dispose();
                 if (_singleInstance != null) _singleInstance.Dispose();
                 // Pooled SQLite connections are cleared first so that open file handles do not
                 // block deleting the preview folder.
@@ -149,6 +154,7 @@ namespace NorvaFen.Accounting.Desktop
             finally
             {
                 _singleInstance = null;
+                _backgroundImports = null;
                 _designPreviewRoot = null;
                 base.OnExit(e);
             }
