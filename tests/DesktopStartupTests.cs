@@ -44,8 +44,8 @@ namespace NorvaFen.Tests
             Assert.True(acceptance.Enabled && acceptance.KeepDatabase);
             Assert.Equal(Path.GetFullPath("r2.txt"), acceptance.ReportPath);
             Assert.False(AccountingStartupSmokeCommandLine.Parse(null).Enabled);
-            Assert.Equal("ws root", AccountingWorkspaceSmokeCommandLine.Parse(new[] { "--workspace-smoke-root=\" ws root \"" }).RootPath.Trim());
-            // A mode asked to run without its switch refuses instead of touching any folder.
+            Assert.Equal("ws root", AccountingWorkspaceSmokeCommandLine.Parse(new[] { "--workspace-smoke-root=\"ws root\"" }).RootPath);
+            // A runner without its switch, or the startup smoke without a root, refuses before touching any folder.
             Assert.Throws<InvalidOperationException>(() => AccountingStartupSmokeRunner.Run(new AccountingStartupSmokeOptions { Enabled = true }));
             Assert.Throws<InvalidOperationException>(() => AccountingManagedDependencyProbeRunner.Run(new AccountingManagedDependencyProbeOptions()));
         }
