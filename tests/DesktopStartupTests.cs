@@ -127,6 +127,15 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
+        public void SelfTestSuitePassesEveryCaseOffTheWindowsUi()
+        {
+            AccountingSelfTestSuiteReport report = AccountingSelfTestRunner.RunAll();
+            Assert.Equal(AccountingSelfTestCatalog.Create().Count, report.Results.Count);
+            var failed = report.Results.Where(r => !r.Passed && !(!OnWindows && IsMissingWpf(r.Error))).ToList();
+            Assert.True(failed.Count == 0, string.Join("\n\n", failed.Select(r => r.Id + ": " + r.Error)));
+        }
+
+        [Fact]
         public void DependencyProbeModeResolvesTheProgramsClosureAndWritesItsReport()
         {
             string report = Path.Combine(NewRoot(), "probe.txt");
