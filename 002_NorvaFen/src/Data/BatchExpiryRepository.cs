@@ -66,7 +66,7 @@ INSERT OR IGNORE INTO inventory_batch_control(batch_id,legacy) SELECT id,1 FROM 
             }
         }
 
-        internal static BatchSnapshot Read(SqliteConnection c, SqliteTransaction tx, CancellationToken token, BatchReadScope scope = null)
+        internal static BatchSnapshot Read(SqliteConnection c, SqliteTransaction tx, CancellationToken token = default(CancellationToken), BatchReadScope scope = null)
         {
             token.ThrowIfCancellationRequested();
             Dictionary<string, BatchGroup> groups = new Dictionary<string, BatchGroup>();
@@ -520,7 +520,7 @@ LEFT JOIN suppliers s ON s.id=p.supplier_id WHERE ps.status='Posted' AND pi.prod
         {
             if (Database.IsAutomatedTestContext && TestBeforeCommit != null) TestBeforeCommit();
         }
-        internal static void History(SqliteConnection c, SqliteTransaction tx, BatchEntry entry, string action, string reason, long user, string at, string operation, string hash)
+        internal static void History(SqliteConnection c, SqliteTransaction tx, BatchEntry entry, string action, string reason, long user, string at, string operation = null, string hash = null)
         {
             // The snapshot stores decimals as invariant strings and names rather than ids, so
             // history stays readable after related records are renamed.

@@ -27,14 +27,14 @@ public sealed partial class Sale
     public int FiscalAttemptCount { get; set; }
     public string FiscalCode { get; set; } = "";
     public string FiscalLastError { get; set; } = "";
-    public long FiscalRequestId { get; set; }
+    public string FiscalRequestId { get; set; } = "";
     public string FiscalStatus { get; set; } = "";
     public long Id { get; set; }
     public List<SaleItem> Items { get; set; } = new();
     public int LoyaltySettingsRevision { get; set; }
     public string LoyaltySpendRequested { get; set; } = "";
     public string MiniT400LastError { get; set; } = "";
-    public string MiniT400ReceiptNumber { get; set; } = "";
+    public long? MiniT400ReceiptNumber { get; set; }
     public string MiniT400Status { get; set; } = "";
     public List<string> NegativeStockWarnings { get; set; } = new();
     public string Number { get; set; } = "";
@@ -274,7 +274,7 @@ public sealed partial class LowStockProduct
 
 public sealed partial class BatchGroup
 {
-    public bool Active { get; set; }
+    public List<BatchEntry> Active { get; set; } = new();
     public bool AllowUnknown { get; set; }
     public string Barcodes { get; set; } = "";
     public long? CategoryId { get; set; }
@@ -287,11 +287,11 @@ public sealed partial class BatchGroup
     public bool ProductActive { get; set; }
     public long ProductId { get; set; }
     public string ProductName { get; set; } = "";
-    public bool Registered { get; set; }
-    public int Revision { get; set; }
+    public decimal Registered { get; set; }
+    public string Revision { get; set; } = "";
     public string Sku { get; set; } = "";
     public decimal Stock { get; set; }
-    public int StockRevision { get; set; }
+    public string StockRevision { get; set; } = "";
     public int TaxGroup { get; set; }
     public bool Unassigned { get; set; }
     public string UnitName { get; set; } = "";
@@ -304,7 +304,7 @@ public sealed partial class BatchSnapshot
 {
     public bool AutomationEnabled { get; set; }
     public List<BatchGroup> Groups { get; set; } = new();
-    public bool LoadedLocal { get; set; }
+    public DateTime LoadedLocal { get; set; }
     public List<BatchEntry> Rows { get; set; } = new();
 }
 
@@ -328,10 +328,10 @@ public sealed partial class BatchEntry
     public long? PurchaseSessionId { get; set; }
     public decimal Quantity { get; set; }
     public string QuantityDisplay { get; set; } = "";
-    public int Revision { get; set; }
+    public long Revision { get; set; }
     public string SessionNumber { get; set; } = "";
     public string SourceDisplay { get; set; } = "";
-    public int SourceRevision { get; set; }
+    public string SourceRevision { get; set; } = "";
     public bool SourceValid { get; set; }
     public decimal Stock { get; set; }
     public long? SupplierId { get; set; }
@@ -340,7 +340,7 @@ public sealed partial class BatchEntry
     public decimal UnitCost { get; set; }
     public string UnitName { get; set; } = "";
     public DateTime? VerifiedAt { get; set; }
-    public int VerifiedRevision { get; set; }
+    public string VerifiedRevision { get; set; } = "";
     public string WarehouseName { get; set; } = "";
 }
 
@@ -349,9 +349,9 @@ public sealed partial class BatchSaveRequest
     public string BatchNumber { get; set; } = "";
     public string Comment { get; set; } = "";
     public DateTime? ExpiryDate { get; set; }
-    public int GroupRevision { get; set; }
+    public string GroupRevision { get; set; } = "";
     public long Id { get; set; }
-    public long OperationId { get; set; }
+    public Guid OperationId { get; set; }
     public long ProductId { get; set; }
     public long? PurchaseSessionId { get; set; }
     public decimal Quantity { get; set; }

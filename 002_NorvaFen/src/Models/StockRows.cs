@@ -95,3 +95,14 @@ namespace NorvaFen.Models
         public decimal CurrentDebt { get; set; }
     }
 }
+
+namespace NorvaFen.Models
+{
+    public sealed partial class SaleLineTotalRecalculation
+    {
+        public long SaleItemId { get; set; }
+        public string ProductName { get; set; } = "";
+        public decimal OldTotal { get; set; }
+        public decimal NewTotal { get; set; }
+    }
+}
