@@ -109,7 +109,7 @@ CREATE TABLE IF NOT EXISTS inventory_batches(id INTEGER PRIMARY KEY, product_id 
 CREATE TABLE IF NOT EXISTS legal_entities(id INTEGER PRIMARY KEY, store_id INTEGER, name TEXT, is_active INTEGER NOT NULL DEFAULT 1, entity_type TEXT, updated_at TEXT, tax_id INTEGER, created_at TEXT);
 CREATE TABLE IF NOT EXISTS fiscal_routing_rules(id INTEGER PRIMARY KEY, store_id INTEGER, is_active INTEGER NOT NULL DEFAULT 1, scope_type TEXT, updated_at TEXT, product_id INTEGER, category_id INTEGER, fiscal_profile_id INTEGER, created_at TEXT);
 CREATE TABLE IF NOT EXISTS promotions(id INTEGER PRIMARY KEY, name TEXT, is_active INTEGER NOT NULL DEFAULT 1, scope_type TEXT, scope_id INTEGER, discount_type TEXT, discount_value NUMERIC, minimum_quantity NUMERIC, customer_group_id INTEGER, promo_code TEXT, starts_at TEXT, ends_at TEXT, created_by INTEGER, created_at TEXT);
-CREATE TABLE IF NOT EXISTS customer_group_members(id INTEGER PRIMARY KEY, customer_group_id INTEGER, customer_id INTEGER);
+CREATE TABLE IF NOT EXISTS customer_group_members(id INTEGER PRIMARY KEY, customer_group_id INTEGER NOT NULL, customer_id INTEGER NOT NULL UNIQUE);
 CREATE TABLE IF NOT EXISTS customer_groups(id INTEGER PRIMARY KEY, is_active INTEGER NOT NULL DEFAULT 1, name TEXT);
 CREATE TABLE IF NOT EXISTS mini_t400_product_map(id INTEGER PRIMARY KEY, rro_code TEXT, product_id INTEGER UNIQUE, match_source TEXT, updated_at TEXT);
 CREATE TABLE IF NOT EXISTS mini_t400_receipts(id INTEGER PRIMARY KEY, sale_id INTEGER UNIQUE, status TEXT, receipt_before TEXT, receipt_after TEXT, last_error TEXT, created_at TEXT, updated_at TEXT);
@@ -131,6 +131,7 @@ CREATE TABLE IF NOT EXISTS sync_inbox(id INTEGER PRIMARY KEY, event_id TEXT NOT 
 CREATE TABLE IF NOT EXISTS negative_stock_exceptions(id INTEGER PRIMARY KEY, scope_type TEXT NOT NULL, scope_id INTEGER NOT NULL, created_by INTEGER, created_at TEXT, UNIQUE(scope_type, scope_id));
 CREATE TABLE IF NOT EXISTS write_offs(id INTEGER PRIMARY KEY, number TEXT NOT NULL, warehouse_id INTEGER NOT NULL REFERENCES warehouses(id), reason TEXT NOT NULL, comment TEXT, status TEXT NOT NULL, revision INTEGER NOT NULL DEFAULT 1, total_cost NUMERIC NOT NULL DEFAULT 0, created_by INTEGER, created_at TEXT NOT NULL, cancelled_at TEXT);
 CREATE TABLE IF NOT EXISTS write_off_batch_allocations(id INTEGER PRIMARY KEY, write_off_id INTEGER NOT NULL REFERENCES write_offs(id), product_id INTEGER NOT NULL REFERENCES products(id), batch_id INTEGER NOT NULL, quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS label_print_log(id INTEGER PRIMARY KEY, product_id INTEGER NOT NULL, copies INTEGER NOT NULL, price NUMERIC NOT NULL, layout TEXT, user_id INTEGER, printed_at TEXT NOT NULL);
 CREATE INDEX IF NOT EXISTS ix_sale_items_sale ON sale_items(sale_id);
 CREATE INDEX IF NOT EXISTS ix_payments_sale ON payments(sale_id);
 CREATE INDEX IF NOT EXISTS ix_stock_movements_product ON stock_movements(product_id, warehouse_id);

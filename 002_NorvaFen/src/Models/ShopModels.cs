@@ -31,8 +31,8 @@ public sealed partial class Sale
     public string FiscalStatus { get; set; } = "";
     public long Id { get; set; }
     public List<SaleItem> Items { get; set; } = new();
-    public int LoyaltySettingsRevision { get; set; }
-    public string LoyaltySpendRequested { get; set; } = "";
+    public string LoyaltySettingsRevision { get; set; } = "";
+    public decimal LoyaltySpendRequested { get; set; }
     public string MiniT400LastError { get; set; } = "";
     public long? MiniT400ReceiptNumber { get; set; }
     public string MiniT400Status { get; set; } = "";
@@ -54,7 +54,7 @@ public sealed partial class SaleItem
 {
     public decimal AlreadyReturnedQuantity { get; set; }
     public string Barcode { get; set; } = "";
-    public long CategoryId { get; set; }
+    public long? CategoryId { get; set; }
     public decimal DiscountAmount { get; set; }
     public decimal DiscountPercent { get; set; }
     public long Id { get; set; }
@@ -187,7 +187,7 @@ public sealed partial class SupplierOrder
     public long Id { get; set; }
     public List<SupplierOrderItem> Items { get; set; } = new();
     public string Number { get; set; } = "";
-    public int Revision { get; set; }
+    public string Revision { get; set; } = "";
     public string Status { get; set; } = "";
     public string SupplierName { get; set; } = "";
     public string WarehouseName { get; set; } = "";
@@ -209,7 +209,7 @@ public sealed partial class StockTransfer
     public long Id { get; set; }
     public List<StockTransferItem> Items { get; set; } = new();
     public string Number { get; set; } = "";
-    public int Revision { get; set; }
+    public string Revision { get; set; } = "";
     public long SourceWarehouseId { get; set; }
     public string Status { get; set; } = "";
 }
@@ -217,7 +217,7 @@ public sealed partial class StockTransfer
 public sealed partial class StockTransferItem
 {
     public List<TransferBatchAllocation> Batches { get; set; } = new();
-    public long CategoryId { get; set; }
+    public long? CategoryId { get; set; }
     public string CategoryName { get; set; } = "";
     public string InternalCode { get; set; } = "";
     public long ProductId { get; set; }
@@ -235,9 +235,9 @@ public sealed partial class WriteOffDocument
     public string Comment { get; set; } = "";
     public List<WriteOffItem> Items { get; set; } = new();
     public string Number { get; set; } = "";
-    public long OperationId { get; set; }
+    public Guid OperationId { get; set; }
     public string Reason { get; set; } = "";
-    public int Revision { get; set; }
+    public string Revision { get; set; } = "";
     public string StatusDisplay { get; set; } = "";
     public decimal TotalCost { get; set; }
     public long WarehouseId { get; set; }
@@ -292,8 +292,8 @@ public sealed partial class BatchGroup
     public string Sku { get; set; } = "";
     public decimal Stock { get; set; }
     public string StockRevision { get; set; } = "";
-    public int TaxGroup { get; set; }
-    public bool Unassigned { get; set; }
+    public int? TaxGroup { get; set; }
+    public decimal Unassigned { get; set; }
     public string UnitName { get; set; } = "";
     public bool WarehouseActive { get; set; }
     public long WarehouseId { get; set; }
@@ -365,7 +365,7 @@ public sealed partial class BatchFilter
 {
     public int ActiveState { get; set; }
     public long? CategoryId { get; set; }
-    public string IncludeArchive { get; set; } = "";
+    public bool IncludeArchive { get; set; }
     public string Search { get; set; } = "";
     public int SoonDays { get; set; }
     public string State { get; set; } = "";
@@ -404,7 +404,7 @@ public sealed partial class ReplenishmentRule
     public decimal MaximumQuantity { get; set; }
     public string Method { get; set; } = "";
     public decimal MinimumQuantity { get; set; }
-    public int PackSize { get; set; }
+    public decimal PackSize { get; set; }
     public long ProductId { get; set; }
     public decimal ReorderPoint { get; set; }
     public decimal ReorderQuantity { get; set; }

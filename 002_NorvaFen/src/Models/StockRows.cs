@@ -106,3 +106,11 @@ namespace NorvaFen.Models
         public decimal NewTotal { get; set; }
     }
 }
+
+namespace NorvaFen.Models
+{
+    public sealed partial class StockTransferItem
+    {
+        public long Id { get; set; }
+    }
+}
