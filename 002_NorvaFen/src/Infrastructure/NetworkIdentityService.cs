@@ -28,6 +28,8 @@ namespace NorvaFen.Infrastructure
         public long RetryOutboxCount { get; set; }
         public long FailedOutboxCount { get; set; }
         public long InboxCount { get; set; }
+        public DateTime? LastPushAtUtc { get; set; }
+        public string LastError { get; set; } = string.Empty;
     }
 
     /// <summary>
@@ -74,6 +76,12 @@ namespace NorvaFen.Infrastructure
                 snapshot.FailedOutboxCount = Count(connection, "SELECT COUNT(*) FROM sync_outbox WHERE status='Failed';");
                 snapshot.InboxCount = Count(connection, "SELECT COUNT(*) FROM sync_inbox;");
                 snapshot.OutboxCaptureEnabled = Count(connection, "SELECT COUNT(*) FROM sqlite_master WHERE type='trigger' AND name LIKE 'sync_identity_%';") > 0;
+                if (Count(connection, "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='cloud_day_sync';") > 0)
+                {
+                    string last = Text(connection, "SELECT MAX(last_success_at) FROM cloud_day_sync;");
+                    if (DateTime.TryParse(last, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.RoundtripKind, out DateTime at)) snapshot.LastPushAtUtc = at.ToUniversalTime();
+                    snapshot.LastError = Text(connection, "SELECT last_error FROM cloud_day_sync WHERE last_error IS NOT NULL AND last_error<>'' ORDER BY business_date DESC LIMIT 1;");
+                }
             }
             return snapshot;
         }

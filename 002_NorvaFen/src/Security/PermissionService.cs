@@ -38,16 +38,29 @@ namespace NorvaFen.Security
         public static bool Has(User user, string key)
         {
             if (user == null || string.IsNullOrWhiteSpace(key)) return false;
-            if (PermissionKeys.BusinessWrite.Contains(key) && !DesktopEntitlement.CanBusinessWrite()) return false;
+            if (PermissionKeys.BusinessWrite.Contains(key) && !CanBusinessWrite()) return false;
             if (user.IsSuperAdmin || string.Equals(user.RoleCode, "Admin", StringComparison.Ordinal)) return true;
             return user.Permissions != null && user.Permissions.Contains(key);
         }
 
         public static bool HasAny(User user, params string[] keys) => keys != null && keys.Any(key => Has(user, key));
 
+        /// <summary>As the SQL guard does, a failing entitlement check counts as no write access.</summary>
+        private static bool CanBusinessWrite()
+        {
+            try { return DesktopEntitlement.CanBusinessWrite(); }
+            catch (Exception) { return false; }
+        }
+
         public static void Demand(User user, string key, string action)
         {
-            if (PermissionKeys.BusinessWrite.Contains(key)) DesktopEntitlement.DemandBusinessWrite();
+            if (PermissionKeys.BusinessWrite.Contains(key) && !CanBusinessWrite())
+            {
+                try { DesktopEntitlement.DemandBusinessWrite(); }
+                catch (InvalidOperationException) { throw; }
+                catch (Exception exception) { throw new InvalidOperationException(LocalizationService.T("Не вдалося перевірити пробний доступ або ліцензію."), exception); }
+                throw new InvalidOperationException(LocalizationService.T("Нові бізнес-операції недоступні."));
+            }
             if (!Has(user, key))
                 throw new UnauthorizedAccessException(LocalizationService.T("Недостатньо прав") + ": " + (action ?? key));
         }
