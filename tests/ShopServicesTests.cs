@@ -5,6 +5,8 @@ using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
 using NorvaFen.Infrastructure;
+using NorvaFen.Infrastructure.Cloud;
+using NorvaFen.Models;
 using NorvaFen.StandIns;
 using Xunit;
 
@@ -33,6 +35,7 @@ namespace NorvaFen.Tests
             Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", null);
             Environment.SetEnvironmentVariable("NORVAFEN_GOOGLE_DRIVE_API_URL", null);
             Environment.SetEnvironmentVariable("NORVAFEN_ACTIVATION_URL", null);
+            Environment.SetEnvironmentVariable("NORVAFEN_CLOUD_SYNC_URL", null);
             try { Directory.Delete(_root, true); } catch (IOException) { }
         }
 
@@ -82,6 +85,38 @@ namespace NorvaFen.Tests
                 Assert.Throws<InvalidDataException>(() => service.ImportCredentials(Credentials(drive, "web")));
                 Assert.False(service.HasCredentials);
                 await Assert.ThrowsAsync<InvalidOperationException>(() => service.SyncBackupsAsync(new string[0]));
+            }
+        }
+
+        private static CloudSnapshot Day(string store) => new CloudSnapshot
+        {
+            Identity = new CloudSnapshotIdentity { StoreGlobalId = store, DeviceId = "pc-1" },
+            Daily = new CloudDailyMetric { Date = "2026-12-13", SalesTotal = 1234.56m, GrossProfit = 300.1m, CashTotal = 1000m, CardTotal = 234.56m, ReceiptCount = 17 },
+            Details = new CloudSnapshotDetails { Hourly = { new CloudHourlyMetric { Hour = 9, SalesTotal = 1234.56m, ReceiptCount = 17 } }, TopProducts = { new CloudProductMetric { ProductId = "p-1", Quantity = 3.5m, SalesTotal = 70m } } }
+        };
+
+        [Fact]
+        public async Task CloudEnrolsOnceAndAcknowledgesTheSameDayAndHash()
+        {
+            using (var cloud = new CloudSyncStandIn())
+            using (var client = new CloudApiClient())
+            {
+                await Assert.ThrowsAsync<InvalidOperationException>(() => client.EnrollAsync("X", "store-1", "pc-1", CancellationToken.None));
+                Environment.SetEnvironmentVariable("NORVAFEN_CLOUD_SYNC_URL", cloud.Url);
+                string code = cloud.IssueCode();
+                var enrolled = await client.EnrollAsync(code, "store-1", "pc-1", CancellationToken.None);
+                await Assert.ThrowsAsync<InvalidOperationException>(() => client.EnrollAsync(code, "store-1", "pc-2", CancellationToken.None));
+
+                var snapshot = Day("store-1");
+                string hash = CloudHistoryHash.Compute(snapshot);
+                var ack = await client.PushSnapshotAsync(enrolled.DeviceToken, snapshot, CancellationToken.None);
+                Assert.Equal(CloudSnapshotAckKind.Exact, CloudSnapshotAckPolicy.Evaluate(ack.Accepted, ack.Date, ack.Hash, "2026-12-13", hash, false));
+                Assert.Equal(1234.56m, cloud.Day("store-1", "2026-12-13").Daily.SalesTotal);
+
+                snapshot.Daily.SalesTotal += 0.01m;
+                Assert.Equal(CloudSnapshotAckKind.Invalid, CloudSnapshotAckPolicy.Evaluate(ack.Accepted, ack.Date, ack.Hash, "2026-12-13", CloudHistoryHash.Compute(snapshot), false));
+                await Assert.ThrowsAsync<InvalidOperationException>(() => client.PushSnapshotAsync("not-enrolled", snapshot, CancellationToken.None));
+                await Assert.ThrowsAsync<InvalidOperationException>(() => client.PushSnapshotAsync(enrolled.DeviceToken, Day("store-2"), CancellationToken.None));
             }
         }
 
