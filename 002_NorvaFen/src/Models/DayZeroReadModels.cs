@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using NorvaFen.Infrastructure;
-using NorvaFen.ViewModels;
+using AppSettingsPage = NorvaFen.Models.DashboardDisplaySettings;
 using System.Collections.Generic;
 using System.Globalization;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using NorvaFen.ViewModels;
+using AppSettingsPage = NorvaFen.Models.DashboardDisplaySettings;
 
 namespace NorvaFen.Models;
 
