@@ -1,3 +1,4 @@
 using System.Runtime.CompilerServices;
 
 [assembly: InternalsVisibleTo("NorvaFen.Tests")]
+[assembly: InternalsVisibleTo("NorvaFen.ShopServices")]
