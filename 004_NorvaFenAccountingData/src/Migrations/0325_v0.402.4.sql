@@ -53,6 +53,8 @@ created_at_utc TEXT,
 created_by_user_id INTEGER);
 CREATE TABLE accountable_settlement_reversal_events(
 id INTEGER PRIMARY KEY,
+reversal_document_id INTEGER,
+created_at_utc TEXT,
 allocation_id INTEGER);
 CREATE TABLE accounting_access_events(
 id INTEGER PRIMARY KEY,
@@ -266,15 +268,15 @@ source_entity_id TEXT,
 display_name TEXT,
 tax_id TEXT,
 is_active INTEGER,
-cursor_after TEXT);
+cursor_after INTEGER);
 CREATE TABLE accounting_internet_relay_ack_outbox(
 id INTEGER PRIMARY KEY,
 connection_id INTEGER,
-batch_id INTEGER,
+batch_id TEXT,
 state TEXT,
 attempt_count INTEGER,
-grant_id INTEGER,
-cursor_after TEXT,
+grant_id TEXT,
+cursor_after INTEGER,
 last_attempt_at_utc TEXT,
 created_at_utc TEXT,
 last_error TEXT,
@@ -286,14 +288,14 @@ connection_id INTEGER,
 finished_at_utc TEXT,
 message TEXT,
 started_at_utc TEXT,
-cursor_after TEXT,
-cursor_before TEXT,
+cursor_after INTEGER,
+cursor_before INTEGER,
 source_maximum INTEGER,
-batch_count INTEGER,
-read_count INTEGER,
-received_count INTEGER,
-duplicate_count INTEGER,
-skipped_count INTEGER);
+batch_count INTEGER NOT NULL DEFAULT 0,
+read_count INTEGER NOT NULL DEFAULT 0,
+received_count INTEGER NOT NULL DEFAULT 0,
+duplicate_count INTEGER NOT NULL DEFAULT 0,
+skipped_count INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE accounting_norvafen_background_import_settings(
 id INTEGER PRIMARY KEY,
 next_run_at_utc TEXT,
@@ -305,9 +307,9 @@ last_finished_at_utc TEXT,
 last_started_at_utc TEXT,
 updated_at_utc TEXT,
 last_message TEXT,
-last_cursor_before TEXT,
-consecutive_failure_count INTEGER,
-last_cursor_after TEXT,
+last_cursor_before INTEGER,
+consecutive_failure_count INTEGER NOT NULL DEFAULT 0,
+last_cursor_after INTEGER,
 updated_by_user_id INTEGER);
 CREATE TABLE accounting_periods(
 id INTEGER PRIMARY KEY,
@@ -1004,6 +1006,8 @@ terms_source TEXT,
 created_at_utc TEXT);
 CREATE TABLE counterparty_settlement_allocation_reversals(
 id INTEGER PRIMARY KEY,
+reason TEXT,
+created_at_utc TEXT,
 allocation_id INTEGER);
 CREATE TABLE counterparty_settlement_allocations(
 id INTEGER PRIMARY KEY,
@@ -1018,6 +1022,8 @@ created_at_utc TEXT,
 created_by_user_id INTEGER);
 CREATE TABLE counterparty_settlement_obligation_reversals(
 id INTEGER PRIMARY KEY,
+reversal_journal_entry_id INTEGER,
+created_at_utc TEXT,
 obligation_id INTEGER);
 CREATE TABLE counterparty_settlement_obligations(
 id INTEGER PRIMARY KEY,
@@ -1066,6 +1072,8 @@ created_at_utc TEXT,
 created_by_user_id INTEGER);
 CREATE TABLE counterparty_settlement_source_reversals(
 id INTEGER PRIMARY KEY,
+reversal_journal_entry_id INTEGER,
+created_at_utc TEXT,
 source_id INTEGER);
 CREATE TABLE counterparty_settlement_sources(
 id INTEGER PRIMARY KEY,
@@ -1574,7 +1582,7 @@ CREATE TABLE integration_connection_internet_relay(
 id INTEGER PRIMARY KEY,
 connection_id INTEGER,
 service_url TEXT,
-grant_id INTEGER,
+grant_id TEXT,
 source_installation_id TEXT,
 store_global_id TEXT,
 gateway_instance_id TEXT,
@@ -1590,14 +1598,14 @@ is_enabled INTEGER,
 source_outbox_max_id INTEGER,
 source_database_path TEXT,
 last_sync_at_utc TEXT,
-source_transport TEXT,
+source_transport TEXT NOT NULL DEFAULT 'LocalFile',
 source_store_global_id TEXT,
 last_probe_at_utc TEXT,
 source_installation_id TEXT,
 connection_type TEXT,
 last_probe_state TEXT,
 last_success_at_utc TEXT,
-last_sync_state TEXT,
+last_sync_state TEXT NOT NULL DEFAULT 'Never',
 source_schema_version INTEGER,
 updated_at_utc TEXT,
 created_at_utc TEXT,
@@ -1606,9 +1614,9 @@ last_sync_message TEXT,
 source_table_count INTEGER,
 last_probe_message TEXT,
 source_api_token_protected TEXT,
-last_sync_read_count INTEGER,
-last_sync_received_count INTEGER,
-last_sync_skipped_count INTEGER);
+last_sync_read_count INTEGER NOT NULL DEFAULT 0,
+last_sync_received_count INTEGER NOT NULL DEFAULT 0,
+last_sync_skipped_count INTEGER NOT NULL DEFAULT 0);
 CREATE TABLE integration_counterparty_map(
 id INTEGER PRIMARY KEY,
 counterparty_id INTEGER,
@@ -2799,6 +2807,13 @@ CREATE UNIQUE INDEX ux_posting_rules_code ON posting_rules(code);
 CREATE UNIQUE INDEX ux_accounting_periods_organization_id_year_month ON accounting_periods(organization_id,year,month);
 CREATE UNIQUE INDEX ux_organization_user_roles_organization_id_user_id_role_code ON organization_user_roles(organization_id,user_id,role_code);
 CREATE UNIQUE INDEX ux_cash_flow_categories_stable_uid ON cash_flow_categories(stable_uid);
+CREATE UNIQUE INDEX ux_counterparty_settlement_source_reversals_source_id ON counterparty_settlement_source_reversals(source_id);
+CREATE UNIQUE INDEX ux_counterparty_settlement_obligation_reversals_obligation_id ON counterparty_settlement_obligation_reversals(obligation_id);
+CREATE UNIQUE INDEX ux_counterparty_settlement_allocation_reversals_allocation_id ON counterparty_settlement_allocation_reversals(allocation_id);
+CREATE UNIQUE INDEX ux_accountable_settlement_reversal_events_allocation_id ON accountable_settlement_reversal_events(allocation_id);
+CREATE UNIQUE INDEX ux_accounting_document_attachment_events_attachment_id_event_no ON accounting_document_attachment_events(attachment_id,event_no);
+CREATE UNIQUE INDEX ux_accounting_document_print_events_artifact_id_event_no ON accounting_document_print_events(artifact_id,event_no);
+CREATE UNIQUE INDEX ux_opening_balance_batch_events_batch_id_event_no ON opening_balance_batch_events(batch_id,event_no);
 CREATE UNIQUE INDEX ux_cash_flow_categories_organization_id_code ON cash_flow_categories(organization_id,code);
 CREATE UNIQUE INDEX ux_journal_entry_lines_journal_entry_id_line_no ON journal_entry_lines(journal_entry_id,line_no);
 CREATE UNIQUE INDEX ux_bank_match_decisions_bank_statement_line_id_sequence_no ON bank_match_decisions(bank_statement_line_id,sequence_no);
@@ -2829,6 +2844,13 @@ CREATE TRIGGER trg_attachments_no_update BEFORE UPDATE OF stable_uid,organizatio
 CREATE TRIGGER trg_attachments_no_delete BEFORE DELETE ON accounting_document_attachments BEGIN SELECT RAISE(ABORT,'accounting_document_attachments is append-only'); END;
 CREATE TRIGGER trg_opening_lines_no_update BEFORE UPDATE ON opening_balance_batch_lines BEGIN SELECT RAISE(ABORT,'opening_balance_batch_lines is immutable'); END;
 CREATE TRIGGER trg_opening_lines_no_delete BEFORE DELETE ON opening_balance_batch_lines BEGIN SELECT RAISE(ABORT,'opening_balance_batch_lines is immutable'); END;
+CREATE TRIGGER trg_attachment_added AFTER INSERT ON accounting_document_attachments BEGIN INSERT INTO accounting_document_attachment_events(attachment_id,event_no,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,1,'Added',NEW.original_file_name,NEW.created_at_utc,NEW.created_by_user_id); END;
+CREATE TRIGGER trg_attachment_state AFTER UPDATE OF state ON accounting_document_attachments WHEN NEW.state IS NOT OLD.state BEGIN INSERT INTO accounting_document_attachment_events(attachment_id,event_no,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,(SELECT COALESCE(MAX(event_no),0)+1 FROM accounting_document_attachment_events WHERE attachment_id=NEW.id),NEW.state,NEW.withdrawal_reason,NEW.withdrawn_at_utc,NEW.withdrawn_by_user_id); END;
+CREATE TRIGGER trg_print_artifact_generated AFTER INSERT ON accounting_document_print_artifacts BEGIN INSERT INTO accounting_document_print_events(artifact_id,event_no,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,1,'Generated',NEW.output_file_name,NEW.created_at_utc,NEW.created_by_user_id); END;
+CREATE TRIGGER trg_journal_entry_reversed_settlement AFTER UPDATE OF state ON journal_entries WHEN NEW.state='Reversed' AND OLD.state<>'Reversed' BEGIN INSERT INTO counterparty_settlement_source_reversals(source_id,reversal_journal_entry_id,created_at_utc) SELECT s.id,(SELECT MAX(r.id) FROM journal_entries r WHERE r.reverses_entry_id=NEW.id),NEW.reversed_at_utc FROM counterparty_settlement_sources s JOIN journal_entry_lines l ON l.id=s.source_journal_entry_line_id WHERE l.journal_entry_id=NEW.id AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_source_reversals x WHERE x.source_id=s.id); INSERT INTO counterparty_settlement_obligation_reversals(obligation_id,reversal_journal_entry_id,created_at_utc) SELECT o.id,(SELECT MAX(r.id) FROM journal_entries r WHERE r.reverses_entry_id=NEW.id),NEW.reversed_at_utc FROM counterparty_settlement_obligations o JOIN journal_entry_lines l ON l.id=o.source_journal_entry_line_id WHERE l.journal_entry_id=NEW.id AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_obligation_reversals x WHERE x.obligation_id=o.id); END;
+CREATE TRIGGER trg_settlement_source_reversed AFTER INSERT ON counterparty_settlement_source_reversals BEGIN INSERT INTO counterparty_settlement_allocation_reversals(allocation_id,reason,created_at_utc) SELECT a.id,'SourceReversed',NEW.created_at_utc FROM counterparty_settlement_allocations a WHERE a.source_id=NEW.source_id AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_allocation_reversals x WHERE x.allocation_id=a.id); END;
+CREATE TRIGGER trg_settlement_obligation_reversed AFTER INSERT ON counterparty_settlement_obligation_reversals BEGIN INSERT INTO counterparty_settlement_allocation_reversals(allocation_id,reason,created_at_utc) SELECT a.id,'ObligationReversed',NEW.created_at_utc FROM counterparty_settlement_allocations a WHERE a.obligation_id=NEW.obligation_id AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_allocation_reversals x WHERE x.allocation_id=a.id); END;
+CREATE TRIGGER trg_document_reversed_accountable AFTER UPDATE OF status ON accounting_documents WHEN NEW.status='Reversed' AND OLD.status<>'Reversed' BEGIN INSERT INTO accountable_settlement_reversal_events(allocation_id,reversal_document_id,created_at_utc) SELECT a.id,NEW.id,NEW.reversed_at_utc FROM accountable_settlement_allocations a WHERE (a.source_document_id=NEW.id OR a.settlement_document_id=NEW.id) AND NOT EXISTS(SELECT 1 FROM accountable_settlement_reversal_events x WHERE x.allocation_id=a.id); END;
 CREATE TRIGGER trg_approval_request_submitted AFTER INSERT ON accounting_document_approval_requests BEGIN INSERT INTO accounting_document_approval_events(request_id,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,NEW.state,NEW.submission_reason,NEW.submitted_at_utc,NEW.submitted_by_user_id); END;
 CREATE TRIGGER trg_approval_request_decided AFTER UPDATE OF state ON accounting_document_approval_requests WHEN NEW.state IS NOT OLD.state BEGIN INSERT INTO accounting_document_approval_events(request_id,event_kind,message,created_at_utc,created_by_user_id) VALUES(NEW.id,NEW.state,NEW.decision_reason,NEW.decided_at_utc,NEW.decided_by_user_id); END;
 CREATE TRIGGER trg_opening_batch_created AFTER INSERT ON opening_balance_batches BEGIN INSERT INTO opening_balance_batch_events(batch_id,event_no,event_kind,previous_state,new_state,message,created_at_utc) VALUES(NEW.id,1,'Created',NULL,NEW.status,NEW.memo,NEW.created_at_utc); END;
@@ -2836,7 +2858,7 @@ CREATE TRIGGER trg_opening_batch_status AFTER UPDATE OF status ON opening_balanc
 CREATE TRIGGER trg_opening_batch_document_linked AFTER UPDATE OF accounting_document_id ON opening_balance_batch_documents WHEN NEW.accounting_document_id IS NOT NULL AND OLD.accounting_document_id IS NULL BEGIN INSERT INTO opening_balance_batch_events(batch_id,event_no,event_kind,previous_state,new_state,message,created_at_utc) VALUES(NEW.batch_id,(SELECT COALESCE(MAX(event_no),0)+1 FROM opening_balance_batch_events WHERE batch_id=NEW.batch_id),'DocumentLinked',NULL,NULL,NEW.document_role||' #'||NEW.accounting_document_id,NEW.linked_at_utc); END;
 CREATE TRIGGER trg_inventory_count_session_created AFTER INSERT ON inventory_count_sessions BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.id,NULL,'Created',NULL,NEW.status,NEW.memo,NEW.created_by_user_id,NEW.created_at_utc); END;
 CREATE TRIGGER trg_inventory_count_session_status AFTER UPDATE OF status ON inventory_count_sessions WHEN NEW.status IS NOT OLD.status BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.id,NULL,'StatusChanged',OLD.status,NEW.status,COALESCE(NEW.cancel_reason,NEW.review_reason),COALESCE(NEW.cancelled_by_user_id,NEW.reviewed_by_user_id),COALESCE(NEW.cancelled_at_utc,NEW.reviewed_at_utc,NEW.frozen_at_utc,NEW.started_at_utc,strftime('%Y-%m-%dT%H:%M:%fZ','now'))); END;
-CREATE TRIGGER trg_inventory_count_line_counted AFTER UPDATE OF counted_quantity_microunits ON inventory_count_lines WHEN NEW.counted_quantity_microunits IS NOT OLD.counted_quantity_microunits BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.session_id,NEW.id,'Counted',CAST(OLD.counted_quantity_microunits AS TEXT),CAST(NEW.counted_quantity_microunits AS TEXT),NULL,NEW.counted_by_user_id,NEW.counted_at_utc); END;
+CREATE TRIGGER trg_inventory_count_line_counted AFTER UPDATE OF counted_quantity_microunits ON inventory_count_lines WHEN NEW.counted_quantity_microunits IS NOT OLD.counted_quantity_microunits BEGIN INSERT INTO inventory_count_events(inventory_count_session_id,inventory_count_line_id,event_type,previous_state,new_state,message,user_id,created_at_utc) VALUES(NEW.session_id,NEW.id,'LineCounted',CAST(OLD.counted_quantity_microunits AS TEXT),CAST(NEW.counted_quantity_microunits AS TEXT),NULL,NEW.counted_by_user_id,NEW.counted_at_utc); END;
 CREATE TRIGGER trg_stocktake_adjustment_created AFTER INSERT ON inventory_count_adjustment_batches BEGIN INSERT INTO inventory_count_adjustment_events(organization_id,user_id,batch_id,event_type,previous_state,new_state,message,created_at_utc) VALUES(NEW.organization_id,NEW.created_by_user_id,NEW.id,'Created',NULL,NEW.status,NULL,NEW.created_at_utc); END;
 CREATE TRIGGER trg_stocktake_adjustment_status AFTER UPDATE OF status ON inventory_count_adjustment_batches WHEN NEW.status IS NOT OLD.status BEGIN INSERT INTO inventory_count_adjustment_events(organization_id,user_id,batch_id,event_type,previous_state,new_state,message,created_at_utc) VALUES(NEW.organization_id,NULL,NEW.id,'StatusChanged',OLD.status,NEW.status,NEW.last_error,NEW.updated_at_utc); END;
 CREATE VIEW month_end_checklist_freshness AS
