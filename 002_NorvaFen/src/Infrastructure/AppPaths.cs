@@ -220,6 +220,9 @@ namespace NorvaFen.Infrastructure
         /// </summary>
         public static string CheckBoxSecretsPath => Path.Combine(SecretsDirectory, "checkbox-secrets.dat");
 
+        /// <summary>Зашифрований токен доступу до Sandbox еАкцизу (Windows DPAPI).</summary>
+        public static string EExciseTokenPath => Path.Combine(SecretsDirectory, "eexcise-token.dat");
+
         public static string CheckBoxLogPath => Path.Combine(LogDirectory, "checkbox.log");
 
         /// <summary>Несекретні описи профілів КЕП.</summary>
