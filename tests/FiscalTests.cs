@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Threading;
 using NorvaFen.Infrastructure;
+using NorvaFen.Infrastructure.Prro;
 using NorvaFen.Models;
 using NorvaFen.Stubs;
 using Xunit;
@@ -91,6 +93,37 @@ namespace NorvaFen.Tests
                 Assert.Equal("Сир", updated.Name);
                 Assert.True(MiniT400ProtocolClient.ProductMatchesWriteData(updated,
                     MiniT400ProtocolClient.BuildExistingProductUpdateData(card, 123.45m, true, 3)));
+            }
+        }
+    
+        private static PrroDpsCheckEnvelope Envelope(string fiscalNumber, int localNumber, int checkType) => new PrroDpsCheckEnvelope
+        {
+            FiscalNumber = fiscalNumber, DateTimeValue = 20261214101500, SignedCheck = new byte[] { 0x30, 0x82, 1, 2 }, LocalNumber = localNumber, CheckType = checkType
+        };
+
+        [Fact]
+        public void NativePrroSaleIsAcceptedOnlyInAnOpenShiftAndAForeignRegisterIsRefused()
+        {
+            using (var dps = new DpsServerStandIn("4000002411"))
+            {
+                Environment.SetEnvironmentVariable("NORVAFEN_DPS_TEST_ENDPOINT", dps.Endpoint);
+                try
+                {
+                    using (var transport = new PrroDpsGrpcClient(PrroDpsEndpointPolicy.CreateLockedTestSettings()))
+                    {
+                        var early = transport.SendCheckV2Async(Envelope("4000002411", 1, PrroDpsCheckType.Sale), CancellationToken.None).Result;
+                        Assert.Equal("Rejected", PrroDpsCheckResponseClassifier.Classify(early.StatusCode, early.ErrorMessage));
+                        Assert.Equal(1, transport.SendCheckV2Async(Envelope("4000002411", 0, PrroDpsCheckType.ServiceIn), CancellationToken.None).Result.StatusCode);
+                        var sale = transport.SendCheckV2Async(Envelope("4000002411", 1, PrroDpsCheckType.Sale), CancellationToken.None).Result;
+                        Assert.Equal("Accepted", PrroDpsCheckResponseClassifier.Classify(sale.StatusCode, sale.ErrorMessage));
+                        Assert.False(string.IsNullOrEmpty(sale.Id));
+                        Assert.True(transport.StatusRroAsync(new byte[] { 1 }, CancellationToken.None).Result.OpenShift);
+                        var foreign = transport.SendCheckV2Async(Envelope("4000009999", 2, PrroDpsCheckType.Sale), CancellationToken.None).Result;
+                        Assert.Equal("ERROR_NOT_REGISTERED_RRO", PrroDpsCheckResponseClassifier.StatusName(foreign.StatusCode));
+                        Assert.Equal(2, dps.Accepted);
+                    }
+                }
+                finally { Environment.SetEnvironmentVariable("NORVAFEN_DPS_TEST_ENDPOINT", null); }
             }
         }
     }

@@ -22,7 +22,12 @@ namespace NorvaFen.Infrastructure.Prro
             Settings = settings;
             // TLS uses the default root certificates from SslCredentials, with no extra pinning at
             // this layer.
-            _channel = new Channel(settings.Host, settings.Port, new SslCredentials());
+            // The setting NORVAFEN_DPS_TEST_ENDPOINT (host:port) points the TEST channel at a
+            // local replacement of the tax service, which speaks plain gRPC.
+            string replacement = Environment.GetEnvironmentVariable("NORVAFEN_DPS_TEST_ENDPOINT");
+            _channel = string.IsNullOrWhiteSpace(replacement)
+                ? new Channel(settings.Host, settings.Port, new SslCredentials())
+                : new Channel(replacement.Trim(), ChannelCredentials.Insecure);
             _client = new ChkIncomeService.ChkIncomeServiceClient(_channel);
         }
 
