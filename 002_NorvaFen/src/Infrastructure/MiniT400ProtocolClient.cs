@@ -22,10 +22,9 @@ namespace NorvaFen.Infrastructure
         List<MiniT400Product> ReadProducts(uint fromCode, uint toCode);
         void RegisterCashier(int cashierNumber, uint password);
         void OpenSaleReceipt(bool isReturn);
-        decimal AddSaleItem(uint code, decimal quantity, bool weighted);
+        void AddSaleItem(uint code, decimal quantity, bool weighted);
         void ApplyPositionAdjustment(decimal amountUah, bool discount);
-        decimal Pay(int paymentType, decimal amountUah);
-        void PrintDailyReport(bool zReport, uint reportPassword);
+        void Pay(int paymentType, decimal amountUah);
         void CancelReceipt();
     }
 
@@ -248,6 +247,11 @@ namespace NorvaFen.Infrastructure
             return ParseSaleItemAmount(Exchange("O1", request, _settings.ReadTimeoutMs));
         }
 
+        void IMiniT400FiscalClient.AddSaleItem(uint code, decimal quantity, bool weighted)
+        {
+            AddSaleItem(code, quantity, weighted);
+        }
+
         public void ApplyPositionAdjustment(decimal amountUah, bool discount)
         {
             var request = new byte[9];
@@ -263,6 +267,11 @@ namespace NorvaFen.Infrastructure
             request[0] = (byte)paymentType;
             Buffer.BlockCopy(BitConverter.GetBytes(ToKopecks(amountUah)), 0, request, 1, 8);
             return ParsePaymentBalance(Exchange("O2", request, _settings.ReadTimeoutMs));
+        }
+
+        void IMiniT400FiscalClient.Pay(int paymentType, decimal amountUah)
+        {
+            Pay(paymentType, amountUah);
         }
 
         public void CancelReceipt()

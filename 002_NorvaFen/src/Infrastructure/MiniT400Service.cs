@@ -2606,6 +2606,68 @@ namespace NorvaFen.Infrastructure
         }
 
         /// <summary>
+        /// Writes one queued product of a posted purchase to the register and confirms it only
+        /// when the card read back matches. A card already matching is confirmed without a write,
+        /// so a lost write acknowledgement never writes twice. A changed register or a code owned
+        /// by another product parks the job for review; other failures leave it due again later.
+        /// </summary>
+        internal bool ProcessProductJob(MiniT400ProductJob job, DateTime localNow, DateTime utcNow)
+        {
+            var queue = new MiniT400ProductQueueRepository();
+            if (job == null || !queue.IsCurrent(job)) return false;
+            var settings = _testFiscalSettings ?? _settingsService.Load();
+            if (!string.Equals(job.DeviceKey, MiniT400ProductQueueRepository.DeviceKey(settings), StringComparison.Ordinal))
+            {
+                queue.Fail(job, utcNow, "Налаштування підключення MINI-T400ME змінилися після постановки товару в чергу.", true);
+                return false;
+            }
+            try
+            {
+                string stamp = queue.ProductStamp(job.ProductId);
+                var product = _products.GetById(job.ProductId) ?? throw new InvalidOperationException("Товар NorvaFen #" + job.ProductId + " не знайдено.");
+                uint code;
+                uint? mapped = queue.Mapping(job.ProductId);
+                if (mapped.HasValue) code = mapped.Value;
+                else if (!uint.TryParse(product.InternalCode, out code) || code < 1 || code > 999999)
+                {
+                    queue.Fail(job, utcNow, "Код товару «" + product.Name + "» не підтримується MINI-T400ME: " + product.InternalCode + ".", true);
+                    return false;
+                }
+                long? owner = queue.CodeOwner(code);
+                if (owner.HasValue && owner.Value != job.ProductId)
+                {
+                    queue.Fail(job, utcNow, "Код MINI-T400ME " + code + " уже збережено за іншим товаром NorvaFen.", true);
+                    return false;
+                }
+                int taxGroup = MiniT400TaxGroups.ToProtocolGroup(product.MiniT400TaxNumber);
+                using (EnterDeviceOperation())
+                using (var client = new MiniT400ProtocolClient(settings))
+                {
+                    EnsureProductProgrammingState(client);
+                    var card = client.ReadProducts(code, code).FirstOrDefault(x => x.Code == code);
+                    bool matches = card != null && Math.Abs(card.PriceUah - product.RetailPrice) < 0.005m
+                        && card.IsWeighted == product.IsWeighted && card.TaxGroup == taxGroup;
+                    if (!matches)
+                    {
+                        if (card != null) client.UpdateExistingProductForNorvafen(card, product.RetailPrice, product.IsWeighted, product.MiniT400TaxNumber);
+                        else client.UpsertProduct(code, product.Name, product.RetailPrice, ToRroBarcode(product.PrimaryBarcode, code),
+                            product.IsWeighted, product.MiniT400TaxNumber, settings.Department, settings.DisableRroQuantityAccounting);
+                        VerifyProductForSale(client, code, product.RetailPrice, product.IsWeighted, taxGroup);
+                    }
+                }
+                if (!queue.Confirm(job, stamp, code, utcNow)) return false;
+                Log("product-job-done", "job=" + job.Id + "; product=" + job.ProductId + "; code=" + code);
+                return true;
+            }
+            catch (Exception ex) when (!(ex is MiniT400QuiescingException))
+            {
+                queue.Fail(job, utcNow, ex.Message, false);
+                Log("product-job-retry", "job=" + job.Id + "; " + ex.Message);
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Product writes are refused while a receipt is open or the shift is over 24 hours.
         /// </summary>
         private static void EnsureProductProgrammingState(MiniT400ProtocolClient client)
