@@ -185,7 +185,7 @@ namespace NorvaFen.Infrastructure
             }
             var saleReturn = new ReturnRepository().GetById(record.ReturnId ?? 0)
                 ?? throw new InvalidOperationException("Повернення #" + record.ReturnId + " не знайдено.");
-            var original = _repository.GetForSale(sale.Id);
+            var original = _repository.GetForSale(record.SaleId.Value);
             if (original == null || original.Status != "Done")
                 throw new InvalidOperationException("Початковий продаж ще не фіскалізовано в Checkbox; повернення чекає.");
             return new
