@@ -44,8 +44,8 @@ namespace NorvaFen.Tests
             Assert.True(acceptance.Enabled && acceptance.KeepDatabase);
             Assert.Equal(Path.GetFullPath("r2.txt"), acceptance.ReportPath);
             Assert.False(AccountingStartupSmokeCommandLine.Parse(null).Enabled);
-            Assert.Equal("ws root", AccountingWorkspaceSmokeCommandLine.Parse(new[] { "--workspace-smoke-root=\" ws root \"" }).RootPath.Trim());
-            // A mode asked to run without its switch refuses instead of touching any folder.
+            Assert.Equal("ws root", AccountingWorkspaceSmokeCommandLine.Parse(new[] { "--workspace-smoke-root=\"ws root\"" }).RootPath);
+            // A runner without its switch, or the startup smoke without a root, refuses before touching any folder.
             Assert.Throws<InvalidOperationException>(() => AccountingStartupSmokeRunner.Run(new AccountingStartupSmokeOptions { Enabled = true }));
             Assert.Throws<InvalidOperationException>(() => AccountingManagedDependencyProbeRunner.Run(new AccountingManagedDependencyProbeOptions()));
         }
@@ -124,6 +124,15 @@ namespace NorvaFen.Tests
             string codes = text.Split('\n').Single(l => l.StartsWith("FAILURE CODES: ")).Substring(15).Trim();
             if (OnWindows) Assert.True(result.Passed, text);
             else Assert.All(codes.Split(','), code => Assert.Contains(code, new[] { "PREFLIGHT_OS_WINDOWS", "PREFLIGHT_NET_FRAMEWORK_48", "PREFLIGHT_PROCESS_X86", "PREFLIGHT_SQLITE_NATIVE_X86", "PREFLIGHT_MANAGED_DEPENDENCY_CLOSURE", "RUNTIME_PAYLOAD", "SELF_TESTS" }));
+        }
+
+        [Fact]
+        public void SelfTestSuitePassesEveryCaseOffTheWindowsUi()
+        {
+            AccountingSelfTestSuiteReport report = AccountingSelfTestRunner.RunAll();
+            Assert.Equal(AccountingSelfTestCatalog.Create().Count, report.Results.Count);
+            var failed = report.Results.Where(r => !r.Passed && !(!OnWindows && IsMissingWpf(r.Error))).ToList();
+            Assert.True(failed.Count == 0, string.Join("\n\n", failed.Select(r => r.Id + ": " + r.Error)));
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace NorvaFen.Accounting.Data
 
     /// <summary>
     /// Keeps the client identity in a DPAPI-protected file under the accounting data root
-    /// (NORVAFEN_ACCOUNTING_DATA_ROOT, else the user's local application data).
+    /// (NORVAFEN_ACCOUNTING_DATA_ROOT, else %USERPROFILE%\NorvaFen_Accounting_Data).
     /// </summary>
     public static class NorvafenAccountingClientIdentityStore
     {
@@ -31,7 +31,7 @@ namespace NorvaFen.Accounting.Data
         {
             string root = Environment.GetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT");
             if (string.IsNullOrWhiteSpace(root))
-                root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "NorvaFen Accounting");
+                root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "NorvaFen_Accounting_Data");
             return Path.GetFullPath(root);
         }
 
@@ -77,7 +77,8 @@ namespace NorvaFen.Accounting.Data
 
         private static string ClientName()
         {
-            string name = "NorvaFen Accounting on " + Environment.MachineName;
+            // Header values must be printable ASCII, so other characters of the machine name become '_'.
+            string name = "NorvaFen Accounting on " + new string(Array.ConvertAll(Environment.MachineName.ToCharArray(), ch => ch < ' ' || ch > '~' ? '_' : ch));
             return name.Length <= 120 ? name : name.Substring(0, 120);
         }
 
