@@ -166,5 +166,19 @@ namespace NorvaFen.Tests
             }
             finally { Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools(); System.IO.Directory.Delete(folder, true); }
         }
+
+        [Fact]
+        public void DocumentPdfRendersAndNeedsTheSourceHash()
+        {
+            var document = new AccountingDocumentDetail { Id = 1, DocumentType = "ManualOperation", DocumentNumber = "M-1", Status = "Draft", CurrencyCode = "UAH", OrganizationName = "ФОП Тест", SourceKind = "Manual", DocumentDateLocal = new DateTime(2026, 8, 1), AccountingDateLocal = new DateTime(2026, 8, 1) };
+            var snapshot = new AccountingDocumentPrintSnapshot { Document = document, Attachments = new AccountingDocumentAttachment[0], SourceSha256 = new string('a', 64) };
+            var at = new DateTime(2026, 8, 2, 0, 0, 0, DateTimeKind.Utc);
+            var first = new AccountingDocumentPdfRenderer().Render(snapshot, at);
+            Assert.Equal("%PDF", Encoding.ASCII.GetString(first.Bytes, 0, 4));
+            Assert.Equal(1, first.PageCount);
+            Assert.EndsWith(".pdf", first.OutputFileName);
+            snapshot.SourceSha256 = "abc";
+            Assert.Throws<InvalidOperationException>(() => new AccountingDocumentPdfRenderer().Render(snapshot, at));
+        }
     }
 }
