@@ -715,10 +715,11 @@ namespace NorvaFen.Accounting.Desktop
                 IReadOnlyList<AccountingDocumentPrintVerification> printHealth =
                     runtime.DocumentPrintArtifacts.VerifyOrganization(organizationId, null, now.AddSeconds(5));
                 // Exactly one print artifact is expected for the organization. This confirms that
-                // the second GenerateOrGet did not add another.
+                // the second GenerateOrGet did not add another. The export event exists only when
+                // a sample file was written.
                 if (printHealth.Count != 1
                     || printHealth.Any(x => !x.Passed)
-                    || runtime.DocumentPrintArtifacts.ListEvents(manualSnapshot.Id).Count < 4)
+                    || runtime.DocumentPrintArtifacts.ListEvents(manualSnapshot.Id).Count < (string.IsNullOrWhiteSpace(options.PdfSamplePath) ? 3 : 4))
                     throw new InvalidOperationException("Controlled document PDF verification/audit failed.");
                 output.AppendLine("DOCUMENT_PRINT_PDF: PASS id=" + printed.Id.ToString(CultureInfo.InvariantCulture)
                     + " pages=" + printed.PageCount.ToString(CultureInfo.InvariantCulture)
