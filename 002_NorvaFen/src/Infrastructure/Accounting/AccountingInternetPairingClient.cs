@@ -50,18 +50,10 @@ namespace NorvaFen.Infrastructure.Accounting
         private readonly JavaScriptSerializer _json = new JavaScriptSerializer { MaxJsonLength = 4 * 1024 * 1024, RecursionLimit = 32 };
 
         /// <summary>
-        /// The relay service address: NORVAFEN_ACCOUNTING_RELAY_URL when set, otherwise the
-        /// production service.
+        /// The relay is an API of the NorvaFen Cloud service this PC is enrolled with, so its
+        /// address is the cloud setting NORVAFEN_CLOUD_SYNC_URL.
         /// </summary>
-        internal static string ServiceUrl
-        {
-            get
-            {
-                string configured = Environment.GetEnvironmentVariable("NORVAFEN_ACCOUNTING_RELAY_URL");
-                string url = string.IsNullOrWhiteSpace(configured) ? "https://sync-api.example/" : configured.Trim();
-                return url.EndsWith("/", StringComparison.Ordinal) ? url : url + "/";
-            }
-        }
+        internal static string ServiceUrl { get { return Cloud.CloudApiClient.RequireServiceUrl() + "/"; } }
 
         private sealed class CodeWire
         {
