@@ -1,7 +1,7 @@
 using System;
 using System.Linq;
 using NorvaFen.Infrastructure;
-using AppSettingsPage = NorvaFen.Models.DashboardDisplaySettings;
+using NorvaFen.ViewModels;
 using System.Collections.Generic;
 using System.Globalization;
 

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using AppSettingsPage = NorvaFen.Models.DashboardDisplaySettings;
+using NorvaFen.ViewModels;
 
 namespace NorvaFen.Models;
 

@@ -61,7 +61,7 @@ namespace NorvaFen.Models
         public event PropertyChangedEventHandler PropertyChanged;
     }
 
-    public sealed class DashboardDisplaySettings
+    public class DashboardDisplaySettings
     {
         public bool ShowCashBalance { get; set; } = true;
         public bool ShowTodayCashSales { get; set; } = true;
