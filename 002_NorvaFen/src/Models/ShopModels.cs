@@ -77,7 +77,7 @@ public sealed partial class SaleItem
 public sealed partial class SaleReturn
 {
     public long CashRegisterId { get; set; }
-    public long CustomerId { get; set; }
+    public long? CustomerId { get; set; }
     public long Id { get; set; }
     public List<SaleReturnItem> Items { get; set; } = new();
     public string Number { get; set; } = "";
@@ -91,7 +91,7 @@ public sealed partial class SaleReturn
 public sealed partial class SaleReturnItem
 {
     public decimal AlreadyReturnedAmount { get; set; }
-    public string AvailableToReturn { get; set; } = "";
+    public decimal AvailableToReturn { get; set; }
     public decimal DiscountAmount { get; set; }
     public long Id { get; set; }
     public decimal LineTotal { get; set; }
@@ -121,7 +121,7 @@ public sealed partial class Purchase
     public string Number { get; set; } = "";
     public decimal PaidAmount { get; set; }
     public int SessionCount { get; set; }
-    public long SupplierId { get; set; }
+    public long? SupplierId { get; set; }
     public string SupplierName { get; set; } = "";
     public decimal TotalCost { get; set; }
     public decimal TotalRetail { get; set; }
@@ -131,8 +131,8 @@ public sealed partial class Purchase
 
 public sealed partial class PurchaseItem
 {
-    public decimal ActualStockQuantity { get; set; }
-    public decimal BookStockQuantity { get; set; }
+    public decimal? ActualStockQuantity { get; set; }
+    public decimal? BookStockQuantity { get; set; }
     public decimal CurrentRetailPrice { get; set; }
     public string InternalCode { get; set; } = "";
     public decimal LineTotal { get; set; }
@@ -253,7 +253,7 @@ public sealed partial class CashShift
 public sealed partial class InventoryItem
 {
     public decimal ActualQuantity { get; set; }
-    public List<string> AllBarcodes { get; set; } = new();
+    public string AllBarcodes { get; set; } = "";
     public long? CategoryId { get; set; }
     public int ExpectedAtCount { get; set; }
     public bool HasDifference { get; set; }
@@ -276,7 +276,7 @@ public sealed partial class BatchGroup
 {
     public bool Active { get; set; }
     public bool AllowUnknown { get; set; }
-    public List<string> Barcodes { get; set; } = new();
+    public string Barcodes { get; set; } = "";
     public long? CategoryId { get; set; }
     public string CategoryName { get; set; } = "";
     public List<BatchEntry> Entries { get; set; } = new();
@@ -492,13 +492,5 @@ public sealed partial class SaleLineTotalRecalculation
 }
 
 public sealed partial class Warehouse
-{
-}
-
-public sealed partial class NegativeStockEvaluation
-{
-}
-
-public sealed partial class NegativeStockEvaluationRow
 {
 }
