@@ -18,7 +18,7 @@ namespace NorvaFen.Tests
     /// in one collection.
     /// </summary>
     [Collection("Shop data directory")]
-    public class ShopServicesTests : IDisposable
+    public partial class ShopServicesTests : IDisposable
     {
         private readonly string _root = Path.Combine(Path.GetTempPath(), "norvafen-shop-" + Guid.NewGuid().ToString("N"));
 
