@@ -856,6 +856,14 @@ namespace NorvaFen.Infrastructure
         /// missing, changed and unchanged cards without writing. Any invalid product throws and
         /// ends the preview.
         /// </summary>
+        /// <summary>Writes one product to the register the way the bulk push does.</summary>
+        public int PushSingleProduct(long productId, long userId)
+        {
+            var rows = BuildProductComparison().Where(x => x.ProductId == productId).ToList();
+            rows.ForEach(x => x.IsSelected = true);
+            return PushProducts(rows, userId);
+        }
+
         public MiniT400PurchaseSessionPreviewResult PreviewPostedPurchaseSession(long sessionId)
         {
             var session = _purchases.GetSessionById(sessionId);

@@ -4,6 +4,11 @@ using System.Linq;
 
 namespace NorvaFen.Models
 {
+    public enum SaleStatus
+    {
+        Posted
+    }
+
     public sealed class LegalEntityRecord
     {
         public long Id { get; set; }

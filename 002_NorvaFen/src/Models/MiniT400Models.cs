@@ -75,8 +75,8 @@ namespace NorvaFen.Models
         public bool Blocked { get; set; }
         public bool SafeAutoRetry { get; set; }
         public MiniT400FailureScope FailureScope { get; set; }
-        public long? SaleId { get; set; }
-        public long? ReturnId { get; set; }
+        public long SaleId { get; set; }
+        public long ReturnId { get; set; }
         public uint? ReceiptNumberBefore { get; set; }
         public uint? ReceiptNumberAfter { get; set; }
         public int AttemptCount { get; set; }
