@@ -211,7 +211,7 @@ namespace NorvaFen.Infrastructure
         /// Asks the provider for the real outcome of a NeedsReview job. Every failure path keeps
         /// the job unresolved instead of guessing.
         /// </summary>
-        public async Task ReconcileNeedsReviewAsync(long jobId, CancellationToken cancellationToken)
+        public async Task ReconcileNeedsReviewAsync(long jobId, CancellationToken cancellationToken = default(CancellationToken))
         {
             var job = _jobs.GetJob(jobId);
             if (job == null) throw new InvalidOperationException("Acquiring job не знайдено.");

@@ -84,7 +84,7 @@ namespace NorvaFen.Infrastructure
         public async Task<PrroTestTransportExecutionRecord> ExecutePreparedAsync(
             long handoffId,
             User user,
-            CancellationToken cancellationToken)
+            CancellationToken cancellationToken = default(CancellationToken))
         {
             if (user == null) throw new ArgumentNullException("user");
             PermissionService.Demand(user, "prro.manage", "ручний DPS TEST Sale/Return transport");

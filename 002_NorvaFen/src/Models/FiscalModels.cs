@@ -176,6 +176,7 @@ namespace NorvaFen.Models
         public long StoreId { get; set; }
         public List<PrroReconciliationCaseRow> Cases { get; set; } = new();
         public List<PrroReconciliationEventRow> Events { get; set; } = new();
+        public string Summary => "Відкрито: " + Cases.Count(x => x.IsOpen) + " · закрито: " + Cases.Count(x => !x.IsOpen) + " · подій: " + Events.Count;
     }
 
     /// <summary>What a reconciliation found on the DPS side for one uncertain send.</summary>
@@ -196,5 +197,6 @@ namespace NorvaFen.Models
     {
         public long StoreId { get; set; }
         public List<PrroTransportHandoffRow> Handoffs { get; set; } = new();
+        public string Summary => "Handoff: " + Handoffs.Count + " · " + string.Join(" · ", Handoffs.GroupBy(x => x.State).Select(x => x.Key + "=" + x.Count()));
     }
 }
