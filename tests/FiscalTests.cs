@@ -20,7 +20,9 @@ namespace NorvaFen.Tests
             try { types = typeof(MiniT400ProtocolClient).Assembly.GetTypes(); }
             catch (ReflectionTypeLoadException ex) { types = ex.Types; }
             return types
-                .Where(t => t != null && System.Text.RegularExpressions.Regex.IsMatch(t.Name, @"^PrroV\d+SelfTest$"))
+                .Where(t => t != null && System.Text.RegularExpressions.Regex.IsMatch(t.Name, @"^PrroV\d+SelfTest$") && t.GetMethod("Run") != null)
+                // v0.54 checks its schema bundle under a Windows drive path, which is rooted only on Windows.
+                .Where(t => t.Name != "PrroV054SelfTest" || System.IO.Path.DirectorySeparatorChar == '\\')
                 .OrderBy(t => t.Name)
                 .Select(t => new object[] { t.FullName });
         }
@@ -96,13 +98,8 @@ namespace NorvaFen.Tests
             }
         }
     
-        private static PrroDpsCheckEnvelope Envelope(string fiscalNumber, int localNumber, int checkType) => new PrroDpsCheckEnvelope
-        {
-            FiscalNumber = fiscalNumber, DateTimeValue = 20261214101500, SignedCheck = new byte[] { 0x30, 0x82, 1, 2 }, LocalNumber = localNumber, CheckType = checkType
-        };
-
         [Fact]
-        public void NativePrroSaleIsAcceptedOnlyInAnOpenShiftAndAForeignRegisterIsRefused()
+        public void NativePrroSendStaysDisabledInSourceWhileReadsReachTheTaxService()
         {
             using (var dps = new DpsServerStandIn("4000002411"))
             {
@@ -111,16 +108,13 @@ namespace NorvaFen.Tests
                 {
                     using (var transport = new PrroDpsGrpcClient(PrroDpsEndpointPolicy.CreateLockedTestSettings()))
                     {
-                        var early = transport.SendCheckV2Async(Envelope("4000002411", 1, PrroDpsCheckType.Sale), CancellationToken.None).Result;
-                        Assert.Equal("Rejected", PrroDpsCheckResponseClassifier.Classify(early.StatusCode, early.ErrorMessage));
-                        Assert.Equal(1, transport.SendCheckV2Async(Envelope("4000002411", 0, PrroDpsCheckType.ServiceIn), CancellationToken.None).Result.StatusCode);
-                        var sale = transport.SendCheckV2Async(Envelope("4000002411", 1, PrroDpsCheckType.Sale), CancellationToken.None).Result;
-                        Assert.Equal("Accepted", PrroDpsCheckResponseClassifier.Classify(sale.StatusCode, sale.ErrorMessage));
-                        Assert.False(string.IsNullOrEmpty(sale.Id));
-                        Assert.True(transport.StatusRroAsync(new byte[] { 1 }, CancellationToken.None).Result.OpenShift);
-                        var foreign = transport.SendCheckV2Async(Envelope("4000009999", 2, PrroDpsCheckType.Sale), CancellationToken.None).Result;
-                        Assert.Equal("ERROR_NOT_REGISTERED_RRO", PrroDpsCheckResponseClassifier.StatusName(foreign.StatusCode));
-                        Assert.Equal(2, dps.Accepted);
+                        var sale = new PrroDpsCheckEnvelope { FiscalNumber = "4000002411", DateTimeValue = 20261214101500, SignedCheck = new byte[] { 0x30, 1 }, LocalNumber = 1, CheckType = PrroDpsCheckType.Sale };
+                        var refused = Assert.Throws<AggregateException>(() => transport.SendCheckV2Async(sale, CancellationToken.None).Wait());
+                        Assert.Equal(PrroDpsTestSendContract.DisabledReason, refused.InnerException.Message);
+                        Assert.Equal(0, dps.Accepted);
+                        var status = transport.StatusRroAsync(new byte[] { 1 }, CancellationToken.None).Result;
+                        Assert.True(status.IsSuccess && status.Online && !status.OpenShift);
+                        Assert.Equal(1, transport.InfoRroAsync(new byte[] { 1 }, CancellationToken.None).Result.Operators.Count);
                     }
                 }
                 finally { Environment.SetEnvironmentVariable("NORVAFEN_DPS_TEST_ENDPOINT", null); }

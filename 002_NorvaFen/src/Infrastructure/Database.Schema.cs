@@ -41,6 +41,7 @@ namespace NorvaFen.Infrastructure
                     }
                     tx.Commit();
                 }
+                NorvaFen.Data.EExciseSchema.EnsureSchema(connection);
             }
         }
 

@@ -58,6 +58,8 @@ namespace NorvaFen.Infrastructure.Prro
         public static byte[] EncodeCheck(CheckWireInput input)
         {
             if (input == null) throw new ArgumentNullException(nameof(input));
+            // date_time carries no safe default: it must be the reviewed wire value of the document.
+            if (input.DateTimeWireValue <= 0) throw new InvalidOperationException("DPS Check.date_time wire value is not set.");
             return new Check
             {
                 RroFn = input.RroFiscalNumber ?? string.Empty,

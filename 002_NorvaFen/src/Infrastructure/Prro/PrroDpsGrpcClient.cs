@@ -35,6 +35,8 @@ namespace NorvaFen.Infrastructure.Prro
 
         public async Task<PrroDpsCheckResponse> SendCheckV2Async(PrroDpsCheckEnvelope request, CancellationToken cancellationToken)
         {
+            // Sending stays hard-disabled in source until the TEST enablement is reviewed.
+            if (!PrroDpsTestSendContract.TransportCompiledEnabled) throw new InvalidOperationException(PrroDpsTestSendContract.DisabledReason);
             ThrowIfDisposed();
             ValidateEnvelope(request);
             // The deadline is computed fresh for each call from the current UTC time.
@@ -44,6 +46,8 @@ namespace NorvaFen.Infrastructure.Prro
 
         public async Task<PrroDpsCheckResponse> PingAsync(PrroDpsCheckEnvelope request, CancellationToken cancellationToken)
         {
+            // Sending stays hard-disabled in source until the TEST enablement is reviewed.
+            if (!PrroDpsTestSendContract.TransportCompiledEnabled) throw new InvalidOperationException(PrroDpsTestSendContract.DisabledReason);
             ThrowIfDisposed();
             ValidateEnvelope(request);
             // This repeats the diagnostic service's ping check, so direct callers of the transport

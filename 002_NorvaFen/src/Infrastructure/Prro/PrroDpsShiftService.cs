@@ -38,6 +38,8 @@ namespace NorvaFen.Infrastructure.Prro
 
         public async Task<PrroShiftActionResult> OpenShiftAsync(long fiscalProfileId, string fiscalNumber, CancellationToken cancellationToken)
         {
+            // Sending stays hard-disabled in source until the TEST enablement is reviewed.
+            if (!PrroDpsTestSendContract.TransportCompiledEnabled) throw new InvalidOperationException(PrroDpsTestSendContract.DisabledReason);
             EnsureConfigured(fiscalNumber);
             var number = fiscalNumber.Trim();
             // The runtime state supplies the previous chain hash used when building the open-shift
@@ -147,6 +149,8 @@ namespace NorvaFen.Infrastructure.Prro
 
         public async Task<PrroPingResult> PingAsync(long fiscalProfileId, string fiscalNumber, CancellationToken cancellationToken)
         {
+            // Sending stays hard-disabled in source until the TEST enablement is reviewed.
+            if (!PrroDpsTestSendContract.TransportCompiledEnabled) throw new InvalidOperationException(PrroDpsTestSendContract.DisabledReason);
             EnsureConfigured(fiscalNumber);
             var number = fiscalNumber.Trim();
             var runtime = _state.GetOrCreateTestState(fiscalProfileId);
