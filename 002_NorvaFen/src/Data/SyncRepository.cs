@@ -16,7 +16,7 @@ namespace NorvaFen.Data
     public sealed class SyncRepository
     {
         private const string Schema = @"
-CREATE TABLE IF NOT EXISTS cloud_day_sync(business_date TEXT PRIMARY KEY, snapshot_hash TEXT, last_success_at TEXT, last_error TEXT, updated_at TEXT NOT NULL);
+CREATE TABLE IF NOT EXISTS cloud_day_sync(business_date TEXT PRIMARY KEY, status TEXT NOT NULL, attempt_count INTEGER NOT NULL DEFAULT 0, snapshot_hash TEXT, last_success_at TEXT, last_error TEXT, updated_at TEXT NOT NULL);
 CREATE TABLE IF NOT EXISTS cloud_sync_cursor(singleton_id INTEGER PRIMARY KEY CHECK(singleton_id=1), last_sent_outbox_id INTEGER NOT NULL DEFAULT 0, last_error TEXT, updated_at TEXT NOT NULL);";
 
         private static string Utc(DateTime local) => local.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture);
@@ -113,22 +113,35 @@ WHERE r.status='Posted' AND r.created_at>=@from AND r.created_at<@to";
         /// </summary>
         public CloudDaySyncState GetDayState(string businessDate, string currentHash = null)
         {
-            var state = new CloudDaySyncState { Date = businessDate };
+            var state = new CloudDaySyncState { BusinessDate = businessDate };
             using (var c = Database.OpenConnection())
             {
                 if (HasTable(c, "cloud_day_sync"))
-                    using (var q = Command(c, "SELECT snapshot_hash,last_success_at,last_error FROM cloud_day_sync WHERE business_date=@d", "@d", businessDate))
+                    using (var q = Command(c, "SELECT snapshot_hash,last_success_at,last_error,status,attempt_count FROM cloud_day_sync WHERE business_date=@d", "@d", businessDate))
                     using (var r = q.ExecuteReader())
                         if (r.Read())
                         {
                             state.SnapshotHash = r.IsDBNull(0) ? null : r.GetString(0);
                             state.LastSuccessAtUtc = r.IsDBNull(1) ? (DateTime?)null : DateTime.Parse(r.GetString(1), CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToUniversalTime();
                             state.LastError = r.IsDBNull(2) ? null : r.GetString(2);
+                            state.Status = r.GetString(3);
+                            state.AttemptCount = r.GetInt32(4);
                         }
             }
             string hash = currentHash ?? BuildSnapshot(businessDate, null, null).HistoryHash;
             state.IsPending = !string.Equals(state.SnapshotHash, hash, StringComparison.OrdinalIgnoreCase);
             return state;
+        }
+
+        /// <summary>
+        /// One state per local date from the first to the last, both included.
+        /// </summary>
+        public List<CloudDaySyncState> GetDayStates(DateTime from, DateTime to)
+        {
+            var states = new List<CloudDaySyncState>();
+            for (DateTime day = from.Date; day <= to.Date; day = day.AddDays(1))
+                states.Add(GetDayState(day.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)));
+            return states;
         }
 
         /// <summary>
@@ -142,8 +155,8 @@ WHERE r.status='Posted' AND r.created_at>=@from AND r.created_at<@to";
                 using (var schema = Command(c, Schema)) schema.ExecuteNonQuery();
                 string now = DateTime.UtcNow.ToString("o", CultureInfo.InvariantCulture);
                 string sql = error == null
-                    ? "INSERT INTO cloud_day_sync(business_date,snapshot_hash,last_success_at,last_error,updated_at) VALUES(@d,@h,@now,NULL,@now) ON CONFLICT(business_date) DO UPDATE SET snapshot_hash=@h,last_success_at=@now,last_error=NULL,updated_at=@now"
-                    : "INSERT INTO cloud_day_sync(business_date,last_error,updated_at) VALUES(@d,@e,@now) ON CONFLICT(business_date) DO UPDATE SET last_error=@e,updated_at=@now";
+                    ? "INSERT INTO cloud_day_sync(business_date,status,attempt_count,snapshot_hash,last_success_at,last_error,updated_at) VALUES(@d,'Synced',1,@h,@now,NULL,@now) ON CONFLICT(business_date) DO UPDATE SET status='Synced',attempt_count=attempt_count+1,snapshot_hash=@h,last_success_at=@now,last_error=NULL,updated_at=@now"
+                    : "INSERT INTO cloud_day_sync(business_date,status,attempt_count,last_error,updated_at) VALUES(@d,'Retry',1,@e,@now) ON CONFLICT(business_date) DO UPDATE SET status='Retry',attempt_count=attempt_count+1,last_error=@e,updated_at=@now";
                 using (var q = Command(c, sql, "@d", businessDate, "@h", acknowledgedHash, "@e", error, "@now", now)) q.ExecuteNonQuery();
             }
         }

@@ -27,11 +27,12 @@ namespace NorvaFen.Models
             InventoryCost=g.Sum(x=>x.InventoryCost),RevenueChange=g.Sum(x=>x.RevenueChange)}).OrderByDescending(x=>x.NetRevenue).ToList();}}
     }
     /// <summary>
-    /// A lookup entry; a null Id means "all".
+    /// A lookup entry (a null Id means "all") or a named shortcut chosen by Key.
     /// </summary>
     public sealed class AnalyticsChoice
     {
         public long? Id{get;set;}
+        public string Key{get;set;}
         public string Name{get;set;}
         public override string ToString(){return Name;}
     }

@@ -77,7 +77,11 @@ namespace NorvaFen.Models
     /// </summary>
     public sealed class CloudDaySyncState
     {
-        public string Date { get; set; }
+        /// <summary>yyyy-MM-dd, local business date.</summary>
+        public string BusinessDate { get; set; }
+        /// <summary>"Synced" after an acknowledged send, "Retry" after a failed one, else empty.</summary>
+        public string Status { get; set; } = "";
+        public int AttemptCount { get; set; }
         public string SnapshotHash { get; set; }
         public bool IsPending { get; set; }
         public DateTime? LastSuccessAtUtc { get; set; }

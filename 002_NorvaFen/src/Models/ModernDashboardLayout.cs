@@ -31,7 +31,7 @@ public static class ModernDashboardLayout
     /// </summary>
     public static string Normalize(string? raw, IReadOnlyList<DashboardBlockDefinition> allowed)
         => string.Join(",", Ordered(raw, allowed).Select(x => x.Id));
-    public static IReadOnlyList<DashboardBlockDefinition> Metrics { get; } = Array.AsReadOnly(
+    public static IReadOnlyList<DashboardBlockDefinition> Metrics { get; } = Array.AsReadOnly<DashboardBlockDefinition>(
     [
         new("CashBalance", "Сума в касі", nameof(AppSettingsPage.ShowCashBalance)),
         new("Revenue", "Виручка сьогодні", nameof(AppSettingsPage.ShowTodayRevenue)),
@@ -48,7 +48,7 @@ public static class ModernDashboardLayout
         new("OtherPayments", "Інші оплати сьогодні", nameof(AppSettingsPage.ShowOtherPayments)),
         new("PendingDocuments", "Документи у фіскальній черзі", nameof(AppSettingsPage.ShowPendingDocuments))
     ]);
-    public static IReadOnlyList<DashboardBlockDefinition> Sections { get; } = Array.AsReadOnly(
+    public static IReadOnlyList<DashboardBlockDefinition> Sections { get; } = Array.AsReadOnly<DashboardBlockDefinition>(
     [
         new("Chart", "Графік продажів", nameof(AppSettingsPage.ShowSalesChart)),
         new("Attention", "Потребує уваги", nameof(AppSettingsPage.ShowAdditionalInfo)),

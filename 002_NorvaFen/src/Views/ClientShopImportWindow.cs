@@ -56,7 +56,7 @@ namespace NorvaFen.Views
                     Table = _table.SelectedItem as string, CodeColumn = _columns[0].SelectedItem as string, NameColumn = _columns[1].SelectedItem as string,
                     PriceColumn = _columns[2].SelectedItem as string, BarcodeColumn = _columns[3].SelectedItem as string, StockColumn = _columns[4].SelectedItem as string
                 };
-                var result = _service.Import(_path.Text, mapping, user.Id ?? 0, _user.Text, _password.Password, new Progress<string>(x => _status.Text = x));
+                var result = _service.Import(_path.Text, mapping, user.Id, _user.Text, _password.Password, new Progress<string>(x => _status.Text = x));
                 MessageBox.Show(this, "Прочитано: " + result.Read + "\nСтворено: " + result.Created + "\nОновлено: " + result.Updated + "\nПропущено: " + result.Skipped + "\n\nPRE_IMPORT backup:\n" + result.BackupFilePath, Title, MessageBoxButton.OK, MessageBoxImage.Information);
                 return true;
             });

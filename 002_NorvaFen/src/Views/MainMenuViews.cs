@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -85,12 +84,23 @@ namespace NorvaFen.Views
         public PurchasesView(User user) : base(user, "Закупівлі")
         {
             Command("Нова закупівля", () => { if (new PurchaseEditWindow(user) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload(); }, PermissionService.Has(user, "purchases.edit"));
-            Command("Деталі", () => { if (Grid.SelectedItem is Purchase p) new PurchaseDetailsWindow(p) { Owner = Window.GetWindow(this) }.ShowDialog(); });
             Command("Постачальники", () => new SuppliersWindow(user) { Owner = Window.GetWindow(this) }.ShowDialog(), PermissionService.Has(user, "suppliers.manage"));
-            Column("Номер", "Number", 120); Column("Дата", "DocumentDate", 100, "dd.MM.yyyy"); Column("Постачальник", "SupplierName"); Column("Документ", "DocumentNumber", 140);
+            Column("Номер", "Number", 120); Column("Дата", "DocumentDate", 100, "dd.MM.yyyy"); Column("Постачальник", "SupplierName"); Column("Документ", "DocumentNumber", 140); Column("Склад", "WarehouseName", 130);
         }
 
-        protected override void Reload() { Grid.ItemsSource = new PurchaseRepository().GetPurchases(); }
+        protected override void Reload()
+        {
+            var purchases = new System.Collections.Generic.List<Purchase>();
+            using (var connection = Database.OpenConnection())
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "SELECT p.number,p.document_date,COALESCE(s.name,p.supplier_name,''),COALESCE(p.document_number,''),COALESCE(w.name,'') FROM purchases p LEFT JOIN suppliers s ON s.id=p.supplier_id LEFT JOIN warehouses w ON w.id=p.warehouse_id ORDER BY p.id DESC LIMIT 2000";
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read())
+                        purchases.Add(new Purchase { Number = reader.GetString(0), DocumentDate = DateTime.Parse(reader.GetString(1), System.Globalization.CultureInfo.InvariantCulture), SupplierName = reader.GetString(2), DocumentNumber = reader.GetString(3), WarehouseName = reader.GetString(4) });
+            }
+            Grid.ItemsSource = purchases;
+        }
     }
 
     /// <summary>Customers: search by name or phone.</summary>
@@ -128,8 +138,8 @@ namespace NorvaFen.Views
         {
             var dialog = new CashAmountWindow(cashIn ? "Внесення готівки" : "Вилучення готівки", "Сума, грн", cashIn ? "Внести" : "Вилучити", null, 0m, false, false) { Owner = Window.GetWindow(this) };
             if (dialog.ShowDialog() != true) return;
-            if (cashIn) new CashRepository().AddCashIn(1L, dialog.Amount, string.Empty, User.Id ?? 0);
-            else new CashRepository().AddCashOut(1L, dialog.Amount, string.Empty, User.Id ?? 0);
+            if (cashIn) new CashRepository().AddCashIn(1L, dialog.Amount, string.Empty, User.Id);
+            else new CashRepository().AddCashOut(1L, dialog.Amount, string.Empty, User.Id);
             Reload();
         }
 
