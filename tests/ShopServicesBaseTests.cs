@@ -33,7 +33,7 @@ namespace NorvaFen.Tests
 
                 string damaged = Path.Combine(AppPaths.BackupDirectory, "NorvaFen_MANUAL_2099-01-01_00-00-00-000.zip");
                 File.WriteAllBytes(damaged, new byte[] { 80, 75, 3, 4, 1, 2, 3 });
-                Assert.Throws<InvalidOperationException>(() => service.Restore(damaged));
+                Assert.Throws<InvalidDataException>(() => service.Restore(damaged));
                 Assert.Contains(suppliers.GetAll(true), x => x.Name == "After backup");
                 Assert.Equal(backup.FilePath, service.FindLatestHealthyBackup().FilePath);
 

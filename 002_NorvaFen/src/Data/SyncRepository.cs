@@ -128,7 +128,12 @@ WHERE r.status='Posted' AND r.created_at>=@from AND r.created_at<@to";
                             state.AttemptCount = r.GetInt32(4);
                         }
             }
-            string hash = currentHash ?? BuildSnapshot(businessDate, null, null).HistoryHash;
+            if (currentHash == null)
+            {
+                var identity = new NetworkIdentityService().GetSnapshot(false);
+                currentHash = BuildSnapshot(businessDate, identity.StoreGlobalId, identity.DeviceId).HistoryHash;
+            }
+            string hash = currentHash;
             state.IsPending = !string.Equals(state.SnapshotHash, hash, StringComparison.OrdinalIgnoreCase);
             return state;
         }
