@@ -77,7 +77,7 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
-        public async Task GoogleDriveRefusesWebCredentialsAndAForeignToken()
+        public async Task GoogleDriveRefusesWebCredentialsAndSyncWithoutAnAccount()
         {
             using (var drive = new GoogleDriveStandIn())
             {
