@@ -20,7 +20,7 @@ namespace NorvaFen.Data
         private const string Columns = "fr.id,fr.provider,fr.document_type,fr.sale_id,fr.return_id,fr.request_id,fr.request_json,fr.status,fr.provider_receipt_id,fr.fiscal_code,COALESCE(fr.attempt_count,0),fr.last_error,fr.created_at,fr.updated_at,COALESCE(s.number,r.number)";
         private const string From = " FROM fiscal_receipts fr LEFT JOIN sales s ON s.id=fr.sale_id AND fr.return_id IS NULL LEFT JOIN sale_returns r ON r.id=fr.return_id ";
 
-        public static long EnqueueSale(SqliteConnection connection, SqliteTransaction tx, long saleId, long? returnId, string now)
+        public static string EnqueueSale(SqliteConnection connection, SqliteTransaction tx, long saleId, long? returnId, string now)
         {
             using (var command = connection.CreateCommand())
             {
@@ -31,9 +31,11 @@ VALUES(@provider,@type,@sale,@return,@request,'Pending',0,@now,@now); SELECT las
                 command.Parameters.AddWithValue("@type", returnId.HasValue ? "RETURN" : "SELL");
                 command.Parameters.AddWithValue("@sale", saleId);
                 command.Parameters.AddWithValue("@return", (object)returnId ?? DBNull.Value);
-                command.Parameters.AddWithValue("@request", Guid.NewGuid().ToString());
+                string request = Guid.NewGuid().ToString();
+                command.Parameters.AddWithValue("@request", request);
                 command.Parameters.AddWithValue("@now", now);
-                return Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture);
+                command.ExecuteNonQuery();
+                return request;
             }
         }
 

@@ -208,8 +208,8 @@ public sealed class MiniT400BackgroundQueue : System.IDisposable {
                 // itself, which spaces out the batches.
                 foreach (var outcome in service.ProcessPendingDocuments(Math.Min(20, summary.PendingTotal))) {
                     Raise(new MiniT400BackgroundStatusEventArgs {
-                        SaleId = outcome.SaleId,
-                        ReturnId = outcome.ReturnId,
+                        SaleId = outcome.SaleId ?? 0,
+                        ReturnId = outcome.ReturnId ?? 0,
                         RequiresAttention = outcome.NeedsReview,
                         Message = outcome.Success ? outcome.Message : outcome.NeedsReview
                             ? "MINI-T400ME потребує звірки: " + outcome.Message
