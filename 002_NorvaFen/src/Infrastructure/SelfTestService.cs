@@ -46,7 +46,11 @@ namespace NorvaFen.Infrastructure
         public SelfTestReport Run(IEnumerable<string> names)
         {
             var wanted = names == null ? null : new HashSet<string>(names, StringComparer.Ordinal);
-            var suites = typeof(SelfTestService).Assembly.GetTypes()
+            Type[] types;
+            // A type whose assembly cannot load (the WPF screens where WPF is absent) is skipped.
+            try { types = typeof(SelfTestService).Assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException exception) { types = exception.Types.Where(x => x != null).ToArray(); }
+            var suites = types
                 .Where(x => x.IsAbstract && x.IsSealed && x.Name.EndsWith("SelfTest", StringComparison.Ordinal) && (wanted == null || wanted.Contains(x.Name)))
                 .Select(x => new { Type = x, Run = x.GetMethod("Run", BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic, null, Type.EmptyTypes, null) })
                 .Where(x => x.Run != null)
