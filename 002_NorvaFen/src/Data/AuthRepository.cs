@@ -42,33 +42,5 @@ namespace NorvaFen.Data
                 return UserRepository.Read(connection, UserRepository.SelectUser + "WHERE u.id=@value;", id);
             }
         }
-
-        /// <summary>True for an active user whose PIN was never set: the administrator of a new data folder.</summary>
-        public bool NeedsInitialPin(string login)
-        {
-            using (var connection = Database.OpenAuthenticationMetadataConnection())
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = "SELECT COUNT(*) FROM users WHERE login=@login AND is_active=1 AND password_hash='';";
-                command.Parameters.AddWithValue("@login", (login ?? string.Empty).Trim());
-                return Convert.ToInt64(command.ExecuteScalar()) == 1;
-            }
-        }
-
-        /// <summary>First sign-in: sets a PIN that was never set, then signs in with it.</summary>
-        public User SetInitialPin(string login, string pin)
-        {
-            string hash = PasswordHasher.Hash(pin);
-            using (var connection = Database.OpenInitialCredentialConnection())
-            using (var command = connection.CreateCommand())
-            {
-                command.CommandText = "UPDATE users SET password_hash=@hash WHERE login=@login AND is_active=1 AND password_hash='';";
-                command.Parameters.AddWithValue("@hash", hash);
-                command.Parameters.AddWithValue("@login", (login ?? string.Empty).Trim());
-                if (command.ExecuteNonQuery() != 1)
-                    throw new InvalidOperationException(LocalizationService.T("PIN цього користувача вже встановлено."));
-            }
-            return Authenticate(login, pin);
-        }
     }
 }

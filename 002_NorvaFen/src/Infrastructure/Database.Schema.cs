@@ -36,6 +36,8 @@ namespace NorvaFen.Infrastructure
                         command.Parameters.AddWithValue("@now", DateTime.Now.ToString("O", CultureInfo.InvariantCulture));
                         command.Parameters.AddWithValue("@version", SchemaVersion);
                         command.Parameters.AddWithValue("@company", Guid.NewGuid().ToString("D"));
+                        // A clean database signs in as Адмін / 0000, as the settings' reset notice tells.
+                        command.Parameters.AddWithValue("@adminPin", NorvaFen.Security.PasswordHasher.Hash("0000"));
                         command.Parameters.AddWithValue("@store", Guid.NewGuid().ToString("D"));
                         command.ExecuteNonQuery();
                     }
@@ -56,7 +58,7 @@ INSERT OR IGNORE INTO roles(id,name,code) VALUES(2,'Касир','Cashier');
 INSERT OR IGNORE INTO roles(id,name,code) VALUES(3,'Гість','Guest');
 INSERT OR IGNORE INTO roles(id,name,code) VALUES(4,'Власні права','Custom');
 INSERT OR IGNORE INTO users(id,login,password_hash,display_name,role_id,is_active,is_super_admin,created_at)
-VALUES(1,'admin','','Головний адміністратор',1,1,1,@now);
+VALUES(1,'Адмін',@adminPin,'Адмін',1,1,1,@now);
 INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at) VALUES('Company',1,@company,1,@now);
 INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at) VALUES('Store',1,@store,1,@now);
 ";

@@ -37,12 +37,6 @@ namespace NorvaFen.Infrastructure
             return Open(EntitlementCompletionPolicy.Authentication);
         }
 
-        /// <summary>First sign-in only: may set a PIN hash, nothing else, whatever the trial state.</summary>
-        public static SqliteConnection OpenInitialCredentialConnection()
-        {
-            return Open((action, table, column, trigger) => action == SQLitePCL.raw.SQLITE_UPDATE && table == "users" && column == "password_hash" && string.IsNullOrEmpty(trigger));
-        }
-
         public static SqliteConnection OpenCashShiftCompletionConnection()
         {
             return Open(EntitlementCompletionPolicy.CashShiftClose);

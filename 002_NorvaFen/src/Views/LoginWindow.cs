@@ -8,17 +8,12 @@ using NorvaFen.Models;
 
 namespace NorvaFen.Views
 {
-    /// <summary>
-    /// Sign-in by login and PIN. On a new data folder the administrator has no PIN yet: the first
-    /// sign-in asks for one twice and stores it.
-    /// </summary>
+    /// <summary>Sign-in by login and PIN; a clean database has the account Адмін / 0000.</summary>
     public sealed class LoginWindow : Window
     {
         private readonly AuthRepository _auth = new AuthRepository();
         private readonly TextBox _login = new TextBox { Margin = new Thickness(0, 4, 0, 8) };
         private readonly PasswordBox _pin = new PasswordBox { Margin = new Thickness(0, 4, 0, 8) };
-        private readonly PasswordBox _repeat = new PasswordBox { Margin = new Thickness(0, 4, 0, 8) };
-        private readonly TextBlock _repeatLabel = new TextBlock { Text = LocalizationService.T("Повторіть новий PIN"), Visibility = Visibility.Collapsed };
         private readonly TextBlock _status = new TextBlock { TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
 
         public LoginWindow()
@@ -28,7 +23,6 @@ namespace NorvaFen.Views
             SizeToContent = SizeToContent.Height;
             ResizeMode = ResizeMode.NoResize;
             WindowStartupLocation = WindowStartupLocation.CenterScreen;
-            _repeat.Visibility = Visibility.Collapsed;
             var signIn = new Button { Content = LocalizationService.T("Увійти"), IsDefault = true, MinWidth = 120, HorizontalAlignment = HorizontalAlignment.Right };
             signIn.Click += SignInButton_OnClick;
             var root = new StackPanel { Margin = new Thickness(20) };
@@ -36,45 +30,18 @@ namespace NorvaFen.Views
             root.Children.Add(_login);
             root.Children.Add(new TextBlock { Text = "PIN" });
             root.Children.Add(_pin);
-            root.Children.Add(_repeatLabel);
-            root.Children.Add(_repeat);
             root.Children.Add(signIn);
             root.Children.Add(_status);
             Content = root;
             _login.Text = ReadLastLogin();
-            _login.LostFocus += (sender, args) => ShowFirstSignIn();
-            Loaded += (sender, args) =>
-            {
-                ShowFirstSignIn();
-                if (string.IsNullOrEmpty(_login.Text)) _login.Focus(); else _pin.Focus();
-            };
-        }
-
-        private void ShowFirstSignIn()
-        {
-            bool first = _auth.NeedsInitialPin(_login.Text);
-            _repeat.Visibility = _repeatLabel.Visibility = first ? Visibility.Visible : Visibility.Collapsed;
-            _status.Text = first ? LocalizationService.T("Перший вхід: задайте PIN адміністратора (щонайменше 4 символи).") : string.Empty;
+            Loaded += (sender, args) => { if (string.IsNullOrEmpty(_login.Text)) _login.Focus(); else _pin.Focus(); };
         }
 
         private void SignInButton_OnClick(object sender, RoutedEventArgs e)
         {
             try
             {
-                User user;
-                if (_auth.NeedsInitialPin(_login.Text))
-                {
-                    if (_pin.Password != _repeat.Password)
-                    {
-                        _status.Text = LocalizationService.T("PIN-коди не збігаються.");
-                        return;
-                    }
-                    user = _auth.SetInitialPin(_login.Text, _pin.Password);
-                }
-                else
-                {
-                    user = _auth.Authenticate(_login.Text, _pin.Password);
-                }
+                User user = _auth.Authenticate(_login.Text, _pin.Password);
                 if (user == null)
                 {
                     _pin.Clear();
@@ -97,11 +64,11 @@ namespace NorvaFen.Views
         {
             try
             {
-                return File.Exists(AppPaths.LoginSettingsPath) ? File.ReadAllText(AppPaths.LoginSettingsPath).Trim() : "admin";
+                return File.Exists(AppPaths.LoginSettingsPath) ? File.ReadAllText(AppPaths.LoginSettingsPath).Trim() : "Адмін";
             }
             catch (IOException)
             {
-                return "admin";
+                return "Адмін";
             }
         }
 

@@ -7,7 +7,6 @@ using NorvaFen.Infrastructure.Accounting;
 using NorvaFen.Infrastructure.Cloud;
 using NorvaFen.Models;
 using NorvaFen.Services;
-using NorvaFen.ViewModels;
 
 namespace NorvaFen.Views
 {
