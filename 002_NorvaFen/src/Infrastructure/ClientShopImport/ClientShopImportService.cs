@@ -30,6 +30,11 @@ namespace NorvaFen.Infrastructure.ClientShopImport
         public int Skipped { get; set; }
         public string BackupFilePath { get; set; }
     }
+}
+
+namespace NorvaFen.Infrastructure
+{
+    using NorvaFen.Infrastructure.ClientShopImport;
 
     /// <summary>
     /// Moves the catalogue and stock of a Client-Shop Firebird database into NorvaFen: products
