@@ -255,7 +255,7 @@ public sealed partial class InventoryItem
     public decimal ActualQuantity { get; set; }
     public string AllBarcodes { get; set; } = "";
     public long? CategoryId { get; set; }
-    public int ExpectedAtCount { get; set; }
+    public decimal ExpectedAtCount { get; set; }
     public bool HasDifference { get; set; }
     public string InternalCode { get; set; } = "";
     public bool IsActive { get; set; }
@@ -399,18 +399,18 @@ public sealed partial class BatchSource
 
 public sealed partial class ReplenishmentRule
 {
-    public bool IsEnabled { get; set; }
+    public bool IsEnabled { get; set; } = true;
     public int LeadDays { get; set; }
     public decimal MaximumQuantity { get; set; }
-    public string Method { get; set; } = "";
+    public string Method { get; set; } = "MinMax";
     public decimal MinimumQuantity { get; set; }
-    public decimal PackSize { get; set; }
+    public decimal PackSize { get; set; } = 1m;
     public long ProductId { get; set; }
     public decimal ReorderPoint { get; set; }
     public decimal ReorderQuantity { get; set; }
     public string SupplierCode { get; set; } = "";
     public long SupplierId { get; set; }
-    public int TargetDays { get; set; }
+    public int TargetDays { get; set; } = 14;
 }
 
 public sealed partial class SaleProductHistoryRow

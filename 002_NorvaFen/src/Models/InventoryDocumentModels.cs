@@ -1,0 +1,96 @@
+// Members of the stock transfer, supplier order, write-off and count models that their
+// repositories and windows use.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace NorvaFen.Models;
+
+public sealed partial class StockTransfer
+{
+    public DateTime CreatedAt { get; set; }
+    public string SourceWarehouseName { get; set; } = "";
+    public string DestinationWarehouseName { get; set; } = "";
+    public decimal TotalCost { get; set; }
+}
+
+public sealed partial class StockTransferItem
+{
+    public decimal RemainingQuantity => SentQuantity - ReceivedQuantity;
+    public string BatchSummary => Batches == null || Batches.Count == 0 ? "Без партій" : string.Join("; ", Batches.Select(x => x.BatchNumber + " · " + x.ExpiryDisplay + ": " + x.Quantity.ToString("N3")));
+}
+
+public sealed partial class SupplierOrder
+{
+    public long SupplierId { get; set; }
+    public long WarehouseId { get; set; }
+    public DateTime OrderDate { get; set; }
+    public decimal TotalCost { get; set; }
+}
+
+public sealed partial class SupplierOrderItem
+{
+    public long Id { get; set; }
+    public long ProductId { get; set; }
+    public string InternalCode { get; set; } = "";
+    public string ProductName { get; set; } = "";
+    public string UnitName { get; set; } = "";
+    public string SupplierCode { get; set; } = "";
+    public decimal OrderedQuantity { get; set; }
+    public decimal ReceivedQuantity { get; set; }
+    public decimal RejectedQuantity { get; set; }
+    public decimal RemainingQuantity => OrderedQuantity - ReceivedQuantity - RejectedQuantity;
+    public decimal UnitCost { get; set; }
+}
+
+public sealed partial class WriteOffDocument
+{
+    public long Id { get; set; }
+    public string Status { get; set; } = "";
+    public DateTime CreatedAt { get; set; }
+}
+
+public sealed partial class WriteOffItem
+{
+    public long ProductId { get; set; }
+    public string InternalCode { get; set; } = "";
+    public string ProductName { get; set; } = "";
+    public string UnitName { get; set; } = "";
+    public decimal Quantity { get; set; }
+    public decimal UnitCost { get; set; }
+    public decimal LineTotal { get; set; }
+    public List<TransferBatchAllocation> Batches { get; set; } = new();
+    public string BatchSummary => Batches == null || Batches.Count == 0 ? "Без партій" : string.Join("; ", Batches.Select(x => x.BatchNumber + " · " + x.ExpiryDisplay + ": " + x.Quantity.ToString("N3")));
+}
+
+public sealed partial class InventoryItem
+{
+    public long ProductId { get; set; }
+    public string UnitName { get; set; } = "";
+    public decimal SnapshotQuantity { get; set; }
+    public DateTime? CountedAt { get; set; }
+    public decimal UnitCost { get; set; }
+}
+
+/// <summary>A stock count: the warehouse snapshot with its counted rows.</summary>
+public sealed class InventoryDocument
+{
+    public long Id { get; set; }
+    public string Number { get; set; } = "";
+    public long WarehouseId { get; set; }
+    public string WarehouseName { get; set; } = "";
+    public string Comment { get; set; } = "";
+    public string Status { get; set; } = "";
+    public DateTime SnapshotAt { get; set; }
+    public string PostedAt { get; set; }
+    public List<InventoryItem> Items { get; set; } = new();
+}
+
+public sealed class SupplierDebtRow
+{
+    public long SupplierId { get; set; }
+    public string SupplierName { get; set; } = "";
+    public decimal Purchases { get; set; }
+    public decimal Paid { get; set; }
+    public decimal Debt { get; set; }
+}
