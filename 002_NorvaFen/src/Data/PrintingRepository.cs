@@ -84,7 +84,7 @@ WHERE pi.session_id=@id ORDER BY pi.id;";
         /// Scope name is filled only for the matching scope type; for "All" it is an empty string.
         /// Newest promotions come first.
         /// </summary>
-        internal static List<Promotion> Load(SqliteConnection c,SqliteTransaction tx){var r=new List<Promotion>();using(var q=c.CreateCommand()){q.Transaction=tx;q.CommandText="SELECT pr.id,pr.name,pr.is_active,pr.scope_type,pr.scope_id,\n"+
+        internal static List<Promotion> Load(SqliteConnection c,SqliteTransaction tx=null){var r=new List<Promotion>();using(var q=c.CreateCommand()){q.Transaction=tx;q.CommandText="SELECT pr.id,pr.name,pr.is_active,pr.scope_type,pr.scope_id,\n"+
 "CASE WHEN pr.scope_type='Product' THEN COALESCE(p.name,'') WHEN pr.scope_type='Category' THEN COALESCE(pc.name,'') ELSE '' END,\n"+
 "pr.discount_type,pr.discount_value,pr.minimum_quantity,pr.customer_group_id,COALESCE(cg.name,''),COALESCE(pr.promo_code,''),pr.starts_at,pr.ends_at\n"+
 "FROM promotions pr LEFT JOIN products p ON pr.scope_type='Product' AND p.id=pr.scope_id\n"+

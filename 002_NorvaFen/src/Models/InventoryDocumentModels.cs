@@ -41,6 +41,7 @@ public sealed partial class SupplierOrderItem
     public decimal RejectedQuantity { get; set; }
     public decimal RemainingQuantity => OrderedQuantity - ReceivedQuantity - RejectedQuantity;
     public decimal UnitCost { get; set; }
+    public decimal LineTotal => decimal.Round(OrderedQuantity * UnitCost, 2, MidpointRounding.AwayFromZero);
 }
 
 public sealed partial class WriteOffDocument
@@ -84,6 +85,22 @@ public sealed class InventoryDocument
     public DateTime SnapshotAt { get; set; }
     public string PostedAt { get; set; }
     public List<InventoryItem> Items { get; set; } = new();
+}
+
+public sealed partial class BatchGroup
+{
+    /// <summary>
+    /// Which lot to sell first: the nearest usable known term, with a warning for the quantity whose
+    /// term is unknown; before reconciliation only the request to reconcile.
+    /// </summary>
+    public string FefoHint(DateTime today)
+    {
+        if (!IsReconciled) return "Спочатку звірте партії товару: без звірки порядок продажу невідомий.";
+        var next = Active.Where(x => x.Quantity > 0 && x.ExpiryDate != null && x.ExpiryDate.Value.Date >= today.Date).OrderBy(x => x.ExpiryDate).ThenBy(x => x.Id).FirstOrDefault();
+        decimal unknown = Active.Where(x => x.Quantity > 0 && x.ExpiryDate == null).Sum(x => x.Quantity) + Math.Max(0m, Unassigned ?? 0m);
+        string hint = next == null ? "Немає придатної партії з відомим терміном." : "FEFO: спершу партія " + next.BatchNumber + " (до " + next.ExpiryDate.Value.ToString("dd.MM.yyyy") + ").";
+        return unknown > 0 ? hint + " Увага: " + unknown.ToString("0.###") + " без відомого терміну." : hint;
+    }
 }
 
 public sealed class SupplierDebtRow

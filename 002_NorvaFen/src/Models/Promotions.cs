@@ -23,6 +23,10 @@ namespace NorvaFen.Models
         public long? CustomerGroupId { get; set; }
         public string CustomerGroupName { get; set; }
         public string PromoCode { get; set; }
+        public string Revision { get; set; }
+        /// <summary>Paused when switched off, otherwise Scheduled, Expired or Active by today's date.</summary>
+        public string State => !IsActive ? "Paused" : StartsAt.Date > DateTime.Today ? "Scheduled" : EndsAt.HasValue && EndsAt.Value.Date < DateTime.Today ? "Expired" : "Active";
+        public string StateDisplay => LocalizationService.T(State == "Paused" ? "Призупинено" : State == "Scheduled" ? "Заплановано" : State == "Expired" ? "Завершено" : "Діє");
         /// <summary>
         /// Any ScopeType other than "All" or "Category" is shown as a single product, and a missing
         /// ScopeName falls back to a dash.

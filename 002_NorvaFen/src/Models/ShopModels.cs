@@ -280,7 +280,6 @@ public sealed partial class BatchGroup
     public long? CategoryId { get; set; }
     public string CategoryName { get; set; } = "";
     public List<BatchEntry> Entries { get; set; } = new();
-    public string FefoHint { get; set; } = "";
     public bool FlowControlled { get; set; }
     public string InternalCode { get; set; } = "";
     public bool IsReconciled { get; set; }
@@ -293,7 +292,8 @@ public sealed partial class BatchGroup
     public decimal Stock { get; set; }
     public string StockRevision { get; set; } = "";
     public int? TaxGroup { get; set; }
-    public decimal Unassigned { get; set; }
+    /// <summary>Stock outside the named lots; unknown until the group is reconciled.</summary>
+    public decimal? Unassigned => IsReconciled ? Stock - Registered : (decimal?)null;
     public string UnitName { get; set; } = "";
     public bool WarehouseActive { get; set; }
     public long WarehouseId { get; set; }
