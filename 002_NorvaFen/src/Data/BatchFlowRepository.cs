@@ -280,12 +280,13 @@ CREATE INDEX IF NOT EXISTS ix_inventory_batches_warehouse_product ON inventory_b
         }
 
         /// <summary>
-        /// Unposting a purchase session is refused when write-offs, automatic lots or dispatched
-        /// transfers depend on it.
+        /// Unposting a purchase session is refused when write-offs, automatic lots, dispatched
+        /// transfers or a supplier order receipt depend on it.
         /// </summary>
         internal static void DemandUnpostSafe(SqliteConnection c, SqliteTransaction tx, long session)
         {
             InventoryRepository.DemandWriteOffUnpostSafe(c, tx, session);
+            ReplenishmentRepository.DemandUnpostSafe(c, tx, session);
             DemandUnpostSafeExisting(c, tx, session);
         }
 

@@ -328,8 +328,8 @@ WHERE p.is_active=1 ORDER BY p.name COLLATE NOCASE, p.id", "@w", options.Warehou
         /// <summary>A session posted from a supplier order receipt is part of that order and is not unposted on its own.</summary>
         internal static void DemandUnpostSafe(SqliteConnection c, SqliteTransaction tx, long session)
         {
-            EnsureSchema(c);
-            if (Convert.ToInt64(Sql.Scalar(c, tx, "SELECT COUNT(*) FROM supplier_order_receipts WHERE session_id=@s", "@s", session)) > 0)
+            if (Convert.ToInt64(Sql.Scalar(c, tx, "SELECT COUNT(*) FROM sqlite_master WHERE type='table' AND name='supplier_order_receipts'")) > 0
+                && Convert.ToInt64(Sql.Scalar(c, tx, "SELECT COUNT(*) FROM supplier_order_receipts WHERE session_id=@s", "@s", session)) > 0)
                 throw new InvalidOperationException("Сесію створено прийманням замовлення постачальнику; окреме розпроведення заблоковане.");
         }
 
