@@ -120,10 +120,9 @@ COALESCE((SELECT group_concat(b.barcode,' ') FROM product_barcodes b WHERE b.pro
                     {
                         var item = new InventoryItem { ProductId = r.GetInt64(0), InternalCode = r.GetString(1), Sku = r.GetString(2), ProductName = r.GetString(3), UnitName = r.GetString(4), CategoryId = Sql.LongOrNull(r, 5),
                             TaxNumber = r.IsDBNull(6) ? 0 : r.GetInt32(6), IsActive = r.GetInt64(7) == 1, IsWeighted = r.GetInt64(8) == 1, SnapshotQuantity = Sql.Dec(r, 9), ExpectedAtCount = Sql.Dec(r, 9),
-                            IsCounted = !r.IsDBNull(10), ActualQuantity = Sql.Dec(r, 10), CountedAt = r.IsDBNull(11) ? (DateTime?)null : Utc(r.GetString(11)).ToLocalTime(), AllBarcodes = r.GetString(12), UnitCost = Sql.Dec(r, 13),
+                            ActualQuantity = r.IsDBNull(10) ? (decimal?)null : Sql.Dec(r, 10), CountedAt = r.IsDBNull(11) ? (DateTime?)null : Utc(r.GetString(11)).ToLocalTime(), AllBarcodes = r.GetString(12), UnitCost = Sql.Dec(r, 13),
                             SupplierIds = suppliers.TryGetValue(r.GetInt64(0), out var ids) ? ids : new List<long>() };
                         if (item.CountedAt != null) item.ExpectedAtCount = StockAt(c, null, item.ProductId, document.WarehouseId, item.CountedAt);
-                        item.HasDifference = item.IsCounted && item.ActualQuantity != item.ExpectedAtCount;
                         if (string.IsNullOrWhiteSpace(search) || SearchTextMatcher.NormalizedContains(item.ProductName + " " + item.InternalCode + " " + item.Sku + " " + item.AllBarcodes, search)) document.Items.Add(item);
                     }
                 return document;
@@ -143,7 +142,7 @@ COALESCE((SELECT group_concat(b.barcode,' ') FROM product_barcodes b WHERE b.pro
         public void SaveInventoryItem(long inventoryId, InventoryItem item)
         {
             if (item == null) throw new ArgumentNullException(nameof(item));
-            Quantity(item.ActualQuantity, true);
+            if (item.ActualQuantity.HasValue) Quantity(item.ActualQuantity.Value, true);
             using (var c = Open())
             using (var tx = Database.BeginWriteTransaction(c))
             {
@@ -151,7 +150,7 @@ COALESCE((SELECT group_concat(b.barcode,' ') FROM product_barcodes b WHERE b.pro
                 if (head.Status != "Draft") throw new InvalidOperationException("Змінювати можна тільки чернетку.");
                 DateTime counted = item.CountedAt ?? DateTime.Now;
                 if (Sql.Execute(c, tx, "UPDATE inventory_items SET actual_quantity=@q,counted_at=@at WHERE inventory_id=@id AND product_id=@p", "@q", item.ActualQuantity,
-                    "@at", counted.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture), "@id", inventoryId, "@p", item.ProductId) == 0) throw new InvalidOperationException("Товару немає в інвентаризації.");
+                    "@at", item.ActualQuantity.HasValue ? counted.ToUniversalTime().ToString("o", CultureInfo.InvariantCulture) : null, "@id", inventoryId, "@p", item.ProductId) == 0) throw new InvalidOperationException("Товару немає в інвентаризації.");
                 tx.Commit();
             }
         }

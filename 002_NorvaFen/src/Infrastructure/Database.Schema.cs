@@ -41,6 +41,8 @@ namespace NorvaFen.Infrastructure
                     }
                     tx.Commit();
                 }
+                Data.InventoryRepository.EnsureSchema(connection);
+                Data.ReplenishmentRepository.EnsureSchema(connection);
             }
         }
 

@@ -252,14 +252,14 @@ public sealed partial class CashShift
 
 public sealed partial class InventoryItem
 {
-    public decimal ActualQuantity { get; set; }
+    public decimal? ActualQuantity { get; set; }
     public string AllBarcodes { get; set; } = "";
     public long? CategoryId { get; set; }
     public decimal ExpectedAtCount { get; set; }
-    public bool HasDifference { get; set; }
+    public bool HasDifference => IsCounted && ActualQuantity.Value != ExpectedAtCount;
     public string InternalCode { get; set; } = "";
     public bool IsActive { get; set; }
-    public bool IsCounted { get; set; }
+    public bool IsCounted => ActualQuantity.HasValue;
     public bool IsWeighted { get; set; }
     public string ProductName { get; set; } = "";
     public string Sku { get; set; } = "";
@@ -351,7 +351,7 @@ public sealed partial class BatchSaveRequest
     public DateTime? ExpiryDate { get; set; }
     public string GroupRevision { get; set; } = "";
     public long Id { get; set; }
-    public Guid OperationId { get; set; }
+    public Guid OperationId { get; set; } = Guid.NewGuid();
     public long ProductId { get; set; }
     public long? PurchaseSessionId { get; set; }
     public decimal Quantity { get; set; }
