@@ -28,9 +28,9 @@ namespace NorvaFen.Data
         {
             StockTransferRepository.EnsureSchema(c);
             StockTransferRepository.Columns(c, "write_offs", "operation_id TEXT", "payload_hash TEXT", "cancel_operation_id TEXT", "cancel_hash TEXT", "cancel_reason TEXT", "cancelled_by INTEGER");
-            StockTransferRepository.Columns(c, "write_off_batch_allocations", "snapshot_json TEXT");
+            StockTransferRepository.Columns(c, "batch_writeoff_allocations", "snapshot_json TEXT");
             Sql.Execute(c, null, @"CREATE TABLE IF NOT EXISTS write_off_items(id INTEGER PRIMARY KEY, write_off_id INTEGER NOT NULL REFERENCES write_offs(id), product_id INTEGER NOT NULL REFERENCES products(id), quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL DEFAULT 0, line_total NUMERIC NOT NULL DEFAULT 0);
-CREATE TABLE IF NOT EXISTS write_off_history(id INTEGER PRIMARY KEY, write_off_id INTEGER NOT NULL REFERENCES write_offs(id), action TEXT NOT NULL, reason TEXT NOT NULL, snapshot TEXT NOT NULL, user_id INTEGER, created_at TEXT NOT NULL);
+CREATE TABLE IF NOT EXISTS writeoff_history(id INTEGER PRIMARY KEY, write_off_id INTEGER NOT NULL REFERENCES write_offs(id), action TEXT NOT NULL, reason TEXT NOT NULL, snapshot TEXT NOT NULL, user_id INTEGER, created_at TEXT NOT NULL);
 CREATE UNIQUE INDEX IF NOT EXISTS ux_write_offs_operation ON write_offs(operation_id) WHERE operation_id IS NOT NULL;
 CREATE TABLE IF NOT EXISTS inventories(id INTEGER PRIMARY KEY, number TEXT NOT NULL, warehouse_id INTEGER NOT NULL REFERENCES warehouses(id), comment TEXT, status TEXT NOT NULL, snapshot_at TEXT NOT NULL, created_by INTEGER, created_at TEXT NOT NULL, posted_at TEXT, cancelled_at TEXT);
 CREATE TABLE IF NOT EXISTS inventory_items(id INTEGER PRIMARY KEY, inventory_id INTEGER NOT NULL REFERENCES inventories(id), product_id INTEGER NOT NULL REFERENCES products(id), snapshot_quantity NUMERIC NOT NULL DEFAULT 0, actual_quantity NUMERIC, counted_at TEXT, UNIQUE(inventory_id, product_id));
@@ -362,7 +362,7 @@ FROM inventory_items i JOIN products p ON p.id=i.product_id WHERE i.inventory_id
                             var frozen = new TransferBatchAllocation { SourceBatchId = batch.Id, GroupRevision = group.Revision, Quantity = selection.Quantity, BatchNumber = batch.BatchNumber, ExpiryDate = batch.ExpiryDate, UnitCost = batch.UnitCost,
                                 SupplierId = batch.SupplierId, SupplierName = batch.SupplierName, RootSessionId = prior?.RootSessionId ?? batch.PurchaseSessionId, RootItemId = prior?.RootItemId ?? batch.PurchaseItemId, SourceDisplay = prior?.SourceDisplay ?? batch.SourceDisplay, Comment = batch.Comment };
                             BatchFlowRepository.Change(c, tx, batch.Id, -selection.Quantity, now);
-                            Sql.Execute(c, tx, "INSERT INTO write_off_batch_allocations(write_off_id,product_id,batch_id,quantity,unit_cost,snapshot_json) VALUES(@id,@p,@b,@q,@cost,@s)", "@id", id, "@p", item.ProductId, "@b", batch.Id, "@q", selection.Quantity, "@cost", batch.UnitCost, "@s", Json().Serialize(frozen));
+                            Sql.Execute(c, tx, "INSERT INTO batch_writeoff_allocations(write_off_id,product_id,batch_id,quantity,unit_cost,snapshot_json) VALUES(@id,@p,@b,@q,@cost,@s)", "@id", id, "@p", item.ProductId, "@b", batch.Id, "@q", selection.Quantity, "@cost", batch.UnitCost, "@s", Json().Serialize(frozen));
                             WriteOffMovement(c, tx, item.ProductId, document.WarehouseId, -selection.Quantity, batch.UnitCost, id, userId, now, "WriteOff");
                             line += decimal.Round(selection.Quantity * batch.UnitCost, 2, MidpointRounding.AwayFromZero);
                             changed.Add(batch.Id);
@@ -468,7 +468,7 @@ FROM inventory_items i JOIN products p ON p.id=i.product_id WHERE i.inventory_id
             PermissionService.Demand(user, "inventory.view", "історія списання");
             var result = new List<TransferHistoryRow>();
             using (var c = Open())
-            using (var command = Sql.Command(c, null, "SELECT h.id,h.created_at,h.action,COALESCE(u.display_name,''),h.reason,h.snapshot FROM write_off_history h LEFT JOIN users u ON u.id=h.user_id WHERE h.write_off_id=@id ORDER BY h.id", "@id", id))
+            using (var command = Sql.Command(c, null, "SELECT h.id,h.created_at,h.action,COALESCE(u.display_name,''),h.reason,h.snapshot FROM writeoff_history h LEFT JOIN users u ON u.id=h.user_id WHERE h.write_off_id=@id ORDER BY h.id", "@id", id))
             using (var r = command.ExecuteReader())
                 while (r.Read()) result.Add(new TransferHistoryRow { Id = r.GetInt64(0), At = Sql.Time(r, 1), Action = r.GetString(2), Author = r.GetString(3), Reason = r.GetString(4), Snapshot = r.GetString(5) });
             return result;
@@ -484,7 +484,7 @@ FROM inventory_items i JOIN products p ON p.id=i.product_id WHERE i.inventory_id
             if (document == null) return null;
             document.StatusDisplay = document.Status == "Cancelled" ? "Скасовано" : "Проведено";
             var allocations = new Dictionary<long, List<TransferBatchAllocation>>();
-            using (var command = Sql.Command(c, tx, "SELECT id,product_id,batch_id,quantity,unit_cost,snapshot_json FROM write_off_batch_allocations WHERE write_off_id=@id ORDER BY id", "@id", id))
+            using (var command = Sql.Command(c, tx, "SELECT id,product_id,batch_id,quantity,unit_cost,snapshot_json FROM batch_writeoff_allocations WHERE write_off_id=@id ORDER BY id", "@id", id))
             using (var r = command.ExecuteReader())
                 while (r.Read())
                 {
@@ -510,7 +510,7 @@ FROM inventory_items i JOIN products p ON p.id=i.product_id WHERE i.inventory_id
         static void WriteOffHistory(SqliteConnection c, SqliteTransaction tx, long id, string action, string reason, WriteOffDocument before, long user, string now)
         {
             var state = new Views.WriteOffHistoryState { Before = before, After = ReadWriteOff(c, tx, id) };
-            Sql.Execute(c, tx, "INSERT INTO write_off_history(write_off_id,action,reason,snapshot,user_id,created_at) VALUES(@id,@a,@r,@s,@u,@at)", "@id", id, "@a", action, "@r", reason, "@s", Json().Serialize(state), "@u", user, "@at", now);
+            Sql.Execute(c, tx, "INSERT INTO writeoff_history(write_off_id,action,reason,snapshot,user_id,created_at) VALUES(@id,@a,@r,@s,@u,@at)", "@id", id, "@a", action, "@r", reason, "@s", Json().Serialize(state), "@u", user, "@at", now);
         }
     }
 }

@@ -15,7 +15,7 @@ namespace NorvaFen.Data
         /// <summary>Adds what posted write-offs took from each lot to the consumed quantities.</summary>
         internal static void AddWrittenOff(SqliteConnection connection, SqliteTransaction tx, Dictionary<long, decimal> consumed, BatchReadScope scope)
         {
-            using (var command = Sql.Command(connection, tx, @"SELECT a.batch_id,a.quantity FROM write_off_batch_allocations a JOIN write_offs w ON w.id=a.write_off_id
+            using (var command = Sql.Command(connection, tx, @"SELECT a.batch_id,a.quantity FROM batch_writeoff_allocations a JOIN write_offs w ON w.id=a.write_off_id
 JOIN inventory_batches b ON b.id=a.batch_id" + (scope?.Where("b.") ?? " WHERE 1=1") + " AND w.status='Posted';"))
             using (var reader = command.ExecuteReader())
                 while (reader.Read())
@@ -28,7 +28,7 @@ JOIN inventory_batches b ON b.id=a.batch_id" + (scope?.Where("b.") ?? " WHERE 1=
         /// <summary>A session whose lots a posted write-off took from cannot be unposted on its own.</summary>
         internal static void DemandWriteOffUnpostSafe(SqliteConnection connection, SqliteTransaction tx, long sessionId)
         {
-            long uses = Convert.ToInt64(Sql.Scalar(connection, tx, @"SELECT COUNT(*) FROM write_off_batch_allocations a JOIN write_offs w ON w.id=a.write_off_id
+            long uses = Convert.ToInt64(Sql.Scalar(connection, tx, @"SELECT COUNT(*) FROM batch_writeoff_allocations a JOIN write_offs w ON w.id=a.write_off_id
 JOIN inventory_batches b ON b.id=a.batch_id WHERE w.status='Posted' AND b.purchase_session_id=@s;", "@s", sessionId));
             if (uses > 0) throw new InvalidOperationException(LocalizationService.T("Партії цієї сесії вже списано; спершу скасуйте списання."));
         }

@@ -307,7 +307,9 @@ FROM stock_transfer_items i LEFT JOIN products p ON p.id=i.product_id LEFT JOIN 
                 while (r.Read())
                     t.Items.Add(new StockTransferItem { Id = r.GetInt64(0), ProductId = r.GetInt64(1), SentQuantity = Sql.Dec(r, 2), ReceivedQuantity = Sql.Dec(r, 3), UnitCost = Sql.Dec(r, 4), InternalCode = r.GetString(5), Sku = r.GetString(6),
                         ProductName = r.GetString(7), UnitName = r.GetString(8), CategoryId = Sql.LongOrNull(r, 9) ?? 0, CategoryName = r.GetString(10), Batches = batches.TryGetValue(r.GetInt64(0), out var list) ? list : new List<TransferBatchAllocation>() });
-            t.TotalCost = t.Items.Sum(x => decimal.Round(x.SentQuantity * x.UnitCost, 2, MidpointRounding.AwayFromZero));
+            // A line sent from lots costs what its lots cost; any other line its quantity at the line cost.
+            t.TotalCost = t.Items.Sum(x => x.Batches.Count > 0 ? x.Batches.Sum(b => decimal.Round(b.Quantity * b.UnitCost, 2, MidpointRounding.AwayFromZero))
+                : decimal.Round(x.SentQuantity * x.UnitCost, 2, MidpointRounding.AwayFromZero));
             return t;
         }
 

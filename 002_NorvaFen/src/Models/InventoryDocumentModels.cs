@@ -89,6 +89,13 @@ public sealed class InventoryDocument
 
 public sealed partial class BatchGroup
 {
+    /// <summary>The lots not archived.</summary>
+    public List<BatchEntry> Active => Entries.Where(x => !x.IsArchived).ToList();
+    /// <summary>What the active lots hold together.</summary>
+    public decimal Registered => Active.Sum(x => x.Quantity);
+    /// <summary>Every active lot carries the current stock proof, and the lots hold no more than the stock.</summary>
+    public bool IsReconciled => Active.Count > 0 && Stock >= 0 && Registered <= Stock && Active.All(x => !string.IsNullOrEmpty(x.VerifiedRevision) && x.VerifiedRevision == StockRevision);
+
     /// <summary>
     /// Which lot to sell first: the nearest usable known term, with a warning for the quantity whose
     /// term is unknown; before reconciliation only the request to reconcile.
@@ -101,6 +108,33 @@ public sealed partial class BatchGroup
         string hint = next == null ? "Немає придатної партії з відомим терміном." : "FEFO: спершу партія " + next.BatchNumber + " (до " + next.ExpiryDate.Value.ToString("dd.MM.yyyy") + ").";
         return unknown > 0 ? hint + " Увага: " + unknown.ToString("0.###") + " без відомого терміну." : hint;
     }
+}
+
+public sealed partial class BatchEntry
+{
+    public decimal Stock => Group?.Stock ?? 0m;
+    public string ProductName => Group?.ProductName ?? "";
+    public string InternalCode => Group?.InternalCode ?? "";
+    public string CategoryName => Group?.CategoryName ?? "";
+    public string UnitName => Group?.UnitName ?? "";
+    public string WarehouseName => Group?.WarehouseName ?? "";
+    public string ExpiryDisplay => ExpiryDate == null ? "Невідомий" : ExpiryDate.Value.ToString("dd.MM.yyyy");
+    public string QuantityDisplay => Quantity.ToString("N3") + (IsVirtual ? " без партії" : "");
+    public string SourceDisplay => !string.IsNullOrEmpty(TransferSource) ? TransferSource : PurchaseSessionId != null ? "Сесія " + SessionNumber : IsVirtual ? "Складський залишок поза партіями" : "Без документа";
+    public string ControlDisplay => IsVirtual ? "Потрібні звірка та розподіл" : IsArchived ? "Архів" : Group != null && Group.IsReconciled ? "Звірено" : "Потрібна звірка";
+}
+
+public sealed partial class BatchSnapshot
+{
+    /// <summary>
+    /// The lots of every group and, where the lots do not cover the stock, a placeholder row: the
+    /// whole stock before reconciliation, the unassigned rest after it.
+    /// </summary>
+    public List<BatchEntry> Rows => Groups.SelectMany(g =>
+    {
+        decimal outside = g.IsReconciled ? g.Unassigned.Value : g.Stock;
+        return outside == 0 ? g.Entries : g.Entries.Concat(new[] { new BatchEntry { Group = g, IsVirtual = true, Quantity = outside } });
+    }).ToList();
 }
 
 public sealed class SupplierDebtRow

@@ -274,7 +274,6 @@ public sealed partial class LowStockProduct
 
 public sealed partial class BatchGroup
 {
-    public List<BatchEntry> Active { get; set; } = new();
     public bool AllowUnknown { get; set; }
     public string Barcodes { get; set; } = "";
     public long? CategoryId { get; set; }
@@ -282,11 +281,9 @@ public sealed partial class BatchGroup
     public List<BatchEntry> Entries { get; set; } = new();
     public bool FlowControlled { get; set; }
     public string InternalCode { get; set; } = "";
-    public bool IsReconciled { get; set; }
     public bool ProductActive { get; set; }
     public long ProductId { get; set; }
     public string ProductName { get; set; } = "";
-    public decimal Registered { get; set; }
     public string Revision { get; set; } = "";
     public string Sku { get; set; } = "";
     public decimal Stock { get; set; }
@@ -305,43 +302,32 @@ public sealed partial class BatchSnapshot
     public bool AutomationEnabled { get; set; }
     public List<BatchGroup> Groups { get; set; } = new();
     public DateTime LoadedLocal { get; set; }
-    public List<BatchEntry> Rows { get; set; } = new();
 }
 
 public sealed partial class BatchEntry
 {
     public string BatchNumber { get; set; } = "";
-    public string CategoryName { get; set; } = "";
     public string Comment { get; set; } = "";
     public decimal ConsumedQuantity { get; set; }
-    public string ControlDisplay { get; set; } = "";
     public DateTime? ExpiryDate { get; set; }
-    public string ExpiryDisplay { get; set; } = "";
     public BatchGroup Group { get; set; }
     public long Id { get; set; }
-    public string InternalCode { get; set; } = "";
     public bool IsArchived { get; set; }
     public bool IsLegacy { get; set; }
     public bool IsVirtual { get; set; }
-    public string ProductName { get; set; } = "";
     public long? PurchaseItemId { get; set; }
     public long? PurchaseSessionId { get; set; }
     public decimal Quantity { get; set; }
-    public string QuantityDisplay { get; set; } = "";
     public long Revision { get; set; }
     public string SessionNumber { get; set; } = "";
-    public string SourceDisplay { get; set; } = "";
     public string SourceRevision { get; set; } = "";
     public bool SourceValid { get; set; }
-    public decimal Stock { get; set; }
     public long? SupplierId { get; set; }
     public string SupplierName { get; set; } = "";
     public string TransferSource { get; set; } = "";
     public decimal UnitCost { get; set; }
-    public string UnitName { get; set; } = "";
     public DateTime? VerifiedAt { get; set; }
     public string VerifiedRevision { get; set; } = "";
-    public string WarehouseName { get; set; } = "";
 }
 
 public sealed partial class BatchSaveRequest
