@@ -255,7 +255,7 @@ public sealed partial class InventoryItem
     public decimal ActualQuantity { get; set; }
     public string AllBarcodes { get; set; } = "";
     public long? CategoryId { get; set; }
-    public int ExpectedAtCount { get; set; }
+    public decimal ExpectedAtCount { get; set; }
     public bool HasDifference { get; set; }
     public string InternalCode { get; set; } = "";
     public bool IsActive { get; set; }
@@ -280,7 +280,6 @@ public sealed partial class BatchGroup
     public long? CategoryId { get; set; }
     public string CategoryName { get; set; } = "";
     public List<BatchEntry> Entries { get; set; } = new();
-    public string FefoHint { get; set; } = "";
     public bool FlowControlled { get; set; }
     public string InternalCode { get; set; } = "";
     public bool IsReconciled { get; set; }
@@ -293,7 +292,8 @@ public sealed partial class BatchGroup
     public decimal Stock { get; set; }
     public string StockRevision { get; set; } = "";
     public int? TaxGroup { get; set; }
-    public decimal Unassigned { get; set; }
+    /// <summary>Stock outside the named lots; unknown until the group is reconciled.</summary>
+    public decimal? Unassigned => IsReconciled ? Stock - Registered : (decimal?)null;
     public string UnitName { get; set; } = "";
     public bool WarehouseActive { get; set; }
     public long WarehouseId { get; set; }
@@ -399,18 +399,18 @@ public sealed partial class BatchSource
 
 public sealed partial class ReplenishmentRule
 {
-    public bool IsEnabled { get; set; }
+    public bool IsEnabled { get; set; } = true;
     public int LeadDays { get; set; }
     public decimal MaximumQuantity { get; set; }
-    public string Method { get; set; } = "";
+    public string Method { get; set; } = "MinMax";
     public decimal MinimumQuantity { get; set; }
-    public decimal PackSize { get; set; }
+    public decimal PackSize { get; set; } = 1m;
     public long ProductId { get; set; }
     public decimal ReorderPoint { get; set; }
     public decimal ReorderQuantity { get; set; }
     public string SupplierCode { get; set; } = "";
     public long SupplierId { get; set; }
-    public int TargetDays { get; set; }
+    public int TargetDays { get; set; } = 14;
 }
 
 public sealed partial class SaleProductHistoryRow
