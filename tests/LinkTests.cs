@@ -1,19 +1,23 @@
 using System;
-using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
-using System.Web.Script.Serialization;
+using System.Threading;
+using Microsoft.Data.Sqlite;
+using NorvaFen.Accounting.Core;
 using NorvaFen.Accounting.Data;
+using NorvaFen.Accounting.Integration;
+using NorvaFen.Infrastructure;
+using NorvaFen.Infrastructure.Accounting;
 using NorvaFen.Stubs.AccountingRelay;
 using Xunit;
 
 namespace NorvaFen.Tests
 {
     /// <summary>
-    /// The link between the shop and the accounting program: same-PC discovery and import, the
-    /// LAN/VPN Gateway pulled with paired credentials, and the encrypted Internet relay.
+    /// The shop's sale reaches the accounting program: same-PC discovery and import, the Gateway
+    /// pulled with paired credentials, and the encrypted Internet relay; the accounting side's own
+    /// link self-test.
     /// </summary>
     /// <summary>The link tests set process-wide data roots, so they run alone.</summary>
     [CollectionDefinition("Link", DisableParallelization = true)]
@@ -22,19 +26,128 @@ namespace NorvaFen.Tests
     [Collection("Link")]
     public class LinkTests : IDisposable
     {
+        private static readonly DateTime Now = new DateTime(2026, 9, 1, 10, 0, 0, DateTimeKind.Utc);
+        private const string Gateway = "0B7E4C21-5A9D-4F3B-8E6C-2D1A9F7B5C30";
+        // A posted sale in the shop database, and the connector switched on for this PC.
+        private const string ShopSale = @"
+INSERT OR REPLACE INTO app_meta(key,value) VALUES('accounting_connector_enabled','1');
+INSERT INTO products(id,internal_code,name,created_at,updated_at) VALUES(5,'P5','Молоко',@now,@now);
+INSERT INTO sales(id,number,warehouse_id,cash_register_id,status,total_amount,created_at,posted_at) VALUES(10,'S-10',1,1,'Posted',120.50,@now,@now);
+INSERT INTO sale_items(sale_id,product_id,product_name,quantity,unit_price,line_total,unit_cost) VALUES(10,5,'Молоко',2.5,48.2,120.50,30);
+INSERT INTO payments(sale_id,payment_type,amount,created_at) VALUES(10,'Cash',120.50,@now);";
+
         private readonly string _root = Path.Combine(Path.GetTempPath(), "NorvaFen-LinkTests-" + Guid.NewGuid().ToString("N"));
+        private readonly string _previousShopRoot = Environment.GetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY");
         private readonly string _previousAccountingRoot = Environment.GetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT");
+        private readonly string _previousRelay = Environment.GetEnvironmentVariable("NORVAFEN_CLOUD_SYNC_URL");
+        private readonly string _token = AccountingConnectorConfiguration.NewToken();
+        private AccountingConnectorServer _gateway;
+        private AccountingRelayServer _relay;
 
         public LinkTests()
         {
-            Directory.CreateDirectory(_root);
+            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", Path.Combine(_root, "Shop"));
             Environment.SetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT", Path.Combine(_root, "Accounting"));
         }
 
         public void Dispose()
         {
+            _gateway?.Dispose();
+            _relay?.Dispose();
+            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", _previousShopRoot);
             Environment.SetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT", _previousAccountingRoot);
+            Environment.SetEnvironmentVariable("NORVAFEN_CLOUD_SYNC_URL", _previousRelay);
+            SqliteConnection.ClearAllPools();
             try { Directory.Delete(_root, true); } catch (IOException) { }
+        }
+
+        [Fact]
+        public void SamePcDiscoveryFindsTheShopGatewayAndImportsItsSale()
+        {
+            AccountingConnectorConfiguration config = StartShopGateway();
+            new AccountingConnectorManifest
+            {
+                ManifestVersion = 1, Product = "NorvaFen", ProtocolVersion = "1", GatewayInstanceId = Gateway, Mode = "SamePc",
+                EndpointUrl = config.ClientEndpointUrl, DatabasePath = config.DatabasePath, SourceInstallationId = config.SourceInstallationId, StoreGlobalId = config.StoreGlobalId,
+                StoreName = "Мій магазин", SchemaVersion = Database.SchemaVersion, ProtectedTokenPath = AppPaths.AccountingConnectorSecretsPath,
+                Enabled = true, UpdatedAtUtc = Now.ToString("O")
+            }.Save();
+
+            NorvafenSamePcDiscoveryResult found = new NorvafenSamePcDiscoveryService(AppPaths.DataDirectory, null).Discover();
+            Assert.Equal(_token, found.ApiToken);
+            Assert.Equal(config.SourceInstallationId, found.SourceInstallationId);
+
+            var accounting = AccountingDatabase();
+            long connectionId = new SqliteNorvafenDatabaseConnectionService(accounting).RegisterRemoteVerified(
+                "Магазин", found.EndpointUrl, found.ApiToken, found.SourceInstallationId, found.StoreGlobalId, found.GatewayInstanceId,
+                1, Now.Date, "Зв’язок на цьому ПК", null, Now).ConnectionId;
+            var import = new SqliteNorvafenDatabaseImportService(accounting, AccountingDefaultPostingHandlers.CreateRegistry());
+            NorvafenDatabaseImportBatchResult first = import.ImportNextBatch(connectionId, 100, Now);
+            Assert.Equal(1, first.ReceivedCount);
+            Assert.Equal(1, first.CursorAfter);
+            Assert.Equal(0, import.ImportNextBatch(connectionId, 100, Now).ReadCount);
+        }
+
+        [Fact]
+        public void PairedLinkOpensOnlyWithItsPasswordAndTheGatewayServesOnlyItsToken()
+        {
+            AccountingConnectorConfiguration config = StartShopGateway();
+            var lanVpn = new AccountingConnectorConfiguration
+            {
+                GatewayInstanceId = Gateway, SourceInstallationId = config.SourceInstallationId, StoreGlobalId = config.StoreGlobalId,
+                ClientEndpointUrl = "https://shop-pc.example:9443/", TlsCertificateThumbprint = new string('C', 40)
+            };
+            string path = Path.Combine(_root, "shop.norvafen-link");
+            AccountingPairingArtifactService.SaveProtectedLink(path,
+                AccountingPairingArtifactService.BuildLanVpnPayload(lanVpn, new AccountingConnectorDataSource().Probe(config.DatabasePath), _token), "Pairing-Pass-42");
+
+            var wrong = Assert.Throws<InvalidOperationException>(() => NorvafenAccountingPairingLinkService.OpenFile(path, "Pairing-Pass-43"));
+            Assert.Contains("пароль", wrong.Message);
+            NorvafenAccountingPairingLink link = NorvafenAccountingPairingLinkService.OpenFile(path, "Pairing-Pass-42");
+            Assert.True(link.IsLanVpn);
+            Assert.Equal(config.SourceInstallationId.ToString("D").ToUpperInvariant(), link.ClaimedSourceInstallationId);
+
+            // The Gateway under test listens on loopback HTTP; the token from the link opens it.
+            var client = new NorvafenRemoteGatewayClient();
+            var batch = client.ReadBatch(config.ClientEndpointUrl, link.ApiToken, 0, 100, null);
+            Assert.Single(batch.Events);
+            Assert.Equal("SALE_POSTED", batch.Events[0].EventType);
+            var unpaired = Assert.Throws<InvalidOperationException>(() => client.ReadBatch(config.ClientEndpointUrl, AccountingConnectorConfiguration.NewToken(), 0, 100, null));
+            Assert.Contains("401", unpaired.Message);
+        }
+
+        [Fact]
+        public void RelayCarriesTheEncryptedBatchToThePairedAccountingPcOnly()
+        {
+            AccountingConnectorConfiguration config = StartShopGateway();
+            config.InternetRelayEnabled = true;
+            _relay = new AccountingRelayServer("http://127.0.0.1:" + FreePort() + "/");
+            _relay.Start();
+            Environment.SetEnvironmentVariable("NORVAFEN_CLOUD_SYNC_URL", _relay.Prefix);
+            new CloudSyncSettingsService().SaveSecrets(new CloudSyncSecrets { DeviceToken = new string('d', 48) });
+
+            AccountingInternetPairingCode code = CreateCode();
+            var pairing = new NorvafenAccountingInternetPairingClient();
+            NorvafenAccountingInternetPairingPreview preview = pairing.Preview(_relay.Prefix, code.Code);
+            Assert.Equal(Gateway, preview.GatewayInstanceId, StringComparer.OrdinalIgnoreCase);
+            string grant = pairing.RedeemVerified(_relay.Prefix, code.Code, preview).GrantId;
+            Assert.Throws<InvalidOperationException>(() => pairing.Preview(_relay.Prefix, code.Code));
+            var relay = new NorvafenAccountingInternetRelayClient();
+            // A grant is not read before the relay confirms its activation.
+            Assert.Throws<InvalidOperationException>(() => relay.ReadNext(grant, 0));
+            pairing.Activate(grant);
+
+            AccountingInternetRelayPublishResult published = new AccountingInternetRelayPublisher().RunOnceAsync(config, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.True(published.Published, published.Message);
+            NorvafenAccountingRelayReadResult read = relay.ReadNext(grant, 0);
+            Assert.Equal(published.BatchId, read.BatchId);
+            Assert.Equal("10", read.Batch.Events[0].SourceEntityId);
+            relay.Acknowledge(grant, read.BatchId, read.Batch.CursorAfter);
+            Assert.Null(relay.ReadNext(grant, read.Batch.CursorAfter));
+
+            // Once the shop revokes the grant, the relay serves it nothing.
+            new AccountingInternetPairingClient().RevokeGrantAsync(grant, CancellationToken.None).GetAwaiter().GetResult();
+            Assert.Throws<InvalidOperationException>(() => relay.ReadNext(grant, 0));
         }
 
         /// <summary>
@@ -47,44 +160,74 @@ namespace NorvaFen.Tests
             AccountingDataV403SelfTest.Run();
         }
 
-        /// <summary>
-        /// The accounting side of Internet pairing against the relay: a code is used once, a
-        /// redeemed grant reads nothing until activated, and a revoked grant is refused.
-        /// </summary>
-        [Fact]
-        public void InternetPairingUsesTheCodeOnceAndOnlyAnActiveGrantReadsTheRelay()
+        private AccountingInternetPairingCode CreateCode()
+        {
+            return new AccountingInternetPairingClient().CreateCodeAsync(CancellationToken.None).GetAwaiter().GetResult();
+        }
+
+        private AccountingConnectorConfiguration StartShopGateway()
+        {
+            Database.Initialize();
+            using (var connection = new SqliteConnection("Data Source=" + AppPaths.DatabasePath))
+            {
+                connection.Open();
+                using (SqliteTransaction tx = connection.BeginTransaction())
+                {
+                    using (var command = connection.CreateCommand())
+                    {
+                        command.Transaction = tx;
+                        command.CommandText = ShopSale;
+                        command.Parameters.AddWithValue("@now", Now.ToString("O"));
+                        command.ExecuteNonQuery();
+                    }
+                    Assert.True(AccountingOutboxWriter.EnqueueSalePosted(connection, tx, 10));
+                    tx.Commit();
+                }
+            }
+            AccountingConnectorProbe probe = new AccountingConnectorDataSource().Probe(AppPaths.DatabasePath);
+            Assert.True(probe.IsReady, probe.Message);
+            string prefix = "http://127.0.0.1:" + FreePort() + "/";
+            var config = new AccountingConnectorConfiguration
+            {
+                GatewayInstanceId = Gateway, DatabasePath = probe.DatabasePath, Prefix = prefix,
+                TokenSha256 = AccountingConnectorConfiguration.Sha256(_token), SourceInstallationId = probe.SourceInstallationId, StoreGlobalId = probe.StoreGlobalId,
+                Enabled = true, Mode = "SamePc"
+            };
+            config.Save(AppPaths.AccountingConnectorConfigurationPath);
+            new AccountingConnectorSecretStore().SaveToken(_token);
+            _gateway = new AccountingConnectorServer(config);
+            new Thread(_gateway.Run) { IsBackground = true }.Start();
+            for (int attempt = 0; attempt < 50 && !Listening(prefix); attempt++) Thread.Sleep(100);
+            return config;
+        }
+
+        private static SqliteAccountingConnectionFactory AccountingDatabase()
+        {
+            var factory = new SqliteAccountingConnectionFactory(Path.Combine(Environment.GetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT"), "Accounting.db"));
+            new AccountingMigrationRunner(factory).ApplyPending(Now);
+            using (var connection = factory.Open())
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "INSERT INTO organizations(id,stable_uid,is_active,display_name,default_currency_code,created_at_utc,updated_at_utc) VALUES(1,'ORG-1',1,'ФОП Тест','UAH',@now,@now);";
+                command.Parameters.AddWithValue("@now", Now.ToString("O"));
+                command.ExecuteNonQuery();
+            }
+            return factory;
+        }
+
+        private static bool Listening(string prefix)
+        {
+            try { using (new TcpClient("127.0.0.1", new Uri(prefix).Port)) return true; }
+            catch (SocketException) { return false; }
+        }
+
+        private static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            string prefix = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/";
+            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
-            using (var relay = new AccountingRelayServer(prefix))
-            {
-                relay.Start();
-                // The shop's side, as its pairing client calls the relay with its device token.
-                var shop = new WebClient { Encoding = Encoding.UTF8 };
-                shop.Headers["Authorization"] = "Bearer " + new string('d', 48);
-                shop.Headers["X-NorvaFen-Device-Id"] = Guid.NewGuid().ToString("D");
-                shop.Headers["Content-Type"] = "application/json";
-                var issued = new JavaScriptSerializer().Deserialize<Dictionary<string, object>>(shop.UploadString(prefix + "api/v1/accounting/pairing/codes",
-                    "{\"sourceInstallationId\":\"" + Guid.NewGuid() + "\",\"storeGlobalId\":\"" + Guid.NewGuid() + "\",\"gatewayInstanceId\":\"" + Guid.NewGuid() + "\",\"storeName\":\"Магазин\"}"));
-                string code = (string)issued["code"];
-
-                var pairing = new NorvafenAccountingInternetPairingClient();
-                NorvafenAccountingInternetPairingPreview preview = pairing.Preview(prefix, code);
-                Assert.Equal("Магазин", preview.StoreName);
-                NorvafenAccountingInternetGrantInfo grant = pairing.RedeemVerified(prefix, code, preview);
-                Assert.Throws<InvalidOperationException>(() => pairing.Preview(prefix, code));
-                var reader = new NorvafenAccountingInternetRelayClient();
-                Assert.Throws<InvalidOperationException>(() => reader.ReadNext(grant.GrantId, 0));
-                Assert.True(pairing.Activate(grant.GrantId).ActivationConfirmed);
-                Assert.Null(reader.ReadNext(grant.GrantId, 0));
-
-                shop.Headers["Content-Type"] = "application/json";
-                shop.UploadString(prefix + "api/v1/accounting/pairing/grants/" + grant.GrantId + "/revoke", "{}");
-                Assert.False(pairing.Verify(grant.GrantId).RelayReady);
-                Assert.Throws<InvalidOperationException>(() => reader.ReadNext(grant.GrantId, 0));
-            }
+            return port;
         }
     }
 }

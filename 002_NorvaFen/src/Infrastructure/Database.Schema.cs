@@ -39,6 +39,7 @@ namespace NorvaFen.Infrastructure
                         // A clean database signs in as Адмін / 0000, as the settings' reset notice tells.
                         command.Parameters.AddWithValue("@adminPin", NorvaFen.Security.PasswordHasher.Hash("0000"));
                         command.Parameters.AddWithValue("@store", Guid.NewGuid().ToString("D"));
+                        command.Parameters.AddWithValue("@accountingSource", Guid.NewGuid().ToString("D"));
                         command.ExecuteNonQuery();
                     }
                     tx.Commit();
@@ -62,6 +63,9 @@ INSERT OR IGNORE INTO users(id,login,password_hash,display_name,role_id,is_activ
 VALUES(1,'Адмін',@adminPin,'Адмін',1,1,1,@now);
 INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at) VALUES('Company',1,@company,1,@now);
 INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at) VALUES('Store',1,@store,1,@now);
+INSERT OR IGNORE INTO app_meta(key,value) VALUES('accounting_outbox_contract','norvafen.accounting-event');
+INSERT OR IGNORE INTO app_meta(key,value) VALUES('accounting_source_installation_id',@accountingSource);
+INSERT OR IGNORE INTO app_meta(key,value) SELECT 'accounting_store_global_id',global_id FROM sync_entity_identity WHERE entity_type='Store' AND local_id=1;
 ";
 
         private const string Schema = @"
