@@ -181,6 +181,8 @@ INSERT INTO payments(sale_id,payment_type,amount,created_at) VALUES(10,'Cash',12
                         command.ExecuteNonQuery();
                     }
                     Assert.True(AccountingOutboxWriter.EnqueueSalePosted(connection, tx, 10));
+                    // The same sale revision is captured once.
+                    Assert.False(AccountingOutboxWriter.EnqueueSalePosted(connection, tx, 10));
                     tx.Commit();
                 }
             }
