@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
+using NorvaFen.Data;
 using NorvaFen.Infrastructure;
 using NorvaFen.Models;
 
@@ -24,7 +25,7 @@ namespace NorvaFen.Views
             _user = user;
             var modules = new List<Tuple<string, string, Func<FrameworkElement>>>
             {
-                Tuple.Create<string, string, Func<FrameworkElement>>("purchase-orders", "Замовлення постачальникам", () => Note("Замовлення постачальникам створюються та приймаються в розділі «Закупівлі».")),
+                Tuple.Create<string, string, Func<FrameworkElement>>("purchase-orders", "Замовлення постачальникам", SupplierOrders),
                 Tuple.Create<string, string, Func<FrameworkElement>>("auto-replenishment", "Автопоповнення", () => Note("Пропозиції поповнення формуються із залишків і мінімумів товарів у розділі «Закупівлі».")),
                 Tuple.Create<string, string, Func<FrameworkElement>>("multi-location-transfers", "Переміщення", () => new StockTransferWorkspaceView(_user)),
                 Tuple.Create<string, string, Func<FrameworkElement>>("promotions-loyalty", "Акції та бонуси", () => new PromotionsLoyaltyWorkspaceView(_user)),
@@ -67,6 +68,30 @@ namespace NorvaFen.Views
                 _stateText.Text = "Модуль «" + tab.Header + "» не вдалося відкрити: " + ex.Message;
                 _stateCard.Visibility = Visibility.Visible;
             }
+        }
+
+        /// <summary>
+        /// The supplier orders, newest first; a selected order's goods are received through the
+        /// order receipt window.
+        /// </summary>
+        private FrameworkElement SupplierOrders()
+        {
+            var grid = new DataGrid { IsReadOnly = true, AutoGenerateColumns = false };
+            foreach (var column in new[] { ("Номер", "Number", 120.0, (string)null), ("Постачальник", "SupplierName", 0.0, null), ("Стан", "Status", 110.0, null), ("Очікується", "ExpectedDate", 110.0, "dd.MM.yyyy"), ("Сума", "TotalCost", 110.0, "N2") })
+                grid.Columns.Add(new DataGridTextColumn { Header = column.Item1, Binding = new System.Windows.Data.Binding(column.Item2) { StringFormat = column.Item4 }, Width = column.Item3 > 0 ? new DataGridLength(column.Item3) : new DataGridLength(1, DataGridLengthUnitType.Star) });
+            void Reload() => grid.ItemsSource = new ReplenishmentRepository().GetOrders();
+            var receive = new Button { Content = "Прийняти товар", MinHeight = 30, Padding = new Thickness(10, 2, 10, 2), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 8) };
+            receive.Click += (_, __) =>
+            {
+                if (!(grid.SelectedItem is SupplierOrder order)) return;
+                try { new SupplierOrderReceiptWindow(new ReplenishmentRepository().GetOrder(order.Id), _user) { Owner = Window.GetWindow(this) }.ShowDialog(); Reload(); }
+                catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "Замовлення постачальникам", MessageBoxButton.OK, MessageBoxImage.Warning); }
+            };
+            var panel = new DockPanel { Margin = new Thickness(8) };
+            DockPanel.SetDock(receive, Dock.Top);
+            panel.Children.Add(receive); panel.Children.Add(grid);
+            Reload();
+            return panel;
         }
 
         private static FrameworkElement Note(string text) => new TextBlock { Text = text, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(12) };
