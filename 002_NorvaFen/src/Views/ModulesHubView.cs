@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using NorvaFen.Data;
@@ -26,7 +27,7 @@ namespace NorvaFen.Views
             var modules = new List<Tuple<string, string, Func<FrameworkElement>>>
             {
                 Tuple.Create<string, string, Func<FrameworkElement>>("purchase-orders", "Замовлення постачальникам", SupplierOrders),
-                Tuple.Create<string, string, Func<FrameworkElement>>("auto-replenishment", "Автопоповнення", () => Note("Пропозиції поповнення формуються із залишків і мінімумів товарів у розділі «Закупівлі».")),
+                Tuple.Create<string, string, Func<FrameworkElement>>("auto-replenishment", "Автопоповнення", Replenishment),
                 Tuple.Create<string, string, Func<FrameworkElement>>("multi-location-transfers", "Переміщення", () => new StockTransferWorkspaceView(_user)),
                 Tuple.Create<string, string, Func<FrameworkElement>>("promotions-loyalty", "Акції та бонуси", () => new PromotionsLoyaltyWorkspaceView(_user)),
                 Tuple.Create<string, string, Func<FrameworkElement>>("labels-printing", "Етикетки", () => new LabelWorkspaceView(_user)),
@@ -90,6 +91,40 @@ namespace NorvaFen.Views
             var panel = new DockPanel { Margin = new Thickness(8) };
             DockPanel.SetDock(receive, Dock.Top);
             panel.Children.Add(receive); panel.Children.Add(grid);
+            Reload();
+            return panel;
+        }
+
+        /// <summary>
+        /// The replenishment plan of warehouse 1 from its stock and sales; the ticked rows become
+        /// draft supplier orders.
+        /// </summary>
+        private FrameworkElement Replenishment()
+        {
+            var grid = new DataGrid { AutoGenerateColumns = false, CanUserAddRows = false };
+            grid.Columns.Add(new DataGridCheckBoxColumn { Header = "✓", Binding = new System.Windows.Data.Binding("IsSelected") { UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged }, Width = 40 });
+            foreach (var column in new[] { ("Код", "InternalCode", 80.0, (string)null), ("Товар", "ProductName", 0.0, null), ("Постачальник", "SupplierName", 150.0, null), ("Залишок", "Stock", 90.0, "N3"), ("Пропозиція", "SuggestedQuantity", 100.0, "N3") })
+                grid.Columns.Add(new DataGridTextColumn { Header = column.Item1, Binding = new System.Windows.Data.Binding(column.Item2) { StringFormat = column.Item4 }, Width = column.Item3 > 0 ? new DataGridLength(column.Item3) : new DataGridLength(1, DataGridLengthUnitType.Star), IsReadOnly = true });
+            grid.Columns.Add(new DataGridTextColumn { Header = "Замовити", Binding = new System.Windows.Data.Binding("OrderQuantity") { StringFormat = "N3" }, Width = 100 });
+            ReplenishmentPlan plan = null;
+            void Reload() { plan = new ReplenishmentRepository().LoadPlan(new ReplenishmentOptions()); grid.ItemsSource = plan.Rows; }
+            var create = new Button { Content = "Створити чернетки замовлень", MinHeight = 30, Padding = new Thickness(10, 2, 10, 2), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 8) };
+            create.Click += (_, __) =>
+            {
+                try
+                {
+                    grid.CommitEdit(DataGridEditingUnit.Row, true);
+                    var selected = plan?.Rows.Where(x => x.IsSelected).ToList() ?? new List<ReplenishmentPlanRow>();
+                    if (selected.Count == 0) throw new InvalidOperationException("Позначте товари для замовлення.");
+                    var orders = new ReplenishmentRepository().CreateDraftPlan(plan, selected, Guid.NewGuid(), _user.Id);
+                    MessageBox.Show(Window.GetWindow(this), "Створено чернеток замовлень: " + orders.Count + ".", "Автопоповнення", MessageBoxButton.OK, MessageBoxImage.Information);
+                    Reload();
+                }
+                catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "Автопоповнення", MessageBoxButton.OK, MessageBoxImage.Warning); }
+            };
+            var panel = new DockPanel { Margin = new Thickness(8) };
+            DockPanel.SetDock(create, Dock.Top);
+            panel.Children.Add(create); panel.Children.Add(grid);
             Reload();
             return panel;
         }
