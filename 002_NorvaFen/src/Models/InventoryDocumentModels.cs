@@ -120,7 +120,7 @@ public sealed partial class BatchEntry
     public string WarehouseName => Group?.WarehouseName ?? "";
     public string ExpiryDisplay => ExpiryDate == null ? "Невідомий" : ExpiryDate.Value.ToString("dd.MM.yyyy");
     public string QuantityDisplay => Quantity.ToString("N3") + (IsVirtual ? " без партії" : "");
-    public string SourceDisplay => !string.IsNullOrEmpty(TransferSource) ? TransferSource : PurchaseSessionId != null ? "Сесія " + SessionNumber : IsVirtual ? "Складський залишок поза партіями" : "Без документа";
+    public string SourceDisplay => !string.IsNullOrEmpty(TransferSource) ? TransferSource : PurchaseSessionId != null ? "Сесія " + SessionNumber + (PurchaseItemId != null ? " · рядок " + PurchaseItemId : "") : IsVirtual ? "Складський залишок поза партіями" : "Без документа";
     public string ControlDisplay => IsVirtual ? "Потрібні звірка та розподіл" : IsArchived ? "Архів" : Group != null && Group.IsReconciled ? "Звірено" : "Потрібна звірка";
 }
 
