@@ -14,7 +14,7 @@ namespace NorvaFen.Models
         }
 
         /// <summary>
-        /// The lots of the register that pass every filter. Category 0 means "no category";
+        /// The register rows (lots and the placeholders for stock outside them) that pass every filter. Category 0 means "no category";
         /// ActiveState 1/2 keeps active/inactive products; State is All, Expired (before today),
         /// Soon (today up to SoonDays ahead, inclusive) or Unknown (no expiry); archived lots only
         /// on request.
@@ -23,13 +23,14 @@ namespace NorvaFen.Models
         {
             var result = new List<BatchEntry>();
             if (snapshot == null) return result;
+            var rows = snapshot.Rows.ToLookup(x => x.Group);
             foreach (BatchGroup group in snapshot.Groups)
             {
                 if (WarehouseId.HasValue && WarehouseId.Value > 0 && group.WarehouseId != WarehouseId.Value) continue;
                 if (CategoryId.HasValue && (CategoryId.Value == 0 ? group.CategoryId.HasValue && group.CategoryId.Value > 0 : group.CategoryId != CategoryId.Value)) continue;
                 if (TaxGroup.HasValue && TaxGroup.Value > 0 && group.TaxGroup != TaxGroup.Value) continue;
                 if ((ActiveState == 1 && !group.ProductActive) || (ActiveState == 2 && group.ProductActive)) continue;
-                foreach (BatchEntry entry in group.Entries)
+                foreach (BatchEntry entry in rows[group])
                 {
                     if (entry.IsArchived && !IncludeArchive) continue;
                     if (SupplierId.HasValue && SupplierId.Value > 0 && entry.SupplierId != SupplierId.Value) continue;
