@@ -173,6 +173,50 @@ namespace NorvaFen.Tests
         }
 
         [Fact]
+        public void WriteOffFromANamedLotTakesItFromThatLotAndCancellationPutsItBack()
+        {
+            var admin = new UserRepository().GetById(1);
+            bool enabled = ModuleRuntime.Current.BatchExpiry;
+            ModuleRuntime.Current.BatchExpiry = true;
+            try
+            {
+                BatchFlowRepository.Configure(admin, true, null, false, false, "Облік партій");
+                long cheese = Product("7401", 50m, 0m);
+                var purchases = new PurchaseRepository();
+                long session = purchases.CreateDraftSession(purchases.CreatePurchase(new Purchase { WarehouseId = 1, SupplierName = "Сироварня", DocumentDate = DateTime.Today }, 1), 1);
+                var draft = purchases.GetSessionById(session);
+                foreach (decimal cost in new[] { 40m, 45m })
+                    draft.Items.Add(new PurchaseItem { ProductId = cheese, InternalCode = "7401", ProductName = "Товар 7401", UnitName = "шт", Quantity = 3m, UnitCost = cost, RetailPrice = 100m, CurrentRetailPrice = 100m, MarkupPercent = 100m, MiniT400TaxNumber = 2 });
+                purchases.SaveDraftSession(draft, 1);
+                purchases.PostSession(session, 1);
+                var batches = new BatchExpiryRepository();
+                BatchGroup Group() => batches.Load(admin).Groups.Single(x => x.ProductId == cheese && x.WarehouseId == 1);
+                var inventory = new InventoryRepository();
+                WriteOffDocument Request() => new WriteOffDocument { WarehouseId = 1, Reason = "Термін минув", Items = new List<WriteOffItem> { new WriteOffItem { ProductId = cheese, Quantity = 2m,
+                    Batches = new List<TransferBatchAllocation> { new TransferBatchAllocation { SourceBatchId = Group().Entries.OrderBy(x => x.Id).Last().Id, GroupRevision = Group().Revision, Quantity = 2m } } } } };
+                Assert.True(Group().IsReconciled);
+                Assert.Throws<InvalidOperationException>(() => inventory.PostWriteOff(new WriteOffDocument { WarehouseId = 1, Reason = "Без партій", Items = new List<WriteOffItem> { new WriteOffItem { ProductId = cheese, Quantity = 1m } } }, 1));
+
+                long id = inventory.PostWriteOff(Request(), 1);
+                var lots = Group().Entries.OrderBy(x => x.Id).ToList();
+                Assert.Equal(new[] { 3m, 1m }, lots.Select(x => x.Quantity));
+                Assert.True(Group().IsReconciled);
+                var posted = inventory.GetWriteOff(id);
+                Assert.Equal(90m, posted.TotalCost);
+                Assert.Throws<InvalidOperationException>(() => purchases.UnpostSession(session, 1));
+
+                inventory.CancelWriteOff(id, posted.Revision, "Помилковий лот", 1, Guid.NewGuid());
+                Assert.Equal(new[] { 3m, 3m }, Group().Entries.OrderBy(x => x.Id).Select(x => x.Quantity));
+                Assert.Equal(6m, Stock(cheese, 1));
+            }
+            finally
+            {
+                BatchFlowRepository.Configure(admin, false, null, false, false, "Вимкнено");
+                ModuleRuntime.Current.BatchExpiry = enabled;
+            }
+        }
+
+        [Fact]
         public void CountCorrectsByTheStockAtCountingAndCancellingReversesOnlyThatCorrection()
         {
             long salt = Product("7301", 3m, 13m);
