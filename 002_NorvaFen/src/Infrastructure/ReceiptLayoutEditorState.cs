@@ -61,7 +61,7 @@ namespace NorvaFen.Infrastructure
             // refusal leaves the template as it was.
             if (Template.Fields.Count >= 60) throw new InvalidOperationException("До 60 елементів у шаблоні.");
             var f = new ReceiptField { Band = band, Kind = kind, WidthMm = Math.Min(30, Template.ContentWidthMm),
-                HeightMm = Math.Min(5, Template.Height(band)), Text = kind == ReceiptFieldKind.Label ? "Текст" : "" };
+                HeightMm = Math.Min(5, Template.Height(band)), Text = kind == ReceiptFieldKind.Text ? "Текст" : "" };
             Template.Fields.Add(f); SelectedId = f.Id; Commit();
         }
         public void Duplicate()

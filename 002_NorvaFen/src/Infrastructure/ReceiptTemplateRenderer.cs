@@ -54,6 +54,18 @@ namespace NorvaFen.Infrastructure
             return canvas;
         }
 
+        /// <summary>
+        /// The designer's form: one field at the given width and its own proportions; a logo is
+        /// drawn from the template's embedded PNG.
+        /// </summary>
+        public static FrameworkElement Element(ReceiptField field, string value, double width, string logoPngBase64)
+        {
+            double ratio = width / Math.Max(.001, field.WidthMm);
+            if (field.Kind == ReceiptFieldKind.Logo)
+                return string.IsNullOrEmpty(logoPngBase64) ? new Border() : new Image { Source = ReceiptLogo.Decode(logoPngBase64), Width = width, Height = field.HeightMm * ratio, Stretch = Stretch.Uniform };
+            return Element(field, value, width, field.HeightMm * ratio, ratio);
+        }
+
         public static FrameworkElement Element(ReceiptField field, string value, double width, double height, double ratio)
         {
             if (field.Kind == ReceiptFieldKind.Line)

@@ -137,7 +137,7 @@ namespace NorvaFen.Views
         private void UpdateTemplate()
         {
             TemplateText.Text = _template.Name + " · " + _template.WidthMm + " × " + _template.HeightMm + " мм\n"
-                + (_template.PaperMode == LabelPaperMode.A4Sheet ? "Аркуш A4" : "Рулонний принтер")
+                + (_template.PaperMode == LabelPaperMode.A4 ? "Аркуш A4" : "Рулонний принтер")
                 + " · " + (_template.BarcodeSource == LabelBarcodeSource.InternalCode
                     ? "Штрихкод: внутрішній Код" : "Штрихкод: обраний виробника");
             UpdatePreview();

@@ -27,7 +27,7 @@ namespace NorvaFen.Views
         private void ShowPage()
         {
             PreviewHost.Child = null;
-            PreviewHost.Child = _document.GetPage(_page).Visual;
+            PreviewHost.Child = (UIElement)_document.GetPage(_page).Visual;
             PageText.Text = "Сторінка " + (_page + 1) + " / " + _document.PageCount;
             PreviousButton.IsEnabled = _page > 0;
             NextButton.IsEnabled = _page + 1 < _document.PageCount;

@@ -198,10 +198,10 @@ namespace NorvaFen.Views
         private void UpdateKinds()
         {
             var previous = (_kind.SelectedItem as KindChoice)?.Kind;
-            // Logo is left out because it is only added through ImportLogo. Kinds from ProductName
-            // to LineDiscount are per-item values, so they are offered only in the Item band.
+            // Logo is left out because it is only added through ImportLogo. Kinds from Name
+            // to ItemDiscount are per-item values, so they are offered only in the Item band.
             _kind.ItemsSource = Enum.GetValues(typeof(ReceiptFieldKind)).Cast<ReceiptFieldKind>()
-                .Where(k => k != ReceiptFieldKind.Logo && (Band == ReceiptBand.Item || k < ReceiptFieldKind.ProductName || k > ReceiptFieldKind.LineDiscount))
+                .Where(k => k != ReceiptFieldKind.Logo && (Band == ReceiptBand.Item || k < ReceiptFieldKind.Name || k > ReceiptFieldKind.ItemDiscount))
                 .Select(k => new KindChoice { Kind = k, Name = Label(k) }).ToArray();
             // Keeps the previous kind selected when the band changes and that kind is still
             // offered; otherwise falls back to the first entry.
@@ -313,7 +313,7 @@ namespace NorvaFen.Views
                 // The element is built at zoom 1 (ratio has no zoom). The Viewbox then stretches
                 // it to the zoomed box, so text layout and wrapping do not change with zoom. Item
                 // fields show the first sample item.
-                var element = ReceiptTemplateRenderer.Element(f, ReceiptTemplateRenderer.Value(f, _sample, _sample.Items[0]), f.WidthMm * ratio, _state.Template.LogoPngBase64); element.Height = f.HeightMm * ratio; element.Width = f.WidthMm * ratio;
+                var element = ReceiptTemplateRenderer.Element(f, ReceiptTemplateRenderer.Value(f.Kind, _sample, _sample.Items[0], f.Text), f.WidthMm * ratio, _state.Template.LogoPngBase64); element.Height = f.HeightMm * ratio; element.Width = f.WidthMm * ratio;
                 var content=new Viewbox{Stretch=Stretch.Fill,Child=element};
                 var box = new Border { Width = f.WidthMm * Dip, Height = f.HeightMm * Dip, BorderBrush = f.Id==_state.SelectedId ? Brushes.MediumPurple : Brushes.Gray, BorderThickness = new Thickness(f.Id==_state.SelectedId ? 2 : .5), Child = content,ClipToBounds=true, Background=Brushes.Transparent }; Canvas.SetLeft(box, f.XMm * Dip); Canvas.SetTop(box, f.YMm * Dip); _canvas.Children.Add(box);
                 // The id is copied to a local so each handler keeps its own field.
@@ -346,7 +346,7 @@ namespace NorvaFen.Views
 
         private void AddButton(Panel panel,string title,Action action,bool primary=false)
         {
-            var b=ReceiptWindowUi.Button(title,primary); panel.Children.Add(b);
+            var b=ModernWorkspaceUi.Button(T(title),null,primary); panel.Children.Add(b);
             // Errors from any button are shown in the status line and logged instead of closing
             // the window.
             b.Click+=(s,e)=>{try{action();}catch(Exception ex){_status.Text=T(ex.Message);DiagnosticsService.WriteOperationalLog("receipt-designer-ui",ex);}};
