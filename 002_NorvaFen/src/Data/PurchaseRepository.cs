@@ -83,9 +83,10 @@ FROM purchase_sessions s JOIN purchases p ON p.id=s.purchase_id JOIN warehouses 
                     SupplierId = Sql.LongOrNull(reader, 10), WarehouseId = reader.GetInt64(11)
                 };
             }
+            // A draft keeps its lines apart; purchase_items holds only posted lines.
             using (var command = Sql.Command(connection, tx, @"SELECT i.product_id,p.internal_code,p.name,p.unit_name,i.quantity,i.unit_cost,i.retail_price,i.current_retail_price,COALESCE(i.markup_percent,0),
 COALESCE(i.mini_t400_tax_number,p.mini_t400_tax_number),i.book_stock_quantity,i.actual_stock_quantity,i.line_total,p.sku
-FROM purchase_items i JOIN products p ON p.id=i.product_id WHERE i.session_id=@id ORDER BY i.id;", "@id", sessionId))
+FROM " + (session.Status == "Draft" ? "purchase_session_draft_items" : "purchase_items") + " i JOIN products p ON p.id=i.product_id WHERE i.session_id=@id ORDER BY i.id;", "@id", sessionId))
             using (var reader = command.ExecuteReader())
                 while (reader.Read())
                     session.Items.Add(new PurchaseItem
@@ -116,19 +117,22 @@ FROM purchase_items i JOIN products p ON p.id=i.product_id WHERE i.session_id=@i
             {
                 if (Convert.ToString(Sql.Scalar(connection, tx, "SELECT status FROM purchase_sessions WHERE id=@id;", "@id", session.Id)) != "Draft")
                     throw new InvalidOperationException(LocalizationService.T("Змінювати можна лише чернетку сесії."));
-                Sql.Execute(connection, tx, "DELETE FROM purchase_items WHERE session_id=@id;", "@id", session.Id);
-                foreach (PurchaseItem item in session.Items)
-                {
-                    item.LineTotal = PricingRules.ToAccountingMoney(item.Quantity * item.UnitCost);
-                    Sql.Execute(connection, tx, @"INSERT INTO purchase_items(session_id,product_id,quantity,unit_cost,retail_price,line_total,current_retail_price,markup_percent,mini_t400_tax_number,book_stock_quantity,actual_stock_quantity)
-VALUES(@s,@p,@q,@cost,@retail,@total,@current,@markup,@tax,@book,@actual);", "@s", session.Id, "@p", item.ProductId, "@q", item.Quantity, "@cost", item.UnitCost, "@retail", item.RetailPrice,
-                        "@total", item.LineTotal, "@current", item.CurrentRetailPrice, "@markup", item.MarkupPercent, "@tax", item.MiniT400TaxNumber == 0 ? (int?)null : item.MiniT400TaxNumber,
-                        "@book", item.BookStockQuantity, "@actual", item.ActualStockQuantity);
-                }
+                foreach (PurchaseItem item in session.Items) item.LineTotal = PricingRules.ToAccountingMoney(item.Quantity * item.UnitCost);
+                WriteLines(connection, tx, "purchase_session_draft_items", session.Id, session.Items);
                 Sql.Execute(connection, tx, "UPDATE purchase_sessions SET total_cost=@cost,total_retail=@retail WHERE id=@id;", "@cost", session.Items.Sum(x => x.LineTotal),
                     "@retail", PricingRules.ToAccountingMoney(session.Items.Sum(x => x.Quantity * x.RetailPrice)), "@id", session.Id);
                 tx.Commit();
             }
+        }
+
+        private static void WriteLines(SqliteConnection connection, SqliteTransaction tx, string table, long sessionId, IEnumerable<PurchaseItem> items)
+        {
+            Sql.Execute(connection, tx, "DELETE FROM " + table + " WHERE session_id=@id;", "@id", sessionId);
+            foreach (PurchaseItem item in items)
+                Sql.Execute(connection, tx, "INSERT INTO " + table + @"(session_id,product_id,quantity,unit_cost,retail_price,line_total,current_retail_price,markup_percent,mini_t400_tax_number,book_stock_quantity,actual_stock_quantity)
+VALUES(@s,@p,@q,@cost,@retail,@total,@current,@markup,@tax,@book,@actual);", "@s", sessionId, "@p", item.ProductId, "@q", item.Quantity, "@cost", item.UnitCost, "@retail", item.RetailPrice,
+                    "@total", item.LineTotal, "@current", item.CurrentRetailPrice, "@markup", item.MarkupPercent, "@tax", item.MiniT400TaxNumber == 0 ? (int?)null : item.MiniT400TaxNumber,
+                    "@book", item.BookStockQuantity, "@actual", item.ActualStockQuantity);
         }
 
         /// <summary>The counted-stock corrections the draft would post, with the stock as it is now.</summary>
@@ -188,6 +192,8 @@ VALUES(@s,@p,@q,@cost,@retail,@total,@current,@markup,@tax,@book,@actual);", "@s
                 }
                 BatchSnapshot before = BatchFlowRepository.Capture(connection, tx);
                 string now = Sql.Now();
+                WriteLines(connection, tx, "purchase_items", sessionId, session.Items);
+                Sql.Execute(connection, tx, "DELETE FROM purchase_session_draft_items WHERE session_id=@id;", "@id", sessionId);
                 foreach (PurchaseReconciliationPreviewRow row in corrections)
                     Sql.Execute(connection, tx, @"INSERT INTO stock_movements(product_id,warehouse_id,movement_type,quantity,unit_cost,reference_type,reference_id,comment,user_id,created_at)
 VALUES(@p,@w,'PurchaseReconciliation',@q,0,'PurchaseSession',@s,@c,@u,@now);", "@p", row.ProductId, "@w", session.WarehouseId, "@q", row.Difference, "@s", sessionId,
@@ -222,7 +228,8 @@ VALUES(@p,@w,'Purchase',@q,@cost,'PurchaseSession',@s,@u,@now);", "@p", item.Pro
                 BatchFlowRepository.DemandUnpostSafe(connection, tx, sessionId);
                 if (Sql.Scalar(connection, tx, "SELECT id FROM supplier_payments WHERE purchase_session_id=@id AND cash_movement_id IS NOT NULL LIMIT 1;", "@id", sessionId) != null)
                     throw new InvalidOperationException(LocalizationService.T("За сесію вже видано готівку з каси; спершу оформіть повернення оплати."));
-                Sql.Execute(connection, tx, "DELETE FROM stock_movements WHERE reference_type='PurchaseSession' AND reference_id=@id; DELETE FROM supplier_payments WHERE purchase_session_id=@id;" +
+                WriteLines(connection, tx, "purchase_session_draft_items", sessionId, ReadSession(connection, tx, sessionId).Items);
+                Sql.Execute(connection, tx, "DELETE FROM purchase_items WHERE session_id=@id; DELETE FROM stock_movements WHERE reference_type='PurchaseSession' AND reference_id=@id; DELETE FROM supplier_payments WHERE purchase_session_id=@id;" +
                     "UPDATE purchase_sessions SET status='Draft',posted_by=NULL,posted_at=NULL WHERE id=@id;", "@id", sessionId);
                 Sql.Execute(connection, tx, "INSERT INTO audit_log(user_id,action,entity_type,entity_id,details,created_at) VALUES(@u,'PURCHASE_SESSION_UNPOSTED','PurchaseSession',@s,'',@now);",
                     "@u", userId, "@s", sessionId, "@now", Sql.Now());

@@ -43,6 +43,13 @@ namespace NorvaFen.Infrastructure
                     }
                     tx.Commit();
                 }
+                // The tables the batch, payroll, eExcise and MINI-T400 queue repositories own.
+                NorvaFen.Data.BatchExpiryRepository.EnsureSchema(connection);
+                NorvaFen.Data.BatchFlowRepository.EnsureSchema(connection);
+                NorvaFen.Data.BatchTransferRepository.EnsureSchema(connection);
+                NorvaFen.Data.PayrollRepository.EnsureSchema(connection);
+                NorvaFen.Data.EExciseSchema.EnsureSchema(connection);
+                MiniT400ProductQueueSchema.EnsureSchema(connection);
             }
         }
 
@@ -134,6 +141,7 @@ CREATE TABLE IF NOT EXISTS negative_stock_exceptions(id INTEGER PRIMARY KEY, sco
 CREATE TABLE IF NOT EXISTS write_offs(id INTEGER PRIMARY KEY, number TEXT NOT NULL, warehouse_id INTEGER NOT NULL REFERENCES warehouses(id), reason TEXT NOT NULL, comment TEXT, status TEXT NOT NULL, revision INTEGER NOT NULL DEFAULT 1, total_cost NUMERIC NOT NULL DEFAULT 0, created_by INTEGER, created_at TEXT NOT NULL, cancelled_at TEXT);
 CREATE TABLE IF NOT EXISTS write_off_batch_allocations(id INTEGER PRIMARY KEY, write_off_id INTEGER NOT NULL REFERENCES write_offs(id), product_id INTEGER NOT NULL REFERENCES products(id), batch_id INTEGER NOT NULL, quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS label_print_log(id INTEGER PRIMARY KEY, product_id INTEGER NOT NULL, copies INTEGER NOT NULL, price NUMERIC NOT NULL, layout TEXT, user_id INTEGER, printed_at TEXT NOT NULL);
+CREATE TABLE IF NOT EXISTS purchase_session_draft_items(id INTEGER PRIMARY KEY, session_id INTEGER NOT NULL REFERENCES purchase_sessions(id), product_id INTEGER NOT NULL REFERENCES products(id), quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL, retail_price NUMERIC NOT NULL DEFAULT 0, line_total NUMERIC NOT NULL DEFAULT 0, current_retail_price NUMERIC NOT NULL DEFAULT 0, markup_percent NUMERIC, mini_t400_tax_number INTEGER, book_stock_quantity NUMERIC, actual_stock_quantity NUMERIC);
 CREATE INDEX IF NOT EXISTS ix_sale_items_sale ON sale_items(sale_id);
 CREATE INDEX IF NOT EXISTS ix_payments_sale ON payments(sale_id);
 CREATE INDEX IF NOT EXISTS ix_stock_movements_product ON stock_movements(product_id, warehouse_id);
