@@ -112,6 +112,9 @@ FROM " + (session.Status == "Draft" ? "purchase_session_draft_items" : "purchase
                 PurchaseReconciliationAssessment check = PurchaseReconciliationSafetyPolicy.Evaluate(item.BookStockQuantity, item.ActualStockQuantity, item.UnitName);
                 if (!check.IsValid) throw new InvalidOperationException(check.ValidationError + " " + item.ProductName);
             }
+            // One product has one counted snapshot, however many lines it takes.
+            if (session.Items.GroupBy(x => x.ProductId).Any(g => g.Select(x => Tuple.Create(x.BookStockQuantity, x.ActualStockQuantity)).Distinct().Count() > 1))
+                throw new InvalidOperationException(LocalizationService.T("Рядки одного товару мають різні облікові або фактичні залишки."));
             using (var connection = Database.OpenConnection())
             using (var tx = Database.BeginWriteTransaction(connection))
             {
@@ -195,9 +198,15 @@ VALUES(@s,@p,@q,@cost,@retail,@total,@current,@markup,@tax,@book,@actual);", "@s
                 WriteLines(connection, tx, "purchase_items", sessionId, session.Items);
                 Sql.Execute(connection, tx, "DELETE FROM purchase_session_draft_items WHERE session_id=@id;", "@id", sessionId);
                 foreach (PurchaseReconciliationPreviewRow row in corrections)
+                {
                     Sql.Execute(connection, tx, @"INSERT INTO stock_movements(product_id,warehouse_id,movement_type,quantity,unit_cost,reference_type,reference_id,comment,user_id,created_at)
 VALUES(@p,@w,'PurchaseReconciliation',@q,0,'PurchaseSession',@s,@c,@u,@now);", "@p", row.ProductId, "@w", session.WarehouseId, "@q", row.Difference, "@s", sessionId,
                         "@c", "Облік " + row.BookStockQuantity + " → факт " + row.ActualStockQuantity, "@u", userId, "@now", now);
+                    Sql.Execute(connection, tx, "INSERT INTO audit_log(user_id,action,entity_type,entity_id,details,created_at) VALUES(@u,'PURCHASE_STOCK_RECONCILED','Product',@p,@d,@now);",
+                        "@u", userId, "@p", row.ProductId, "@now", now, "@d", string.Format(CultureInfo.InvariantCulture,
+                        "session={0}; book_snapshot={1}; actual={2}; difference={3}; current_before={4}; after={5}; risk={6}",
+                        sessionId, row.BookStockQuantity, row.ActualStockQuantity, row.Difference, row.CurrentStockQuantity, row.AfterReconciliationQuantity, row.IsHighRisk ? "High" : "Normal"));
+                }
                 foreach (PurchaseItem item in session.Items)
                 {
                     Sql.Execute(connection, tx, @"INSERT INTO stock_movements(product_id,warehouse_id,movement_type,quantity,unit_cost,reference_type,reference_id,user_id,created_at)

@@ -142,6 +142,11 @@ CREATE TABLE IF NOT EXISTS write_offs(id INTEGER PRIMARY KEY, number TEXT NOT NU
 CREATE TABLE IF NOT EXISTS write_off_batch_allocations(id INTEGER PRIMARY KEY, write_off_id INTEGER NOT NULL REFERENCES write_offs(id), product_id INTEGER NOT NULL REFERENCES products(id), batch_id INTEGER NOT NULL, quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS label_print_log(id INTEGER PRIMARY KEY, product_id INTEGER NOT NULL, copies INTEGER NOT NULL, price NUMERIC NOT NULL, layout TEXT, user_id INTEGER, printed_at TEXT NOT NULL);
 CREATE TABLE IF NOT EXISTS purchase_session_draft_items(id INTEGER PRIMARY KEY, session_id INTEGER NOT NULL REFERENCES purchase_sessions(id), product_id INTEGER NOT NULL REFERENCES products(id), quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL, retail_price NUMERIC NOT NULL DEFAULT 0, line_total NUMERIC NOT NULL DEFAULT 0, current_retail_price NUMERIC NOT NULL DEFAULT 0, markup_percent NUMERIC, mini_t400_tax_number INTEGER, book_stock_quantity NUMERIC, actual_stock_quantity NUMERIC);
+CREATE TRIGGER IF NOT EXISTS debt_payment_allocations_immutable BEFORE UPDATE ON debt_payment_allocations BEGIN SELECT RAISE(ABORT,'debt payment allocations are immutable'); END;
+CREATE TRIGGER IF NOT EXISTS mini_debt_amounts_immutable BEFORE UPDATE OF sale_id,total_kopecks,original_debt_kopecks,original_fingerprint ON mini_t400_deferred_debt_sales
+BEGIN SELECT RAISE(ABORT,'deferred debt receipt amounts are immutable'); END;
+CREATE TRIGGER IF NOT EXISTS mini_debt_tenders_once BEFORE UPDATE OF cash_kopecks,card_kopecks,payment_snapshot_hash ON mini_t400_deferred_debt_sales
+WHEN NOT (OLD.status='Deferred' AND NEW.status='Ready') BEGIN SELECT RAISE(ABORT,'deferred debt tenders are set once, when the debt is paid'); END;
 CREATE INDEX IF NOT EXISTS ix_sale_items_sale ON sale_items(sale_id);
 CREATE INDEX IF NOT EXISTS ix_payments_sale ON payments(sale_id);
 CREATE INDEX IF NOT EXISTS ix_stock_movements_product ON stock_movements(product_id, warehouse_id);
