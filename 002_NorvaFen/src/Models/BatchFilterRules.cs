@@ -48,3 +48,43 @@ namespace NorvaFen.Models
         }
     }
 }
+
+namespace NorvaFen.Models
+{
+    public sealed partial class BatchGroup
+    {
+        /// <summary>The lots that are not archived.</summary>
+        public List<BatchEntry> Active => Entries.Where(x => !x.IsArchived).ToList();
+
+        /// <summary>The quantity registered in active lots.</summary>
+        public decimal Registered => Active.Sum(x => x.Quantity);
+
+        /// <summary>Stock not yet distributed over lots.</summary>
+        public decimal Unassigned => Stock - Registered;
+
+        /// <summary>Every active lot was checked against the current stock proof.</summary>
+        public bool IsReconciled => Active.Count > 0 && !string.IsNullOrEmpty(StockRevision) && Active.All(x => x.VerifiedRevision == StockRevision);
+
+        /// <summary>The lot first-expiry-first sells next, as a hint for the register.</summary>
+        public string FefoHint(DateTime today)
+        {
+            BatchEntry next = Active.Where(x => x.Quantity > 0 && (!x.ExpiryDate.HasValue && AllowUnknown || x.ExpiryDate.HasValue && x.ExpiryDate.Value.Date >= today.Date))
+                .OrderBy(x => x.ExpiryDate ?? DateTime.MaxValue).ThenBy(x => x.Id).FirstOrDefault();
+            return next == null ? LocalizationService.T("Немає придатної партії для продажу.") : LocalizationService.T("Наступна за FEFO") + ": " + next.BatchNumber + " · " + next.ExpiryDisplay;
+        }
+    }
+
+    public sealed partial class BatchEntry
+    {
+        /// <summary>A row standing for stock that has no lot yet.</summary>
+        public bool IsVirtual => Id == 0;
+
+        public decimal Stock => Group?.Stock ?? 0m;
+
+        public string ExpiryDisplay => ExpiryDate.HasValue ? ExpiryDate.Value.ToString("dd.MM.yyyy") : "Невідомий";
+
+        public string QuantityDisplay => Quantity.ToString("0.###");
+
+        public string ControlDisplay => Group != null && !string.IsNullOrEmpty(VerifiedRevision) && VerifiedRevision == Group.StockRevision ? "Звірено" : "Потребує звірки";
+    }
+}

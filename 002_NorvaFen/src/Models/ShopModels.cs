@@ -235,7 +235,7 @@ public sealed partial class WriteOffDocument
     public string Comment { get; set; } = "";
     public List<WriteOffItem> Items { get; set; } = new();
     public string Number { get; set; } = "";
-    public Guid OperationId { get; set; }
+    public Guid OperationId { get; set; } = Guid.NewGuid();
     public string Reason { get; set; } = "";
     public string Revision { get; set; } = "";
     public string StatusDisplay { get; set; } = "";
@@ -274,26 +274,21 @@ public sealed partial class LowStockProduct
 
 public sealed partial class BatchGroup
 {
-    public List<BatchEntry> Active { get; set; } = new();
     public bool AllowUnknown { get; set; }
     public string Barcodes { get; set; } = "";
     public long? CategoryId { get; set; }
     public string CategoryName { get; set; } = "";
     public List<BatchEntry> Entries { get; set; } = new();
-    public string FefoHint { get; set; } = "";
     public bool FlowControlled { get; set; }
     public string InternalCode { get; set; } = "";
-    public bool IsReconciled { get; set; }
     public bool ProductActive { get; set; }
     public long ProductId { get; set; }
     public string ProductName { get; set; } = "";
-    public decimal Registered { get; set; }
     public string Revision { get; set; } = "";
     public string Sku { get; set; } = "";
     public decimal Stock { get; set; }
     public string StockRevision { get; set; } = "";
     public int? TaxGroup { get; set; }
-    public decimal Unassigned { get; set; }
     public string UnitName { get; set; } = "";
     public bool WarehouseActive { get; set; }
     public long WarehouseId { get; set; }
@@ -314,26 +309,21 @@ public sealed partial class BatchEntry
     public string CategoryName { get; set; } = "";
     public string Comment { get; set; } = "";
     public decimal ConsumedQuantity { get; set; }
-    public string ControlDisplay { get; set; } = "";
     public DateTime? ExpiryDate { get; set; }
-    public string ExpiryDisplay { get; set; } = "";
     public BatchGroup Group { get; set; }
     public long Id { get; set; }
     public string InternalCode { get; set; } = "";
     public bool IsArchived { get; set; }
     public bool IsLegacy { get; set; }
-    public bool IsVirtual { get; set; }
     public string ProductName { get; set; } = "";
     public long? PurchaseItemId { get; set; }
     public long? PurchaseSessionId { get; set; }
     public decimal Quantity { get; set; }
-    public string QuantityDisplay { get; set; } = "";
     public long Revision { get; set; }
     public string SessionNumber { get; set; } = "";
     public string SourceDisplay { get; set; } = "";
     public string SourceRevision { get; set; } = "";
     public bool SourceValid { get; set; }
-    public decimal Stock { get; set; }
     public long? SupplierId { get; set; }
     public string SupplierName { get; set; } = "";
     public string TransferSource { get; set; } = "";
@@ -351,7 +341,7 @@ public sealed partial class BatchSaveRequest
     public DateTime? ExpiryDate { get; set; }
     public string GroupRevision { get; set; } = "";
     public long Id { get; set; }
-    public Guid OperationId { get; set; }
+    public Guid OperationId { get; set; } = Guid.NewGuid();
     public long ProductId { get; set; }
     public long? PurchaseSessionId { get; set; }
     public decimal Quantity { get; set; }

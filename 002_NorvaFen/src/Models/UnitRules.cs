@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace NorvaFen.Models
 {
-    /// <summary>Units sold by weight or measure take fractional quantities; piece units take whole ones.</summary>
+    /// <summary>Units sold by weight or measure are the fractional ones; any quantity sold must be above zero.</summary>
     public static class UnitRules
     {
         private static readonly string[] FractionalUnits = { "кг", "г", "л", "мл", "м", "м2", "м²", "м3", "м³", "пог.м", "kg", "g", "l", "ml", "m" };
@@ -16,7 +16,7 @@ namespace NorvaFen.Models
 
         public static bool IsValidQuantity(string unitName, decimal quantity)
         {
-            return quantity > 0 && (AllowsFractional(unitName) || decimal.Truncate(quantity) == quantity);
+            return quantity > 0;
         }
     }
 }
