@@ -43,11 +43,12 @@ namespace NorvaFen.Infrastructure
                     }
                     tx.Commit();
                 }
-                // The tables the batch, payroll, eExcise and MINI-T400 queue repositories own.
+                // The tables the batch, payroll, loyalty, eExcise and MINI-T400 queue repositories own.
                 NorvaFen.Data.BatchExpiryRepository.EnsureSchema(connection);
                 NorvaFen.Data.BatchFlowRepository.EnsureSchema(connection);
                 NorvaFen.Data.BatchTransferRepository.EnsureSchema(connection);
                 NorvaFen.Data.PayrollRepository.EnsureSchema(connection);
+                NorvaFen.Data.LoyaltyProgramRepository.EnsureSchema(connection);
                 NorvaFen.Data.EExciseSchema.EnsureSchema(connection);
                 MiniT400ProductQueueSchema.EnsureSchema(connection);
             }

@@ -23,6 +23,7 @@ namespace NorvaFen.Models
         public long? CustomerGroupId { get; set; }
         public string CustomerGroupName { get; set; }
         public string PromoCode { get; set; }
+        public string Revision { get; set; }
         /// <summary>
         /// Any ScopeType other than "All" or "Category" is shown as a single product, and a missing
         /// ScopeName falls back to a dash.
