@@ -44,12 +44,18 @@ namespace NorvaFen.Infrastructure
         }
     }
 
-    /// <summary>The dashboard blocks and chart a user chose to see.</summary>
+    /// <summary>The dashboard blocks and chart a user chose to see; the modern dashboard keeps its own choice.</summary>
     public sealed class DashboardDisplaySettingsService
     {
-        public DashboardDisplaySettings Load(long userId) => IniSettingsFile.ReadObject<DashboardDisplaySettings>(AppPaths.DashboardSettingsPath(userId));
+        private readonly bool _modern;
 
-        public void Save(long userId, DashboardDisplaySettings settings) => IniSettingsFile.WriteObject(AppPaths.DashboardSettingsPath(userId), settings ?? throw new ArgumentNullException(nameof(settings)));
+        public DashboardDisplaySettingsService(bool modern = false) { _modern = modern; }
+
+        private string PathFor(long userId) => _modern ? System.IO.Path.ChangeExtension(AppPaths.DashboardSettingsPath(userId), ".modern.ini") : AppPaths.DashboardSettingsPath(userId);
+
+        public DashboardDisplaySettings Load(long userId) => IniSettingsFile.ReadObject<DashboardDisplaySettings>(PathFor(userId));
+
+        public void Save(long userId, DashboardDisplaySettings settings) => IniSettingsFile.WriteObject(PathFor(userId), settings ?? throw new ArgumentNullException(nameof(settings)));
     }
 
     /// <summary>A user's last analytics query, kept as JSON like the director's settings.</summary>
