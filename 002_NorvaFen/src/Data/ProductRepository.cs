@@ -39,7 +39,7 @@ FROM products p LEFT JOIN product_categories c ON c.id=p.category_id ";
         }
 
         /// <summary>Creates or updates a product with its barcodes; a price change is written to the history under the given source.</summary>
-        public long Save(Product product, long userId, string source)
+        public long Save(Product product, long userId, string source = "ProductEdited")
         {
             if (product == null) throw new ArgumentNullException(nameof(product));
             string code = (product.InternalCode ?? string.Empty).Trim();
