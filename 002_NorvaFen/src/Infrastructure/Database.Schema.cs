@@ -39,6 +39,7 @@ namespace NorvaFen.Infrastructure
                         // A clean database signs in as Адмін / 0000, as the settings' reset notice tells.
                         command.Parameters.AddWithValue("@adminPin", NorvaFen.Security.PasswordHasher.Hash("0000"));
                         command.Parameters.AddWithValue("@store", Guid.NewGuid().ToString("D"));
+                        command.Parameters.AddWithValue("@accountingSource", Guid.NewGuid().ToString("D"));
                         command.ExecuteNonQuery();
                     }
                     tx.Commit();
@@ -51,6 +52,8 @@ namespace NorvaFen.Infrastructure
                 NorvaFen.Data.LoyaltyProgramRepository.EnsureSchema(connection);
                 NorvaFen.Data.EExciseSchema.EnsureSchema(connection);
                 MiniT400ProductQueueSchema.EnsureSchema(connection);
+                NorvaFen.Data.InventoryRepository.EnsureSchema(connection);
+                NorvaFen.Data.ReplenishmentRepository.EnsureSchema(connection);
             }
         }
 
@@ -69,6 +72,9 @@ INSERT OR IGNORE INTO users(id,login,password_hash,display_name,role_id,is_activ
 VALUES(1,'Адмін',@adminPin,'Адмін',1,1,1,@now);
 INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at) VALUES('Company',1,@company,1,@now);
 INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at) VALUES('Store',1,@store,1,@now);
+INSERT OR IGNORE INTO app_meta(key,value) VALUES('accounting_outbox_contract','norvafen.accounting-event');
+INSERT OR IGNORE INTO app_meta(key,value) VALUES('accounting_source_installation_id',@accountingSource);
+INSERT OR IGNORE INTO app_meta(key,value) SELECT 'accounting_store_global_id',global_id FROM sync_entity_identity WHERE entity_type='Store' AND local_id=1;
 ";
 
         private const string Schema = @"
@@ -140,7 +146,7 @@ CREATE TABLE IF NOT EXISTS stock_transfers(id INTEGER PRIMARY KEY, number TEXT);
 CREATE TABLE IF NOT EXISTS sync_inbox(id INTEGER PRIMARY KEY, event_id TEXT NOT NULL UNIQUE, entity_type TEXT, payload_json TEXT, status TEXT NOT NULL DEFAULT 'Received', received_at TEXT NOT NULL);
 CREATE TABLE IF NOT EXISTS negative_stock_exceptions(id INTEGER PRIMARY KEY, scope_type TEXT NOT NULL, scope_id INTEGER NOT NULL, created_by INTEGER, created_at TEXT, UNIQUE(scope_type, scope_id));
 CREATE TABLE IF NOT EXISTS write_offs(id INTEGER PRIMARY KEY, number TEXT NOT NULL, warehouse_id INTEGER NOT NULL REFERENCES warehouses(id), reason TEXT NOT NULL, comment TEXT, status TEXT NOT NULL, revision INTEGER NOT NULL DEFAULT 1, total_cost NUMERIC NOT NULL DEFAULT 0, created_by INTEGER, created_at TEXT NOT NULL, cancelled_at TEXT);
-CREATE TABLE IF NOT EXISTS write_off_batch_allocations(id INTEGER PRIMARY KEY, write_off_id INTEGER NOT NULL REFERENCES write_offs(id), product_id INTEGER NOT NULL REFERENCES products(id), batch_id INTEGER NOT NULL, quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL DEFAULT 0);
+CREATE TABLE IF NOT EXISTS batch_writeoff_allocations(id INTEGER PRIMARY KEY, write_off_id INTEGER NOT NULL REFERENCES write_offs(id), product_id INTEGER NOT NULL REFERENCES products(id), batch_id INTEGER NOT NULL, quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS label_print_log(id INTEGER PRIMARY KEY, product_id INTEGER NOT NULL, copies INTEGER NOT NULL, price NUMERIC NOT NULL, layout TEXT, user_id INTEGER, printed_at TEXT NOT NULL);
 CREATE TABLE IF NOT EXISTS purchase_session_draft_items(id INTEGER PRIMARY KEY, session_id INTEGER NOT NULL REFERENCES purchase_sessions(id), product_id INTEGER NOT NULL REFERENCES products(id), quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL, retail_price NUMERIC NOT NULL DEFAULT 0, line_total NUMERIC NOT NULL DEFAULT 0, current_retail_price NUMERIC NOT NULL DEFAULT 0, markup_percent NUMERIC, mini_t400_tax_number INTEGER, book_stock_quantity NUMERIC, actual_stock_quantity NUMERIC);
 CREATE TRIGGER IF NOT EXISTS debt_payment_allocations_immutable BEFORE UPDATE ON debt_payment_allocations BEGIN SELECT RAISE(ABORT,'debt payment allocations are immutable'); END;

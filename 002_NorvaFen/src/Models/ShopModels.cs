@@ -252,14 +252,14 @@ public sealed partial class CashShift
 
 public sealed partial class InventoryItem
 {
-    public decimal ActualQuantity { get; set; }
+    public decimal? ActualQuantity { get; set; }
     public string AllBarcodes { get; set; } = "";
     public long? CategoryId { get; set; }
-    public int ExpectedAtCount { get; set; }
-    public bool HasDifference { get; set; }
+    public decimal ExpectedAtCount { get; set; }
+    public bool HasDifference => IsCounted && ActualQuantity.Value != ExpectedAtCount;
     public string InternalCode { get; set; } = "";
     public bool IsActive { get; set; }
-    public bool IsCounted { get; set; }
+    public bool IsCounted => ActualQuantity.HasValue;
     public bool IsWeighted { get; set; }
     public string ProductName { get; set; } = "";
     public string Sku { get; set; } = "";
@@ -289,6 +289,8 @@ public sealed partial class BatchGroup
     public decimal Stock { get; set; }
     public string StockRevision { get; set; } = "";
     public int? TaxGroup { get; set; }
+    /// <summary>Stock outside the named lots; unknown until the group is reconciled.</summary>
+    public decimal? Unassigned => IsReconciled ? Stock - Registered : (decimal?)null;
     public string UnitName { get; set; } = "";
     public bool WarehouseActive { get; set; }
     public long WarehouseId { get; set; }
@@ -300,38 +302,32 @@ public sealed partial class BatchSnapshot
     public bool AutomationEnabled { get; set; }
     public List<BatchGroup> Groups { get; set; } = new();
     public DateTime LoadedLocal { get; set; }
-    public List<BatchEntry> Rows { get; set; } = new();
 }
 
 public sealed partial class BatchEntry
 {
     public string BatchNumber { get; set; } = "";
-    public string CategoryName { get; set; } = "";
     public string Comment { get; set; } = "";
     public decimal ConsumedQuantity { get; set; }
     public DateTime? ExpiryDate { get; set; }
     public BatchGroup Group { get; set; }
     public long Id { get; set; }
-    public string InternalCode { get; set; } = "";
     public bool IsArchived { get; set; }
     public bool IsLegacy { get; set; }
-    public string ProductName { get; set; } = "";
+    public bool IsVirtual { get; set; }
     public long? PurchaseItemId { get; set; }
     public long? PurchaseSessionId { get; set; }
     public decimal Quantity { get; set; }
     public long Revision { get; set; }
     public string SessionNumber { get; set; } = "";
-    public string SourceDisplay { get; set; } = "";
     public string SourceRevision { get; set; } = "";
     public bool SourceValid { get; set; }
     public long? SupplierId { get; set; }
     public string SupplierName { get; set; } = "";
     public string TransferSource { get; set; } = "";
     public decimal UnitCost { get; set; }
-    public string UnitName { get; set; } = "";
     public DateTime? VerifiedAt { get; set; }
     public string VerifiedRevision { get; set; } = "";
-    public string WarehouseName { get; set; } = "";
 }
 
 public sealed partial class BatchSaveRequest
@@ -389,18 +385,18 @@ public sealed partial class BatchSource
 
 public sealed partial class ReplenishmentRule
 {
-    public bool IsEnabled { get; set; }
+    public bool IsEnabled { get; set; } = true;
     public int LeadDays { get; set; }
     public decimal MaximumQuantity { get; set; }
-    public string Method { get; set; } = "";
+    public string Method { get; set; } = "MinMax";
     public decimal MinimumQuantity { get; set; }
-    public decimal PackSize { get; set; }
+    public decimal PackSize { get; set; } = 1m;
     public long ProductId { get; set; }
     public decimal ReorderPoint { get; set; }
     public decimal ReorderQuantity { get; set; }
     public string SupplierCode { get; set; } = "";
     public long SupplierId { get; set; }
-    public int TargetDays { get; set; }
+    public int TargetDays { get; set; } = 14;
 }
 
 public sealed partial class SaleProductHistoryRow
