@@ -44,7 +44,14 @@ namespace NorvaFen.Infrastructure
                     }
                     tx.Commit();
                 }
+                // The tables the batch, payroll, loyalty, eExcise and MINI-T400 queue repositories own.
+                NorvaFen.Data.BatchExpiryRepository.EnsureSchema(connection);
+                NorvaFen.Data.BatchFlowRepository.EnsureSchema(connection);
+                NorvaFen.Data.BatchTransferRepository.EnsureSchema(connection);
+                NorvaFen.Data.PayrollRepository.EnsureSchema(connection);
+                NorvaFen.Data.LoyaltyProgramRepository.EnsureSchema(connection);
                 NorvaFen.Data.EExciseSchema.EnsureSchema(connection);
+                MiniT400ProductQueueSchema.EnsureSchema(connection);
                 NorvaFen.Data.InventoryRepository.EnsureSchema(connection);
                 NorvaFen.Data.ReplenishmentRepository.EnsureSchema(connection);
             }
@@ -141,6 +148,12 @@ CREATE TABLE IF NOT EXISTS negative_stock_exceptions(id INTEGER PRIMARY KEY, sco
 CREATE TABLE IF NOT EXISTS write_offs(id INTEGER PRIMARY KEY, number TEXT NOT NULL, warehouse_id INTEGER NOT NULL REFERENCES warehouses(id), reason TEXT NOT NULL, comment TEXT, status TEXT NOT NULL, revision INTEGER NOT NULL DEFAULT 1, total_cost NUMERIC NOT NULL DEFAULT 0, created_by INTEGER, created_at TEXT NOT NULL, cancelled_at TEXT);
 CREATE TABLE IF NOT EXISTS batch_writeoff_allocations(id INTEGER PRIMARY KEY, write_off_id INTEGER NOT NULL REFERENCES write_offs(id), product_id INTEGER NOT NULL REFERENCES products(id), batch_id INTEGER NOT NULL, quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL DEFAULT 0);
 CREATE TABLE IF NOT EXISTS label_print_log(id INTEGER PRIMARY KEY, product_id INTEGER NOT NULL, copies INTEGER NOT NULL, price NUMERIC NOT NULL, layout TEXT, user_id INTEGER, printed_at TEXT NOT NULL);
+CREATE TABLE IF NOT EXISTS purchase_session_draft_items(id INTEGER PRIMARY KEY, session_id INTEGER NOT NULL REFERENCES purchase_sessions(id), product_id INTEGER NOT NULL REFERENCES products(id), quantity NUMERIC NOT NULL, unit_cost NUMERIC NOT NULL, retail_price NUMERIC NOT NULL DEFAULT 0, line_total NUMERIC NOT NULL DEFAULT 0, current_retail_price NUMERIC NOT NULL DEFAULT 0, markup_percent NUMERIC, mini_t400_tax_number INTEGER, book_stock_quantity NUMERIC, actual_stock_quantity NUMERIC);
+CREATE TRIGGER IF NOT EXISTS debt_payment_allocations_immutable BEFORE UPDATE ON debt_payment_allocations BEGIN SELECT RAISE(ABORT,'debt payment allocations are immutable'); END;
+CREATE TRIGGER IF NOT EXISTS mini_debt_amounts_immutable BEFORE UPDATE OF sale_id,total_kopecks,original_debt_kopecks,original_fingerprint ON mini_t400_deferred_debt_sales
+BEGIN SELECT RAISE(ABORT,'deferred debt receipt amounts are immutable'); END;
+CREATE TRIGGER IF NOT EXISTS mini_debt_tenders_once BEFORE UPDATE OF cash_kopecks,card_kopecks,payment_snapshot_hash ON mini_t400_deferred_debt_sales
+WHEN NOT (OLD.status='Deferred' AND NEW.status='Ready') BEGIN SELECT RAISE(ABORT,'deferred debt tenders are set once, when the debt is paid'); END;
 CREATE INDEX IF NOT EXISTS ix_sale_items_sale ON sale_items(sale_id);
 CREATE INDEX IF NOT EXISTS ix_payments_sale ON payments(sale_id);
 CREATE INDEX IF NOT EXISTS ix_stock_movements_product ON stock_movements(product_id, warehouse_id);

@@ -235,7 +235,7 @@ public sealed partial class WriteOffDocument
     public string Comment { get; set; } = "";
     public List<WriteOffItem> Items { get; set; } = new();
     public string Number { get; set; } = "";
-    public Guid OperationId { get; set; }
+    public Guid OperationId { get; set; } = Guid.NewGuid();
     public string Reason { get; set; } = "";
     public string Revision { get; set; } = "";
     public string StatusDisplay { get; set; } = "";
