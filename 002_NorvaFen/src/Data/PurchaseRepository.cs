@@ -71,7 +71,7 @@ VALUES('',@supplier,@supplierName,@warehouse,@document,@date,@comment,@user,@now
         private static PurchaseSession ReadSession(SqliteConnection connection, SqliteTransaction tx, long sessionId)
         {
             PurchaseSession session;
-            using (var command = Sql.Command(connection, tx, @"SELECT s.id,s.number,p.number,s.session_date,COALESCE(sp.name,p.supplier_name,''),w.name,s.total_cost,s.total_retail,s.status,p.id,p.supplier_id,p.warehouse_id
+            using (var command = Sql.Command(connection, tx, @"SELECT s.id,s.number,p.number,s.session_date,COALESCE(sp.name,p.supplier_name,''),w.name,s.total_cost,s.total_retail,s.status,p.id,p.supplier_id,p.warehouse_id,s.created_at
 FROM purchase_sessions s JOIN purchases p ON p.id=s.purchase_id JOIN warehouses w ON w.id=p.warehouse_id LEFT JOIN suppliers sp ON sp.id=p.supplier_id WHERE s.id=@id;", "@id", sessionId))
             using (var reader = command.ExecuteReader())
             {
@@ -80,7 +80,7 @@ FROM purchase_sessions s JOIN purchases p ON p.id=s.purchase_id JOIN warehouses 
                 {
                     Id = reader.GetInt64(0), Number = reader.GetString(1), PurchaseNumber = reader.GetString(2), SessionDate = Sql.Time(reader, 3), SupplierName = reader.GetString(4),
                     WarehouseName = reader.GetString(5), TotalCost = Sql.Dec(reader, 6), TotalRetail = Sql.Dec(reader, 7), Status = reader.GetString(8), PurchaseId = reader.GetInt64(9),
-                    SupplierId = Sql.LongOrNull(reader, 10), WarehouseId = reader.GetInt64(11)
+                    SupplierId = Sql.LongOrNull(reader, 10), WarehouseId = reader.GetInt64(11), CreatedAt = Sql.Time(reader, 12)
                 };
             }
             // A draft keeps its lines apart; purchase_items holds only posted lines.

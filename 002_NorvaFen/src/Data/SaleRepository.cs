@@ -532,6 +532,44 @@ ORDER BY ss.created_at DESC, ss.id DESC;";
             return result;
         }
 
+        /// <summary>
+        /// Totals of the posted sales of whole local days, fromLocalDate to toLocalDate inclusive,
+        /// summed exactly in decimal and without a row limit. Payments count by their own amounts;
+        /// returns are not subtracted.
+        /// </summary>
+        public SalesHistoryTotals GetHistoryTotalsByPeriod(DateTime fromLocalDate, DateTime toLocalDate)
+        {
+            if (toLocalDate.Date < fromLocalDate.Date)
+                throw new ArgumentException("Кінець періоду раніше за його початок.", nameof(toLocalDate));
+            SalesHistoryTotals totals = new SalesHistoryTotals();
+            using (SqliteConnection connection = Database.OpenConnection())
+            using (SqliteCommand command = connection.CreateCommand())
+            {
+                command.CommandText = @"
+SELECT 0, '', s.total_amount FROM sales s
+WHERE s.status='Posted' AND s.created_at >= @fromUtc AND s.created_at < @toUtc
+UNION ALL
+SELECT 1, p.payment_type, p.amount FROM payments p
+INNER JOIN sales s ON s.id=p.sale_id
+WHERE s.status='Posted' AND s.created_at >= @fromUtc AND s.created_at < @toUtc;";
+                command.Parameters.AddWithValue("@fromUtc", fromLocalDate.Date.ToUniversalTime().ToString("o"));
+                command.Parameters.AddWithValue("@toUtc", toLocalDate.Date.AddDays(1).ToUniversalTime().ToString("o"));
+                using (SqliteDataReader reader = command.ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        decimal amount = ToDecimal(reader.GetValue(2));
+                        if (reader.GetInt32(0) == 0) { totals.SaleCount++; totals.TotalAmount += amount; }
+                        else if (reader.GetString(1) == "Cash") totals.CashAmount += amount;
+                        else if (reader.GetString(1) == "Card") totals.CardAmount += amount;
+                        else if (reader.GetString(1) == "Debt") totals.DebtAmount += amount;
+                        else totals.OtherAmount += amount;
+                    }
+                }
+            }
+            return totals;
+        }
+
         public List<SaleProductHistoryRow> GetSoldProductsByPeriod(
             DateTime fromLocalDate, DateTime toLocalDate, string searchText = null, int limit = 20000)
         {

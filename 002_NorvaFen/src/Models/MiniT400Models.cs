@@ -214,6 +214,7 @@ namespace NorvaFen.Models
         public int AttemptCount { get; set; }
         public string FailureKind { get; set; }
         public string Error { get; set; }
+        public string SerialProfile => BaudRate + " 8" + (string.IsNullOrEmpty(Parity) ? "N" : Parity.Substring(0, 1)) + StopBits;
     }
 
     public sealed class MiniT400CommandErrorState

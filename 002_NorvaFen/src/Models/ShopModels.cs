@@ -159,6 +159,8 @@ public sealed partial class PurchaseSession
     public decimal TotalCost { get; set; }
     public decimal TotalRetail { get; set; }
     public string WarehouseName { get; set; } = "";
+    public DateTime CreatedAt { get; set; }
+    public string CreatedAtDisplay => CreatedAt.ToString("dd.MM.yyyy HH:mm:ss");
 }
 
 public sealed partial class Customer
