@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -7,8 +8,10 @@ using Microsoft.Data.Sqlite;
 using NorvaFen.Accounting.Core;
 using NorvaFen.Accounting.Data;
 using NorvaFen.Accounting.Integration;
+using NorvaFen.Data;
 using NorvaFen.Infrastructure;
 using NorvaFen.Infrastructure.Accounting;
+using NorvaFen.Models;
 using NorvaFen.Stubs.AccountingRelay;
 using Xunit;
 
@@ -150,53 +153,67 @@ INSERT INTO payments(sale_id,payment_type,amount,created_at) VALUES(10,'Cash',12
             Assert.Throws<InvalidOperationException>(() => relay.ReadNext(grant, 0));
         }
 
-        // Beside the cash sale: a card sale, its partial return, a purchase paid in cash to the
-        // supplier, and a cash withdrawal from the till.
-        private const string ShopDay = ShopSale + @"
-INSERT INTO sales(id,number,warehouse_id,cash_register_id,status,total_amount,created_at,posted_at) VALUES(11,'S-11',1,1,'Posted',96.40,@now,@now);
-INSERT INTO sale_items(id,sale_id,product_id,product_name,quantity,unit_price,line_total,unit_cost) VALUES(11,11,5,'Молоко',2,48.2,96.40,30);
-INSERT INTO payments(sale_id,payment_type,amount,created_at) VALUES(11,'Card',96.40,@now);
-INSERT INTO sale_returns(id,number,sale_id,warehouse_id,cash_register_id,status,total_amount,created_at,posted_at) VALUES(1,'R-1',11,1,1,'Posted',48.20,@now,@now);
-INSERT INTO sale_return_items(return_id,sale_item_id,product_id,product_name,quantity,unit_price,line_total,unit_cost) VALUES(1,11,5,'Молоко',1,48.2,48.20,30);
-INSERT INTO sale_return_payments(return_id,payment_type,amount,created_at) VALUES(1,'Cash',48.20,@now);
-INSERT INTO suppliers(id,name,is_active) VALUES(1,'Молокозавод',1);
-INSERT INTO purchases(id,number,supplier_id,warehouse_id,document_date) VALUES(1,'P-1',1,1,'2026-09-01');
-INSERT INTO purchase_sessions(id,purchase_id,number,session_date,status,total_cost,created_at,posted_at) VALUES(1,1,'PS-1','2026-09-01','Posted',300,@now,@now);
-INSERT INTO purchase_items(session_id,product_id,quantity,unit_cost,line_total) VALUES(1,5,10,30,300);
-INSERT INTO cash_shifts(id,cash_register_id,status,opening_balance,opened_at) VALUES(1,1,'Open',500,@now);
-INSERT INTO cash_movements(id,cash_shift_id,cash_register_id,movement_type,amount,reference_type,reference_id,supplier_id,created_at) VALUES(1,1,1,'CashOut',-100,'SupplierPayment',1,1,@now);
-INSERT INTO supplier_payments(id,supplier_id,purchase_session_id,amount,payment_method,cash_movement_id,created_at) VALUES(1,1,1,100,'Cash',1,@now);
-INSERT INTO cash_movements(id,cash_shift_id,cash_register_id,movement_type,amount,comment,created_at) VALUES(2,1,1,'CashOut',-50,'Інкасація',@now);";
+        // A shop day through the shop's own repositories: a purchase paid in cash to its
+        // supplier, a cash and a card sale, a return of the card sale in cash, a cash withdrawal.
+        private static void PostShopDay()
+        {
+            using (var connection = new SqliteConnection("Data Source=" + AppPaths.DatabasePath))
+            using (var command = connection.CreateCommand())
+            {
+                connection.Open();
+                command.CommandText = "INSERT OR REPLACE INTO app_meta(key,value) VALUES('accounting_connector_enabled','1');";
+                command.ExecuteNonQuery();
+            }
+            long milk = new ProductRepository().Save(new Product { InternalCode = "P5", Name = "Молоко", UnitName = "шт", IsActive = true, PurchasePrice = 30m, RetailPrice = 48.2m }, 1, "test");
+            long supplier = new SupplierRepository().Save(new Supplier { Name = "Молокозавод", IsActive = true }, 1);
+            new CashRepository().OpenShift(1, 500m, 1);
+            var purchases = new PurchaseRepository();
+            long session = purchases.CreateDraftSession(purchases.CreatePurchase(new Purchase { WarehouseId = 1, SupplierId = supplier, DocumentDate = Now.Date }, 1), 1);
+            PurchaseSession draft = purchases.GetSessionById(session);
+            draft.Items = new List<PurchaseItem> { new PurchaseItem { ProductId = milk, InternalCode = "P5", ProductName = "Молоко", UnitName = "шт", Quantity = 10, UnitCost = 30m, RetailPrice = 48.2m, CurrentRetailPrice = 48.2m } };
+            purchases.SaveDraftSession(draft, 1);
+            purchases.PostSession(session, 1, new SupplierSettlement { SupplierId = supplier, Amount = 100m, PaymentMethod = "Cash", CashRegisterId = 1 });
+            var sales = new SaleRepository();
+            foreach (string payment in new[] { "Cash", "Card" })
+                sales.PostSale(new Sale
+                {
+                    WarehouseId = 1, CashRegisterId = 1,
+                    Items = new List<SaleItem> { new SaleItem { ProductId = milk, InternalCode = "P5", ProductName = "Молоко", UnitName = "шт", Quantity = 2, UnitPrice = 48.2m } },
+                    Payments = new List<Payment> { new Payment { PaymentType = payment, Amount = 96.4m } }
+                }, 1);
+            long cardSale = sales.GetRecentSales(1)[0].Id;
+            new ReturnRepository().PostReturn(new SaleReturn
+            {
+                SaleId = cardSale, Items = new List<SaleReturnItem> { new SaleReturnItem { SaleItemId = new ReturnRepository().GetReturnableItems(cardSale)[0].SaleItemId, Quantity = 1 } }
+            }, 1);
+            new CashRepository().AddCashOut(1, 50m, "Інкасація", 1);
+        }
 
         [Fact]
         public void ShopDayImportedOverSamePcGatewayPostsBalancedEntriesIntoTheTrialBalance()
         {
-            AccountingConnectorConfiguration config = StartShopGateway(ShopDay, (connection, tx) =>
-            {
-                Assert.True(AccountingOutboxWriter.EnqueueSalePosted(connection, tx, 10));
-                Assert.True(AccountingOutboxWriter.EnqueueSalePosted(connection, tx, 11));
-                Assert.True(AccountingOutboxWriter.EnqueueSaleReturnPosted(connection, tx, 1));
-                Assert.True(AccountingOutboxWriter.EnqueuePurchaseSessionPosted(connection, tx, 1));
-                Assert.True(AccountingOutboxWriter.EnqueueSupplierPaymentPosted(connection, tx, 1));
-                // The supplier payout's cash travels with the payment; the withdrawal goes alone.
-                Assert.False(AccountingOutboxWriter.EnqueueCashMovementPosted(connection, tx, 1));
-                Assert.True(AccountingOutboxWriter.EnqueueCashMovementPosted(connection, tx, 2));
-            });
+            AccountingConnectorConfiguration config;
+            Directory.CreateDirectory(AppPaths.DatabaseDirectory);
+            using (Database.InitializeAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath))
+            using (DesktopEntitlement.UseQaDecision(() => new TrialAccessDecision { State = TrialAccessState.TrialActive, ExpiresAtUtc = DateTimeOffset.UtcNow.AddDays(7), Remaining = TimeSpan.FromDays(7) }))
+                config = StartShopGateway(PostShopDay);
+            // The shop stamps its documents with the clock, so the accounting side works on today.
+            DateTime now = DateTime.UtcNow;
             string path = Path.Combine(Environment.GetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT"), "Accounting.db");
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            new AccountingMigrationRunner(new SqliteAccountingConnectionFactory(path)).ApplyPending(Now);
+            new AccountingMigrationRunner(new SqliteAccountingConnectionFactory(path)).ApplyPending(now);
             var runtime = NorvaFen.Accounting.Desktop.AccountingRuntimeComposition.Create(path);
-            long org = runtime.BusinessDirectory.CreateOrganization(new OrganizationDirectoryDraft { DisplayName = "ФОП Тест", LegalForm = "FOP", DefaultCurrencyCode = "UAH" }, "e2e", null, Now);
-            runtime.StarterConfiguration.ApplyRetailStarter(org, Now.Date, "Основна каса", null, Now);
-            long supplier = runtime.BusinessDirectory.CreateCounterparty(new CounterpartyDirectoryDraft { DisplayName = "Молокозавод", CounterpartyType = "Supplier", IsResident = true }, "e2e", null, Now);
+            long org = runtime.BusinessDirectory.CreateOrganization(new OrganizationDirectoryDraft { DisplayName = "ФОП Тест", LegalForm = "FOP", DefaultCurrencyCode = "UAH" }, "e2e", null, now);
+            runtime.StarterConfiguration.ApplyRetailStarter(org, now.ToLocalTime().Date, "Основна каса", null, now);
+            long supplier = runtime.BusinessDirectory.CreateCounterparty(new CounterpartyDirectoryDraft { DisplayName = "Молокозавод", CounterpartyType = "Supplier", IsResident = true }, "e2e", null, now);
             long connectionId = new SqliteNorvafenDatabaseConnectionService(new SqliteAccountingConnectionFactory(path)).RegisterRemoteVerified(
                 "Магазин", config.ClientEndpointUrl, _token, config.SourceInstallationId, config.StoreGlobalId, Gateway,
-                org, Now.Date, "Зв’язок на цьому ПК", null, Now).ConnectionId;
-            runtime.IntegrationMappingEditor.SetCounterpartyMapping(connectionId, "Supplier", "1", supplier, "e2e", null, Now);
+                org, now.ToLocalTime().Date, "Зв’язок на цьому ПК", null, now).ConnectionId;
+            runtime.IntegrationMappingEditor.SetCounterpartyMapping(connectionId, "Supplier", "1", supplier, "e2e", null, now);
 
-            NorvafenDatabaseImportBatchResult first = runtime.NorvafenDatabaseImport.ImportNextBatch(connectionId, 100, Now);
+            NorvafenDatabaseImportBatchResult first = runtime.NorvafenDatabaseImport.ImportNextBatch(connectionId, 100, now);
             Assert.Equal(6, first.ReceivedCount);
-            NorvafenDatabaseImportBatchResult again = runtime.NorvafenDatabaseImport.ImportNextBatch(connectionId, 100, Now);
+            NorvafenDatabaseImportBatchResult again = runtime.NorvafenDatabaseImport.ImportNextBatch(connectionId, 100, now);
             Assert.Equal(0, again.ReceivedCount);
             using (var connection = new SqliteAccountingConnectionFactory(path).Open())
             using (var command = connection.CreateCommand())
@@ -204,14 +221,14 @@ INSERT INTO cash_movements(id,cash_shift_id,cash_register_id,movement_type,amoun
                 command.CommandText = "SELECT COUNT(*) FROM integration_inbox;";
                 Assert.Equal(6L, Convert.ToInt64(command.ExecuteScalar()));
             }
-            NorvafenDatabaseProcessBatchResult processed = runtime.NorvafenDatabaseImport.ProcessReceivedBatch(connectionId, 100, null, Now);
+            NorvafenDatabaseProcessBatchResult processed = runtime.NorvafenDatabaseImport.ProcessReceivedBatch(connectionId, 100, null, now);
             // The manual withdrawal waits for its accounting classification; the rest post.
             Assert.True(processed.AppliedCount == 5 && processed.NeedsReviewCount == 1, string.Join(" | ", processed.Messages));
 
-            TrialBalanceReport trial = runtime.LedgerReports.BuildTrialBalance(org, Now.Date, Now.Date);
+            TrialBalanceReport trial = runtime.LedgerReports.BuildTrialBalance(org, now.ToLocalTime().Date, now.ToLocalTime().Date);
             Assert.Equal(trial.TotalDebitTurnoverMinor, trial.TotalCreditTurnoverMinor);
             // Sales, return, receipt and payment in kopiykas, plus the cost of goods sold and returned.
-            Assert.Equal(12050 + 9640 + 4820 + 30000 + 10000 + 7500 + 6000 + 3000, trial.TotalDebitTurnoverMinor);
+            Assert.Equal(9640 + 9640 + 4820 + 30000 + 10000 + 6000 + 6000 + 3000, trial.TotalDebitTurnoverMinor);
         }
 
         /// <summary>
@@ -229,9 +246,11 @@ INSERT INTO cash_movements(id,cash_shift_id,cash_register_id,movement_type,amoun
             return new AccountingInternetPairingClient().CreateCodeAsync(CancellationToken.None).GetAwaiter().GetResult();
         }
 
-        private AccountingConnectorConfiguration StartShopGateway(string shopSql = ShopSale, Action<SqliteConnection, SqliteTransaction> enqueue = null)
+        private AccountingConnectorConfiguration StartShopGateway(Action shopDay = null)
         {
             Database.Initialize();
+            if (shopDay != null) shopDay();
+            else
             using (var connection = new SqliteConnection("Data Source=" + AppPaths.DatabasePath))
             {
                 connection.Open();
@@ -240,17 +259,13 @@ INSERT INTO cash_movements(id,cash_shift_id,cash_register_id,movement_type,amoun
                     using (var command = connection.CreateCommand())
                     {
                         command.Transaction = tx;
-                        command.CommandText = shopSql;
+                        command.CommandText = ShopSale;
                         command.Parameters.AddWithValue("@now", Now.ToString("O"));
                         command.ExecuteNonQuery();
                     }
-                    if (enqueue != null) enqueue(connection, tx);
-                    else
-                    {
-                        Assert.True(AccountingOutboxWriter.EnqueueSalePosted(connection, tx, 10));
-                        // The same sale revision is captured once.
-                        Assert.False(AccountingOutboxWriter.EnqueueSalePosted(connection, tx, 10));
-                    }
+                    Assert.True(AccountingOutboxWriter.EnqueueSalePosted(connection, tx, 10));
+                    // The same sale revision is captured once.
+                    Assert.False(AccountingOutboxWriter.EnqueueSalePosted(connection, tx, 10));
                     tx.Commit();
                 }
             }
