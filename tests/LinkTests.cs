@@ -20,7 +20,7 @@ namespace NorvaFen.Tests
     /// <summary>
     /// The shop's sale reaches the accounting program: same-PC discovery and import, the Gateway
     /// pulled with paired credentials, and the encrypted Internet relay; the accounting side's own
-    /// link self-test.
+    /// link self-test; a whole shop day imported same-PC and over the relay posts into the trial balance.
     /// </summary>
     /// <summary>The link tests set process-wide data roots, so they run alone.</summary>
     [CollectionDefinition("Link", DisableParallelization = true)]
@@ -192,11 +192,40 @@ INSERT INTO payments(sale_id,payment_type,amount,created_at) VALUES(10,'Cash',12
         [Fact]
         public void ShopDayImportedOverSamePcGatewayPostsBalancedEntriesIntoTheTrialBalance()
         {
-            AccountingConnectorConfiguration config;
+            AccountingConnectorConfiguration config = StartShopDay();
+            AssertShopDayPosts((connections, org, date, now) => new SqliteNorvafenDatabaseConnectionService(connections).RegisterRemoteVerified(
+                "Магазин", config.ClientEndpointUrl, _token, config.SourceInstallationId, config.StoreGlobalId, Gateway,
+                org, date, "Зв’язок на цьому ПК", null, now).ConnectionId);
+        }
+
+        [Fact]
+        public void ShopDayImportedOverTheInternetRelayPostsTheSameEntries()
+        {
+            AccountingConnectorConfiguration config = StartShopDay();
+            config.InternetRelayEnabled = true;
+            _relay = new AccountingRelayServer("http://127.0.0.1:" + FreePort() + "/");
+            _relay.Start();
+            Environment.SetEnvironmentVariable("NORVAFEN_CLOUD_SYNC_URL", _relay.Prefix);
+            new CloudSyncSettingsService().SaveSecrets(new CloudSyncSecrets { DeviceToken = new string('d', 48) });
+            AccountingInternetPairingCode code = CreateCode();
+            var pairing = new NorvafenAccountingInternetPairingClient();
+            string grant = pairing.RedeemVerified(_relay.Prefix, code.Code, pairing.Preview(_relay.Prefix, code.Code)).GrantId;
+            pairing.Activate(grant);
+            Assert.True(new AccountingInternetRelayPublisher().RunOnceAsync(config, CancellationToken.None).GetAwaiter().GetResult().Published);
+            AssertShopDayPosts((connections, org, date, now) => new SqliteNorvafenDatabaseConnectionService(connections).RegisterInternetRelay(
+                "Магазин", grant, org, date, "Зв’язок через Інтернет", null, now).ConnectionId);
+        }
+
+        private AccountingConnectorConfiguration StartShopDay()
+        {
             Directory.CreateDirectory(AppPaths.DatabaseDirectory);
             using (Database.InitializeAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath))
             using (DesktopEntitlement.UseQaDecision(() => new TrialAccessDecision { State = TrialAccessState.TrialActive, ExpiresAtUtc = DateTimeOffset.UtcNow.AddDays(7), Remaining = TimeSpan.FromDays(7) }))
-                config = StartShopGateway(PostShopDay);
+                return StartShopGateway(PostShopDay);
+        }
+
+        private static void AssertShopDayPosts(Func<SqliteAccountingConnectionFactory, long, DateTime, DateTime, long> register)
+        {
             // The shop stamps its documents with the clock, so the accounting side works on today.
             DateTime now = DateTime.UtcNow;
             string path = Path.Combine(Environment.GetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT"), "Accounting.db");
@@ -206,9 +235,7 @@ INSERT INTO payments(sale_id,payment_type,amount,created_at) VALUES(10,'Cash',12
             long org = runtime.BusinessDirectory.CreateOrganization(new OrganizationDirectoryDraft { DisplayName = "ФОП Тест", LegalForm = "FOP", DefaultCurrencyCode = "UAH" }, "e2e", null, now);
             runtime.StarterConfiguration.ApplyRetailStarter(org, now.ToLocalTime().Date, "Основна каса", null, now);
             long supplier = runtime.BusinessDirectory.CreateCounterparty(new CounterpartyDirectoryDraft { DisplayName = "Молокозавод", CounterpartyType = "Supplier", IsResident = true }, "e2e", null, now);
-            long connectionId = new SqliteNorvafenDatabaseConnectionService(new SqliteAccountingConnectionFactory(path)).RegisterRemoteVerified(
-                "Магазин", config.ClientEndpointUrl, _token, config.SourceInstallationId, config.StoreGlobalId, Gateway,
-                org, now.ToLocalTime().Date, "Зв’язок на цьому ПК", null, now).ConnectionId;
+            long connectionId = register(new SqliteAccountingConnectionFactory(path), org, now.ToLocalTime().Date, now);
             runtime.IntegrationMappingEditor.SetCounterpartyMapping(connectionId, "Supplier", "1", supplier, "e2e", null, now);
 
             NorvafenDatabaseImportBatchResult first = runtime.NorvafenDatabaseImport.ImportNextBatch(connectionId, 100, now);
