@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Net;
 using System.Net.Sockets;
@@ -7,8 +8,10 @@ using Microsoft.Data.Sqlite;
 using NorvaFen.Accounting.Core;
 using NorvaFen.Accounting.Data;
 using NorvaFen.Accounting.Integration;
+using NorvaFen.Data;
 using NorvaFen.Infrastructure;
 using NorvaFen.Infrastructure.Accounting;
+using NorvaFen.Models;
 using NorvaFen.Stubs.AccountingRelay;
 using Xunit;
 
@@ -17,7 +20,7 @@ namespace NorvaFen.Tests
     /// <summary>
     /// The shop's sale reaches the accounting program: same-PC discovery and import, the Gateway
     /// pulled with paired credentials, and the encrypted Internet relay; the accounting side's own
-    /// link self-test.
+    /// link self-test; a whole shop day imported same-PC and over the relay posts into the trial balance.
     /// </summary>
     /// <summary>The link tests set process-wide data roots, so they run alone.</summary>
     [CollectionDefinition("Link", DisableParallelization = true)]
@@ -150,6 +153,111 @@ INSERT INTO payments(sale_id,payment_type,amount,created_at) VALUES(10,'Cash',12
             Assert.Throws<InvalidOperationException>(() => relay.ReadNext(grant, 0));
         }
 
+        // A shop day through the shop's own repositories: a purchase paid in cash to its
+        // supplier, a cash and a card sale, a return of the card sale in cash, a cash withdrawal.
+        private static void PostShopDay()
+        {
+            using (var connection = new SqliteConnection("Data Source=" + AppPaths.DatabasePath))
+            using (var command = connection.CreateCommand())
+            {
+                connection.Open();
+                command.CommandText = "INSERT OR REPLACE INTO app_meta(key,value) VALUES('accounting_connector_enabled','1');";
+                command.ExecuteNonQuery();
+            }
+            long milk = new ProductRepository().Save(new Product { InternalCode = "P5", Name = "Молоко", UnitName = "шт", IsActive = true, PurchasePrice = 30m, RetailPrice = 48.2m }, 1, "test");
+            long supplier = new SupplierRepository().Save(new Supplier { Name = "Молокозавод", IsActive = true }, 1);
+            new CashRepository().OpenShift(1, 500m, 1);
+            var purchases = new PurchaseRepository();
+            long session = purchases.CreateDraftSession(purchases.CreatePurchase(new Purchase { WarehouseId = 1, SupplierId = supplier, DocumentDate = Now.Date }, 1), 1);
+            PurchaseSession draft = purchases.GetSessionById(session);
+            draft.Items = new List<PurchaseItem> { new PurchaseItem { ProductId = milk, InternalCode = "P5", ProductName = "Молоко", UnitName = "шт", Quantity = 10, UnitCost = 30m, RetailPrice = 48.2m, CurrentRetailPrice = 48.2m } };
+            purchases.SaveDraftSession(draft, 1);
+            purchases.PostSession(session, 1, new SupplierSettlement { SupplierId = supplier, Amount = 100m, PaymentMethod = "Cash", CashRegisterId = 1 });
+            var sales = new SaleRepository();
+            foreach (string payment in new[] { "Cash", "Card" })
+                sales.PostSale(new Sale
+                {
+                    WarehouseId = 1, CashRegisterId = 1,
+                    Items = new List<SaleItem> { new SaleItem { ProductId = milk, InternalCode = "P5", ProductName = "Молоко", UnitName = "шт", Quantity = 2, UnitPrice = 48.2m } },
+                    Payments = new List<Payment> { new Payment { PaymentType = payment, Amount = 96.4m } }
+                }, 1);
+            long cardSale = sales.GetRecentSales(1)[0].Id;
+            new ReturnRepository().PostReturn(new SaleReturn
+            {
+                SaleId = cardSale, Items = new List<SaleReturnItem> { new SaleReturnItem { SaleItemId = new ReturnRepository().GetReturnableItems(cardSale)[0].SaleItemId, Quantity = 1 } }
+            }, 1);
+            new CashRepository().AddCashOut(1, 50m, "Інкасація", 1);
+        }
+
+        [Fact]
+        public void ShopDayImportedOverSamePcGatewayPostsBalancedEntriesIntoTheTrialBalance()
+        {
+            AccountingConnectorConfiguration config = StartShopDay();
+            AssertShopDayPosts((connections, org, date, now) => new SqliteNorvafenDatabaseConnectionService(connections).RegisterRemoteVerified(
+                "Магазин", config.ClientEndpointUrl, _token, config.SourceInstallationId, config.StoreGlobalId, Gateway,
+                org, date, "Зв’язок на цьому ПК", null, now).ConnectionId);
+        }
+
+        [Fact]
+        public void ShopDayImportedOverTheInternetRelayPostsTheSameEntries()
+        {
+            AccountingConnectorConfiguration config = StartShopDay();
+            config.InternetRelayEnabled = true;
+            _relay = new AccountingRelayServer("http://127.0.0.1:" + FreePort() + "/");
+            _relay.Start();
+            Environment.SetEnvironmentVariable("NORVAFEN_CLOUD_SYNC_URL", _relay.Prefix);
+            new CloudSyncSettingsService().SaveSecrets(new CloudSyncSecrets { DeviceToken = new string('d', 48) });
+            AccountingInternetPairingCode code = CreateCode();
+            var pairing = new NorvafenAccountingInternetPairingClient();
+            string grant = pairing.RedeemVerified(_relay.Prefix, code.Code, pairing.Preview(_relay.Prefix, code.Code)).GrantId;
+            pairing.Activate(grant);
+            Assert.True(new AccountingInternetRelayPublisher().RunOnceAsync(config, CancellationToken.None).GetAwaiter().GetResult().Published);
+            AssertShopDayPosts((connections, org, date, now) => new SqliteNorvafenDatabaseConnectionService(connections).RegisterInternetRelay(
+                "Магазин", grant, org, date, "Зв’язок через Інтернет", null, now).ConnectionId);
+        }
+
+        private AccountingConnectorConfiguration StartShopDay()
+        {
+            Directory.CreateDirectory(AppPaths.DatabaseDirectory);
+            using (Database.InitializeAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath))
+            using (DesktopEntitlement.UseQaDecision(() => new TrialAccessDecision { State = TrialAccessState.TrialActive, ExpiresAtUtc = DateTimeOffset.UtcNow.AddDays(7), Remaining = TimeSpan.FromDays(7) }))
+                return StartShopGateway(PostShopDay);
+        }
+
+        private static void AssertShopDayPosts(Func<SqliteAccountingConnectionFactory, long, DateTime, DateTime, long> register)
+        {
+            // The shop stamps its documents with the clock, so the accounting side works on today.
+            DateTime now = DateTime.UtcNow;
+            string path = Path.Combine(Environment.GetEnvironmentVariable("NORVAFEN_ACCOUNTING_DATA_ROOT"), "Accounting.db");
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            new AccountingMigrationRunner(new SqliteAccountingConnectionFactory(path)).ApplyPending(now);
+            var runtime = NorvaFen.Accounting.Desktop.AccountingRuntimeComposition.Create(path);
+            long org = runtime.BusinessDirectory.CreateOrganization(new OrganizationDirectoryDraft { DisplayName = "ФОП Тест", LegalForm = "FOP", DefaultCurrencyCode = "UAH" }, "e2e", null, now);
+            runtime.StarterConfiguration.ApplyRetailStarter(org, now.ToLocalTime().Date, "Основна каса", null, now);
+            long supplier = runtime.BusinessDirectory.CreateCounterparty(new CounterpartyDirectoryDraft { DisplayName = "Молокозавод", CounterpartyType = "Supplier", IsResident = true }, "e2e", null, now);
+            long connectionId = register(new SqliteAccountingConnectionFactory(path), org, now.ToLocalTime().Date, now);
+            runtime.IntegrationMappingEditor.SetCounterpartyMapping(connectionId, "Supplier", "1", supplier, "e2e", null, now);
+
+            NorvafenDatabaseImportBatchResult first = runtime.NorvafenDatabaseImport.ImportNextBatch(connectionId, 100, now);
+            Assert.Equal(6, first.ReceivedCount);
+            NorvafenDatabaseImportBatchResult again = runtime.NorvafenDatabaseImport.ImportNextBatch(connectionId, 100, now);
+            Assert.Equal(0, again.ReceivedCount);
+            using (var connection = new SqliteAccountingConnectionFactory(path).Open())
+            using (var command = connection.CreateCommand())
+            {
+                command.CommandText = "SELECT COUNT(*) FROM integration_inbox;";
+                Assert.Equal(6L, Convert.ToInt64(command.ExecuteScalar()));
+            }
+            NorvafenDatabaseProcessBatchResult processed = runtime.NorvafenDatabaseImport.ProcessReceivedBatch(connectionId, 100, null, now);
+            // The manual withdrawal waits for its accounting classification; the rest post.
+            Assert.True(processed.AppliedCount == 5 && processed.NeedsReviewCount == 1, string.Join(" | ", processed.Messages));
+
+            TrialBalanceReport trial = runtime.LedgerReports.BuildTrialBalance(org, now.ToLocalTime().Date, now.ToLocalTime().Date);
+            Assert.Equal(trial.TotalDebitTurnoverMinor, trial.TotalCreditTurnoverMinor);
+            // Sales, return, receipt and payment in kopiykas, plus the cost of goods sold and returned.
+            Assert.Equal(9640 + 9640 + 4820 + 30000 + 10000 + 6000 + 6000 + 3000, trial.TotalDebitTurnoverMinor);
+        }
+
         /// <summary>
         /// The accounting program's own v4.0.3 checks: manifest paths and loopback endpoint,
         /// DPAPI identity and RSA key, relay envelope tampering, pairing preview and link password.
@@ -165,9 +273,11 @@ INSERT INTO payments(sale_id,payment_type,amount,created_at) VALUES(10,'Cash',12
             return new AccountingInternetPairingClient().CreateCodeAsync(CancellationToken.None).GetAwaiter().GetResult();
         }
 
-        private AccountingConnectorConfiguration StartShopGateway()
+        private AccountingConnectorConfiguration StartShopGateway(Action shopDay = null)
         {
             Database.Initialize();
+            if (shopDay != null) shopDay();
+            else
             using (var connection = new SqliteConnection("Data Source=" + AppPaths.DatabasePath))
             {
                 connection.Open();
