@@ -1315,7 +1315,7 @@ WHERE organization_id=@organization
         /// the same state as the rest of Apply. It must not be used after the transaction has
         /// ended.
         /// </summary>
-        private sealed class TransactionAccountRoleLookup : IAccountRoleLookup
+        internal sealed class TransactionAccountRoleLookup : IAccountRoleLookup
         {
             private readonly SqliteConnection _connection;
             private readonly SqliteTransaction _tx;
