@@ -89,7 +89,8 @@ namespace NorvaFen.Views
             settings.OpenDashboardSection("License");
         }
 
-        private void BuildMenu()
+        /// <summary>Builds the menu from the user's saved choice; Settings → Main menu calls it again on save.</summary>
+        internal void BuildMenu()
         {
             _menu.Children.Clear();
             MainMenuSettings settings = new MainMenuSettingsService().Load(_user.Id);
@@ -134,7 +135,8 @@ namespace NorvaFen.Views
                         break;
                     case "Purchases": _content.Content = new PurchasesView(_user); break;
                     case "InventoryWriteOff": _content.Content = new InventoryWriteOffView(_user); break;
-                    case "Products": _content.Content = new ProductsView(_user); break;
+                    case "Products":
+                    case "ProductsSoonEnding": _content.Content = new ProductsView(_user); break;
                     case "Customers": _content.Content = new CustomersView(_user); break;
                     case "Finance": _content.Content = new FinanceView(_user); break;
                     case "Reports": _content.Content = new ReportsView(_user); break;
@@ -143,9 +145,12 @@ namespace NorvaFen.Views
                     case "Fiscal": _content.Content = new FiscalControlCenterView(_user); break;
                     case "MiniT400":
                     case "Settings":
+                    case "SettingsCloud":
+                    case "SettingsBackups":
                         var settings = new SettingsView(_user);
                         _content.Content = settings;
-                        if (key == "MiniT400") settings.OpenDashboardSection("MiniT400");
+                        string section = key == "MiniT400" ? "MiniT400" : key == "SettingsCloud" ? "Cloud" : key == "SettingsBackups" ? "Backup" : null;
+                        if (section != null) settings.OpenDashboardSection(section);
                         break;
                 }
             }
@@ -178,14 +183,25 @@ namespace NorvaFen.Views
             e.Cancel = true;
             if (_closing) return;
             _closing = true;
+            StartupProgressWindow progress = null;
             try
             {
-                if (Application.Current is App app) await app.PrepareGracefulShutdownAsync(false);
+                if (Application.Current is App app)
+                {
+                    // The shutdown reports each stage (fiscal operations, database, backups) here.
+                    progress = new StartupProgressWindow { Owner = this };
+                    progress.StartupSubtitleText.Text = "Завершення роботи";
+                    progress.Show();
+                    await app.PrepareGracefulShutdownAsync(false, progress.SetStage);
+                    progress.CloseFromOwner();
+                    progress = null;
+                }
                 _allowFinalClose = true;
                 Close();
             }
             catch (Exception exception)
             {
+                progress?.CloseFromOwner();
                 _closing = false;
                 MessageBox.Show(this, exception.Message, "NorvaFen", MessageBoxButton.OK, MessageBoxImage.Warning);
             }

@@ -73,7 +73,7 @@ namespace NorvaFen.Views
 
         /// <summary>
         /// The supplier orders, newest first; a selected order's goods are received through the
-        /// order receipt window.
+        /// order receipt window, a selected draft is edited in the draft window.
         /// </summary>
         private FrameworkElement SupplierOrders()
         {
@@ -88,9 +88,18 @@ namespace NorvaFen.Views
                 try { new SupplierOrderReceiptWindow(new ReplenishmentRepository().GetOrder(order.Id), _user) { Owner = Window.GetWindow(this) }.ShowDialog(); Reload(); }
                 catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "Замовлення постачальникам", MessageBoxButton.OK, MessageBoxImage.Warning); }
             };
+            var edit = new Button { Content = "Редагувати чернетку", MinHeight = 30, Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(8, 0, 0, 8) };
+            edit.Click += (_, __) =>
+            {
+                if (!(grid.SelectedItem is SupplierOrder order)) return;
+                try { if (new SupplierOrderEditWindow(new ReplenishmentRepository().GetOrder(order.Id), _user) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload(); }
+                catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "Замовлення постачальникам", MessageBoxButton.OK, MessageBoxImage.Warning); }
+            };
+            var commands = new StackPanel { Orientation = Orientation.Horizontal };
+            commands.Children.Add(receive); commands.Children.Add(edit);
             var panel = new DockPanel { Margin = new Thickness(8) };
-            DockPanel.SetDock(receive, Dock.Top);
-            panel.Children.Add(receive); panel.Children.Add(grid);
+            DockPanel.SetDock(commands, Dock.Top);
+            panel.Children.Add(commands); panel.Children.Add(grid);
             Reload();
             return panel;
         }

@@ -364,6 +364,7 @@ namespace NorvaFen.Views
                 foreach (MainMenuOption option in MainMenuOptions)
                     settings.SetVisible(option.Key, option.IsVisible);
                 _mainMenuSettingsService.Save(_currentUser?.Id ?? 0L, settings);
+                (Application.Current?.MainWindow as MainWindow)?.BuildMenu();
                 MainMenuStatusText.Text = LocalizationService.T("Головне меню оновлено. Зміни застосовано одразу.");
             }
             catch (Exception exception)

@@ -44,9 +44,11 @@ namespace NorvaFen.Views
             SettingsScrollViewer.ScrollToTop();
         }
 
-        /// <summary>Opens a category asked for from outside (the trial badge, the MINI-T400 menu); false when the user cannot see it.</summary>
+        /// <summary>Opens a category asked for from outside (the trial badge, the MINI-T400 menu, the dashboard's cloud and backup cards); false when the user cannot see it.</summary>
         public bool OpenDashboardSection(string section)
         {
+            // NorvaFen Cloud lives in the Network category.
+            if (string.Equals(section, "Cloud", StringComparison.OrdinalIgnoreCase)) section = "Network";
             var buttons = CategoryButtons();
             Button button = buttons.FirstOrDefault(x => string.Equals(x.Value, section, StringComparison.OrdinalIgnoreCase)).Key;
             if (button == null || button.Visibility != Visibility.Visible) return false;
