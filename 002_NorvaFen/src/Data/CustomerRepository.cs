@@ -92,6 +92,10 @@ namespace NorvaFen.Data
             }
         }
 
+        /// <summary>Records a payment against one debt sale (its credit lot); returns the sales whose receipts it released.</summary>
+        public List<long> RecordDebtSalePayment(long customerId, long creditTransactionId, decimal amount, string paymentType, string comment, long userId) =>
+            RecordDebtPaymentAllocated(customerId, amount, paymentType, comment, userId, new List<DebtPaymentAllocation> { new DebtPaymentAllocation { CreditTransactionId = creditTransactionId, Amount = PricingRules.ToAccountingMoney(amount) } });
+
         /// <summary>Writes debt off without money: it is no payment, so deferred receipts of those sales need manual fiscalization.</summary>
         public void WriteOffDebt(long customerId, decimal amount, string comment, long userId)
         {

@@ -90,6 +90,16 @@ CREATE TABLE IF NOT EXISTS inventory_posting_history(id INTEGER PRIMARY KEY, inv
             }
         }
 
+        /// <summary>The newest draft count of a warehouse, if one is open.</summary>
+        public long? FindDraftInventory(long warehouseId)
+        {
+            using (var c = Open())
+            {
+                object id = Sql.Scalar(c, null, "SELECT id FROM inventories WHERE warehouse_id=@w AND status='Draft' ORDER BY id DESC LIMIT 1", "@w", warehouseId);
+                return id == null ? (long?)null : Convert.ToInt64(id);
+            }
+        }
+
         /// <summary>Adds a product found after the snapshot (for example one made inactive meanwhile) to a draft count.</summary>
         public void EnsureInventoryProduct(long inventoryId, long productId)
         {

@@ -8,7 +8,7 @@ using NorvaFen.Models;
 namespace NorvaFen.Data
 {
     /// <summary>The catalogue: products, barcodes, categories and the price history. Stock is the sum of stock_movements.</summary>
-    public sealed class ProductRepository
+    public sealed partial class ProductRepository
     {
         private const string SelectProduct = @"SELECT p.id,p.internal_code,p.sku,p.name,p.category_id,c.name,p.unit_name,p.purchase_price,p.retail_price,p.minimum_price,p.minimum_stock,p.is_active,p.is_weighted,p.mini_t400_tax_number,
 (SELECT COALESCE(SUM(m.quantity),0) FROM stock_movements m WHERE m.product_id=p.id)

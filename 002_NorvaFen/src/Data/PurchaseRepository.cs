@@ -62,6 +62,69 @@ VALUES('',@supplier,@supplierName,@warehouse,@document,@date,@comment,@user,@now
             }
         }
 
+        /// <summary>A purchase with the lines, totals, payments and debt of its posted sessions.</summary>
+        public Purchase GetPurchase(long purchaseId)
+        {
+            using (var connection = Database.OpenConnection())
+            {
+                Purchase purchase = null;
+                using (var command = Sql.Command(connection, null, @"SELECT p.id,p.number,p.document_date,p.supplier_id,COALESCE(s.name,p.supplier_name,''),COALESCE(p.document_number,''),p.warehouse_id,COALESCE(w.name,''),COALESCE(p.comment,'')
+FROM purchases p LEFT JOIN suppliers s ON s.id=p.supplier_id LEFT JOIN warehouses w ON w.id=p.warehouse_id WHERE p.id=@id;", "@id", purchaseId))
+                using (var reader = command.ExecuteReader())
+                    if (reader.Read())
+                        purchase = new Purchase { Id = reader.GetInt64(0), Number = reader.GetString(1), DocumentDate = Sql.Time(reader, 2), SupplierId = Sql.LongOrNull(reader, 3), SupplierName = reader.GetString(4),
+                            DocumentNumber = reader.GetString(5), WarehouseId = reader.GetInt64(6), WarehouseName = reader.GetString(7), Comment = reader.GetString(8) };
+                if (purchase == null) return null;
+                var sessions = new List<long>();
+                using (var command = Sql.Command(connection, null, "SELECT id FROM purchase_sessions WHERE purchase_id=@id ORDER BY id;", "@id", purchaseId))
+                using (var reader = command.ExecuteReader())
+                    while (reader.Read()) sessions.Add(reader.GetInt64(0));
+                purchase.SessionCount = sessions.Count;
+                foreach (PurchaseSession session in sessions.Select(id => ReadSession(connection, null, id)).Where(x => x.Status == "Posted"))
+                {
+                    purchase.Items.AddRange(session.Items);
+                    purchase.TotalCost += session.TotalCost; purchase.TotalRetail += session.TotalRetail;
+                    purchase.PaidAmount += session.PaidAmount; purchase.DebtAmount += session.DebtAmount;
+                }
+                return purchase;
+            }
+        }
+
+        /// <summary>The purchase's draft session, if it has one; the section receives a purchase through one draft at a time.</summary>
+        public long? FindDraftSession(long purchaseId)
+        {
+            using (var connection = Database.OpenConnection())
+            {
+                object id = Sql.Scalar(connection, null, "SELECT id FROM purchase_sessions WHERE purchase_id=@p AND status='Draft' ORDER BY id DESC LIMIT 1;", "@p", purchaseId);
+                return id == null ? (long?)null : Convert.ToInt64(id);
+            }
+        }
+
+        /// <summary>Adds a line to the purchase's draft session, creating the draft when there is none; returns the session.</summary>
+        public long AddDraftSessionLine(long purchaseId, PurchaseItem item, long userId)
+        {
+            if (item == null) throw new ArgumentNullException(nameof(item));
+            long sessionId = FindDraftSession(purchaseId) ?? CreateDraftSession(purchaseId, userId);
+            PurchaseSession session = GetSessionById(sessionId);
+            session.Items.Add(item);
+            SaveDraftSession(session, userId);
+            return sessionId;
+        }
+
+        /// <summary>
+        /// Posts the purchase's draft session, settling with the supplier as the posting setting
+        /// says: the prompt is asked for the payment, or the session is paid from another source.
+        /// </summary>
+        public long PostDraftSession(long purchaseId, long userId, Func<PurchaseSession, SupplierSettlement> prompt)
+        {
+            long sessionId = FindDraftSession(purchaseId) ?? throw new InvalidOperationException(LocalizationService.T("У закупівлі немає чернетки сесії."));
+            PurchaseSession session = GetSessionById(sessionId);
+            if (session.Items.Count == 0) throw new InvalidOperationException(LocalizationService.T("У сесії немає товарів."));
+            SupplierSettlement settlement = new PurchasePostingSettingsRepository().ResolveSettlement(session.SupplierId, session.TotalCost, () => prompt(session));
+            PostSession(sessionId, userId, settlement);
+            return sessionId;
+        }
+
         public PurchaseSession GetSessionById(long sessionId)
         {
             using (var connection = Database.OpenConnection())

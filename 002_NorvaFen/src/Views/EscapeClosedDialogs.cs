@@ -5,16 +5,6 @@ namespace NorvaFen.Views
     // The dialogs EscapeCloseBehavior lists by type so that Escape closes them. No screen of
     // this program opens them; they stand here in their plainest form, a titled dialog window.
 
-    public sealed class PurchaseSessionItemWindow : Window { public PurchaseSessionItemWindow() { Title = "Рядок закупівлі"; } }
-
-    public sealed class CustomerEditWindow : Window { public CustomerEditWindow() { Title = "Клієнт"; } }
-
-    public sealed class CategoryNameWindow : Window { public CategoryNameWindow() { Title = "Категорія"; } }
-
-    public sealed class DebtAdjustmentWindow : Window { public DebtAdjustmentWindow() { Title = "Коригування боргу"; } }
-
-    public sealed class DebtSalePaymentWindow : Window { public DebtSalePaymentWindow() { Title = "Погашення боргу"; } }
-
     public sealed class DiscountWindow : Window { public DiscountWindow() { Title = "Знижка"; } }
 
     public sealed class PaymentWindow : Window { public PaymentWindow() { Title = "Оплата"; } }
@@ -22,6 +12,4 @@ namespace NorvaFen.Views
     public sealed class ReturnPaymentWindow : Window { public ReturnPaymentWindow() { Title = "Виплата за поверненням"; } }
 
     public sealed class SaleReturnWindow : Window { public SaleReturnWindow() { Title = "Повернення"; } }
-
-    public sealed class WriteOffWindow : Window { public WriteOffWindow() { Title = "Списання"; } }
 }

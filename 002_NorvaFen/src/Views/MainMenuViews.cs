@@ -34,10 +34,14 @@ namespace NorvaFen.Views
 
         protected abstract void Reload();
 
-        protected void Column(string header, string path, double width = 0, string format = null)
+        protected DataGridTextColumn Column(string header, string path, double width = 0, string format = null)
         {
-            Grid.Columns.Add(new DataGridTextColumn { Header = LocalizationService.T(header), Binding = new Binding(path) { StringFormat = format }, Width = width > 0 ? new DataGridLength(width) : new DataGridLength(1, DataGridLengthUnitType.Star) });
+            var column = new DataGridTextColumn { Header = LocalizationService.T(header), Binding = new Binding(path) { StringFormat = format }, Width = width > 0 ? new DataGridLength(width) : new DataGridLength(1, DataGridLengthUnitType.Star) };
+            Grid.Columns.Add(column);
+            return column;
         }
+
+        protected void Notice(string text) => MessageBox.Show(Window.GetWindow(this), LocalizationService.T(text), "NorvaFen", MessageBoxButton.OK, MessageBoxImage.Information);
 
         protected Button Command(string text, Action action, bool enabled = true)
         {
@@ -54,7 +58,7 @@ namespace NorvaFen.Views
         }
     }
 
-    /// <summary>Products: search, card, editing, movements.</summary>
+    /// <summary>Products: search, card, editing, movements, categories and bulk editing of the chosen rows.</summary>
     public sealed class ProductsView : MainMenuListView
     {
         public ProductsView(User user) : base(user, "Товари / Склад")
@@ -65,6 +69,8 @@ namespace NorvaFen.Views
             Command("Редагувати", () => { if (Grid.SelectedItem is Product p) Edit(new ProductRepository().GetById(p.Id)); }, PermissionService.Has(user, "products.edit"));
             Command("Картка", () => { if (Grid.SelectedItem is Product p) new ProductInfoWindow(user, p.Id) { Owner = Window.GetWindow(this) }.ShowDialog(); });
             Command("Рух", () => { if (Grid.SelectedItem is Product p) new StockMovementsWindow(p.Id, p.Name) { Owner = Window.GetWindow(this) }.ShowDialog(); });
+            Command("Категорії", () => { if (new CategoryNameWindow(user) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload(); }, PermissionService.Has(user, "categories.manage"));
+            Command("Масове редагування", BulkEdit, PermissionService.Has(user, "products.edit"));
             Column("Код", "InternalCode", 80); Column("Назва", "Name"); Column("Од.", "UnitName", 50);
             Column("Залишок", "StockQuantity", 90, "N3"); Column("Ціна", "RetailPrice", 90, "N2"); Column("Штрихкоди", "BarcodeDisplay", 160);
             Search.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) Run(Reload); };
@@ -73,6 +79,18 @@ namespace NorvaFen.Views
         private void Edit(Product product)
         {
             if (product != null && new ProductEditWindow(User, product) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload();
+        }
+
+        private void BulkEdit()
+        {
+            var ids = Grid.SelectedItems.OfType<Product>().Select(x => x.Id).ToList();
+            if (ids.Count == 0) { Notice("Виділіть товари у списку."); return; }
+            var dialog = new ProductBulkEditWindow(User, ids) { Owner = Window.GetWindow(this) };
+            if (dialog.ShowDialog() != true) return;
+            ProductBulkEditResult result = dialog.Result;
+            Notice(LocalizationService.T("Вибрано") + ": " + result.SelectedCount + " · " + LocalizationService.T("змінено карток") + ": " + result.CatalogChangedCount + " · " + LocalizationService.T("змінено залишків") + ": " + result.StockChangedCount
+                + (result.InventoryNumber == null ? string.Empty : " (" + result.InventoryNumber + ")") + (result.BackupFilePath == null ? string.Empty : "\n" + LocalizationService.T("Резервна копія") + ": " + result.BackupFilePath));
+            Reload();
         }
 
         protected override void Reload() { Grid.ItemsSource = new ProductRepository().SearchAll(Search.Text ?? string.Empty); }
@@ -85,7 +103,49 @@ namespace NorvaFen.Views
         {
             Command("Нова закупівля", () => { if (new PurchaseEditWindow(user) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload(); }, PermissionService.Has(user, "purchases.edit"));
             Command("Постачальники", () => new SuppliersWindow(user) { Owner = Window.GetWindow(this) }.ShowDialog(), PermissionService.Has(user, "suppliers.manage"));
+            Command("Деталі", Details);
+            Command("Товар у сесію", AddSessionLine, PermissionService.Has(user, "purchases.edit"));
+            Command("Провести сесію", PostSession, PermissionService.Has(user, "purchases.post"));
+            Grid.MouseDoubleClick += (_, __) => Run(Details);
             Column("Номер", "Number", 120); Column("Дата", "DocumentDate", 100, "dd.MM.yyyy"); Column("Постачальник", "SupplierName"); Column("Документ", "DocumentNumber", 140); Column("Склад", "WarehouseName", 130);
+        }
+
+        private void Details()
+        {
+            if (Grid.SelectedItem is Purchase p) new PurchaseDetailsWindow(new PurchaseRepository().GetPurchase(p.Id)) { Owner = Window.GetWindow(this) }.ShowDialog();
+        }
+
+        /// <summary>Adds a product line to the purchase's draft session; the first line opens the draft.</summary>
+        private void AddSessionLine()
+        {
+            if (!(Grid.SelectedItem is Purchase p)) return;
+            var picker = new ProductPickerWindow(null, null, false, User) { Owner = Window.GetWindow(this) };
+            if (picker.ShowDialog() != true || picker.SelectedProduct == null) return;
+            var line = new PurchaseSessionItemWindow(picker.SelectedProduct) { Owner = Window.GetWindow(this) };
+            if (line.ShowDialog() != true) return;
+            PurchaseSession session = new PurchaseRepository().GetSessionById(new PurchaseRepository().AddDraftSessionLine(p.Id, line.Item, User.Id));
+            Notice(LocalizationService.T("Чернетка сесії") + " " + session.Number + ": " + session.Items.Count + " " + LocalizationService.T("рядків") + ", " + session.TotalCost.ToString("N2") + " грн");
+        }
+
+        /// <summary>Posts the purchase's draft session; the supplier's payment is asked for or settled from another source, as the posting setting says.</summary>
+        private void PostSession()
+        {
+            if (!(Grid.SelectedItem is Purchase p)) return;
+            var repository = new PurchaseRepository();
+            long? draft = repository.FindDraftSession(p.Id);
+            if (draft == null) { Notice("У закупівлі немає чернетки сесії. Спершу додайте товар у сесію."); return; }
+            PurchaseSession pending = repository.GetSessionById(draft.Value);
+            if (MessageBox.Show(Window.GetWindow(this), LocalizationService.T("Провести сесію") + " " + pending.Number + " (" + pending.Items.Count + " " + LocalizationService.T("рядків") + ", " + pending.TotalCost.ToString("N2") + " грн)?",
+                "NorvaFen", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            repository.PostDraftSession(p.Id, User.Id, session =>
+            {
+                var payment = new SupplierPaymentWindow(new Supplier { Id = session.SupplierId.Value, Name = session.SupplierName, Debt = session.TotalCost, IsActive = true }) { Owner = Window.GetWindow(this) };
+                return payment.ShowDialog() == true
+                    ? new SupplierSettlement { SupplierId = session.SupplierId.Value, Amount = payment.Amount, PaymentMethod = payment.PaymentMethod, Comment = payment.Comment, CashRegisterId = 1L }
+                    : null;
+            });
+            Notice(LocalizationService.T("Сесію проведено") + ": " + pending.Number);
+            Reload();
         }
 
         protected override void Reload()
@@ -94,23 +154,43 @@ namespace NorvaFen.Views
             using (var connection = Database.OpenConnection())
             using (var command = connection.CreateCommand())
             {
-                command.CommandText = "SELECT p.number,p.document_date,COALESCE(s.name,p.supplier_name,''),COALESCE(p.document_number,''),COALESCE(w.name,'') FROM purchases p LEFT JOIN suppliers s ON s.id=p.supplier_id LEFT JOIN warehouses w ON w.id=p.warehouse_id ORDER BY p.id DESC LIMIT 2000";
+                command.CommandText = "SELECT p.number,p.document_date,COALESCE(s.name,p.supplier_name,''),COALESCE(p.document_number,''),COALESCE(w.name,''),p.id FROM purchases p LEFT JOIN suppliers s ON s.id=p.supplier_id LEFT JOIN warehouses w ON w.id=p.warehouse_id ORDER BY p.id DESC LIMIT 2000";
                 using (var reader = command.ExecuteReader())
                     while (reader.Read())
-                        purchases.Add(new Purchase { Number = reader.GetString(0), DocumentDate = DateTime.Parse(reader.GetString(1), System.Globalization.CultureInfo.InvariantCulture), SupplierName = reader.GetString(2), DocumentNumber = reader.GetString(3), WarehouseName = reader.GetString(4) });
+                        purchases.Add(new Purchase { Number = reader.GetString(0), DocumentDate = DateTime.Parse(reader.GetString(1), System.Globalization.CultureInfo.InvariantCulture), SupplierName = reader.GetString(2), DocumentNumber = reader.GetString(3), WarehouseName = reader.GetString(4), Id = reader.GetInt64(5) });
             }
             Grid.ItemsSource = purchases;
         }
     }
 
-    /// <summary>Customers: search by name or phone.</summary>
+    /// <summary>Customers: search by name or phone, their cards, and their debts: payment against a debt sale, write-off.</summary>
     public sealed class CustomersView : MainMenuListView
     {
         public CustomersView(User user) : base(user, "Клієнти")
         {
             Toolbar.Children.Add(Search);
             Search.TextChanged += (_, __) => Run(Reload);
-            Column("Клієнт", "Name"); Column("Телефон", "Phone", 140); Column("Ел. пошта", "Email", 180); Column("Ліміт боргу", "CreditLimit", 110, "N2");
+            bool edit = PermissionService.Has(user, "customers.edit");
+            Command("Новий клієнт", () => Open(new CustomerEditWindow(user, null)), edit);
+            Command("Редагувати", () => { if (Grid.SelectedItem is Customer c) Open(new CustomerEditWindow(user, new CustomerRepository().GetById(c.Id))); }, edit);
+            Command("Погасити борг", PayDebtSale, edit);
+            Command("Списати борг", () => { if (Grid.SelectedItem is Customer c) Open(new DebtAdjustmentWindow(user, c)); }, edit);
+            Column("Клієнт", "Name"); Column("Телефон", "Phone", 140); Column("Ел. пошта", "Email", 180); Column("Ліміт боргу", "CreditLimit", 110, "N2"); Column("Борг", "CurrentDebt", 110, "N2");
+        }
+
+        private void Open(Window dialog)
+        {
+            dialog.Owner = Window.GetWindow(this);
+            if (dialog.ShowDialog() == true) Reload();
+        }
+
+        private void PayDebtSale()
+        {
+            if (!(Grid.SelectedItem is Customer c)) return;
+            var dialog = new DebtSalePaymentWindow(User, c) { Owner = Window.GetWindow(this) };
+            if (dialog.ShowDialog() != true) return;
+            if (dialog.ReleasedSales.Count > 0) Notice(LocalizationService.T("Борг за продаж погашено повністю; чеки MINI-T400 стали в чергу друку") + ": " + dialog.ReleasedSales.Count);
+            Reload();
         }
 
         protected override void Reload()
@@ -176,17 +256,78 @@ namespace NorvaFen.Views
         }
     }
 
-    /// <summary>Write-off and stocktaking: current balances of warehouse 1 and each product's movements.</summary>
+    /// <summary>
+    /// Write-off and stocktaking on warehouse 1: current balances and each product's movements,
+    /// writing goods off, the posted write-offs with their history, and the stock count: its draft
+    /// is counted in the table (the "Факт" column) and posted from here.
+    /// </summary>
     public sealed class InventoryWriteOffView : MainMenuListView
     {
+        private const long Warehouse = 1L;
+        private long? _count;
+        private bool _writeOffs;
+
         public InventoryWriteOffView(User user) : base(user, "Списання / Інвентаризація")
         {
             Toolbar.Children.Add(Search);
             Command("Знайти", Reload);
+            Command("Залишки", () => Show(false, null));
             Command("Рух товару", () => { if (Grid.SelectedItem is StockBalanceRow row) new StockMovementsWindow(row.ProductId, row.ProductName) { Owner = Window.GetWindow(this) }.ShowDialog(); });
+            bool count = PermissionService.Has(user, "inventory.count");
+            Command("Списати товар", () => { if (new WriteOffWindow(user) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload(); }, count);
+            Command("Списання", () => Show(true, null));
+            Command("Історія списання", () => { if (Grid.SelectedItem is WriteOffDocument w) new WriteOffHistoryWindow(new InventoryRepository().WriteOffHistory(w.Id, user)) { Owner = Window.GetWindow(this) }.ShowDialog(); });
+            Command("Інвентаризація", () => Show(false, new InventoryRepository().FindDraftInventory(Warehouse) ?? new InventoryRepository().CreateInventory(Warehouse, string.Empty, user.Id)), count);
+            Command("Провести інвентаризацію", PostCount, count);
             Grid.AutoGenerateColumns = true;
+            Grid.CellEditEnding += (_, e) =>
+            {
+                // The typed count is saved at once, with the moment it was counted.
+                if (e.EditAction != DataGridEditAction.Commit || !(e.Row.Item is InventoryItem item) || !(e.EditingElement is TextBox box) || !_count.HasValue) return;
+                decimal? actual = string.IsNullOrWhiteSpace(box.Text) ? null : DialogUi.Amount(box.Text);
+                if (actual == null && !string.IsNullOrWhiteSpace(box.Text)) { e.Cancel = true; Notice("Вкажіть кількість числом."); return; }
+                item.ActualQuantity = actual; item.CountedAt = DateTime.Now;
+                try { new InventoryRepository().SaveInventoryItem(_count.Value, item); }
+                catch (Exception ex) { e.Cancel = true; Notice(ex.Message); }
+            };
         }
 
-        protected override void Reload() { Grid.ItemsSource = new StockRepository().SearchBalances(Search.Text ?? string.Empty, 1L, 1000); }
+        private void Show(bool writeOffs, long? count)
+        {
+            _writeOffs = writeOffs; _count = count;
+            Grid.Columns.Clear();
+            Grid.AutoGenerateColumns = !writeOffs && count == null;
+            Grid.IsReadOnly = count == null;
+            if (writeOffs)
+            {
+                Column("Номер", "Number", 120); Column("Дата", "CreatedAt", 140, "dd.MM.yyyy HH:mm"); Column("Склад", "WarehouseName", 130); Column("Причина", "Reason"); Column("Сума", "TotalCost", 110, "N2");
+            }
+            else if (count != null)
+            {
+                Column("Код", "InternalCode", 90).IsReadOnly = true; Column("Товар", "ProductName").IsReadOnly = true; Column("Од.", "UnitName", 60).IsReadOnly = true;
+                Column("Облік", "SnapshotQuantity", 110, "N3").IsReadOnly = true;
+                Column("Факт", "ActualQuantity", 110).Binding = new Binding("ActualQuantity") { TargetNullValue = string.Empty };
+            }
+            Reload();
+        }
+
+        private void PostCount()
+        {
+            long id = _count ?? new InventoryRepository().FindDraftInventory(Warehouse) ?? throw new InvalidOperationException(LocalizationService.T("Немає відкритої інвентаризації."));
+            Grid.CommitEdit(DataGridEditingUnit.Row, true);
+            InventoryDocument document = new InventoryRepository().GetInventory(id);
+            if (MessageBox.Show(Window.GetWindow(this), LocalizationService.T("Провести інвентаризацію") + " " + document.Number + " (" + LocalizationService.T("підраховано") + ": " + document.Items.Count(x => x.IsCounted) + ")?",
+                "NorvaFen", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
+            new InventoryRepository().PostInventory(id, User.Id);
+            Notice(LocalizationService.T("Інвентаризацію проведено") + ": " + document.Number);
+            Show(false, null);
+        }
+
+        protected override void Reload()
+        {
+            if (_writeOffs) Grid.ItemsSource = new ReportRepository().GetWriteOffs(DateTime.Today.AddYears(-1), DateTime.Today.AddDays(1), 1000);
+            else if (_count.HasValue) Grid.ItemsSource = new InventoryRepository().GetInventory(_count.Value, Search.Text).Items;
+            else Grid.ItemsSource = new StockRepository().SearchBalances(Search.Text ?? string.Empty, Warehouse, 1000);
+        }
     }
 }
