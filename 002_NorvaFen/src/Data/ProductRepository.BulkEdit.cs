@@ -20,11 +20,22 @@ namespace NorvaFen.Data
             if (value.Length == 0) throw new InvalidOperationException(LocalizationService.T("Вкажіть назву категорії."));
             using (var connection = Database.OpenConnection())
             {
-                if (Sql.Scalar(connection, null, "SELECT id FROM product_categories WHERE name=@name COLLATE NOCASE AND id<>@id;", "@name", value, "@id", id) != null)
+                long? same = CategoryByName(connection, value);
+                if (same.HasValue && same.Value != id)
                     throw new InvalidOperationException(LocalizationService.T("Категорія з такою назвою вже існує."));
                 if (Sql.Execute(connection, null, "UPDATE product_categories SET name=@name WHERE id=@id;", "@name", value, "@id", id) != 1)
                     throw new InvalidOperationException(LocalizationService.T("Категорію не знайдено."));
             }
+        }
+
+        /// <summary>The category of that name in any letter case, Cyrillic included (SQLite's NOCASE folds only Latin letters).</summary>
+        private static long? CategoryByName(Microsoft.Data.Sqlite.SqliteConnection connection, string name)
+        {
+            using (var command = Sql.Command(connection, null, "SELECT id,name FROM product_categories ORDER BY id;"))
+            using (var reader = command.ExecuteReader())
+                while (reader.Read())
+                    if (string.Equals(reader.GetString(1).Trim(), name, StringComparison.CurrentCultureIgnoreCase)) return reader.GetInt64(0);
+            return null;
         }
 
         /// <summary>Sets the request's fields a preset stands for; None changes nothing.</summary>

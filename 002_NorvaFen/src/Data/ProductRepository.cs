@@ -20,8 +20,8 @@ FROM products p LEFT JOIN product_categories c ON c.id=p.category_id ";
             if (value.Length == 0) throw new InvalidOperationException(LocalizationService.T("Вкажіть назву категорії."));
             using (var connection = Database.OpenConnection())
             {
-                object existing = Sql.Scalar(connection, null, "SELECT id FROM product_categories WHERE name=@name COLLATE NOCASE;", "@name", value);
-                if (existing != null) return Convert.ToInt64(existing);
+                long? existing = CategoryByName(connection, value);
+                if (existing.HasValue) return existing.Value;
                 return Sql.Insert(connection, null, "INSERT INTO product_categories(name,mini_t400_tax_number,is_active,created_at) VALUES(@name,@tax,1,@now)",
                     "@name", value, "@tax", miniT400TaxNumber, "@now", Sql.Now());
             }
