@@ -24,9 +24,10 @@ namespace NorvaFen.Views
             List<DebtPaymentAllocation> debts = new MiniT400DebtRepository().GetOutstanding(customer.Id);
             var body = DialogUi.Body(this, "Погашення боргу", 520);
             body.Children.Add(new TextBlock { Text = customer.Name + " · борг " + debts.Sum(x => x.Remaining).ToString("N2") + " грн", FontWeight = FontWeights.SemiBold, TextWrapping = TextWrapping.Wrap });
-            var list = DialogUi.Field(body, "Продаж у борг", new ListBox { MinHeight = 160, ItemsSource = debts.Select(x => new KeyValuePair<DebtPaymentAllocation, string>(x,
+            var list = DialogUi.Field(body, "Продаж у борг", new ListBox { ItemsSource = debts.Select(x => new KeyValuePair<DebtPaymentAllocation, string>(x,
                 x.CreatedAt.ToString("dd.MM.yyyy") + " · " + (string.IsNullOrWhiteSpace(x.Document) ? x.Kind : x.Document) + " · залишок " + x.Remaining.ToString("N2") + " грн"
                 + (x.DueDate.HasValue ? " · до " + x.DueDate.Value.ToString("dd.MM.yyyy") : string.Empty))).ToList(), DisplayMemberPath = "Value" });
+            list.MinHeight = 160;
             var amount = DialogUi.Field(body, "Сума, грн", new TextBox());
             var method = DialogUi.Field(body, "Спосіб оплати", new ComboBox { ItemsSource = new[] { "Готівка", "Картка" }, SelectedIndex = 0 });
             var comment = DialogUi.Field(body, "Коментар", new TextBox());

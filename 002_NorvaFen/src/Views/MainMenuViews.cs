@@ -280,6 +280,7 @@ namespace NorvaFen.Views
             Command("Інвентаризація", () => Show(false, new InventoryRepository().FindDraftInventory(Warehouse) ?? new InventoryRepository().CreateInventory(Warehouse, string.Empty, user.Id)), count);
             Command("Провести інвентаризацію", PostCount, count);
             Grid.AutoGenerateColumns = true;
+            Grid.CanUserDeleteRows = false;
             Grid.CellEditEnding += (_, e) =>
             {
                 // The typed count is saved at once, with the moment it was counted.
