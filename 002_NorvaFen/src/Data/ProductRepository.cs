@@ -8,7 +8,7 @@ using NorvaFen.Models;
 namespace NorvaFen.Data
 {
     /// <summary>The catalogue: products, barcodes, categories and the price history. Stock is the sum of stock_movements.</summary>
-    public sealed class ProductRepository
+    public sealed partial class ProductRepository
     {
         private const string SelectProduct = @"SELECT p.id,p.internal_code,p.sku,p.name,p.category_id,c.name,p.unit_name,p.purchase_price,p.retail_price,p.minimum_price,p.minimum_stock,p.is_active,p.is_weighted,p.mini_t400_tax_number,
 (SELECT COALESCE(SUM(m.quantity),0) FROM stock_movements m WHERE m.product_id=p.id)
@@ -20,8 +20,8 @@ FROM products p LEFT JOIN product_categories c ON c.id=p.category_id ";
             if (value.Length == 0) throw new InvalidOperationException(LocalizationService.T("Вкажіть назву категорії."));
             using (var connection = Database.OpenConnection())
             {
-                object existing = Sql.Scalar(connection, null, "SELECT id FROM product_categories WHERE name=@name COLLATE NOCASE;", "@name", value);
-                if (existing != null) return Convert.ToInt64(existing);
+                long? existing = CategoryByName(connection, value);
+                if (existing.HasValue) return existing.Value;
                 return Sql.Insert(connection, null, "INSERT INTO product_categories(name,mini_t400_tax_number,is_active,created_at) VALUES(@name,@tax,1,@now)",
                     "@name", value, "@tax", miniT400TaxNumber, "@now", Sql.Now());
             }
