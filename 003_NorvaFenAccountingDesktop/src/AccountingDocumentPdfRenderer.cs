@@ -35,7 +35,8 @@ namespace NorvaFen.Accounting.Desktop
             // current clock, so the same inputs give the same content. ToUniversalTime treats a
             // value of Kind Unspecified as local time.
             Document document = BuildDocument(snapshot, generatedAtUtc.ToUniversalTime());
-            PdfDocumentRenderer renderer = new PdfDocumentRenderer { Document = document };
+            // Unicode: text goes out as glyph ids with a ToUnicode map, so Cyrillic survives.
+            PdfDocumentRenderer renderer = new PdfDocumentRenderer(true) { Document = document };
             // Metadata is written to PdfDocument only after RenderDocument, because that call is
             // what creates PdfDocument.
             renderer.RenderDocument();
