@@ -50,4 +50,26 @@ namespace NorvaFen.Tests
             finally { SqliteConnection.ClearAllPools(); Directory.Delete(folder, true); }
         }
     }
+
+    /// <summary>
+    /// The fiscal number as a signed container (CMS signed-data carrying it as content), the form
+    /// the tax service's read calls take in rro_fn_sign; no qualified key signs here.
+    /// </summary>
+    internal static class SignedFiscalNumber
+    {
+        public static byte[] Of(string fiscalNumber)
+        {
+            byte[] data = Tlv(0x30, Join(Oid(0x01), Tlv(0xA0, Tlv(0x04, System.Text.Encoding.ASCII.GetBytes(fiscalNumber)))));
+            byte[] signedData = Tlv(0x30, Join(new byte[] { 0x02, 0x01, 0x01 }, Tlv(0x31), data, Tlv(0x31)));
+            return Tlv(0x30, Join(Oid(0x02), Tlv(0xA0, signedData)));
+        }
+
+        // 1.2.840.113549.1.7.n: pkcs7 data (1) and signed-data (2).
+        private static byte[] Oid(byte kind) => new byte[] { 0x06, 0x09, 0x2A, 0x86, 0x48, 0x86, 0xF7, 0x0D, 0x01, 0x07, kind };
+
+        private static byte[] Join(params byte[][] parts) => parts.SelectMany(part => part).ToArray();
+
+        // Short-form lengths only: every part here stays under 128 bytes.
+        private static byte[] Tlv(byte tag, params byte[] value) => Join(new[] { tag, (byte)value.Length }, value);
+    }
 }

@@ -101,8 +101,9 @@ namespace NorvaFen.Tests
         [Fact]
         public void NativePrroSendStaysDisabledInSourceWhileReadsReachTheTaxService()
         {
-            using (var dps = new DpsServerStandIn("4000002411"))
+            using (var dps = new DpsServerStandIn())
             {
+                dps.AddRegister("4000002411", new Com.Programika.Rro.Ws.Chk.InfoRroResponse { StatusRro = 1, Online = true, Name = "Каса 1", Tins = "1234567890", NamePay = "ФОП Тест", Operators = { new Com.Programika.Rro.Ws.Chk.Operator { Serial = "KEY-1", Status = 1, Senior = true, Isname = "Касир" } } });
                 Environment.SetEnvironmentVariable("NORVAFEN_DPS_TEST_ENDPOINT", dps.Endpoint);
                 try
                 {
@@ -112,9 +113,14 @@ namespace NorvaFen.Tests
                         var refused = Assert.Throws<AggregateException>(() => transport.SendCheckV2Async(sale, CancellationToken.None).Wait());
                         Assert.Equal(PrroDpsTestSendContract.DisabledReason, refused.InnerException.Message);
                         Assert.Equal(0, dps.Accepted);
-                        var status = transport.StatusRroAsync(new byte[] { 1 }, CancellationToken.None).Result;
+                        var status = transport.StatusRroAsync(SignedFiscalNumber.Of("4000002411"), CancellationToken.None).Result;
                         Assert.True(status.IsSuccess && status.Online && !status.OpenShift);
-                        Assert.Equal(1, transport.InfoRroAsync(new byte[] { 1 }, CancellationToken.None).Result.Operators.Count);
+                        var info = transport.InfoRroAsync(SignedFiscalNumber.Of("4000002411"), CancellationToken.None).Result;
+                        Assert.Equal("1234567890", info.TaxNumber);
+                        Assert.Equal("Касир", info.Operators.Single().Name);
+                        // A fiscal number the tax service does not hold is refused.
+                        Assert.False(transport.StatusRroAsync(SignedFiscalNumber.Of("4000009999"), CancellationToken.None).Result.IsSuccess);
+                        Assert.False(transport.InfoRroAsync(SignedFiscalNumber.Of("4000009999"), CancellationToken.None).Result.IsSuccess);
                     }
                 }
                 finally { Environment.SetEnvironmentVariable("NORVAFEN_DPS_TEST_ENDPOINT", null); }
