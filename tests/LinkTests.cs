@@ -124,17 +124,22 @@ INSERT INTO payments(sale_id,payment_type,amount,created_at) VALUES(10,'Cash',12
         {
             AccountingConnectorConfiguration config = StartShopGateway();
             config.InternetRelayEnabled = true;
-            _relay = new AccountingRelayServer("http://127.0.0.1:" + FreePort() + "/");
+            // The relay is served on the cloud's own address, as the shop's stand-in host serves
+            // it, and the shop enrols with the cloud before it pairs.
+            using var cloud = new NorvaFen.StandIns.CloudSyncStandIn();
+            _relay = new AccountingRelayServer(cloud.Url + "/api/v1/accounting/");
             _relay.Start();
-            Environment.SetEnvironmentVariable("NORVAFEN_CLOUD_SYNC_URL", _relay.Prefix);
-            new CloudSyncSettingsService().SaveSecrets(new CloudSyncSecrets { DeviceToken = new string('d', 48) });
+            Environment.SetEnvironmentVariable("NORVAFEN_CLOUD_SYNC_URL", cloud.Url);
+            using (Database.InitializeAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath))
+            using (DesktopEntitlement.UseQaDecision(() => new TrialAccessDecision { State = TrialAccessState.TrialActive, ExpiresAtUtc = DateTimeOffset.UtcNow.AddDays(7), Remaining = TimeSpan.FromDays(7) }))
+                new CloudSyncService().EnrollAsync(cloud.IssueCode(), CancellationToken.None).GetAwaiter().GetResult();
 
             AccountingInternetPairingCode code = CreateCode();
             var pairing = new NorvafenAccountingInternetPairingClient();
-            NorvafenAccountingInternetPairingPreview preview = pairing.Preview(_relay.Prefix, code.Code);
+            NorvafenAccountingInternetPairingPreview preview = pairing.Preview(cloud.Url + "/", code.Code);
             Assert.Equal(Gateway, preview.GatewayInstanceId, StringComparer.OrdinalIgnoreCase);
-            string grant = pairing.RedeemVerified(_relay.Prefix, code.Code, preview).GrantId;
-            Assert.Throws<InvalidOperationException>(() => pairing.Preview(_relay.Prefix, code.Code));
+            string grant = pairing.RedeemVerified(cloud.Url + "/", code.Code, preview).GrantId;
+            Assert.Throws<InvalidOperationException>(() => pairing.Preview(cloud.Url + "/", code.Code));
             var relay = new NorvafenAccountingInternetRelayClient();
             // A grant is not read before the relay confirms its activation.
             Assert.Throws<InvalidOperationException>(() => relay.ReadNext(grant, 0));
