@@ -45,7 +45,7 @@ FROM sale_items i WHERE i.sale_id=@s ORDER BY i.id;", "@s", saleId))
         }
 
         /// <summary>The line's part of the original line total; the last unit takes whatever kopecks remain.</summary>
-        private static decimal Share(SaleReturnItem item, decimal quantity)
+        public static decimal Share(SaleReturnItem item, decimal quantity)
         {
             if (item.SoldQuantity <= 0) return 0m;
             if (quantity >= item.AvailableToReturn) return item.OriginalLineTotal - item.AlreadyReturnedAmount;
@@ -68,6 +68,8 @@ FROM sale_items i WHERE i.sale_id=@s ORDER BY i.id;", "@s", saleId))
         public long PostReturn(SaleReturn document, long userId, bool enqueueFiscalReceipt = false, bool enqueueMiniT400Receipt = false)
         {
             if (document == null) throw new ArgumentNullException(nameof(document));
+            // A return document is posted once; its id is set only by a committed posting.
+            if (document.Id > 0) throw new InvalidOperationException(LocalizationService.T("Це повернення вже проведено."));
             if (document.Items == null || document.Items.Count == 0 || document.Items.Any(x => x.Quantity <= 0))
                 throw new InvalidOperationException(LocalizationService.T("Вкажіть кількість для повернення."));
             decimal debtLimit = document.Payments.Any(x => x.PaymentType == "Debt") ? GetDebtReturnLimit(document.SaleId) : 0m;
@@ -131,6 +133,7 @@ VALUES(@p,@w,'Return',@q,@cost,'SaleReturn',@ret,@u,@now);", "@p", item.ProductI
                     Sql.Execute(connection, tx, @"INSERT INTO customer_debt_transactions(customer_id,transaction_type,amount,sale_id,payment_type,comment,user_id,created_at)
 VALUES(@c,'SaleReturn',@amount,@sale,'Debt',@comment,@u,@now);", "@c", customer, "@amount", -debt, "@sale", document.SaleId, "@comment", number, "@u", userId, "@now", now);
                 BatchFlowRepository.ApplyReturn(connection, tx, batches, document.Items, id, userId, now);
+                LoyaltyProgramRepository.RecordReturn(connection, tx, document.SaleId, id, userId, now);
                 MiniT400DebtRepository.InvalidateReturn(connection, tx, document.SaleId);
                 if (debt > 0) MiniT400DebtRepository.InvalidateAdjustments(connection, tx, customer.Value);
                 if (enqueueFiscalReceipt) FiscalRepository.EnqueueSale(connection, tx, document.SaleId, id, now);

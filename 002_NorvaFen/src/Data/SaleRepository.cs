@@ -20,6 +20,8 @@ namespace NorvaFen.Data
             bool deferMiniT400Receipt = false)
         {
             if (sale == null) throw new ArgumentNullException("sale");
+            // A sale object is posted once; its id is set only by a committed posting.
+            if (sale.Id > 0) throw new InvalidOperationException("Цей продаж уже проведено.");
             if (sale.Items == null || sale.Items.Count == 0)
                 throw new InvalidOperationException("У чеку немає товарів.");
             if (sale.WarehouseId <= 0)
@@ -125,6 +127,9 @@ namespace NorvaFen.Data
                     // An open shift is required only when part of the sale is paid in cash.
                     // Card-only and debt-only sales post without one.
                     if (cashAmount > 0) shiftId = CashRepository.RequireOpenShift(connection, tx, sale.CashRegisterId);
+                    // Promotions and bonus spend are re-priced from the stored rules in this
+                    // transaction; a cart quoted under other rules or balance is refused.
+                    LoyaltyProgramRepository.ValidateSale(connection, tx, sale);
 
                     NegativeStockControlRepository negativeControl = new NegativeStockControlRepository();
                     NegativeStockEvaluation negativeEvaluation = negativeControl.Evaluate(
@@ -309,14 +314,14 @@ VALUES(@productId, @warehouseId, 'Sale', @quantity, @unitCost,
 
                         BatchFlowRepository.ApplySale(connection, tx, batchPlan, saleId, userId, nowText);
 
-                        // A promotion is recorded only when the line's discount equals its
-                        // promotion discount to within about one cent. Lines whose discount was
+                        // A promotion is recorded only when the line's discount, less its bonus
+                        // share, equals its promotion discount to within about one cent. Lines whose discount was
                         // edited by hand drop out of the record. The qualifying lines are grouped
                         // per promotion, so each promotion gets one row holding the sum of its
                         // lines' promotion discounts.
                         foreach (IGrouping<long,SaleItem> promotionGroup in sale.Items
                             .Where(x => x.PromotionId.HasValue && x.PromotionDiscountAmount > 0 &&
-                                        Math.Abs(x.DiscountAmount - x.PromotionDiscountAmount) < 0.011m)
+                                        Math.Abs(x.DiscountAmount - x.LoyaltyDiscountAmount - x.PromotionDiscountAmount) < 0.011m)
                             .GroupBy(x => x.PromotionId.Value))
                         {
                             using (SqliteCommand promotion=connection.CreateCommand())
@@ -347,6 +352,8 @@ VALUES(@saleId, @type, @amount, @now);";
                                 pay.ExecuteNonQuery();
                             }
                         }
+
+                        LoyaltyProgramRepository.RecordSale(connection, tx, sale, saleId, userId, nowText);
 
                         // No cash movement is written when there is no cash or no shift was
                         // fetched. The shift is fetched only when cashAmount > 0, so both

@@ -34,7 +34,8 @@ internal static class PromotionsLoyaltySelfTest
             long p = Product("97881");
             long q = Product("97882");
             var customers = new CustomerRepository();
-            long customer = customers.Save(new Customer { Name = "QA Бонуси Їжак" }, 1);
+            // Active with a credit limit, since a later step sells to this customer partly on debt.
+            long customer = customers.Save(new Customer { Name = "QA Бонуси Їжак", IsActive = true, CreditAllowed = true, CreditLimit = 1000m }, 1);
             // Loyalty disabled with 3 percent earn and a 20 percent spend cap; later checks assume
             // these numbers unless a step changes them.
             SetSettings(false, 3m, 20m);
@@ -188,14 +189,14 @@ internal static class PromotionsLoyaltySelfTest
             stats = rules.Statistics(DateTime.Today, DateTime.Today, 1).Single(x => x.PromotionId == promo.Id);
             Check(stats.ReceiptCount == 0 && stats.DiscountAmount == 0m && stats.NetRevenue == 0m, "Stats reverse full returns.");
 
-            long other = customers.Save(new Customer { Name = "QA spent then returned" }, 1);
+            long other = customers.Save(new Customer { Name = "QA spent then returned", IsActive = true }, 1);
             Sale earned = Sale(q, other, 1m, 0m); new SaleRepository().PostSale(earned, 1);
             Sale spent = Sale(q, other, 1m, 3m); new SaleRepository().PostSale(spent, 1);
             new ReturnRepository().PostReturn(Return(earned, 1), 1);
-            // Earned 3 percent of 100 (3.00), then spent 3, which leaves 0.90 from the second
-            // sale. Returning the first sale takes back 3.00, leaving -0.90 in points rather than
-            // money owed.
-            Check(optional.GetLoyaltyBalance(other) == -0.90m, "Previously spent earnings reversed without inventing monetary debt.");
+            // Earned 3 percent of 100 (3.00), then spent 3, which leaves the 2.91 earned on the 97
+            // paid in the second sale. Returning the first sale takes back 3.00, leaving -0.09 in
+            // points rather than money owed.
+            Check(optional.GetLoyaltyBalance(other) == -0.09m, "Previously spent earnings reversed without inventing monetary debt.");
             Check(loyalty.Quote([Line(q, 1)], other, 0).MaximumSpend == 0m, "Negative balance cannot spend.");
             // The entries are the earn, the spend with the earn on that sale, and the reversal on
             // return.

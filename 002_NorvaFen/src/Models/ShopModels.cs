@@ -17,7 +17,8 @@ public sealed partial class User
 
 public sealed partial class Sale
 {
-    public long CashRegisterId { get; set; }
+    /// <summary>A sale made without choosing a register goes to register 1, as the Finance section's shift does.</summary>
+    public long CashRegisterId { get; set; } = 1;
     public DateTime CreatedAt { get; set; }
     public string CreatedByName { get; set; } = "";
     public long? CustomerId { get; set; }
@@ -47,7 +48,8 @@ public sealed partial class Sale
     public string Status { get; set; } = "";
     public decimal Subtotal { get; set; }
     public decimal TotalAmount { get; set; }
-    public long WarehouseId { get; set; }
+    /// <summary>A sale made without choosing a warehouse takes stock from warehouse 1, the shop's main one.</summary>
+    public long WarehouseId { get; set; } = 1;
 }
 
 public sealed partial class SaleItem
