@@ -15,13 +15,5 @@ namespace NorvaFen.Views
 
     public sealed class DebtSalePaymentWindow : Window { public DebtSalePaymentWindow() { Title = "Погашення боргу"; } }
 
-    public sealed class DiscountWindow : Window { public DiscountWindow() { Title = "Знижка"; } }
-
-    public sealed class PaymentWindow : Window { public PaymentWindow() { Title = "Оплата"; } }
-
-    public sealed class ReturnPaymentWindow : Window { public ReturnPaymentWindow() { Title = "Виплата за поверненням"; } }
-
-    public sealed class SaleReturnWindow : Window { public SaleReturnWindow() { Title = "Повернення"; } }
-
     public sealed class WriteOffWindow : Window { public WriteOffWindow() { Title = "Списання"; } }
 }

@@ -94,6 +94,7 @@ namespace NorvaFen.Views
             _menu.Children.Clear();
             MainMenuSettings settings = new MainMenuSettingsService().Load(_user.Id);
             AddMenu(settings, "Dashboard", "Головна", null);
+            AddMenu(settings, "Sales", "Продаж", "sales.create");
             AddMenu(settings, "Purchases", "Закупівлі", "purchases.view");
             AddMenu(settings, "InventoryWriteOff", "Списання / Інвентаризація", "inventory.view");
             AddMenu(settings, "Products", "Товари / Склад", "products.view");
@@ -132,6 +133,7 @@ namespace NorvaFen.Views
                         }
                         else _content.Content = new DashboardView(_user);
                         break;
+                    case "Sales": _content.Content = new SalesView(_user); break;
                     case "Purchases": _content.Content = new PurchasesView(_user); break;
                     case "InventoryWriteOff": _content.Content = new InventoryWriteOffView(_user); break;
                     case "Products": _content.Content = new ProductsView(_user); break;
