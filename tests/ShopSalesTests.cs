@@ -126,6 +126,23 @@ namespace NorvaFen.Tests
             SaleFiscalChoice debt = checkout.ChooseFiscalRoute(new Sale { Items = sale.Items, Payments = SalesCheckoutService.Payments(80m, 0m, 80m, 0m, out change) });
             Assert.True(debt.DeferMiniT400 && !debt.EnqueueMiniT400);
 
+            // Native PRRO on: without a native profile the settings still decide; with a default
+            // native profile the sale goes there, ready, and no legacy channel is queued.
+            bool native = ModuleRuntime.Current.NativePrro;
+            ModuleRuntime.Current.NativePrro = true;
+            try
+            {
+                Assert.True(checkout.ChooseFiscalRoute(sale).EnqueueMiniT400);
+                var routing = new FiscalRoutingRepository();
+                long store = routing.GetStoreIdForCashRegister(1);
+                long entity = routing.CreateLegalEntity(new LegalEntityRecord { StoreId = store, Name = "ФОП Тест", EntityType = "FOP", IsActive = true });
+                routing.CreateFiscalProfile(new FiscalProfile { StoreId = store, LegalEntityId = entity, Name = "ПРРО", ProviderType = "NorvaFenPRRO", IsEnabled = true, IsDefault = true });
+                SaleFiscalChoice routed = checkout.ChooseFiscalRoute(sale);
+                Assert.True(routed.Native && routed.Preflight.Allowed && routed.Preflight.NativeLines == 1);
+                Assert.False(routed.EnqueueCheckBox || routed.EnqueueMiniT400 || routed.DeferMiniT400);
+            }
+            finally { ModuleRuntime.Current.NativePrro = native; }
+
             Assert.Throws<InvalidOperationException>(() => SalesCheckoutService.Payments(80m, 0m, 0m, 79.99m, out change));
             Assert.Throws<InvalidOperationException>(() => SalesCheckoutService.Payments(80m, 50m, 40m, 0m, out change));
 

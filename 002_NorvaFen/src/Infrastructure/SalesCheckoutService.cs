@@ -115,8 +115,8 @@ namespace NorvaFen.Infrastructure
         }
 
         /// <summary>
-        /// The channel of a sale. Lines routed to an operational native PRRO profile send it to
-        /// native PRRO (with the preflight of its routes); otherwise CheckBox takes it when its
+        /// The channel of a sale. Where the store has an operational native PRRO profile, lines
+        /// routed to native PRRO send the sale there (with the preflight of its routes); otherwise CheckBox takes it when its
         /// automatic fiscalisation is on, or MINI-T400ME when it fiscalises sales (a debt sale is
         /// deferred there until the debt is paid).
         /// </summary>
@@ -129,6 +129,7 @@ namespace NorvaFen.Infrastructure
                 var routing = new FiscalRoutingRepository();
                 long storeId = routing.GetStoreIdForCashRegister(sale.CashRegisterId);
                 FiscalRoutingSnapshot snapshot = routing.GetSnapshot(storeId, sale.Items.Select(x => x.ProductId).Distinct().ToList());
+                bool hasNative = snapshot.Profiles.Any(x => x.IsOperational && string.Equals(x.ProviderType, "NorvaFenPRRO", StringComparison.Ordinal));
                 PrroCashierFiscalPreflightResult preflight = new PrroCashierFiscalPreflightResult { OperationType = "Sale", StoreId = storeId };
                 foreach (SaleItem item in sale.Items)
                 {
@@ -145,7 +146,7 @@ namespace NorvaFen.Infrastructure
                     if (!profile.IsOperational)
                         preflight.Issues.Add(new PrroCashierFiscalPreflightIssue { Code = "PROFILE_DISABLED", Message = LocalizationService.T("Фіскальний профіль вимкнено."), ProductId = item.ProductId, ProductName = item.ProductName, FiscalProfileId = profile.Id, FiscalProfileName = profile.Name, RouteSource = route.RuleSource });
                 }
-                if (preflight.NativeLines > 0 || preflight.Issues.Count > 0)
+                if (hasNative && (preflight.NativeLines > 0 || preflight.Issues.Count > 0))
                 {
                     preflight.State = preflight.Issues.Count == 0 ? "Ready" : "Blocked";
                     choice.Native = true;
