@@ -315,8 +315,8 @@ VALUES(@productId, @warehouseId, 'Sale', @quantity, @unitCost,
                         BatchFlowRepository.ApplySale(connection, tx, batchPlan, saleId, userId, nowText);
 
                         // A promotion is recorded only when the line's discount, less its bonus
-                        // share, equals its promotion discount to within about one cent. Lines whose discount was
-                        // edited by hand drop out of the record. The qualifying lines are grouped
+                        // share, equals its promotion discount to within about one cent. Lines
+                        // whose discount was edited by hand drop out of the record. The qualifying lines are grouped
                         // per promotion, so each promotion gets one row holding the sum of its
                         // lines' promotion discounts.
                         foreach (IGrouping<long,SaleItem> promotionGroup in sale.Items
