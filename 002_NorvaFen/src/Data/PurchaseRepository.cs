@@ -96,7 +96,8 @@ FROM " + (session.Status == "Draft" ? "purchase_session_draft_items" : "purchase
                         BookStockQuantity = reader.IsDBNull(10) ? (decimal?)null : Sql.Dec(reader, 10), ActualStockQuantity = reader.IsDBNull(11) ? (decimal?)null : Sql.Dec(reader, 11),
                         LineTotal = Sql.Dec(reader, 12), Sku = Sql.Text(reader, 13)
                     });
-            session.PaidAmount = PricingRules.ToAccountingMoney(Sql.Dec(Sql.Scalar(connection, tx, "SELECT COALESCE(SUM(amount),0) FROM supplier_payments WHERE purchase_session_id=@id;", "@id", sessionId)));
+            session.PaidAmount = PricingRules.ToAccountingMoney(Sql.Dec(Sql.Scalar(connection, tx, "SELECT COALESCE(SUM(amount),0) FROM supplier_payments WHERE purchase_session_id=@id;", "@id", sessionId))
+                + Sql.Dec(Sql.Scalar(connection, tx, "SELECT COALESCE(SUM(amount),0) FROM supplier_payment_allocations WHERE purchase_session_id=@id;", "@id", sessionId)));
             session.DebtAmount = session.Status == "Posted" ? Math.Max(0m, PricingRules.ToAccountingMoney(session.TotalCost) - session.PaidAmount) : 0m;
             return session;
         }
@@ -193,6 +194,8 @@ VALUES(@s,@p,@q,@cost,@retail,@total,@current,@markup,@tax,@book,@actual);", "@s
                     if (settlement.Amount < 0 || PricingRules.ToAccountingMoney(settlement.Amount) > total)
                         throw new InvalidOperationException(LocalizationService.T("Оплата не може перевищувати суму сесії."));
                 }
+                // A credit the supplier already holds (paid beyond its posted sessions) covers the invoice first, recorded as an allocation.
+                decimal credit = session.SupplierId.HasValue ? Math.Min(total, SupplierRepository.Credit(connection, tx, session.SupplierId.Value)) : 0m;
                 BatchSnapshot before = BatchFlowRepository.Capture(connection, tx);
                 string now = Sql.Now();
                 WriteLines(connection, tx, "purchase_items", sessionId, session.Items);
@@ -215,9 +218,27 @@ VALUES(@p,@w,'Purchase',@q,@cost,'PurchaseSession',@s,@u,@now);", "@p", item.Pro
                     ProductRepository.WritePriceHistory(connection, tx, item.ProductId, item.UnitCost, item.RetailPrice, "PurchaseSession", sessionId, userId, now);
                 }
                 Sql.Execute(connection, tx, "UPDATE purchase_sessions SET status='Posted',total_cost=@total,posted_by=@u,posted_at=@now WHERE id=@s;", "@total", total, "@u", userId, "@now", now, "@s", sessionId);
-                if (settlement != null && settlement.Amount > 0)
-                    SupplierRepository.InsertPayment(connection, tx, settlement.SupplierId, sessionId, PricingRules.ToAccountingMoney(settlement.Amount), settlement.PaymentMethod, settlement.Comment,
-                        userId, settlement.CashRegisterId > 0 ? settlement.CashRegisterId : 1);
+                if (credit > 0)
+                    Sql.Execute(connection, tx, "INSERT INTO supplier_payment_allocations(supplier_id,purchase_session_id,amount,user_id,created_at) VALUES(@sup,@s,@a,@u,@now);",
+                        "@sup", session.SupplierId.Value, "@s", sessionId, "@a", credit, "@u", userId, "@now", now);
+                decimal direct = settlement == null ? 0m : Math.Min(PricingRules.ToAccountingMoney(settlement.Amount), total - credit);
+                if (direct > 0)
+                {
+                    // The received goods stay posted when the chosen source cannot pay (e.g. no open cash shift); the refusal is logged and the session stays in debt.
+                    Sql.Execute(connection, tx, "SAVEPOINT settlement;");
+                    try
+                    {
+                        SupplierRepository.InsertPayment(connection, tx, settlement.SupplierId, sessionId, direct, settlement.PaymentMethod, settlement.Comment,
+                            userId, settlement.CashRegisterId > 0 ? settlement.CashRegisterId : 1);
+                        Sql.Execute(connection, tx, "RELEASE settlement;");
+                    }
+                    catch (InvalidOperationException exception)
+                    {
+                        Sql.Execute(connection, tx, "ROLLBACK TO settlement; RELEASE settlement;");
+                        Sql.Execute(connection, tx, "INSERT INTO audit_log(user_id,action,entity_type,entity_id,details,created_at) VALUES(@u,'PURCHASE_SESSION_SETTLEMENT_FAILED','PurchaseSession',@s,@d,@now);",
+                            "@u", userId, "@s", sessionId, "@d", settlement.PaymentMethod + "; " + direct.ToString(CultureInfo.InvariantCulture) + "; " + exception.Message, "@now", now);
+                    }
+                }
                 Sql.Execute(connection, tx, "INSERT INTO audit_log(user_id,action,entity_type,entity_id,details,created_at) VALUES(@u,'PURCHASE_SESSION_POSTED','PurchaseSession',@s,@d,@now);",
                     "@u", userId, "@s", sessionId, "@d", session.Number + "; " + total.ToString(CultureInfo.InvariantCulture) + "; corrections=" + corrections.Count, "@now", now);
                 BatchFlowRepository.CreatePurchase(connection, tx, before, sessionId, userId, now);
@@ -238,7 +259,7 @@ VALUES(@p,@w,'Purchase',@q,@cost,'PurchaseSession',@s,@u,@now);", "@p", item.Pro
                 if (Sql.Scalar(connection, tx, "SELECT id FROM supplier_payments WHERE purchase_session_id=@id AND cash_movement_id IS NOT NULL LIMIT 1;", "@id", sessionId) != null)
                     throw new InvalidOperationException(LocalizationService.T("За сесію вже видано готівку з каси; спершу оформіть повернення оплати."));
                 WriteLines(connection, tx, "purchase_session_draft_items", sessionId, ReadSession(connection, tx, sessionId).Items);
-                Sql.Execute(connection, tx, "DELETE FROM purchase_items WHERE session_id=@id; DELETE FROM stock_movements WHERE reference_type='PurchaseSession' AND reference_id=@id; DELETE FROM supplier_payments WHERE purchase_session_id=@id;" +
+                Sql.Execute(connection, tx, "DELETE FROM purchase_items WHERE session_id=@id; DELETE FROM stock_movements WHERE reference_type='PurchaseSession' AND reference_id=@id; DELETE FROM supplier_payments WHERE purchase_session_id=@id; DELETE FROM supplier_payment_allocations WHERE purchase_session_id=@id;" +
                     "UPDATE purchase_sessions SET status='Draft',posted_by=NULL,posted_at=NULL WHERE id=@id;", "@id", sessionId);
                 Sql.Execute(connection, tx, "INSERT INTO audit_log(user_id,action,entity_type,entity_id,details,created_at) VALUES(@u,'PURCHASE_SESSION_UNPOSTED','PurchaseSession',@s,'',@now);",
                     "@u", userId, "@s", sessionId, "@now", Sql.Now());

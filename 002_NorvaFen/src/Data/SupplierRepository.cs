@@ -79,6 +79,13 @@ VALUES(@s,@session,@amount,@method,@movement,@comment,@user,@now)", "@s", suppli
             return id;
         }
 
+        /// <summary>What the supplier has been paid beyond its posted sessions.</summary>
+        internal static decimal Credit(SqliteConnection connection, SqliteTransaction tx, long supplierId)
+        {
+            Supplier supplier = Read(connection, tx, "WHERE s.id=@id", supplierId).FirstOrDefault();
+            return supplier == null ? 0m : Math.Max(0m, supplier.PaidAmount - supplier.TotalPurchases);
+        }
+
         private static List<Supplier> Read(SqliteConnection connection, SqliteTransaction tx, string where, long? id)
         {
             var result = new List<Supplier>();

@@ -94,7 +94,7 @@ public sealed partial class BatchGroup
     /// <summary>What the active lots hold together.</summary>
     public decimal Registered => Active.Sum(x => x.Quantity);
     /// <summary>Every active lot carries the current stock proof, and the lots hold no more than the stock.</summary>
-    public bool IsReconciled => Active.Count > 0 && Stock >= 0 && Registered <= Stock && Active.All(x => !string.IsNullOrEmpty(x.VerifiedRevision) && x.VerifiedRevision == StockRevision);
+    public bool IsReconciled => Stock >= 0 && Registered <= Stock && Active.All(x => !string.IsNullOrEmpty(x.VerifiedRevision) && x.VerifiedRevision == StockRevision);
 
     /// <summary>
     /// Which lot to sell first: the nearest usable known term, with a warning for the quantity whose

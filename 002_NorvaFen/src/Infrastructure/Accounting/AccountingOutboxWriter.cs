@@ -100,7 +100,7 @@ FROM cash_movements WHERE id=@id;", id);
             if (Meta(connection, tx, "accounting_payroll_snapshot_capture") != "1") return false;
             Document row = Read(connection, tx, @"SELECT d.id,d.employee_id,COALESCE(u.display_name,u.login) AS employee,d.from_date,d.to_date,d.status,d.snapshot_json,
 d.accrued,d.payable,d.paid_amount,d.cash_movement_id,d.cash_shift_id,cm.cash_register_id,d.adjustment_reason,d.cancel_reason,
-d.created_by,d.created_at AS durable,d.paid_by,d.paid_at,d.cancelled_by,d.cancelled_at
+d.created_by,d.created_at,d.created_at AS durable,d.paid_by,d.paid_at,d.cancelled_by,d.cancelled_at
 FROM director_payroll_documents d LEFT JOIN users u ON u.id=d.employee_id LEFT JOIN cash_movements cm ON cm.id=d.cash_movement_id WHERE d.id=@id;", id);
             if (row == null) return false;
             Dictionary<string, object> p = row.Payload;
@@ -130,7 +130,7 @@ FROM director_payroll_documents d LEFT JOIN users u ON u.id=d.employee_id LEFT J
                 Explanation = Convert.ToString(snapshot["Explanation"], CultureInfo.InvariantCulture),
                 AdjustmentReason = status == "Paid" ? p["adjustment_reason"] as string : null,
                 CancelReason = status == "Cancelled" ? p["cancel_reason"] as string : null,
-                CreatedBy = Convert.ToInt64(p["created_by"], CultureInfo.InvariantCulture), CreatedAtUtc = UtcText(p["durable"]),
+                CreatedBy = Convert.ToInt64(p["created_by"], CultureInfo.InvariantCulture), CreatedAtUtc = UtcText(p["created_at"]),
                 PaidBy = status == "Paid" ? Long(p["paid_by"]) : null, PaidAtUtc = status == "Paid" ? UtcText(p["paid_at"]) : null,
                 CancelledBy = status == "Cancelled" ? Long(p["cancelled_by"]) : null, CancelledAtUtc = status == "Cancelled" ? UtcText(p["cancelled_at"]) : null
             };
