@@ -40,13 +40,16 @@ VALUES(@provider,@type,@sale,@return,@request,'Pending',0,@now,@now);";
             }
         }
 
+        /// <summary>Queues a document for fiscalisation: a new business action, so it needs write access even when the job already exists.</summary>
         public FiscalReceiptRecord EnsureSaleQueued(long saleId)
         {
+            DesktopEntitlement.DemandBusinessWrite();
             return GetForSale(saleId) ?? Enqueue(saleId, null);
         }
 
         public FiscalReceiptRecord EnsureReturnQueued(long returnId)
         {
+            DesktopEntitlement.DemandBusinessWrite();
             var existing = GetForReturn(returnId);
             if (existing != null) return existing;
             long saleId;

@@ -94,7 +94,7 @@ FROM " + (session.Status == "Draft" ? "purchase_session_draft_items" : "purchase
                         ProductId = reader.GetInt64(0), InternalCode = Sql.Text(reader, 1), ProductName = reader.GetString(2), UnitName = Sql.Text(reader, 3), Quantity = Sql.Dec(reader, 4),
                         UnitCost = Sql.Dec(reader, 5), RetailPrice = Sql.Dec(reader, 6), CurrentRetailPrice = Sql.Dec(reader, 7), MarkupPercent = Sql.Dec(reader, 8), MiniT400TaxNumber = reader.GetInt32(9),
                         BookStockQuantity = reader.IsDBNull(10) ? (decimal?)null : Sql.Dec(reader, 10), ActualStockQuantity = reader.IsDBNull(11) ? (decimal?)null : Sql.Dec(reader, 11),
-                        LineTotal = Sql.Dec(reader, 12), Sku = Sql.Text(reader, 13)
+                        Sku = Sql.Text(reader, 13)
                     });
             session.PaidAmount = PricingRules.ToAccountingMoney(Sql.Dec(Sql.Scalar(connection, tx, "SELECT COALESCE(SUM(amount),0) FROM supplier_payments WHERE purchase_session_id=@id;", "@id", sessionId))
                 + Sql.Dec(Sql.Scalar(connection, tx, "SELECT COALESCE(SUM(amount),0) FROM supplier_payment_allocations WHERE purchase_session_id=@id;", "@id", sessionId)));
@@ -121,7 +121,6 @@ FROM " + (session.Status == "Draft" ? "purchase_session_draft_items" : "purchase
             {
                 if (Convert.ToString(Sql.Scalar(connection, tx, "SELECT status FROM purchase_sessions WHERE id=@id;", "@id", session.Id)) != "Draft")
                     throw new InvalidOperationException(LocalizationService.T("Змінювати можна лише чернетку сесії."));
-                foreach (PurchaseItem item in session.Items) item.LineTotal = PricingRules.ToAccountingMoney(item.Quantity * item.UnitCost);
                 WriteLines(connection, tx, "purchase_session_draft_items", session.Id, session.Items);
                 Sql.Execute(connection, tx, "UPDATE purchase_sessions SET total_cost=@cost,total_retail=@retail WHERE id=@id;", "@cost", session.Items.Sum(x => x.LineTotal),
                     "@retail", PricingRules.ToAccountingMoney(session.Items.Sum(x => x.Quantity * x.RetailPrice)), "@id", session.Id);

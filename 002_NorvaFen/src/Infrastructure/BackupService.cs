@@ -331,6 +331,7 @@ namespace NorvaFen.Infrastructure
 
         public BackupInfo Restore(string backupPath)
         {
+            DesktopEntitlement.DemandBusinessWrite();
             if (string.IsNullOrWhiteSpace(backupPath) || !File.Exists(backupPath))
                 throw new FileNotFoundException("Файл резервної копії не знайдено.", backupPath);
 

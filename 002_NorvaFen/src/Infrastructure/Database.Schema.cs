@@ -155,6 +155,8 @@ CREATE TRIGGER IF NOT EXISTS mini_debt_amounts_immutable BEFORE UPDATE OF sale_i
 BEGIN SELECT RAISE(ABORT,'deferred debt receipt amounts are immutable'); END;
 CREATE TRIGGER IF NOT EXISTS mini_debt_tenders_once BEFORE UPDATE OF cash_kopecks,card_kopecks,payment_snapshot_hash ON mini_t400_deferred_debt_sales
 WHEN NOT (OLD.status='Deferred' AND NEW.status='Ready') BEGIN SELECT RAISE(ABORT,'deferred debt tenders are set once, when the debt is paid'); END;
+CREATE TRIGGER IF NOT EXISTS mini_debt_receipt_state AFTER UPDATE OF status ON mini_t400_receipts WHEN NEW.status='Done'
+BEGIN UPDATE mini_t400_deferred_debt_sales SET status='Done' WHERE sale_id=NEW.sale_id AND status<>'Done'; END;
 CREATE INDEX IF NOT EXISTS ix_sale_items_sale ON sale_items(sale_id);
 CREATE INDEX IF NOT EXISTS ix_payments_sale ON payments(sale_id);
 CREATE INDEX IF NOT EXISTS ix_stock_movements_product ON stock_movements(product_id, warehouse_id);

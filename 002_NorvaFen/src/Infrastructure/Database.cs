@@ -88,6 +88,7 @@ namespace NorvaFen.Infrastructure
             var connection = new SqliteConnection(builder.ToString());
             connection.Open();
             connection.CreateFunction("normalized_contains_ci", (string source, string query) => SearchTextMatcher.NormalizedContains(source, query) ? 1 : 0, true);
+            connection.CreateFunction("like", (string pattern, string value) => SearchTextMatcher.Like(pattern, value), true);
             using (var command = connection.CreateCommand())
             {
                 command.CommandText = "PRAGMA busy_timeout=10000;";

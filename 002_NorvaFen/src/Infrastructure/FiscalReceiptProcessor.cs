@@ -95,7 +95,9 @@ namespace NorvaFen.Infrastructure
                 FiscalReceiptRecord record;
                 try
                 {
-                    record = isReturn ? _repository.EnsureReturnQueued(documentId) : _repository.EnsureSaleQueued(documentId);
+                    // A job already in the queue is completed as it stands; only a new one is queued.
+                    record = isReturn ? _repository.GetForReturn(documentId) ?? _repository.EnsureReturnQueued(documentId)
+                        : _repository.GetForSale(documentId) ?? _repository.EnsureSaleQueued(documentId);
                 }
                 catch (Exception ex)
                 {

@@ -33,7 +33,7 @@ namespace NorvaFen.Infrastructure
             switch (paymentType)
             {
                 case "Cash": return 0;
-                case "Card": return 1;
+                case "Card": return 2;
                 case "Debt": return settings.DebtPaymentType;
                 default: throw new InvalidOperationException("Тип оплати «" + paymentType + "» не зіставлений з MINI-T400ME.");
             }

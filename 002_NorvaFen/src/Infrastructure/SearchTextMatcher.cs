@@ -1,6 +1,7 @@
 using System;
 using System.Globalization;
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace NorvaFen.Infrastructure
 {
@@ -23,6 +24,15 @@ namespace NorvaFen.Infrastructure
                 builder.Append(c == 'ё' ? 'е' : c);
             }
             return builder.ToString();
+        }
+
+        /// <summary>SQL LIKE (% any run, _ one character) with Unicode case folding; SQLite's own LIKE folds ASCII only.</summary>
+        public static bool? Like(string pattern, string value)
+        {
+            if (pattern == null || value == null) return null;
+            var regex = new StringBuilder("^");
+            foreach (char c in pattern) regex.Append(c == '%' ? ".*" : c == '_' ? "." : Regex.Escape(c.ToString()));
+            return Regex.IsMatch(value, regex.Append('$').ToString(), RegexOptions.IgnoreCase | RegexOptions.CultureInvariant | RegexOptions.Singleline);
         }
 
         public static bool NormalizedContains(string source, string query)

@@ -144,6 +144,7 @@ namespace NorvaFen.Infrastructure
         /// </summary>
         public TransferImportResult Import(string packagePath)
         {
+            DesktopEntitlement.DemandBusinessWrite();
             if (string.IsNullOrWhiteSpace(packagePath) || !File.Exists(packagePath))
                 throw new FileNotFoundException("Пакет перенесення не знайдено.", packagePath);
 

@@ -135,7 +135,8 @@ public sealed partial class PurchaseItem
     public decimal? BookStockQuantity { get; set; }
     public decimal CurrentRetailPrice { get; set; }
     public string InternalCode { get; set; } = "";
-    public decimal LineTotal { get; set; }
+    /// <summary>The line's cost rounded to kopecks on its own, as the grid, the draft and the posting sum it.</summary>
+    public decimal LineTotal => PricingRules.ToAccountingMoney(Quantity * UnitCost);
     public decimal MarkupPercent { get; set; }
     public int MiniT400TaxNumber { get; set; }
     public long ProductId { get; set; }
