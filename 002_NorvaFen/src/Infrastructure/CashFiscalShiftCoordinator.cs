@@ -24,8 +24,7 @@ namespace NorvaFen.Infrastructure
 
         public async Task<CashFiscalShiftResult> OpenAsync(long cashRegisterId, decimal openingBalance, long userId)
         {
-            if (!DesktopEntitlement.CanBusinessWrite())
-                throw new InvalidOperationException("Пробний період завершено: відкриття нової зміни заблоковано.");
+            DesktopEntitlement.DemandBusinessWrite();
             if (!IsLinkedModeEnabled())
             {
                 long localOnly = _cash.OpenShift(cashRegisterId, openingBalance, userId);

@@ -100,8 +100,7 @@ namespace NorvaFen.Infrastructure
 
         private static void DemandBusinessWrite()
         {
-            if (!DesktopEntitlement.CanBusinessWrite())
-                throw new InvalidOperationException("Пробний період завершено: відкриття нової фіскальної зміни заблоковано.");
+            DesktopEntitlement.DemandBusinessWrite();
         }
 
         private async Task<Dictionary<string, object>> SendAsync(HttpMethod method, string path, object body)

@@ -737,6 +737,7 @@ namespace NorvaFen.Infrastructure
         /// </summary>
         public int PushProducts(IEnumerable<MiniT400SyncRow> rows, long userId)
         {
+            DesktopEntitlement.DemandBusinessWrite();
             var settings = _settingsService.Load();
             var selected = (rows ?? Enumerable.Empty<MiniT400SyncRow>()).Where(x => x.IsSelected && x.ProductId.HasValue).ToList();
             if (selected.Count == 0)
@@ -859,6 +860,7 @@ namespace NorvaFen.Infrastructure
         /// <summary>Writes one product to the register the way the bulk push does.</summary>
         public int PushSingleProduct(long productId, long userId)
         {
+            DesktopEntitlement.DemandBusinessWrite();
             var rows = BuildProductComparison().Where(x => x.ProductId == productId).ToList();
             rows.ForEach(x => x.IsSelected = true);
             return PushProducts(rows, userId);
@@ -960,6 +962,7 @@ namespace NorvaFen.Infrastructure
         /// </summary>
         public MiniT400PurchaseSessionSyncResult PushPostedPurchaseSession(long sessionId, long userId)
         {
+            DesktopEntitlement.DemandBusinessWrite();
             var session = _purchases.GetSessionById(sessionId);
             var productIds = GetPostedSessionProductIds(session);
             var settings = _settingsService.Load();
@@ -1155,6 +1158,7 @@ namespace NorvaFen.Infrastructure
 
         public void SaveManualMapping(long productId, uint rroCode, long userId)
         {
+            DesktopEntitlement.DemandBusinessWrite();
             if (rroCode < 1 || rroCode > 999999) throw new ArgumentOutOfRangeException("rroCode");
             var product = _products.GetById(productId);
             if (product == null || !product.IsActive)
@@ -1168,6 +1172,7 @@ namespace NorvaFen.Infrastructure
 
         public int SaveMappings(IEnumerable<MiniT400SyncRow> rows, long userId)
         {
+            DesktopEntitlement.DemandBusinessWrite();
             var selected = (rows ?? Enumerable.Empty<MiniT400SyncRow>())
                 .Where(x => x.IsSelected && x.ProductId.HasValue && x.RroCode.HasValue)
                 .ToList();
@@ -1189,6 +1194,7 @@ namespace NorvaFen.Infrastructure
         /// </summary>
         public MiniT400PriceReconcileResult ReconcilePricesFromNorvafen(long userId)
         {
+            DesktopEntitlement.DemandBusinessWrite();
             var settings = _settingsService.Load();
             if (!settings.Enabled)
             {
