@@ -155,6 +155,16 @@ CREATE TRIGGER IF NOT EXISTS mini_debt_amounts_immutable BEFORE UPDATE OF sale_i
 BEGIN SELECT RAISE(ABORT,'deferred debt receipt amounts are immutable'); END;
 CREATE TRIGGER IF NOT EXISTS mini_debt_tenders_once BEFORE UPDATE OF cash_kopecks,card_kopecks,payment_snapshot_hash ON mini_t400_deferred_debt_sales
 WHEN NOT (OLD.status='Deferred' AND NEW.status='Ready') BEGIN SELECT RAISE(ABORT,'deferred debt tenders are set once, when the debt is paid'); END;
+CREATE TRIGGER IF NOT EXISTS sync_identity_cash_shifts_ai AFTER INSERT ON cash_shifts
+BEGIN INSERT OR IGNORE INTO sync_entity_identity(entity_type,local_id,global_id,revision,updated_at) VALUES('CashShift',NEW.id,lower(hex(randomblob(4))||'-'||hex(randomblob(2))||'-'||hex(randomblob(2))||'-'||hex(randomblob(2))||'-'||hex(randomblob(6))),1,strftime('%Y-%m-%dT%H:%M:%fZ','now'));
+INSERT INTO sync_outbox(event_id,entity_type,entity_global_id,operation,revision,payload_json,occurred_at,store_global_id,event_type,contract_name,contract_version,source_entity_type,source_entity_id)
+SELECT lower(hex(randomblob(16))),'CashShift',i.global_id,'Created',i.revision,json_object('contract','norvafen.entity-change','version',1,'eventType','CashShiftCreated','entityType','CashShift','entityGlobalId',i.global_id,'operation','Created','revision',i.revision,'storeGlobalId',m.value,'deviceId',NULL,'authority','StoreTransactional','snapshotMode','DeferredAggregate'),
+strftime('%Y-%m-%dT%H:%M:%fZ','now'),m.value,'CashShiftCreated','norvafen.entity-change',1,'CashShift',NEW.id FROM sync_entity_identity i LEFT JOIN app_meta m ON m.key='accounting_store_global_id' WHERE i.entity_type='CashShift' AND i.local_id=NEW.id; END;
+CREATE TRIGGER IF NOT EXISTS sync_identity_cash_shifts_au AFTER UPDATE ON cash_shifts
+BEGIN UPDATE sync_entity_identity SET revision=revision+1,updated_at=strftime('%Y-%m-%dT%H:%M:%fZ','now') WHERE entity_type='CashShift' AND local_id=NEW.id;
+INSERT INTO sync_outbox(event_id,entity_type,entity_global_id,operation,revision,payload_json,occurred_at,store_global_id,event_type,contract_name,contract_version,source_entity_type,source_entity_id)
+SELECT lower(hex(randomblob(16))),'CashShift',i.global_id,'Updated',i.revision,json_object('contract','norvafen.entity-change','version',1,'eventType','CashShiftUpdated','entityType','CashShift','entityGlobalId',i.global_id,'operation','Updated','revision',i.revision,'storeGlobalId',m.value,'deviceId',NULL,'authority','StoreTransactional','snapshotMode','DeferredAggregate'),
+strftime('%Y-%m-%dT%H:%M:%fZ','now'),m.value,'CashShiftUpdated','norvafen.entity-change',1,'CashShift',NEW.id FROM sync_entity_identity i LEFT JOIN app_meta m ON m.key='accounting_store_global_id' WHERE i.entity_type='CashShift' AND i.local_id=NEW.id; END;
 CREATE TRIGGER IF NOT EXISTS mini_debt_receipt_state AFTER UPDATE OF status ON mini_t400_receipts WHEN NEW.status='Done'
 BEGIN UPDATE mini_t400_deferred_debt_sales SET status='Done' WHERE sale_id=NEW.sale_id AND status<>'Done'; END;
 CREATE INDEX IF NOT EXISTS ix_sale_items_sale ON sale_items(sale_id);
