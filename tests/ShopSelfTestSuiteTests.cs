@@ -22,7 +22,7 @@ namespace NorvaFen.Tests
         {
             "BatchExpirySelfTest", "StockTransferWorkflowSelfTest", "TrialUiSelfTest", "ReceiptTemplateSelfTest", "PrroV054SelfTest",
             "ReceiptPrintingSelfTest", "ReplenishmentSelfTest", "BatchTransferSelfTest", "TrialEntitlementSelfTest",
-            "MiniT400DebtSelfTest", "DirectorPayrollSelfTest", "EntitlementSqlGuardSelfTest"
+            "MiniT400DebtSelfTest", "DirectorPayrollSelfTest"
         };
 
         private readonly string _root = Path.Combine(Path.GetTempPath(), "norvafen-selftests-" + Guid.NewGuid().ToString("N"));

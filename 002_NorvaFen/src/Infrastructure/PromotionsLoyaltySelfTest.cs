@@ -34,8 +34,8 @@ internal static class PromotionsLoyaltySelfTest
             long p = Product("97881");
             long q = Product("97882");
             var customers = new CustomerRepository();
-            // Active with a credit limit, since a later step sells to this customer partly on debt.
-            long customer = customers.Save(new Customer { Name = "QA Бонуси Їжак", IsActive = true, CreditAllowed = true, CreditLimit = 1000m }, 1);
+            // With a credit limit, since a later step sells to this customer partly on debt.
+            long customer = customers.Save(new Customer { Name = "QA Бонуси Їжак", CreditAllowed = true, CreditLimit = 1000m }, 1);
             // Loyalty disabled with 3 percent earn and a 20 percent spend cap; later checks assume
             // these numbers unless a step changes them.
             SetSettings(false, 3m, 20m);
@@ -189,7 +189,7 @@ internal static class PromotionsLoyaltySelfTest
             stats = rules.Statistics(DateTime.Today, DateTime.Today, 1).Single(x => x.PromotionId == promo.Id);
             Check(stats.ReceiptCount == 0 && stats.DiscountAmount == 0m && stats.NetRevenue == 0m, "Stats reverse full returns.");
 
-            long other = customers.Save(new Customer { Name = "QA spent then returned", IsActive = true }, 1);
+            long other = customers.Save(new Customer { Name = "QA spent then returned" }, 1);
             Sale earned = Sale(q, other, 1m, 0m); new SaleRepository().PostSale(earned, 1);
             Sale spent = Sale(q, other, 1m, 3m); new SaleRepository().PostSale(spent, 1);
             new ReturnRepository().PostReturn(Return(earned, 1), 1);

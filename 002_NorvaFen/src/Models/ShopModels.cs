@@ -172,7 +172,8 @@ public sealed partial class Customer
     public decimal CreditLimit { get; set; }
     public string Email { get; set; } = "";
     public long Id { get; set; }
-    public bool IsActive { get; set; }
+    /// <summary>A new customer is active, as the customers table has it, unless the caller says otherwise.</summary>
+    public bool IsActive { get; set; } = true;
     public string Name { get; set; } = "";
     public string Phone { get; set; } = "";
 }
