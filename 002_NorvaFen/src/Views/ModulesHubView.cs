@@ -73,7 +73,7 @@ namespace NorvaFen.Views
 
         /// <summary>
         /// The supplier orders, newest first; a selected order's goods are received through the
-        /// order receipt window, a selected draft is edited in the draft window.
+        /// order receipt window, a selected draft is edited in the draft window, marked ordered or cancelled.
         /// </summary>
         private FrameworkElement SupplierOrders()
         {
@@ -97,6 +97,24 @@ namespace NorvaFen.Views
             };
             var commands = new StackPanel { Orientation = Orientation.Horizontal };
             commands.Children.Add(receive); commands.Children.Add(edit);
+            // A draft is sent to the supplier (then its goods can be received) or cancelled, as the order repository allows.
+            void Change(string text, Action<SupplierOrder> change)
+            {
+                var button = new Button { Content = text, MinHeight = 30, Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(8, 0, 0, 8) };
+                button.Click += (_, __) =>
+                {
+                    if (!(grid.SelectedItem is SupplierOrder order)) return;
+                    try { change(order); Reload(); }
+                    catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "Замовлення постачальникам", MessageBoxButton.OK, MessageBoxImage.Warning); }
+                };
+                commands.Children.Add(button);
+            }
+            Change("Замовлено", order => new ReplenishmentRepository().MarkOrdered(order.Id, order.ExpectedDate == default(DateTime) ? (DateTime?)null : order.ExpectedDate, _user.Id));
+            Change("Скасувати замовлення", order =>
+            {
+                if (MessageBox.Show(Window.GetWindow(this), "Скасувати замовлення " + order.Number + "?", "Замовлення постачальникам", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
+                    new ReplenishmentRepository().CancelOrder(order.Id, _user.Id);
+            });
             var panel = new DockPanel { Margin = new Thickness(8) };
             DockPanel.SetDock(commands, Dock.Top);
             panel.Children.Add(commands); panel.Children.Add(grid);
