@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
@@ -61,8 +62,12 @@ namespace NorvaFen.Views
     /// <summary>Products: search, card, editing, movements, categories and bulk editing of the chosen rows.</summary>
     public sealed class ProductsView : MainMenuListView
     {
-        public ProductsView(User user) : base(user, "Товари / Склад")
+        private readonly bool _soonEnding;
+
+        /// <param name="soonEnding">Only the products that are soon ending in the main warehouse (the dashboard's route).</param>
+        public ProductsView(User user, bool soonEnding = false) : base(user, "Товари / Склад")
         {
+            _soonEnding = soonEnding;
             Toolbar.Children.Add(Search);
             Command("Знайти", Reload);
             Command("Новий товар", () => Edit(new Product()), PermissionService.Has(user, "products.edit"));
@@ -93,7 +98,16 @@ namespace NorvaFen.Views
             Reload();
         }
 
-        protected override void Reload() { Grid.ItemsSource = new ProductRepository().SearchAll(Search.Text ?? string.Empty); }
+        protected override void Reload()
+        {
+            var products = new ProductRepository().SearchAll(Search.Text ?? string.Empty);
+            if (_soonEnding)
+            {
+                var ending = new HashSet<long>(new StockRepository().GetSoonEndingProducts(1).Select(x => x.ProductId));
+                products = products.Where(x => ending.Contains(x.Id)).ToList();
+            }
+            Grid.ItemsSource = products;
+        }
     }
 
     /// <summary>Purchases: the list, a new purchase, a purchase's details.</summary>
