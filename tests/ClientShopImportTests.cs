@@ -20,30 +20,12 @@ namespace NorvaFen.Tests
     /// guard is answered as licensed.
     /// </summary>
     [Collection("Shop data directory")]
-    public class ClientShopImportTests : IDisposable
+    public class ClientShopImportTests : ShopDataTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "norvafen-clientshop-" + Guid.NewGuid().ToString("N"));
-        private readonly IDisposable _database, _licence;
         private readonly string _user = Environment.GetEnvironmentVariable("ISC_USER") ?? "SYSDBA";
         private readonly string _password = Environment.GetEnvironmentVariable("ISC_PASSWORD");
 
-        public ClientShopImportTests()
-        {
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", Path.Combine(_root, "data"));
-            Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", Path.Combine(_root, "license"));
-            _database = Database.InitializeAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
-            _licence = DesktopEntitlement.UseQaLicensed();
-        }
-
-        public void Dispose()
-        {
-            _licence.Dispose(); _database.Dispose();
-            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", null);
-            Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", null);
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
+        public ClientShopImportTests() : base("clientshop") { }
 
         /// <summary>Creates a Client-Shop database in the import folder with a goods table and the given rows (code, name, price, barcode, stock).</summary>
         private string ClientShopDatabase(params object[][] rows)
@@ -132,7 +114,7 @@ namespace NorvaFen.Tests
             Assert.Throws<InvalidOperationException>(() => service.Import(path, missingTable, 1, _user, _password, null));
             var noName = Goods(); noName.NameColumn = " ";
             Assert.Throws<InvalidOperationException>(() => service.Import(path, noName, 1, _user, _password, null));
-            Assert.Throws<FileNotFoundException>(() => service.Import(Path.Combine(_root, "none.fdb"), Goods(), 1, _user, _password, null));
+            Assert.Throws<FileNotFoundException>(() => service.Import(Path.Combine(Root, "none.fdb"), Goods(), 1, _user, _password, null));
             Assert.Empty(Rows("SELECT id FROM products WHERE internal_code='B-1'"));
         }
     }

@@ -15,35 +15,10 @@ namespace NorvaFen.Tests
     /// repositories on a fresh data folder, with the trial guard answered as licensed.
     /// </summary>
     [Collection("Shop data directory")]
-    public class ShopInventoryTests : IDisposable
+    public class ShopInventoryTests : ShopDataTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "norvafen-inventory-" + Guid.NewGuid().ToString("N"));
-        private readonly IDisposable _database, _licence;
 
-        public ShopInventoryTests()
-        {
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", Path.Combine(_root, "data"));
-            Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", Path.Combine(_root, "license"));
-            _database = Database.InitializeAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
-            _licence = DesktopEntitlement.UseQaLicensed();
-        }
-
-        public void Dispose()
-        {
-            _licence.Dispose(); _database.Dispose();
-            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", null);
-            Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", null);
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
-
-        private static long Product(string code, decimal cost, decimal stock)
-        {
-            long id = new ProductRepository().Save(new Product { InternalCode = code, Name = "Товар " + code, UnitName = "шт", PurchasePrice = cost, RetailPrice = cost * 2, IsActive = true }, 1, "Test");
-            if (stock != 0) Execute("INSERT INTO stock_movements(product_id,warehouse_id,movement_type,quantity,unit_cost,user_id,created_at) VALUES(" + id + ",1,'Opening','" + stock + "','" + cost + "',1,'" + DateTime.UtcNow.AddMinutes(-1).ToString("o") + "')");
-            return id;
-        }
+        public ShopInventoryTests() : base("inventory") { }
 
         private static decimal Stock(long product, long warehouse)
         {
@@ -57,18 +32,12 @@ namespace NorvaFen.Tests
             }
         }
 
-        private static void Execute(string sql)
-        {
-            using (var connection = Database.OpenConnection())
-            using (var command = connection.CreateCommand()) { command.CommandText = sql; command.ExecuteNonQuery(); }
-        }
-
         [Fact]
         public void TransferTakesStockOnDispatchAndPutsItOnTheDestinationAsReceived()
         {
             var transfers = new StockTransferRepository();
             long hall = transfers.CreateWarehouse("Торгова зала", 1);
-            long water = Product("7001", 10m, 10m);
+            long water = Product("7001", 10m, 20m, 10m);
             long id = transfers.CreateDraft(1, hall, new[] { new StockTransferItem { ProductId = water, SentQuantity = 4m } }, "На вітрину", 1);
             Assert.Equal(10m, Stock(water, 1));
 
@@ -102,7 +71,7 @@ namespace NorvaFen.Tests
         {
             var transfers = new StockTransferRepository();
             long hall = transfers.CreateWarehouse("Склад 2", 1);
-            long water = Product("7002", 10m, 5m), milk = Product("7003", 20m, 1m);
+            long water = Product("7002", 10m, 20m, 5m), milk = Product("7003", 20m, 40m, 1m);
             Assert.Throws<InvalidOperationException>(() => transfers.CreateDraft(1, 1, new[] { new StockTransferItem { ProductId = water, SentQuantity = 1m } }, "", 1));
             Assert.Throws<InvalidOperationException>(() => transfers.CreateDraft(1, hall, new[] { new StockTransferItem { ProductId = water, SentQuantity = 1.0001m } }, "", 1));
             Assert.Throws<UnauthorizedAccessException>(() => transfers.CreateWarehouse("Без прав", 999));
@@ -117,7 +86,7 @@ namespace NorvaFen.Tests
         public void SupplierOrderFromThePlanReceivesOnlyAcceptedGoodsOnce()
         {
             long supplier = new SupplierRepository().Save(new Supplier { Name = "Постачальник", IsActive = true }, 1);
-            long bread = Product("7101", 5m, 0m);
+            long bread = Product("7101", 5m, 10m, 0m);
             var orders = new ReplenishmentRepository();
             orders.SaveRule(new ReplenishmentRule { ProductId = bread, SupplierId = supplier, MinimumQuantity = 2, MaximumQuantity = 10 }, 1);
             var plan = orders.LoadPlan(new ReplenishmentOptions { WarehouseId = 1 });
@@ -151,7 +120,7 @@ namespace NorvaFen.Tests
         [Fact]
         public void WriteOffTakesStockOnceAndItsCancellationPutsItBack()
         {
-            long yoghurt = Product("7201", 7.5m, 5m);
+            long yoghurt = Product("7201", 7.5m, 15m, 5m);
             var inventory = new InventoryRepository();
             var document = new WriteOffDocument { WarehouseId = 1, Reason = "Пошкоджено", Items = new List<WriteOffItem> { new WriteOffItem { ProductId = yoghurt, Quantity = 2m, UnitCost = 999m } } };
             long id = inventory.PostWriteOff(document, 1);
@@ -181,7 +150,7 @@ namespace NorvaFen.Tests
             try
             {
                 BatchFlowRepository.Configure(admin, true, null, false, false, "Облік партій");
-                long cheese = Product("7401", 50m, 0m);
+                long cheese = Product("7401", 50m, 100m, 0m);
                 var purchases = new PurchaseRepository();
                 long session = purchases.CreateDraftSession(purchases.CreatePurchase(new Purchase { WarehouseId = 1, SupplierName = "Сироварня", DocumentDate = DateTime.Today }, 1), 1);
                 var draft = purchases.GetSessionById(session);
@@ -219,7 +188,7 @@ namespace NorvaFen.Tests
         [Fact]
         public void CountCorrectsByTheStockAtCountingAndCancellingReversesOnlyThatCorrection()
         {
-            long salt = Product("7301", 3m, 13m);
+            long salt = Product("7301", 3m, 6m, 13m);
             var inventory = new InventoryRepository();
             long id = inventory.CreateInventory(1, "Річний облік", 1);
             var row = inventory.GetInventory(id).Items.Single(x => x.ProductId == salt);

@@ -15,31 +15,10 @@ namespace NorvaFen.Tests
     /// tab, edited through the calls the draft edit window of the purchase-orders tab makes.
     /// </summary>
     [Collection("Shop data directory")]
-    public class ShopRoutesTests : IDisposable
+    public class ShopRoutesTests : ShopDataTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "norvafen-routes-" + Guid.NewGuid().ToString("N"));
-        private readonly IDisposable _database, _licence;
 
-        public ShopRoutesTests()
-        {
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", Path.Combine(_root, "data"));
-            Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", Path.Combine(_root, "license"));
-            _database = Database.InitializeAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
-            _licence = DesktopEntitlement.UseQaLicensed();
-        }
-
-        public void Dispose()
-        {
-            _licence.Dispose(); _database.Dispose();
-            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", null);
-            Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", null);
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
-
-        private static long Product(string code, decimal cost) =>
-            new ProductRepository().Save(new Product { InternalCode = code, Name = "Товар " + code, UnitName = "шт", PurchasePrice = cost, RetailPrice = cost * 2, IsActive = true }, 1, "Test");
+        public ShopRoutesTests() : base("routes") { }
 
         /// <summary>A draft of the replenishment plan, as the auto-replenishment tab creates it.</summary>
         private static long DraftFromPlan(long product)
@@ -62,7 +41,7 @@ namespace NorvaFen.Tests
         [Fact]
         public void DraftFromTheReplenishmentTabIsEditedAndTheNewLinesCountInThePlan()
         {
-            long bread = Product("8101", 5m), milk = Product("8102", 12.5m);
+            long bread = Product("8101", 5m, 10m), milk = Product("8102", 12.5m, 25m);
             long id = DraftFromPlan(bread);
             var admin = new UserRepository().GetById(1);
             var repository = new ReplenishmentRepository();
@@ -91,7 +70,7 @@ namespace NorvaFen.Tests
         [Fact]
         public void DraftEditIsRefusedWhenStaleWithoutRightsEmptyOrNoLongerADraft()
         {
-            long bread = Product("8201", 5m);
+            long bread = Product("8201", 5m, 10m);
             long id = DraftFromPlan(bread);
             var admin = new UserRepository().GetById(1);
             var repository = new ReplenishmentRepository();

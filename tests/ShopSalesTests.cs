@@ -16,41 +16,10 @@ namespace NorvaFen.Tests
     /// the return, on a fresh data folder with the trial guard answered as licensed.
     /// </summary>
     [Collection("Shop data directory")]
-    public class ShopSalesTests : IDisposable
+    public class ShopSalesTests : ShopDataTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "norvafen-sales-" + Guid.NewGuid().ToString("N"));
-        private readonly IDisposable _database, _licence;
 
-        public ShopSalesTests()
-        {
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", Path.Combine(_root, "data"));
-            Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", Path.Combine(_root, "license"));
-            _database = Database.InitializeAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
-            _licence = DesktopEntitlement.UseQaLicensed();
-        }
-
-        public void Dispose()
-        {
-            _licence.Dispose(); _database.Dispose();
-            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", null);
-            Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", null);
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
-
-        private static long Product(string code, decimal price, decimal stock)
-        {
-            long id = new ProductRepository().Save(new Product { InternalCode = code, Name = "Товар " + code, UnitName = "шт", PurchasePrice = price / 2, RetailPrice = price, IsActive = true }, 1, "Test");
-            if (stock != 0) Execute("INSERT INTO stock_movements(product_id,warehouse_id,movement_type,quantity,unit_cost,user_id,created_at) VALUES(" + id + ",1,'Opening','" + stock + "','" + price / 2 + "',1,'" + DateTime.UtcNow.AddMinutes(-1).ToString("o") + "')");
-            return id;
-        }
-
-        private static void Execute(string sql)
-        {
-            using (var connection = Database.OpenConnection())
-            using (var command = connection.CreateCommand()) { command.CommandText = sql; command.ExecuteNonQuery(); }
-        }
+        public ShopSalesTests() : base("sales") { }
 
         private static decimal Scalar(string sql)
         {
@@ -65,7 +34,7 @@ namespace NorvaFen.Tests
             ModuleRuntime.Current.PromotionsLoyalty = true;
             try
             {
-                long product = Product("7001", 100m, 10m);
+                long product = Product("7001", 50m, 100m, 10m);
                 long customer = new CustomerRepository().Save(new Customer { Name = "Покупець", IsActive = true }, 1);
                 var loyalty = new LoyaltyProgramRepository();
                 loyalty.SaveSettings(new LoyaltyProgramSettings { Enabled = true, EarnPercent = 3m, MaximumSpendPercent = 20m }, loyalty.Settings().Revision, 1);
@@ -111,7 +80,7 @@ namespace NorvaFen.Tests
         [Fact]
         public void CheckoutBranchesFollowTheSettingsAndRefuseWhatTheyMust()
         {
-            long product = Product("7002", 40m, 1m);
+            long product = Product("7002", 20m, 40m, 1m);
             var checkout = new SalesCheckoutService();
             var sale = new Sale { Items = { SalesCheckoutService.Line(new ProductRepository().GetById(product), 2m) } };
             checkout.Price(sale);

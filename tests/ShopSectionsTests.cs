@@ -16,37 +16,12 @@ namespace NorvaFen.Tests
     /// folder with the trial guard answered as licensed.
     /// </summary>
     [Collection("Shop data directory")]
-    public class ShopSectionsTests : IDisposable
+    public class ShopSectionsTests : ShopDataTest
     {
-        private readonly string _root = Path.Combine(Path.GetTempPath(), "norvafen-sections-" + Guid.NewGuid().ToString("N"));
-        private readonly IDisposable _database, _licence;
 
-        public ShopSectionsTests()
-        {
-            Directory.CreateDirectory(_root);
-            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", Path.Combine(_root, "data"));
-            Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", Path.Combine(_root, "license"));
-            _database = Database.InitializeAutomatedTestDatabaseForCurrentContext(AppPaths.DatabasePath);
-            _licence = DesktopEntitlement.UseQaLicensed();
-        }
-
-        public void Dispose()
-        {
-            _licence.Dispose(); _database.Dispose();
-            Environment.SetEnvironmentVariable("NORVAFEN_QA_DATA_DIRECTORY", null);
-            Environment.SetEnvironmentVariable("NORVAFEN_LICENSE_DIRECTORY", null);
-            SqliteConnection.ClearAllPools();
-            try { Directory.Delete(_root, true); } catch (IOException) { } catch (UnauthorizedAccessException) { }
-        }
+        public ShopSectionsTests() : base("sections") { }
 
         private static User Admin => new UserRepository().GetById(1);
-
-        private static long Product(string code, decimal cost, decimal retail, decimal stock)
-        {
-            long id = new ProductRepository().Save(new Product { InternalCode = code, Name = "Товар " + code, UnitName = "шт", PurchasePrice = cost, RetailPrice = retail, IsActive = true }, 1, "Test");
-            if (stock != 0) Scalar("INSERT INTO stock_movements(product_id,warehouse_id,movement_type,quantity,unit_cost,user_id,created_at) VALUES(" + id + ",1,'Opening','" + stock + "','" + cost + "',1,'" + DateTime.UtcNow.AddMinutes(-1).ToString("o") + "')");
-            return id;
-        }
 
         private static decimal Scalar(string sql)
         {
