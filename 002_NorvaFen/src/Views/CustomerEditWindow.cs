@@ -15,7 +15,7 @@ namespace NorvaFen.Views
         public CustomerEditWindow(User user, Customer customer)
         {
             PermissionService.Demand(user, "customers.edit", "редагування клієнта");
-            Customer = customer ?? new Customer { IsActive = true };
+            Customer = customer ?? new Customer();
             var body = DialogUi.Body(this, Customer.Id == 0 ? "Новий клієнт" : "Клієнт");
             var name = DialogUi.Field(body, "Ім’я *", new TextBox { Text = Customer.Name });
             var phone = DialogUi.Field(body, "Телефон", new TextBox { Text = Customer.Phone });

@@ -42,6 +42,13 @@ namespace NorvaFen.Views
             return column;
         }
 
+        /// <summary>Shows a dialog over the section and reloads the list when it was saved.</summary>
+        protected void Open(Window dialog)
+        {
+            dialog.Owner = Window.GetWindow(this);
+            if (dialog.ShowDialog() == true) Reload();
+        }
+
         protected void Notice(string text) => MessageBox.Show(Window.GetWindow(this), LocalizationService.T(text), "NorvaFen", MessageBoxButton.OK, MessageBoxImage.Information);
 
         protected Button Command(string text, Action action, bool enabled = true)
@@ -74,7 +81,7 @@ namespace NorvaFen.Views
             Command("Редагувати", () => { if (Grid.SelectedItem is Product p) Edit(new ProductRepository().GetById(p.Id)); }, PermissionService.Has(user, "products.edit"));
             Command("Картка", () => { if (Grid.SelectedItem is Product p) new ProductInfoWindow(user, p.Id) { Owner = Window.GetWindow(this) }.ShowDialog(); });
             Command("Рух", () => { if (Grid.SelectedItem is Product p) new StockMovementsWindow(p.Id, p.Name) { Owner = Window.GetWindow(this) }.ShowDialog(); });
-            Command("Категорії", () => { if (new CategoryNameWindow(user) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload(); }, PermissionService.Has(user, "categories.manage"));
+            Command("Категорії", () => Open(new CategoryNameWindow(user)), PermissionService.Has(user, "categories.manage"));
             Command("Масове редагування", BulkEdit, PermissionService.Has(user, "products.edit"));
             Column("Код", "InternalCode", 80); Column("Назва", "Name"); Column("Од.", "UnitName", 50);
             Column("Залишок", "StockQuantity", 90, "N3"); Column("Ціна", "RetailPrice", 90, "N2"); Column("Штрихкоди", "BarcodeDisplay", 160);
@@ -83,7 +90,7 @@ namespace NorvaFen.Views
 
         private void Edit(Product product)
         {
-            if (product != null && new ProductEditWindow(User, product) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload();
+            if (product != null) Open(new ProductEditWindow(User, product));
         }
 
         private void BulkEdit()
@@ -115,7 +122,7 @@ namespace NorvaFen.Views
     {
         public PurchasesView(User user) : base(user, "Закупівлі")
         {
-            Command("Нова закупівля", () => { if (new PurchaseEditWindow(user) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload(); }, PermissionService.Has(user, "purchases.edit"));
+            Command("Нова закупівля", () => Open(new PurchaseEditWindow(user)), PermissionService.Has(user, "purchases.edit"));
             Command("Постачальники", () => new SuppliersWindow(user) { Owner = Window.GetWindow(this) }.ShowDialog(), PermissionService.Has(user, "suppliers.manage"));
             Command("Деталі", Details);
             Command("Товар у сесію", AddSessionLine, PermissionService.Has(user, "purchases.edit"));
@@ -137,7 +144,8 @@ namespace NorvaFen.Views
             if (picker.ShowDialog() != true || picker.SelectedProduct == null) return;
             var line = new PurchaseSessionItemWindow(picker.SelectedProduct) { Owner = Window.GetWindow(this) };
             if (line.ShowDialog() != true) return;
-            PurchaseSession session = new PurchaseRepository().GetSessionById(new PurchaseRepository().AddDraftSessionLine(p.Id, line.Item, User.Id));
+            var repository = new PurchaseRepository();
+            PurchaseSession session = repository.GetSessionById(repository.AddDraftSessionLine(p.Id, line.Item, User.Id));
             Notice(LocalizationService.T("Чернетка сесії") + " " + session.Number + ": " + session.Items.Count + " " + LocalizationService.T("рядків") + ", " + session.TotalCost.ToString("N2") + " грн");
         }
 
@@ -190,12 +198,6 @@ namespace NorvaFen.Views
             Command("Погасити борг", PayDebtSale, edit);
             Command("Списати борг", () => { if (Grid.SelectedItem is Customer c) Open(new DebtAdjustmentWindow(user, c)); }, edit);
             Column("Клієнт", "Name"); Column("Телефон", "Phone", 140); Column("Ел. пошта", "Email", 180); Column("Ліміт боргу", "CreditLimit", 110, "N2"); Column("Борг", "CurrentDebt", 110, "N2");
-        }
-
-        private void Open(Window dialog)
-        {
-            dialog.Owner = Window.GetWindow(this);
-            if (dialog.ShowDialog() == true) Reload();
         }
 
         private void PayDebtSale()
@@ -288,7 +290,7 @@ namespace NorvaFen.Views
             Command("Залишки", () => Show(false, null));
             Command("Рух товару", () => { if (Grid.SelectedItem is StockBalanceRow row) new StockMovementsWindow(row.ProductId, row.ProductName) { Owner = Window.GetWindow(this) }.ShowDialog(); });
             bool count = PermissionService.Has(user, "inventory.count");
-            Command("Списати товар", () => { if (new WriteOffWindow(user) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload(); }, count);
+            Command("Списати товар", () => Open(new WriteOffWindow(user)), count);
             Command("Списання", () => Show(true, null));
             Command("Історія списання", () => { if (Grid.SelectedItem is WriteOffDocument w) new WriteOffHistoryWindow(new InventoryRepository().WriteOffHistory(w.Id, user)) { Owner = Window.GetWindow(this) }.ShowDialog(); });
             Command("Інвентаризація", () => Show(false, new InventoryRepository().FindDraftInventory(Warehouse) ?? new InventoryRepository().CreateInventory(Warehouse, string.Empty, user.Id)), count);

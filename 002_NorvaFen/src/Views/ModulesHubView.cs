@@ -81,39 +81,28 @@ namespace NorvaFen.Views
             foreach (var column in new[] { ("Номер", "Number", 120.0, (string)null), ("Постачальник", "SupplierName", 0.0, null), ("Стан", "Status", 110.0, null), ("Очікується", "ExpectedDate", 110.0, "dd.MM.yyyy"), ("Сума", "TotalCost", 110.0, "N2") })
                 grid.Columns.Add(new DataGridTextColumn { Header = column.Item1, Binding = new System.Windows.Data.Binding(column.Item2) { StringFormat = column.Item4 }, Width = column.Item3 > 0 ? new DataGridLength(column.Item3) : new DataGridLength(1, DataGridLengthUnitType.Star) });
             void Reload() => grid.ItemsSource = new ReplenishmentRepository().GetOrders();
-            var receive = new Button { Content = "Прийняти товар", MinHeight = 30, Padding = new Thickness(10, 2, 10, 2), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 8) };
-            receive.Click += (_, __) =>
-            {
-                if (!(grid.SelectedItem is SupplierOrder order)) return;
-                try { new SupplierOrderReceiptWindow(new ReplenishmentRepository().GetOrder(order.Id), _user) { Owner = Window.GetWindow(this) }.ShowDialog(); Reload(); }
-                catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "Замовлення постачальникам", MessageBoxButton.OK, MessageBoxImage.Warning); }
-            };
-            var edit = new Button { Content = "Редагувати чернетку", MinHeight = 30, Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(8, 0, 0, 8) };
-            edit.Click += (_, __) =>
-            {
-                if (!(grid.SelectedItem is SupplierOrder order)) return;
-                try { if (new SupplierOrderEditWindow(new ReplenishmentRepository().GetOrder(order.Id), _user) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload(); }
-                catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "Замовлення постачальникам", MessageBoxButton.OK, MessageBoxImage.Warning); }
-            };
             var commands = new StackPanel { Orientation = Orientation.Horizontal };
-            commands.Children.Add(receive); commands.Children.Add(edit);
-            // A draft is sent to the supplier (then its goods can be received) or cancelled, as the order repository allows.
-            void Change(string text, Action<SupplierOrder> change)
+            // Each command acts on the selected order; a refusal shows its message.
+            void Command(string text, Action<SupplierOrder> act)
             {
-                var button = new Button { Content = text, MinHeight = 30, Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(8, 0, 0, 8) };
+                var button = new Button { Content = text, MinHeight = 30, Padding = new Thickness(10, 2, 10, 2), Margin = new Thickness(commands.Children.Count == 0 ? 0 : 8, 0, 0, 8) };
                 button.Click += (_, __) =>
                 {
                     if (!(grid.SelectedItem is SupplierOrder order)) return;
-                    try { change(order); Reload(); }
+                    try { act(order); }
                     catch (Exception ex) { MessageBox.Show(Window.GetWindow(this), ex.Message, "Замовлення постачальникам", MessageBoxButton.OK, MessageBoxImage.Warning); }
                 };
                 commands.Children.Add(button);
             }
-            Change("Замовлено", order => new ReplenishmentRepository().MarkOrdered(order.Id, order.ExpectedDate == default(DateTime) ? (DateTime?)null : order.ExpectedDate, _user.Id));
-            Change("Скасувати замовлення", order =>
+            Command("Прийняти товар", order => { new SupplierOrderReceiptWindow(new ReplenishmentRepository().GetOrder(order.Id), _user) { Owner = Window.GetWindow(this) }.ShowDialog(); Reload(); });
+            Command("Редагувати чернетку", order => { if (new SupplierOrderEditWindow(new ReplenishmentRepository().GetOrder(order.Id), _user) { Owner = Window.GetWindow(this) }.ShowDialog() == true) Reload(); });
+            // A draft is sent to the supplier (then its goods can be received) or cancelled, as the order repository allows.
+            Command("Замовлено", order => { new ReplenishmentRepository().MarkOrdered(order.Id, order.ExpectedDate == default(DateTime) ? (DateTime?)null : order.ExpectedDate, _user.Id); Reload(); });
+            Command("Скасувати замовлення", order =>
             {
-                if (MessageBox.Show(Window.GetWindow(this), "Скасувати замовлення " + order.Number + "?", "Замовлення постачальникам", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) == MessageBoxResult.Yes)
-                    new ReplenishmentRepository().CancelOrder(order.Id, _user.Id);
+                if (MessageBox.Show(Window.GetWindow(this), "Скасувати замовлення " + order.Number + "?", "Замовлення постачальникам", MessageBoxButton.YesNo, MessageBoxImage.Question, MessageBoxResult.No) != MessageBoxResult.Yes) return;
+                new ReplenishmentRepository().CancelOrder(order.Id, _user.Id);
+                Reload();
             });
             var panel = new DockPanel { Margin = new Thickness(8) };
             DockPanel.SetDock(commands, Dock.Top);
