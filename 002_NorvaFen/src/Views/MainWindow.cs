@@ -138,7 +138,7 @@ namespace NorvaFen.Views
                     case "Purchases": _content.Content = new PurchasesView(_user); break;
                     case "InventoryWriteOff": _content.Content = new InventoryWriteOffView(_user); break;
                     case "Products":
-                    case "ProductsSoonEnding": _content.Content = new ProductsView(_user, true); break;
+                    case "ProductsSoonEnding": _content.Content = new ProductsView(_user, key == "ProductsSoonEnding"); break;
                     case "Customers": _content.Content = new CustomersView(_user); break;
                     case "Finance": _content.Content = new FinanceView(_user); break;
                     case "Reports": _content.Content = new ReportsView(_user); break;
