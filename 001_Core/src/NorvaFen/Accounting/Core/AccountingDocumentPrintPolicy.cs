@@ -234,7 +234,7 @@ namespace NorvaFen.Accounting.Core
                 Add(v, a.RetentionKind);
                 // Date only, so a time component on the retention date does not change the
                 // fingerprint.
-                Add(v, a.RetainUntilDateLocal == null ? null : a.RetainUntilDateLocal.Value.ToString("yyyy-MM-dd"));
+                Add(v, a.RetainUntilDateLocal == null ? null : a.RetainUntilDateLocal.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
             }
             return AccountingDocumentPrintPolicy.Sha256(Encoding.UTF8.GetBytes(v.ToString()));
         }

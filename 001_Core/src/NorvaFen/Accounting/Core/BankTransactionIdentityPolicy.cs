@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
 
@@ -30,7 +31,7 @@ namespace NorvaFen.Accounting.Core
             // only below one second hash the same.
             string raw =
                 N(x.ExternalTransactionId)
-                + "|" + x.TransactionDateLocal.ToString("yyyy-MM-ddTHH:mm:ss")
+                + "|" + x.TransactionDateLocal.ToString("yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture)
                 + "|" + x.Direction
                 + "|" + x.AmountMinor
                 + "|" + N(x.CurrencyCode)

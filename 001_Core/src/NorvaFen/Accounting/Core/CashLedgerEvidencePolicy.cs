@@ -18,7 +18,7 @@ public static class CashLedgerEvidencePolicy
             throw new InvalidOperationException("Cash ledger evidence identity is invalid.");
         // UID and currency are trimmed and currency upper-cased, so " uah" and "UAH" hash alike.
         // The fixed date format drops fractional seconds.
-        string payload=journalLineId.ToString()+"|"+cashUid.Trim()+"|"+date.ToString("yyyy-MM-ddTHH:mm:ss")+"|"+direction+"|"+amount.ToString()+"|"+currency.Trim().ToUpperInvariant();
+        string payload=journalLineId.ToString()+"|"+cashUid.Trim()+"|"+date.ToString("yyyy-MM-ddTHH:mm:ss",System.Globalization.CultureInfo.InvariantCulture)+"|"+direction+"|"+amount.ToString()+"|"+currency.Trim().ToUpperInvariant();
         // Result is 64 uppercase hex characters with the hyphens from BitConverter removed.
         using(SHA256 sha=SHA256.Create()) return BitConverter.ToString(sha.ComputeHash(Encoding.UTF8.GetBytes(payload))).Replace("-","");
     }

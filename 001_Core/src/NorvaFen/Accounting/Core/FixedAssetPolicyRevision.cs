@@ -56,8 +56,8 @@ namespace NorvaFen.Accounting.Core
             string s = string.Concat(
                 x.OrganizationId.ToString(), "|",
                 x.RevisionNo.ToString(), "|",
-                x.EffectiveFrom.ToString("yyyy-MM-dd"), "|",
-                x.EffectiveTo.HasValue ? x.EffectiveTo.Value.ToString("yyyy-MM-dd") : "", "|",
+                x.EffectiveFrom.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture), "|",
+                x.EffectiveTo.HasValue ? x.EffectiveTo.Value.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : "", "|",
                 string.Join("|", roles));
             using (SHA256 sha = SHA256.Create())
             {

@@ -15,7 +15,7 @@ public static class FixedAssetProjectionFingerprint
         foreach (FixedAssetMovementDraft m in p.Movements)
         {
             sb.Append('|').Append(m.FixedAssetStableUid).Append('|').Append(m.MovementKind).Append('|')
-                .Append(m.MovementDateLocal.ToString("yyyy-MM-dd")).Append('|')
+                .Append(m.MovementDateLocal.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture)).Append('|')
                 .Append(m.GrossCostDeltaMinor).Append('|').Append(m.AccumulatedDepreciationDeltaMinor);
         }
         using (System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
