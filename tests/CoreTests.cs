@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using NorvaFen.Accounting.Core;
 using Xunit;
 
@@ -43,6 +44,22 @@ namespace NorvaFen.Tests
             Assert.Throws<InvalidOperationException>(() => CashCountPolicy.Demand(draft));
             draft.Denominations[1].Quantity = 2;
             Assert.Equal(17000, CashCountPolicy.Demand(draft));
+        }
+
+        private sealed class Roles : IAccountRoleLookup
+        {
+            public AccountRoleResolution Resolve(string roleCode) => new AccountRoleResolution { RoleCode = roleCode, AccountId = roleCode == "IntercompanyDueTo" ? 2 : roleCode == "BankCurrent" ? 3 : 9 };
+        }
+
+        [Fact]
+        public void IntercompanyRepaymentOutClearsTheDueToAndPaysFromTheBank()
+        {
+            var doc = new AccountingDocumentSnapshot { Id = 1, OrganizationId = 1, DocumentType = "IntercompanyRepaymentOut", Status = "Draft", CurrencyCode = "UAH", TotalMinor = 500 };
+            doc.Components.Add(new AccountingDocumentComponentDraft { ComponentCode = "Partner", AmountMinor = 500, DimensionTypeCode = "IntercompanyPartner", DimensionValueStableUid = "P" });
+            doc.Components.Add(new AccountingDocumentComponentDraft { ComponentCode = "Money", AmountMinor = 500, DimensionTypeCode = "BankAccount", DimensionValueStableUid = "B" });
+            var entry = new IntercompanyRepaymentOutV1PostingRuleHandler().Build(new PostingBuildContext { Accounts = new Roles() }, doc);
+            Assert.Equal(500, entry.Lines.Single(x => x.AccountId == 2).DebitMinor);
+            Assert.Equal(500, entry.Lines.Single(x => x.AccountId == 3).CreditMinor);
         }
     }
 }

@@ -17,7 +17,7 @@ public static class IntercompanyPostingPolicy{
  /// </summary>
  static JournalEntryLineDraft L(long a,long dr,long cr,string cur,string memo,string dt,string uid){var l=new JournalEntryLineDraft{AccountId=a,DebitMinor=dr,CreditMinor=cr,CurrencyCode=cur,Memo=memo};if(!string.IsNullOrWhiteSpace(dt))l.Dimensions.Add(dt,uid);return l;}
  /// <summary>
- /// funding and outgoing select the side. Funding out and repayment in debit the intercompany
+ /// funding and outgoing select the side. Funding out and repayment out debit the intercompany
  /// account and credit money; the other two reverse that.
  /// </summary>
  public static JournalEntryDraft Build(PostingBuildContext c,AccountingDocumentSnapshot d,string expected,bool funding,bool outgoing){
@@ -28,8 +28,8 @@ public static class IntercompanyPostingPolicy{
   // Funding out creates a due-from and repayment out clears a due-to; the incoming cases take the
   // opposite account.
   var pos=funding?(outgoing?"IntercompanyDueFrom":"IntercompanyDueTo"):(outgoing?"IntercompanyDueTo":"IntercompanyDueFrom");long ic=c.Accounts.Resolve(pos).AccountId;long money=MoneyRole(c,m.DimensionTypeCode);var e=new JournalEntryDraft{AccountingDocumentId=d.Id,OrganizationId=d.OrganizationId,EntryDateLocal=d.AccountingDateLocal};
-  // The condition is true when funding equals outgoing, i.e. funding out and repayment in.
-  if(funding&&outgoing||(!funding&&!outgoing)){e.Lines.Add(L(ic,d.TotalMinor,0,d.CurrencyCode,expected+" intercompany","IntercompanyPartner",p.DimensionValueStableUid));e.Lines.Add(L(money,0,d.TotalMinor,d.CurrencyCode,expected+" money",m.DimensionTypeCode,m.DimensionValueStableUid));}
+  // The condition is true for outgoing documents, i.e. funding out and repayment out.
+  if(outgoing){e.Lines.Add(L(ic,d.TotalMinor,0,d.CurrencyCode,expected+" intercompany","IntercompanyPartner",p.DimensionValueStableUid));e.Lines.Add(L(money,0,d.TotalMinor,d.CurrencyCode,expected+" money",m.DimensionTypeCode,m.DimensionValueStableUid));}
   else {e.Lines.Add(L(money,d.TotalMinor,0,d.CurrencyCode,expected+" money",m.DimensionTypeCode,m.DimensionValueStableUid));e.Lines.Add(L(ic,0,d.TotalMinor,d.CurrencyCode,expected+" intercompany","IntercompanyPartner",p.DimensionValueStableUid));}
   AccountingInvariantPolicy.DemandBalanced(e.Lines);return e;
  }
@@ -50,8 +50,8 @@ public static class IntercompanyPostingPolicy{
  }
 }
 /// <summary>
-/// Each handler fixes the expected document type and the two flags; changing a flag swaps the debit
-/// and credit accounts.
+/// Each handler fixes the expected document type and the two flags; changing the outgoing flag swaps
+/// the debit and credit sides.
 /// </summary>
 public sealed class IntercompanyFundingOutV1PostingRuleHandler:IPostingRuleHandler{public const string Key="IntercompanyFundingOutV1";public string HandlerKey=>Key;public JournalEntryDraft Build(PostingBuildContext c,AccountingDocumentSnapshot d)=>IntercompanyPostingPolicy.Build(c,d,"IntercompanyFundingOut",true,true);}
 public sealed class IntercompanyFundingInV1PostingRuleHandler:IPostingRuleHandler{public const string Key="IntercompanyFundingInV1";public string HandlerKey=>Key;public JournalEntryDraft Build(PostingBuildContext c,AccountingDocumentSnapshot d)=>IntercompanyPostingPolicy.Build(c,d,"IntercompanyFundingIn",true,false);}
