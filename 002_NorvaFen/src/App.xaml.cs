@@ -100,6 +100,7 @@ public partial class App
                         "Потрібне відновлення",
                         MessageBoxButton.OK,
                         MessageBoxImage.Error);
+                    _fatalException = true;
                     Shutdown(2);
                     return;
                 }
@@ -114,6 +115,7 @@ public partial class App
                     MessageBoxResult.Yes);
                 if (response != MessageBoxResult.Yes)
                 {
+                    _fatalException = true;
                     Shutdown(2);
                     return;
                 }
@@ -277,7 +279,7 @@ public partial class App
 
         // After a fatal error the database may be in an unknown state, so no checkpoint or backup
         // is made; only the mutex is released.
-        if (!_fatalException)
+        if (!_fatalException && _ownsMutex)
         {
             try
             {
