@@ -261,16 +261,17 @@ WHERE fiscal_profile_id=@profile AND status IN ('Pending','Preparing','Sending',
             using (SqliteConnection conn = Database.OpenConnection())
             using (SqliteCommand cmd = conn.CreateCommand())
             {
-                // Upsert rules. opened_at is set only by the first Open and is then kept through
-                // later Open calls. closed_at changes only when the status is Closed.
+                // Upsert rules. opened_at is set by the first Open after a close (or ever) and is
+                // then kept through later Open calls. closed_at is set when the status is Closed
+                // and cleared when the status is Open.
                 // last_x_report_at is never changed here, because @x is always null. last_error is
                 // always overwritten, so a blank error clears it.
                 cmd.CommandText = @"INSERT INTO prro_native_shift_state(fiscal_profile_id,store_id,status,shift_token,opened_at,last_x_report_at,closed_at,last_error,updated_at)
 VALUES(@profile,@store,@status,@token,@opened,@x,@closed,@error,@now)
 ON CONFLICT(fiscal_profile_id) DO UPDATE SET store_id=excluded.store_id,status=excluded.status,shift_token=excluded.shift_token,
- opened_at=CASE WHEN excluded.status='Open' AND prro_native_shift_state.opened_at IS NULL THEN excluded.opened_at ELSE prro_native_shift_state.opened_at END,
+ opened_at=CASE WHEN excluded.status='Open' AND (prro_native_shift_state.opened_at IS NULL OR (prro_native_shift_state.closed_at IS NOT NULL AND prro_native_shift_state.closed_at>=prro_native_shift_state.opened_at)) THEN excluded.opened_at ELSE prro_native_shift_state.opened_at END,
  last_x_report_at=CASE WHEN excluded.last_x_report_at IS NOT NULL THEN excluded.last_x_report_at ELSE prro_native_shift_state.last_x_report_at END,
- closed_at=CASE WHEN excluded.status='Closed' THEN excluded.closed_at ELSE prro_native_shift_state.closed_at END,
+ closed_at=CASE WHEN excluded.status='Closed' THEN excluded.closed_at WHEN excluded.status='Open' THEN NULL ELSE prro_native_shift_state.closed_at END,
  last_error=excluded.last_error,updated_at=excluded.updated_at;";
                 cmd.Parameters.AddWithValue("@profile", fiscalProfileId); cmd.Parameters.AddWithValue("@store", storeId); cmd.Parameters.AddWithValue("@status", status);
                 cmd.Parameters.AddWithValue("@token", (!string.IsNullOrWhiteSpace(shiftToken)) ? ((object)shiftToken) : DBNull.Value);
