@@ -154,5 +154,21 @@ namespace NorvaFen.Tests
             var missing = Assert.ThrowsAny<Exception>(() => service.InspectDocumentAsync(eo, "99999999-9999-9999-9999-999999999999", CancellationToken.None).Result);
             Assert.Contains("XTRACE_HTTP_404", missing.InnerException?.Message ?? missing.Message);
         }
+
+        [Fact]
+        public void NativePrroJobIdentityIsStoredAndReadBackUnderTheMachineCulture()
+        {
+            // Finnish writes times with dots (10.15.00); the stored text must still read back.
+            var culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fi-FI");
+            try
+            {
+                var local = new DateTime(2026, 12, 14, 10, 15, 0, 123);
+                var identity = new PrroNativeFiscalJobIdentityRepository().Capture(new NorvaFen.Infrastructure.Prro.PrroNativeFiscalJobIdentityCaptureRequest
+                { FiscalJobId = 1, StoreId = 1, FiscalProfileId = 1, SourceKind = "Sale", SourceId = 1, DocumentLocalTime = local }, DateTime.UtcNow);
+                Assert.Equal(local, identity.DocumentLocalTime);
+            }
+            finally { Thread.CurrentThread.CurrentCulture = culture; }
+        }
     }
 }

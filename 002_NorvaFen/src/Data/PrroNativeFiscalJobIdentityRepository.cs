@@ -107,7 +107,9 @@ VALUES(@job,@store,@profile,@kind,@source,@uid,@local,@sha,@created);";
                     // parses this exact pattern, so both sides must change together.
                     cmd.Parameters.AddWithValue(
                         "@local",
-                        candidate.DocumentLocalTime.ToString("yyyy-MM-ddTHH:mm:ss.fff"));
+                        candidate.DocumentLocalTime.ToString(
+                            "yyyy-MM-ddTHH:mm:ss.fff",
+                            CultureInfo.InvariantCulture));
                     cmd.Parameters.AddWithValue(
                         "@sha",
                         candidate.IdentitySha256);
