@@ -84,6 +84,7 @@ namespace NorvaFen.Infrastructure.Accounting
             var batch = new AccountingConnectorBatch { ProtocolVersion = "1", SourceInstallationId = probe.SourceInstallationId, StoreGlobalId = probe.StoreGlobalId, CursorBefore = cursor, CursorAfter = cursor, SourceOutboxMaxId = probe.OutboxMaxId };
             // Start with 512 bytes to cover the batch envelope before any event is counted.
             int wire = 512;
+            bool stoppedOnSize = false;
             using (var connection = OpenReadOnly(probe.DatabasePath))
             {
                 // Identity is checked again on the new connection, because the file could be
@@ -119,7 +120,7 @@ LIMIT @limit;";
                             // Stop before the estimated wire size passes 33488896 bytes, but
                             // always take the first event so one large payload still makes
                             // progress; the cursor stays on the last event actually taken.
-                            if (batch.Events.Count > 0 && wire + itemWire > 33488896) break;
+                            if (batch.Events.Count > 0 && wire + itemWire > 33488896) { stoppedOnSize = true; break; }
                             batch.ReadCount++; batch.CursorAfter = id; batch.Events.Add(item); wire += itemWire;
                         }
                     }
@@ -128,9 +129,9 @@ LIMIT @limit;";
             // The maximum is read during Probe, before this connection opens; rows appended since
             // then can push the cursor past it, so it is raised to match.
             batch.SourceOutboxMaxId = Math.Max(batch.SourceOutboxMaxId, batch.CursorAfter);
-            // A short read means the table ran out before the limit; otherwise the end is reached
-            // once the cursor meets the known maximum id.
-            batch.ReachedEnd = batch.ReadCount < limit || batch.CursorAfter >= batch.SourceOutboxMaxId;
+            // A short read not caused by the size cap means the table ran out before the limit;
+            // otherwise the end is reached once the cursor meets the known maximum id.
+            batch.ReachedEnd = (!stoppedOnSize && batch.ReadCount < limit) || batch.CursorAfter >= batch.SourceOutboxMaxId;
             return batch;
         }
 
