@@ -21,7 +21,7 @@ namespace NorvaFen.Tests
         private static readonly string[] KnownFailing =
         {
             "BatchExpirySelfTest", "StockTransferWorkflowSelfTest", "TrialUiSelfTest", "ReceiptTemplateSelfTest", "PrroV054SelfTest",
-            "ReceiptPrintingSelfTest", "ReplenishmentSelfTest", "BatchTransferSelfTest", "TrialEntitlementSelfTest",
+            "ReceiptPrintingSelfTest", "ReplenishmentSelfTest", "TrialEntitlementSelfTest",
             "MiniT400DebtSelfTest", "DirectorPayrollSelfTest"
         };
 
