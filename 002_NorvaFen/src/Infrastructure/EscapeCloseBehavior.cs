@@ -47,7 +47,12 @@ namespace NorvaFen.Infrastructure
 
             // An open combo box drop-down consumes the first Escape, and only a second one closes
             // the window.
-            ComboBox dropDown = Keyboard.FocusedElement as ComboBox;
+            DependencyObject focused = Keyboard.FocusedElement as DependencyObject;
+            ComboBox dropDown = focused as ComboBox;
+            if (dropDown == null && focused is ComboBoxItem)
+                dropDown = ItemsControl.ItemsControlFromItemContainer(focused) as ComboBox;
+            if (dropDown == null && focused is FrameworkElement)
+                dropDown = ((FrameworkElement)focused).TemplatedParent as ComboBox;
             if (dropDown != null && dropDown.IsDropDownOpen)
             {
                 dropDown.IsDropDownOpen = false;
