@@ -674,7 +674,7 @@ namespace NorvaFen.Infrastructure
                 // Code and mapping statuses take precedence over field differences. A name-only
                 // difference gives DataDiff, which is not selected for pushing.
                 var status = !externalCodeMatches && link == "Barcode" ? "CodeDiff"
-                    : !externalCodeMatches && link == "Map" && samePrice && sameWeighted && sameName ? "Mapped"
+                    : !externalCodeMatches && link == "Map" && samePrice && sameWeighted && sameTaxGroup && sameName ? "Mapped"
                     : !samePrice && !sameWeighted && !sameTaxGroup ? "PriceWeightTaxDiff"
                     : !samePrice && !sameWeighted ? "PriceWeightDiff"
                     : !samePrice && !sameTaxGroup ? "PriceTaxDiff"
