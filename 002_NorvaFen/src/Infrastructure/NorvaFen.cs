@@ -247,13 +247,13 @@ public sealed class MiniT400BackgroundQueue : System.IDisposable {
         lock (_sync) {
             if (_stop != null) _stop.Cancel();
             loop = _loop;
-            _loop = null;
         }
         if (loop != null) {
             // Waits at most 2 s for the loop to stop; a timeout or fault is ignored so shutdown is
             // not blocked.
             try { loop.Wait(TimeSpan.FromSeconds(2)); }
             catch { }
+            lock (_sync) if (_loop == loop && loop.IsCompleted) _loop = null;
         }
     }
 }
