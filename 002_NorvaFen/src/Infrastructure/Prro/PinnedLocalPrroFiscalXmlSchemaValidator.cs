@@ -97,7 +97,8 @@ namespace NorvaFen.Infrastructure.Prro
                 };
                 // Setting the flags replaces the defaults, so warnings are reported and counted as
                 // failures.
-                readerSettings.ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings;
+                readerSettings.ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings
+                    | XmlSchemaValidationFlags.ProcessIdentityConstraints;
                 readerSettings.ValidationEventHandler += (sender, args) =>
                 {
                     var prefix = args.Severity == XmlSeverityType.Warning ? "XSD warning: " : "XSD error: ";
