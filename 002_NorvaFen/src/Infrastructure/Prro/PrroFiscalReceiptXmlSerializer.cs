@@ -147,7 +147,7 @@ namespace NorvaFen.Infrastructure.Prro
                     DocumentUid = document.Header.DocumentUid.ToString("D").ToUpperInvariant(),
                     DocumentTypeCode = document.Header.DocumentTypeCode,
                     LocalNumber = document.Header.LocalNumber,
-                    FiscalNumber = document.Header.FiscalNumber,
+                    FiscalNumber = document.Header.FiscalNumber.Trim(),
                     PreviousXmlSha256 = PrroFiscalXmlCoreSerializer.NormalizeSha(document.Header.PreviousXmlSha256),
                     DocumentLocalTime = document.Header.DocumentLocalTime,
                     Testing = document.Header.Testing,

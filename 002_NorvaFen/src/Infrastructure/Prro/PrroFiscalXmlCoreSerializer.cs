@@ -150,7 +150,7 @@ namespace NorvaFen.Infrastructure.Prro
                     DocumentUid = CanonicalGuid(header.DocumentUid),
                     DocumentTypeCode = header.DocumentTypeCode,
                     LocalNumber = header.LocalNumber,
-                    FiscalNumber = header.FiscalNumber,
+                    FiscalNumber = header.FiscalNumber.Trim(),
                     PreviousXmlSha256 = NormalizeSha(header.PreviousXmlSha256),
                     DocumentLocalTime = header.DocumentLocalTime,
                     Testing = header.Testing,
@@ -280,7 +280,7 @@ namespace NorvaFen.Infrastructure.Prro
             Element(writer, "ORDERTIME", h.DocumentLocalTime.ToString("HHmmss", CultureInfo.InvariantCulture));
             Element(writer, "ORDERNUM", h.LocalNumber.ToString(CultureInfo.InvariantCulture));
             Element(writer, "CASHDESKNUM", h.CashDeskNumber.ToString(CultureInfo.InvariantCulture));
-            Element(writer, "CASHREGISTERNUM", h.FiscalNumber);
+            Element(writer, "CASHREGISTERNUM", h.FiscalNumber.Trim());
             Optional(writer, "ORDERRETNUM", h.ReturnFiscalDocumentNumber);
             Optional(writer, "CASHIER", h.CashierName);
             Optional(writer, "COMMENT", h.Comment);
