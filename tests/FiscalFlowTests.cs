@@ -7,6 +7,7 @@ using System.Threading;
 using Microsoft.Data.Sqlite;
 using NorvaFen.Data;
 using NorvaFen.Infrastructure;
+using NorvaFen.Infrastructure.Prro;
 using NorvaFen.Models;
 using NorvaFen.Stubs;
 using Xunit;
@@ -169,6 +170,33 @@ namespace NorvaFen.Tests
                 Assert.Equal(local, identity.DocumentLocalTime);
             }
             finally { Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
+        /// <summary>A native PRRO receipt whose submission and chain reservation are already final.</summary>
+        private static void NativeReceipt(long job, long store, int local, string sha, string state, string chainState)
+        {
+            // The repositories create their tables when constructed.
+            new PrroNativeSubmissionRepository(); new PrroNativeChainRepository();
+            using (var c = Database.OpenConnection())
+            using (var cmd = c.CreateCommand())
+            {
+                cmd.CommandText = "INSERT INTO prro_native_submission_documents(fiscal_job_id,store_id,fiscal_profile_id,source_kind,source_id,document_uid,local_number,document_type_code,fiscal_number,xml_sha256,xml_bytes,state,prepared_at,updated_at) VALUES(@job,@store,@store,'Sale',@job,'UID',@local,0,'4000002411',@sha,x'00',@state,'2026-01-01','2026-01-01');"
+                    + "INSERT INTO prro_native_chain_reservations(fiscal_profile_id,fiscal_job_id,shift_generation,kind,local_number,prepared_xml_sha256,state,reserved_at,updated_at) VALUES(@store,@job,1,'Sale',@local,@sha,@chain,'2026-01-01','2026-01-01');";
+                cmd.Parameters.AddWithValue("@job", job); cmd.Parameters.AddWithValue("@store", store); cmd.Parameters.AddWithValue("@local", local);
+                cmd.Parameters.AddWithValue("@sha", sha); cmd.Parameters.AddWithValue("@state", state); cmd.Parameters.AddWithValue("@chain", chainState);
+                cmd.ExecuteNonQuery();
+            }
+        }
+
+        [Fact]
+        public void ProjectingAnEarlierAcceptedReceiptAgainKeepsTheShiftAtTheLaterOne()
+        {
+            NativeReceipt(2, 1, 1, new string('a', 64), "Accepted", "Accepted");
+            var shifts = new PrroNativeShiftStateRepository();
+            shifts.Save(new PrroNativeShiftSnapshot { FiscalProfileId = 1, State = "Open", LastAcceptedLocalNumber = 2, LastAcceptedXmlSha256 = new string('b', 64) });
+            new PrroNativeOutcomeProjectionService(new PrroNativeSubmissionRepository(), new PrroNativeChainRepository(), shifts).Project(2, DateTime.UtcNow);
+            Assert.Equal(2, shifts.Get(1).LastAcceptedLocalNumber);
+            Assert.Equal(new string('b', 64), shifts.Get(1).LastAcceptedXmlSha256);
         }
     }
 }

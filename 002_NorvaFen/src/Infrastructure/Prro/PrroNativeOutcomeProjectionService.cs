@@ -359,6 +359,12 @@ namespace NorvaFen.Infrastructure.Prro
                     return false;
                 }
 
+                // A receipt at or below the last accepted number is already reflected in the shift.
+                if (shift.LastAcceptedLocalNumber >= submission.LocalNumber)
+                {
+                    return false;
+                }
+
                 PrroNativeShiftSnapshot advanced = shift.Clone();
                 advanced.LastAcceptedLocalNumber = submission.LocalNumber;
                 advanced.LastAcceptedXmlSha256 = submission.XmlSha256;
