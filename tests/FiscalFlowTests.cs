@@ -198,5 +198,16 @@ namespace NorvaFen.Tests
             Assert.Equal(2, shifts.Get(1).LastAcceptedLocalNumber);
             Assert.Equal(new string('b', 64), shifts.Get(1).LastAcceptedXmlSha256);
         }
+
+        [Fact]
+        public void StartupRecoveryOfOneStoreIgnoresAnotherStoresReviewReservation()
+        {
+            NativeReceipt(5, 2, 1, new string('c', 64), "Accepted", "NeedsReview");
+            var submissions = new PrroNativeSubmissionRepository();
+            var chain = new PrroNativeChainRepository();
+            var recovery = new PrroNativeStartupRecoveryCoordinator(submissions, chain, new PrroNativePreparationRecoveryService(chain, submissions),
+                new PrroNativeOutcomeProjectionService(submissions, chain, new PrroNativeShiftStateRepository()));
+            Assert.Equal("READY", recovery.Run(1, DateTime.UtcNow).Status);
+        }
     }
 }

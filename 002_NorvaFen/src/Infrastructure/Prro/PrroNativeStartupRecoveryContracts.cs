@@ -170,7 +170,13 @@ namespace NorvaFen.Infrastructure.Prro
             // found in several sources counts once.
             var reviewJobs = new HashSet<long>();
             foreach (var r in review) reviewJobs.Add(r.FiscalJobId);
-            foreach (var r in unresolved) if (r.State == "NeedsReview") reviewJobs.Add(r.FiscalJobId);
+            foreach (var r in unresolved)
+            {
+                if (r.State != "NeedsReview") continue;
+                var owner = _submissions.GetByJob(r.FiscalJobId);
+                if (owner != null && owner.StoreId != storeId) continue;
+                reviewJobs.Add(r.FiscalJobId);
+            }
             foreach (var item in report.Items) if (item.NeedsReview && item.FiscalJobId > 0) reviewJobs.Add(item.FiscalJobId);
             report.PendingCount = pending.Count;
             // Quarantined submissions that produced no job id still count as one review item. For
