@@ -127,7 +127,7 @@ public static class PrroV030SelfTest
     {
         // The document declares an external entity. Rejection may surface as either an
         // XmlException or an InvalidOperationException, and both count as blocked.
-        var xml = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><!DOCTYPE x [<!ENTITY e SYSTEM=\"file:///etc/passwd\">]><x>&e;</x>");
+        var xml = Encoding.UTF8.GetBytes("<?xml version=\"1.0\"?><!DOCTYPE x [<!ENTITY e SYSTEM \"file:///etc/passwd\">]><x>&e;</x>");
         var blocked = false;
         try { PrroSecureXmlGuard.ValidateWellFormed(xml); }
         catch (XmlException) { blocked = true; }
