@@ -95,10 +95,10 @@ namespace NorvaFen.Infrastructure.Prro
                     MaxCharactersFromEntities = 0,
                     MaxCharactersInDocument = 2 * 1024 * 1024
                 };
-                // Setting the flags replaces the defaults, so warnings are reported and counted as
-                // failures.
+                // Setting the flags replaces the defaults, so the default flags are listed again;
+                // warnings are reported and counted as failures.
                 readerSettings.ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings
-                    | XmlSchemaValidationFlags.ProcessIdentityConstraints;
+                    | XmlSchemaValidationFlags.ProcessIdentityConstraints | XmlSchemaValidationFlags.AllowXmlAttributes;
                 readerSettings.ValidationEventHandler += (sender, args) =>
                 {
                     var prefix = args.Severity == XmlSeverityType.Warning ? "XSD warning: " : "XSD error: ";

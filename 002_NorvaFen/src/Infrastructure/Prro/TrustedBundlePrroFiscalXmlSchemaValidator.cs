@@ -76,7 +76,7 @@ public sealed class TrustedBundlePrroFiscalXmlSchemaValidator : IPrroFiscalXmlSc
                 XmlResolver = null,
                 ValidationType = ValidationType.Schema,
                 Schemas = schemas,
-                ValidationFlags = XmlSchemaValidationFlags.ReportValidationWarnings,
+                ValidationFlags = XmlSchemaValidationFlags.ProcessIdentityConstraints | XmlSchemaValidationFlags.AllowXmlAttributes | XmlSchemaValidationFlags.ReportValidationWarnings,
                 MaxCharactersFromEntities = 0,
                 MaxCharactersInDocument = 2 * 1024 * 1024
             };
