@@ -126,5 +126,13 @@ namespace NorvaFen.Tests
                 finally { Environment.SetEnvironmentVariable("NORVAFEN_DPS_TEST_ENDPOINT", null); }
             }
         }
+
+        [Fact]
+        public void SaleSagaWithADeclinedFiscalJobNeedsAttention()
+        {
+            var snapshot = new PrroPaymentFiscalSagaSnapshot { Saga = new PrroPaymentFiscalSagaRecord { OperationType = "Sale" } };
+            snapshot.Fiscal.Done = 1; snapshot.Fiscal.Declined = 1;
+            Assert.Equal("FiscalAttention", PrroPaymentFiscalSagaPolicy.EvaluateSale(snapshot).Status);
+        }
     }
 }

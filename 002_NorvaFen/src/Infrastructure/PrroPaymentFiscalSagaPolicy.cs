@@ -39,7 +39,7 @@ namespace NorvaFen.Infrastructure
             // treated as a plain failure to retry or reverse.
             if (snapshot.Fiscal.HasUncertain) return Decision("NeedsReview", false, false, false, "Фіскальний результат невизначений. Автоматичний reversal заборонений до звірки з ДПС.");
             if (snapshot.Fiscal.Error > 0) return Decision("FiscalAttention", false, false, false, "Є фіскальні jobs у Error; потрібне безпечне рішення/повтор.");
-            if (snapshot.Fiscal.Cancelled > 0) return Decision("FiscalAttention", false, false, false, "Частина фіскальних jobs скасована; saga потребує ручного рішення.");
+            if (snapshot.Fiscal.Declined > 0 || snapshot.Fiscal.Cancelled > 0) return Decision("FiscalAttention", false, false, false, "Частина фіскальних jobs відхилена або скасована; saga потребує ручного рішення.");
             if (snapshot.Fiscal.AllDone) return Decision("Completed", false, false, true, "Оплата та всі native PRRO fiscal jobs підтверджені.");
             return Decision("AwaitFiscal", false, false, false, "Native PRRO fiscal jobs очікують завершення.");
         }
