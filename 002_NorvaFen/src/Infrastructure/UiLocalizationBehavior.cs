@@ -202,6 +202,19 @@ namespace NorvaFen.Infrastructure
             if (Observed.TryGetValue(target, out marker)) return;
             Observed.Add(target, new Marker());
             descriptor.AddValueChanged(target, handler);
+            var element = target as FrameworkElement;
+            if (element != null)
+            {
+                // The handler is detached on unload and attached again by the next load.
+                RoutedEventHandler unloaded = null;
+                unloaded = (s, args) =>
+                {
+                    element.Unloaded -= unloaded;
+                    descriptor.RemoveValueChanged(target, handler);
+                    Observed.Remove(target);
+                };
+                element.Unloaded += unloaded;
+            }
         }
 
         private static bool HasBinding(DependencyObject target, DependencyProperty property)
