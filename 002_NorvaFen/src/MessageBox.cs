@@ -24,8 +24,9 @@ namespace NorvaFen
    if (actualOwner != null && actualOwner.IsVisible && !ReferenceEquals(actualOwner, window)) window.Owner = actualOwner;
    else window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
    window.ShowDialog();
-   // Closing with no choice made counts as the safe default: No for Yes/No, otherwise OK.
-   return window.Result == MessageBoxResult.None ? DefaultFor(button) : window.Result;
+   // Closing with no choice made counts as the safe default: Cancel when offered, No for Yes/No, otherwise OK.
+   if (window.Result != MessageBoxResult.None) return window.Result;
+   return button == MessageBoxButton.OKCancel || button == MessageBoxButton.YesNoCancel ? MessageBoxResult.Cancel : DefaultFor(button);
   }
   static MessageBoxResult DefaultFor(MessageBoxButton button) => button == MessageBoxButton.YesNo ? MessageBoxResult.No : MessageBoxResult.OK;
 
