@@ -149,7 +149,7 @@ namespace NorvaFen.Views
             // Tries the user's culture first, then swaps commas for dots and uses invariant
             // culture, so both "7,5" and "7.5" read as 7.5. With a comma decimal separator,
             // "1,234" is taken as 1.234, not 1234.
-            if (!decimal.TryParse(input.Text, NumberStyles.Number, CultureInfo.CurrentCulture, out value)
+            if (!decimal.TryParse(input.Text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out value)
                 && !decimal.TryParse(input.Text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out value))
                 throw new InvalidOperationException("Некоректне число: " + input.Text);
             return value;
