@@ -30,7 +30,7 @@ public sealed class AnalyticsWorkspaceView : UserControl
  {
   PermissionService.Demand(user,"reports.view","перегляд розширеної аналітики"); _user=user; _preferences=_settings.Load(user.Id);
   // Copied so edits do not touch the stored LastQuery until preferences are saved.
-  _query=_preferences.LastQuery.Copy(); Background=ModernWorkspaceUi.Brush("BgBrush");FontSize=13;FontWeight=FontWeights.Normal;
+  _query=_preferences.LastQuery.Copy();AnalyticsCalculator.ApplyPeriod(_query,DateTime.Today); Background=ModernWorkspaceUi.Brush("BgBrush");FontSize=13;FontWeight=FontWeights.Normal;
   var root=new Grid{Margin=new(4)};Content=root;for(int i=0;i<5;i++)root.RowDefinitions.Add(new RowDefinition{Height=i==3?new GridLength(1,GridUnitType.Star):GridLength.Auto});
   AddChoices(_period,"Today","Сьогодні","Yesterday","Вчора","Week","Цей тиждень","7","7 днів","14","14 днів","30","30 днів","90","90 днів","180","180 днів","365","365 днів","Month","Цей місяць","PreviousMonth","Минулий місяць","Quarter","Цей квартал","Year","Цей рік","Custom","Власні дати");
   AddChoices(_report,"Overview","Огляд","Products","Товари","Categories","Категорії","ABC","ABC","Stock","Запаси");
@@ -48,7 +48,7 @@ public sealed class AnalyticsWorkspaceView : UserControl
   _table.MouseDoubleClick+=(_,e)=>{if(ItemsControl.ContainerFromElement(_table,e.OriginalSource as DependencyObject) is DataGridRow)OpenSelected(false);};
   // e.Handled suppresses the grid's own sort, and ApplySort sorts the view instead. A column with
   // no current direction sorts descending.
-  _table.Sorting+=(_,e)=>{e.Handled=true;_query.SortDescending=e.Column.SortDirection!=System.ComponentModel.ListSortDirection.Ascending;_query.SortColumn=e.Column.SortMemberPath;ApplySort();SavePreferences();};
+  _table.Sorting+=(_,e)=>{e.Handled=true;_query.SortDescending=e.Column.SortDirection!=System.ComponentModel.ListSortDirection.Descending;_query.SortColumn=e.Column.SortMemberPath;ApplySort();SavePreferences();};
   // Ignored while Render sets DisplayIndex itself. ColumnOrder keeps "Report:Member" entries for
   // every report, and only this report's entries are replaced. Reordering Products keeps an
   // existing "ABC:Stock" entry.
