@@ -459,17 +459,19 @@ namespace NorvaFen.Views
             DashboardSettingsPanel.Visibility = DashboardSettingsPanel.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible;
         }
 
-        private void SaveDashboardLayoutButton_OnClick(object sender, RoutedEventArgs e)
+        private async void SaveDashboardLayoutButton_OnClick(object sender, RoutedEventArgs e)
         {
             try
             {
                 // _displaySettings is replaced before the reload-free redraw, so RenderSalesChart
-                // uses the new type. The stored snapshot still holds the old period's data until
-                // the next reload.
+                // uses the new type. A changed period starts a reload so the chart gets data for
+                // that period.
                 _displaySettings = ReadDashboardSettingsControls();
                 _dashboardSettingsService.Save(_currentUser == null ? 0L : _currentUser.Id, _displaySettings);
                 ApplyDashboardDisplaySettings();
                 RenderSalesChart(_lastSnapshot);
+                if (_lastSnapshot == null || _lastSnapshot.SalesTrend.Count != _displaySettings.SalesChartPeriodDays)
+                    await ReloadAsync();
                 DashboardSettingsPanel.Visibility = Visibility.Collapsed;
                 StatusText.Foreground = (Brush)FindResource("SuccessBrush");
                 StatusText.Text = "Вигляд головного екрана збережено для користувача «" + (_currentUser == null ? "—" : _currentUser.DisplayName) + "».";
