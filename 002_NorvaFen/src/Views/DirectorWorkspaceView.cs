@@ -1004,7 +1004,7 @@ namespace NorvaFen.Views
                     .Distinct().Concat(CardNames.Keys.Except(_query.Cards ?? new List<string>())).ToList();
                 // This is a mutable working copy. _query.Cards changes only when "Застосувати" is
                 // pressed, so closing the dialog discards the edits.
-                var selected = _query.Cards.ToList();
+                var selected = (_query.Cards ?? new List<string>()).ToList();
                 var list = new ListBox { MinHeight = 200 };
                 Action refresh = () =>
                 {
