@@ -72,9 +72,13 @@ namespace NorvaFen.Views
                 var recent = _fiscal.GetRecentReceipts(25);
                 var link = shift == null ? null : _fiscal.GetShiftForLocalCashShift(shift.Id);
 
+                var previous = RecentGrid.SelectedItem as FiscalReceiptRecord;
                 RecentGrid.ItemsSource = recent;
-                // The first row is selected only when nothing is selected yet, so a periodic
-                // reload does not jump the user's selection to the top.
+                // The previously selected document is selected again in the new list. The first
+                // row is selected only when nothing is selected yet, so a periodic reload does not
+                // jump the user's selection to the top.
+                var keep = previous == null ? null : recent.FirstOrDefault(r => r.Id == previous.Id);
+                if (keep != null) RecentGrid.SelectedItem = keep;
                 if (RecentGrid.SelectedItem == null && recent.Count > 0) RecentGrid.SelectedIndex = 0;
 
                 LocalShiftText.Text = shift == null ? "Закрита" : "Відкрита · #" + shift.Id;
