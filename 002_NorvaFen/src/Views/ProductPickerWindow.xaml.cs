@@ -20,6 +20,7 @@ namespace NorvaFen.Views
         private readonly User _currentUser;
         private bool _reloadRunning;
         private bool _reloadPending;
+        private TaskCompletionSource<bool> _reloadDone;
         private bool _dialogCompletionStarted;
 
         public Product SelectedProduct { get; private set; }
@@ -76,17 +77,19 @@ namespace NorvaFen.Views
         }
 
         /// <summary>
-        /// Only one search runs at a time. A call made while one is running just sets
-        /// _reloadPending, and the running loop repeats, so the latest input wins.
+        /// Only one search runs at a time. A call made while one is running sets _reloadPending
+        /// and waits for the running loop, which repeats, so the latest input wins.
         /// </summary>
         private async Task ReloadAsync()
         {
             if (_reloadRunning)
             {
                 _reloadPending = true;
+                await _reloadDone.Task;
                 return;
             }
             _reloadRunning = true;
+            _reloadDone = new TaskCompletionSource<bool>();
             try
             {
                 do
@@ -178,6 +181,7 @@ namespace NorvaFen.Views
             {
                 // Resetting the flag in finally means later searches still run after an exception.
                 _reloadRunning = false;
+                _reloadDone.SetResult(true);
             }
         }
 
