@@ -18,6 +18,8 @@ namespace NorvaFen.Views
         private readonly PrroFiscalPayloadPreparationService _preparation = new PrroFiscalPayloadPreparationService();
         private PrroFiscalTaxGroup _editingTaxGroup;
         private PrroFiscalPaymentMapping _editingPayment;
+        private long? _keptTaxGroupProductId;
+        private long? _keptTaxGroupId;
 
         public PrroFiscalDataWindow(User user, long storeId)
         {
@@ -158,10 +160,13 @@ namespace NorvaFen.Views
                 var settings = _repository.GetProductSettings(_storeId, productId);
                 // The combo holds fresh objects after every Reload, so the stored group is looked
                 // up by Id rather than by reference. An inherited setting shows no selection. A
-                // group absent from the list, such as an inactive one, also shows no selection.
+                // group absent from the list, such as an inactive one, also shows no selection,
+                // and it is remembered so that saving this product keeps it.
                 ProductTaxGroupBox.SelectedItem = settings.InheritTaxGroup
                     ? null
                     : (ProductTaxGroupBox.ItemsSource as System.Collections.IEnumerable)?.Cast<PrroFiscalTaxGroup>().FirstOrDefault((PrroFiscalTaxGroup x) => { return settings.TaxGroupId.HasValue && x.Id == settings.TaxGroupId.Value; });
+                _keptTaxGroupProductId = productId;
+                _keptTaxGroupId = !settings.InheritTaxGroup && ProductTaxGroupBox.SelectedItem == null ? settings.TaxGroupId : null;
                 ProductUktzedBox.Text = settings.InheritUktzed ? string.Empty : settings.Uktzed ?? string.Empty;
                 // An inherited or empty marking mode is shown as "None".
                 ProductMarkingBox.SelectedItem = settings.InheritMarkingMode ? "None" : settings.MarkingMode ?? "None";
@@ -180,15 +185,17 @@ namespace NorvaFen.Views
                 DemandManage();
                 long productId = ParseId(ProductIdBox.Text, "Product ID");
                 var tax = ProductTaxGroupBox.SelectedItem as PrroFiscalTaxGroup;
+                long? keptTaxGroupId = tax == null && _keptTaxGroupProductId == productId ? _keptTaxGroupId : null;
                 // The inherit flags follow from the inputs. No selected group means the group is
-                // inherited, and a blank or whitespace УКТЗЕД means it is inherited. The marking
+                // inherited, unless the loaded product had a group not in the list, which is kept,
+                // and a blank or whitespace УКТЗЕД means it is inherited. The marking
                 // mode is always stored explicitly, so saving here never leaves it inherited.
                 _repository.SaveProductSettings(new PrroProductFiscalSettings
                 {
                     StoreId = _storeId,
                     ProductId = productId,
-                    TaxGroupId = tax?.Id,
-                    InheritTaxGroup = tax == null,
+                    TaxGroupId = tax?.Id ?? keptTaxGroupId,
+                    InheritTaxGroup = tax == null && keptTaxGroupId == null,
                     Uktzed = ProductUktzedBox.Text,
                     InheritUktzed = string.IsNullOrWhiteSpace(ProductUktzedBox.Text),
                     MarkingMode = Convert.ToString(ProductMarkingBox.SelectedItem),
