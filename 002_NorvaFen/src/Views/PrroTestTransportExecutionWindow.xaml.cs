@@ -97,17 +97,18 @@ public partial class PrroTestTransportExecutionWindow : Window
         // second attempt cannot start while one is in flight.
         _executing = true;
         RefreshButtons();
+        string outcome = string.Empty;
         try
         {
             var record = await _service.ExecutePreparedAsync(selected.Id, _user);
-            SummaryText.Text = "DPS TEST result: " + record.Classification + " · status " + record.DpsStatusDisplay + " · " + record.Message;
+            outcome = "DPS TEST result: " + record.Classification + " · status " + record.DpsStatusDisplay + " · " + record.Message;
         }
         catch (Exception ex)
         {
             // An exception here is reported as the attempt not starting or being blocked before
             // transport, unlike timeouts after TransportStarted, which the confirmation text says
             // become NeedsReview.
-            SummaryText.Text = "TEST attempt не стартував або був заблокований до transport boundary: " + ex.Message;
+            outcome = "TEST attempt не стартував або був заблокований до transport boundary: " + ex.Message;
         }
         finally
         {
@@ -115,6 +116,7 @@ public partial class PrroTestTransportExecutionWindow : Window
             // state the attempt left, whether it succeeded or failed.
             _executing = false;
             Reload();
+            SummaryText.Text = outcome;
         }
     }
 
