@@ -160,7 +160,9 @@ namespace NorvaFen.Views
             {
                 // Always reloads so the newly recorded probe run appears even when the query
                 // threw.
+                var outcome = SummaryText.Text;
                 Reload();
+                SummaryText.Text = outcome + " · " + SummaryText.Text;
             }
         }
 
