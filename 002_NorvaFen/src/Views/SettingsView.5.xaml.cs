@@ -222,10 +222,13 @@ namespace NorvaFen.Views
             AccountingLanVpnReadinessPlan plan;
             try
             {
+                var endpoint = AccountingLanVpnEndpointText.Text;
+                var thumbprint = AccountingLanVpnCertificateThumbprintText.Text;
+                var remoteAddresses = AccountingLanVpnRemoteAddressesText.Text;
                 plan = await Task.Run(() => AccountingLanVpnProvisioningPolicy.BuildReadinessPlan(
-                    AccountingLanVpnEndpointText.Text,
-                    AccountingLanVpnCertificateThumbprintText.Text,
-                    AccountingLanVpnRemoteAddressesText.Text));
+                    endpoint,
+                    thumbprint,
+                    remoteAddresses));
                 // A plan that does not pass is turned into an exception so it shares the catch
                 // below and returns before any confirmation or system change.
                 if (!plan.Ready)
