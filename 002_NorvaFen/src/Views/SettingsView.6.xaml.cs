@@ -524,7 +524,8 @@ namespace NorvaFen.Views
                 NetworkStatusText.Text = "Перевірка доступу...";
                 // The untrimmed text box value is tested, so it can differ from the trimmed path
                 // that Save stores.
-                string path = await System.Threading.Tasks.Task.Run(delegate { return _backupService.TestNetworkPath(NetworkPathTextBox.Text); });
+                string networkPath = NetworkPathTextBox.Text;
+                string path = await System.Threading.Tasks.Task.Run(delegate { return _backupService.TestNetworkPath(networkPath); });
                 NetworkStatusText.Text = "Доступ є. NorvaFen може записувати копії в: " + path;
             }
             catch (Exception ex)
