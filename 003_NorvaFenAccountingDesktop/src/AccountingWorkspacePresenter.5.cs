@@ -61,7 +61,7 @@ namespace NorvaFen.Accounting.Desktop
             // and the text is parsed with the invariant culture. This lets "12,50" and "12.50"
             // both succeed on either kind of system. Empty input fails both parses and raises the
             // "enter a valid number" message.
-            if (!decimal.TryParse(text, NumberStyles.Number, CultureInfo.CurrentCulture, out amount) &&
+            if (!decimal.TryParse(text, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.CurrentCulture, out amount) &&
                 !decimal.TryParse(text.Replace(',', '.'), NumberStyles.Number, CultureInfo.InvariantCulture, out amount))
                 throw new InvalidOperationException(fieldName + ": введіть коректне число.");
             if (amount <= 0m) throw new InvalidOperationException(fieldName + " повинна бути більшою за нуль.");
