@@ -811,7 +811,7 @@ namespace NorvaFen.Accounting.Data
         /// </summary>
         private static string NormalizeLocal(DateTime value)
         {
-            return DateTime.SpecifyKind(value, DateTimeKind.Unspecified).ToString("yyyy-MM-ddTHH:mm:ss.fff");
+            return DateTime.SpecifyKind(value, DateTimeKind.Unspecified).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
