@@ -195,6 +195,16 @@ INSERT INTO account_role_bindings(organization_id,role_code,account_id,effective
         }
 
         [Fact]
+        public void PeriodRegisterShowsTheStateOfTheLatestCloseRun()
+        {
+            Exec(@"INSERT INTO accounting_periods(id,organization_id,year,month,status) VALUES(1,1,2026,8,'Open');
+INSERT INTO period_close_runs(id,organization_id,year,month,state) VALUES(1,1,2026,8,'Completed'),(2,1,2026,8,'Blocked');");
+            var row = new SqliteAccountingPeriodRegisterService(_connections).List(1).Periods.Single();
+            Assert.Equal(2, row.CloseRunCount);
+            Assert.Equal("Blocked", row.LastCloseRunState);
+        }
+
+        [Fact]
         public void ProvisionReversalNegatesEachOriginalMovementOnce()
         {
             Exec(@"INSERT INTO provision_movements(organization_id,policy_id,movement_date_local,movement_kind,delta_minor,currency_code,accounting_document_id,journal_entry_id,movement_sha256)

@@ -30,9 +30,10 @@ namespace NorvaFen.Accounting.Data
             {
                 // One row per period; the LEFT JOIN keeps periods with no closing runs, giving a
                 // count of 0 and a null last state. Grouping on every selected period column is
-                // what lets COUNT and MAX sit alongside them. Newest periods come first.
+                // what lets COUNT sit alongside them; the last state is taken from the run with the
+                // highest id. Newest periods come first.
                 command.CommandText =
-"SELECT p.id,p.organization_id,p.year,p.month,p.status,p.closed_at_utc,p.reopened_at_utc,p.reopen_reason,COUNT(r.id),MAX(r.state) FROM accounting_periods p LEFT JOIN period_close_runs r ON r.organization_id=p.organization_id AND r.year=p.year AND r.month=p.month WHERE p.organization_id=@org GROUP BY p.id,p.organization_id,p.year,p.month,p.status,p.closed_at_utc,p.reopened_at_utc,p.reopen_reason ORDER BY p.year DESC,p.month DESC;";
+"SELECT p.id,p.organization_id,p.year,p.month,p.status,p.closed_at_utc,p.reopened_at_utc,p.reopen_reason,COUNT(r.id),(SELECT r2.state FROM period_close_runs r2 WHERE r2.organization_id=p.organization_id AND r2.year=p.year AND r2.month=p.month ORDER BY r2.id DESC LIMIT 1) FROM accounting_periods p LEFT JOIN period_close_runs r ON r.organization_id=p.organization_id AND r.year=p.year AND r.month=p.month WHERE p.organization_id=@org GROUP BY p.id,p.organization_id,p.year,p.month,p.status,p.closed_at_utc,p.reopened_at_utc,p.reopen_reason ORDER BY p.year DESC,p.month DESC;";
                 command.Parameters.AddWithValue("@org", organizationId);
                 using (var reader = command.ExecuteReader())
                     while (reader.Read())
