@@ -613,7 +613,7 @@ LIMIT 1;";
         {
             // Dates are compared as "yyyy-MM-dd" text, which sorts the same way as the dates, so
             // the stored effective_from and effective_to values must use that format.
-            string date = accountingDate.ToString("yyyy-MM-dd");
+            string date = accountingDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             ApprovedPostingRuleRevision resolved = null;
             int count = 0;
 
@@ -809,7 +809,7 @@ VALUES(
         private static string NormalizeLocal(DateTime value)
         {
             return DateTime.SpecifyKind(value, DateTimeKind.Unspecified)
-                .ToString("yyyy-MM-ddTHH:mm:ss.fff");
+                .ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -846,7 +846,7 @@ VALUES(
                 _connection = connection;
                 _tx = tx;
                 _organizationId = organizationId;
-                _date = accountingDate.ToString("yyyy-MM-dd");
+                _date = accountingDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
 
             public AccountRoleResolution Resolve(string roleCode)
