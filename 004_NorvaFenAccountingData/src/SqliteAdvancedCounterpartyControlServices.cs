@@ -147,7 +147,7 @@ ORDER BY cp.display_name,x.currency_code;";
                 cmd.Parameters.AddWithValue("@o", org);
                 // Dates are compared as yyyy-MM-dd text through SQLite date(), so only the
                 // calendar day of asOf matters.
-                cmd.Parameters.AddWithValue("@d", asOf.ToString("yyyy-MM-dd"));
+                cmd.Parameters.AddWithValue("@d", asOf.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
                 using (var r = cmd.ExecuteReader())
                     while (r.Read())
                     {
@@ -217,7 +217,7 @@ COALESCE((SELECT SUM(rem) FROM ob WHERE counterparty_id=cp.id AND currency_code=
 FROM curr x JOIN counterparties cp ON cp.id=x.counterparty_id
 ORDER BY cp.display_name,x.currency_code;";
                 cmd.Parameters.AddWithValue("@o", org);
-                cmd.Parameters.AddWithValue("@asof", asOf.ToString("yyyy-MM-dd"));
+                cmd.Parameters.AddWithValue("@asof", asOf.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
                 using (var r = cmd.ExecuteReader())
                     while (r.Read())
                         report.Rows.Add(new CounterpartyAgingRow
@@ -290,7 +290,7 @@ SELECT last_insert_rowid();";
                     cmd.Parameters.AddWithValue("@o", org);
                     cmd.Parameters.AddWithValue("@cp", cp);
                     cmd.Parameters.AddWithValue("@cur", cur);
-                    cmd.Parameters.AddWithValue("@d", asOf.ToString("yyyy-MM-dd"));
+                    cmd.Parameters.AddWithValue("@d", asOf.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
                     cmd.Parameters.AddWithValue("@lr", lr);
                     cmd.Parameters.AddWithValue("@sr", sr);
                     cmd.Parameters.AddWithValue("@lp", lp);
@@ -329,7 +329,7 @@ WHERE e.organization_id=@o AND e.state='Posted' AND date(e.entry_date_local)<=da
 AND l.account_id=(SELECT b.account_id FROM account_role_bindings b WHERE b.organization_id=@o AND b.role_code=@role AND b.effective_from<=@d AND (b.effective_to IS NULL OR b.effective_to>=@d) ORDER BY b.effective_from DESC LIMIT 1);";
                 cmd.Parameters.AddWithValue("@debit", debitNormal ? 1 : 0);
                 cmd.Parameters.AddWithValue("@o", org);
-                cmd.Parameters.AddWithValue("@d", asOf.ToString("yyyy-MM-dd"));
+                cmd.Parameters.AddWithValue("@d", asOf.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
                 cmd.Parameters.AddWithValue("@cp", cp);
                 cmd.Parameters.AddWithValue("@cur", cur);
                 cmd.Parameters.AddWithValue("@role", role);
@@ -361,7 +361,7 @@ AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_source_reversals r WHERE r.
                 cmd.Parameters.AddWithValue("@cur", cur);
                 cmd.Parameters.AddWithValue("@ok", obligationKind);
                 cmd.Parameters.AddWithValue("@sk", sourceKind);
-                cmd.Parameters.AddWithValue("@d", asOf.ToString("yyyy-MM-dd"));
+                cmd.Parameters.AddWithValue("@d", asOf.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
                 return Convert.ToInt64(cmd.ExecuteScalar());
             }
         }
@@ -400,10 +400,10 @@ AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_sources s WHERE s.source_jo
                 "A receivable/payable ledger line lacks settlement evidence.");
 
             // An allocation still in force whose source or obligation has been reversed. This
-            // check does not filter by organization.
+            // check is limited to the organization.
             Add(report, "ACTIVE_ALLOCATION", "Blocker",
                 Count(@"SELECT COUNT(*) FROM counterparty_settlement_allocations a
-WHERE NOT EXISTS(SELECT 1 FROM counterparty_settlement_allocation_reversals r WHERE r.allocation_id=a.id)
+WHERE a.organization_id=@o AND NOT EXISTS(SELECT 1 FROM counterparty_settlement_allocation_reversals r WHERE r.allocation_id=a.id)
 AND (EXISTS(SELECT 1 FROM counterparty_settlement_source_reversals x WHERE x.source_id=a.source_id)
  OR EXISTS(SELECT 1 FROM counterparty_settlement_obligation_reversals x WHERE x.obligation_id=a.obligation_id));", org, asOf),
                 "An active allocation references reversed evidence.");
@@ -448,7 +448,7 @@ AND o.amount_minor>COALESCE((SELECT SUM(a.amount_minor) FROM counterparty_settle
             {
                 cmd.CommandText = sql;
                 cmd.Parameters.AddWithValue("@o", o);
-                cmd.Parameters.AddWithValue("@d", d.ToString("yyyy-MM-dd"));
+                cmd.Parameters.AddWithValue("@d", d.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture));
                 return Convert.ToInt64(cmd.ExecuteScalar());
             }
         }
