@@ -1080,7 +1080,7 @@ LIMIT 1;";
             string documentType,
             DateTime accountingDate)
         {
-            string date = accountingDate.ToString("yyyy-MM-dd");
+            string date = accountingDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             ApprovedPostingRuleRevision selected = null;
             int count = 0;
             using (SqliteCommand cmd = connection.CreateCommand())
@@ -1285,7 +1285,7 @@ WHERE organization_id=@organization
         private static string NormalizeLocal(DateTime value)
         {
             return DateTime.SpecifyKind(value, DateTimeKind.Unspecified)
-                .ToString("yyyy-MM-ddTHH:mm:ss.fff");
+                .ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -1334,7 +1334,7 @@ WHERE organization_id=@organization
                 // Binding dates are compared as "yyyy-MM-dd" text, so stored effective_from and
                 // effective_to values must use the same layout. ParseExact below throws on any
                 // other layout.
-                _date = accountingDate.ToString("yyyy-MM-dd");
+                _date = accountingDate.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             }
 
             /// <summary>
