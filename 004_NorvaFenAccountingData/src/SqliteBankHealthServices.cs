@@ -20,15 +20,15 @@ namespace NorvaFen.Accounting.Data
             // batch was finalized, so the batch is repaired instead of posted twice. Any status
             // other than Draft or Posted is refused before the batch state changes.
             var snapshot=_docs.Get(document); if(snapshot.Status=="Posted"){RecoverFinalize(batchId,document,userId,utcNow); return document;} if(snapshot.Status!="Draft") throw new InvalidOperationException("Bank application document is neither Draft nor Posted.");
-            MarkPosting(batchId,document,userId,utcNow);
+            MarkPosting(batchId,document,userId,utcNow); bool posted=false;
             try
             {
                 // Evidence is captured right after posting and before the statement line is
                 // confirmed, so a line never reaches Posted without evidence if this step throws.
-                _posting.Post(document,userId,utcNow); _evidence.Capture(batchId,utcNow);
+                _posting.Post(document,userId,utcNow); posted=true; _evidence.Capture(batchId,utcNow);
                 var line=LineId(batchId); _bank.ConfirmPosted(line,utcNow); MarkPosted(batchId,document,userId,"Posting completed.",utcNow,"Posted"); return document;
             }
-            catch(Exception ex){MarkNeedsReview(batchId,ex.Message,userId,utcNow);try{_bank.MarkNeedsReview(LineId(batchId),"Bank application failed: "+ex.Message,utcNow);}catch{} throw;}
+            catch(Exception ex){MarkNeedsReview(batchId,ex.Message,userId,utcNow);if(!posted)try{_bank.MarkNeedsReview(LineId(batchId),"Bank application failed: "+ex.Message,utcNow);}catch{} throw;}
         }
         private void RecoverFinalize(long batchId,long documentId,long? userId,DateTime now)
         {
