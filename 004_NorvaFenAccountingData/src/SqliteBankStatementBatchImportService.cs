@@ -267,7 +267,7 @@ SELECT last_insert_rowid();";
                 cmd.Parameters.AddWithValue("@external", Db(line.ExternalTransactionId));
                 // Local transaction times are stored with millisecond precision and no offset, and
                 // the evidence row uses the same format.
-                cmd.Parameters.AddWithValue("@date", line.TransactionDateLocal.ToString("yyyy-MM-ddTHH:mm:ss.fff"));
+                cmd.Parameters.AddWithValue("@date", line.TransactionDateLocal.ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture));
                 cmd.Parameters.AddWithValue("@direction", line.Direction);
                 cmd.Parameters.AddWithValue("@amount", line.AmountMinor);
                 cmd.Parameters.AddWithValue("@currency", line.CurrencyCode.Trim().ToUpperInvariant());
@@ -294,7 +294,7 @@ VALUES(@uid,@organization,@account,@line,@identity,@source,@external,@date,@dire
                 cmd.Parameters.AddWithValue("@identity", identitySha256);
                 cmd.Parameters.AddWithValue("@source", line.ExactSourceSha256.Trim().ToLowerInvariant());
                 cmd.Parameters.AddWithValue("@external", Db(line.ExternalTransactionId));
-                cmd.Parameters.AddWithValue("@date", line.TransactionDateLocal.ToString("yyyy-MM-ddTHH:mm:ss.fff"));
+                cmd.Parameters.AddWithValue("@date", line.TransactionDateLocal.ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture));
                 cmd.Parameters.AddWithValue("@direction", line.Direction);
                 cmd.Parameters.AddWithValue("@amount", line.AmountMinor);
                 cmd.Parameters.AddWithValue("@currency", line.CurrencyCode.Trim().ToUpperInvariant());

@@ -364,12 +364,12 @@ LIMIT 1;";
 		{
 			// The kind is reset to Unspecified, so no time-zone conversion happens; only the
 			// calendar date is kept.
-			return DateTime.SpecifyKind(value, DateTimeKind.Unspecified).ToString("yyyy-MM-dd");
+			return DateTime.SpecifyKind(value, DateTimeKind.Unspecified).ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		private static string NormalizeLocal(DateTime value)
 		{
-			return DateTime.SpecifyKind(value, DateTimeKind.Unspecified).ToString("yyyy-MM-ddTHH:mm:ss.fff");
+			return DateTime.SpecifyKind(value, DateTimeKind.Unspecified).ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
 		}
 
 		private static DateTime ParseLocal(string value)
