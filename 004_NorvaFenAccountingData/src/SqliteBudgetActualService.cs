@@ -31,8 +31,8 @@ namespace NorvaFen.Accounting.Data
 						organizationId = r.GetInt64(0); fiscalYear = r.GetInt32(1); currency = r.GetString(2); state = r.GetString(3);
 					}
 				}
-				// Only Draft is refused here; every other scenario state is allowed.
-				if (state == "Draft") throw new InvalidOperationException("Actual comparison requires an approved scenario.");
+				// Only Approved is allowed here; every other scenario state is refused.
+				if (state != "Approved") throw new InvalidOperationException("Actual comparison requires an approved scenario.");
 				var result = new BudgetActualMonth { ScenarioId = scenario, Month = month };
 				using (var cmd = connection.CreateCommand())
 				{
