@@ -285,5 +285,14 @@ INSERT INTO journal_line_dimensions(journal_entry_line_id,dimension_type_id,dime
             Assert.Equal(0, row.NetPayableMinor);
             Assert.Equal(700, report.TotalReceivableMinor);
         }
+
+        [Fact]
+        public void AccountCannotBeMovedUnderItsOwnChild()
+        {
+            Exec("INSERT INTO accounts(id,code,name,is_active) VALUES(1,'20','Parent',1);INSERT INTO accounts(id,code,name,is_active,parent_account_id) VALUES(2,'201','Child',1,1);");
+            var accounts = new SqliteChartOfAccountsWorkbenchService(_connections);
+            Assert.Throws<InvalidOperationException>(() => accounts.UpdateAccountPresentation(1, "Parent", 2, true, true, "regroup", null, Now));
+            Assert.Equal(0, Exec("SELECT COUNT(*) FROM accounts WHERE parent_account_id IS NOT NULL AND id=1;"));
+        }
     }
 }

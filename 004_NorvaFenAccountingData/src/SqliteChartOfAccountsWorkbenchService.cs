@@ -47,9 +47,10 @@ namespace NorvaFen.Accounting.Data
             if(accountId<=0)throw new ArgumentOutOfRangeException("accountId");name=(name??string.Empty).Trim();if(name.Length==0)throw new InvalidOperationException("Account name is required.");string why=AccountingConfigurationChangePolicy.DemandReason(reason);
             using(SqliteConnection c=_connections.Open()){using(SqliteTransaction tx=SqliteAccountingConnectionFactory.BeginImmediate(c)){
                 // The account itself may be inactive, which lets this call reactivate it, but a
-                // new parent must exist and be active. Only direct self-parenting is rejected
-                // here.
-                DemandActiveOrExistingAccount(c,tx,accountId);if(parentAccountId.HasValue){if(parentAccountId.Value==accountId)throw new InvalidOperationException("Account cannot be its own parent.");DemandActiveAccount(c,tx,parentAccountId.Value);}
+                // new parent must exist and be active. The new parent may be neither the account
+                // itself nor one of its descendants.
+                DemandActiveOrExistingAccount(c,tx,accountId);if(parentAccountId.HasValue){if(parentAccountId.Value==accountId)throw new InvalidOperationException("Account cannot be its own parent.");DemandActiveAccount(c,tx,parentAccountId.Value);
+                using(SqliteCommand q=c.CreateCommand()){q.Transaction=tx;q.CommandText="WITH RECURSIVE anc(aid) AS (SELECT @parent UNION SELECT a.parent_account_id FROM accounts a JOIN anc ON a.id=anc.aid WHERE a.parent_account_id IS NOT NULL) SELECT COUNT(*) FROM anc WHERE aid=@id;";q.Parameters.AddWithValue("@parent",parentAccountId.Value);q.Parameters.AddWithValue("@id",accountId);if(Convert.ToInt64(q.ExecuteScalar())!=0)throw new InvalidOperationException("Account cannot be placed under its own descendant.");}}
                 using(SqliteCommand cmd=c.CreateCommand()){cmd.Transaction=tx;cmd.CommandText="UPDATE accounts SET name=@name,parent_account_id=@parent,allow_manual_posting=@manual,is_active=@active,updated_at_utc=@now WHERE id=@id;";
                 cmd.Parameters.AddWithValue("@name",name);cmd.Parameters.AddWithValue("@parent",parentAccountId.HasValue?(object)parentAccountId.Value:DBNull.Value);cmd.Parameters.AddWithValue("@manual",allowManualPosting?1:0);cmd.Parameters.AddWithValue("@active",isActive?1:0);cmd.Parameters.AddWithValue("@now",utcNow.ToUniversalTime().ToString("o"));cmd.Parameters.AddWithValue("@id",accountId);
                 // Anything other than exactly one row updated means the row was not found by id at
