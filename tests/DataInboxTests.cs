@@ -294,5 +294,18 @@ INSERT INTO journal_line_dimensions(journal_entry_line_id,dimension_type_id,dime
             Assert.Throws<InvalidOperationException>(() => accounts.UpdateAccountPresentation(1, "Parent", 2, true, true, "regroup", null, Now));
             Assert.Equal(0, Exec("SELECT COUNT(*) FROM accounts WHERE parent_account_id IS NOT NULL AND id=1;"));
         }
+
+        [Fact]
+        public void RepeatedPrincipalCaptureReturnsTheFirstEvidence()
+        {
+            Exec(@"INSERT INTO organizations(id,display_name) VALUES(1,'O');
+INSERT INTO financing_instruments(id,state,kind,stable_uid,organization_id,currency_code,committed_principal_minor) VALUES(1,'Active','Borrowing','FI-1',1,'UAH',1000);
+INSERT INTO accounting_documents(id,organization_id,document_type,status,total_minor,currency_code,accounting_date_local) VALUES(1,1,'BorrowingDrawdown','Posted',600,'UAH','2026-09-01');
+INSERT INTO accounting_document_components(accounting_document_id,component_code,dimension_type_code,dimension_value_stable_uid,amount_minor) VALUES(1,'FinancingInstrument','FinancingInstrument','FI-1',600);");
+            var principal = new SqliteFinancingPrincipalEvidenceService(_connections);
+            long first = principal.Capture(1, null, Now);
+            Assert.Equal(first, principal.Capture(1, null, Now));
+            Assert.Equal(600, principal.Position(1, new DateTime(2026, 9, 30)).OutstandingPrincipalMinor);
+        }
     }
 }

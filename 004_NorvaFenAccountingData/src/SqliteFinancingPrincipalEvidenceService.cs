@@ -25,6 +25,7 @@ namespace NorvaFen.Accounting.Data
                 // principal payments, a loan receivable only disbursements and principal receipts.
                 // Any other kind passes this check.
                 if((kind=="Borrowing" && docType!="BorrowingDrawdown" && docType!="BorrowingPrincipalPayment") || (kind=="LoanReceivable" && docType!="LoanDisbursement" && docType!="LoanPrincipalReceipt")) throw new InvalidOperationException("Principal document type does not match financing instrument kind.");
+                using(var m=cn.CreateCommand()){m.Transaction=tx;m.CommandText="SELECT id FROM financing_principal_evidence WHERE accounting_document_id=@d;";m.Parameters.AddWithValue("@d",documentId);var existing=m.ExecuteScalar();if(existing!=null&&existing!=DBNull.Value)return Convert.ToInt64(existing);}
                 // Outstanding principal is the sum of all deltas not yet reversed, across every
                 // movement date. Zero when the instrument has no evidence.
                 long delta=FinancingPrincipalPolicy.DeltaFor(docType,amount); long current; using(var m=cn.CreateCommand()){m.Transaction=tx;m.CommandText="SELECT COALESCE(SUM(e.delta_minor),0) FROM financing_principal_evidence e WHERE e.instrument_id=@i AND NOT EXISTS(SELECT 1 FROM financing_principal_reversal_events rv WHERE rv.principal_evidence_id=e.id);";m.Parameters.AddWithValue("@i",instrument);current=Convert.ToInt64(m.ExecuteScalar());}
