@@ -364,7 +364,7 @@ LIMIT 1;";
         private static string NormalizeLocalDate(DateTime value)
         {
             return DateTime.SpecifyKind(value, DateTimeKind.Unspecified)
-                .ToString("yyyy-MM-ddTHH:mm:ss.fff");
+                .ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         private sealed class LoadedEntry

@@ -278,7 +278,7 @@ LIMIT 1;";
         private static string NormalizeLocal(DateTime value)
         {
             return DateTime.SpecifyKind(value, DateTimeKind.Unspecified)
-                .ToString("yyyy-MM-ddTHH:mm:ss.fff");
+                .ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>
@@ -290,7 +290,7 @@ LIMIT 1;";
             var local = DateTime.SpecifyKind(value, DateTimeKind.Unspecified);
             if (local.TimeOfDay == TimeSpan.Zero)
                 local = local.Date.AddDays(1).AddMilliseconds(-1);
-            return local.ToString("yyyy-MM-ddTHH:mm:ss.fff");
+            return local.ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>

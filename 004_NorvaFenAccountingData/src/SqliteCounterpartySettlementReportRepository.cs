@@ -69,7 +69,7 @@ namespace NorvaFen.Accounting.Data
                 date=date.Date.AddDays(1).AddMilliseconds(-1);
             // A fixed textual format is used so that the string comparison with entry_date_local
             // sorts in time order.
-            return date.ToString("yyyy-MM-ddTHH:mm:ss.fff");
+            return date.ToString("yyyy-MM-ddTHH:mm:ss.fff",System.Globalization.CultureInfo.InvariantCulture);
         }
     }
 }

@@ -185,7 +185,7 @@ ORDER BY e.entry_date_local,e.id,l.line_no;";
         {
             // The fixed millisecond format makes text comparison agree with time order, since
             // SQLite compares these values as strings.
-            return DateTime.SpecifyKind(value, DateTimeKind.Unspecified).ToString("yyyy-MM-ddTHH:mm:ss.fff");
+            return DateTime.SpecifyKind(value, DateTimeKind.Unspecified).ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
         private static string NormalizeLocalEnd(DateTime value)
@@ -195,7 +195,7 @@ ORDER BY e.entry_date_local,e.id,l.line_no;";
             // 2024-03-31T23:59:59.999, and any other time is used as given.
             if (local.TimeOfDay == TimeSpan.Zero)
                 local = local.Date.AddDays(1).AddMilliseconds(-1);
-            return local.ToString("yyyy-MM-ddTHH:mm:ss.fff");
+            return local.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture);
         }
 
         private static DateTime ParseLocal(string value)

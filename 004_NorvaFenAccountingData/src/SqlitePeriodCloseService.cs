@@ -1314,7 +1314,7 @@ VALUES(@organization,@user,@action,'AccountingPeriod',@entity,@reason,@now);";
             // conversion. The format has no offset, so it matches the local-date text stored in
             // the journal.
             return DateTime.SpecifyKind(value, DateTimeKind.Unspecified)
-                .ToString("yyyy-MM-ddTHH:mm:ss.fff");
+                .ToString("yyyy-MM-ddTHH:mm:ss.fff", System.Globalization.CultureInfo.InvariantCulture);
         }
 
         /// <summary>
