@@ -307,5 +307,15 @@ INSERT INTO accounting_document_components(accounting_document_id,component_code
             Assert.Equal(first, principal.Capture(1, null, Now));
             Assert.Equal(600, principal.Position(1, new DateTime(2026, 9, 30)).OutstandingPrincipalMinor);
         }
+
+        [Fact]
+        public void AllocationDriverWithUnknownDimensionIsRefusedOnAReusedConnection()
+        {
+            Exec("INSERT INTO analytic_dimension_types(id,code,is_active) VALUES(1,'CostCenter',1);");
+            var drivers = new SqliteManagementAllocationDriverService(_connections);
+            drivers.Create(new ManagementAllocationDriverDraft { OrganizationId = 1, Code = "HEADCOUNT", Name = "Headcount", TargetDimensionTypeCode = "CostCenter" }, null, Now);
+            Assert.Throws<InvalidOperationException>(() => drivers.Create(new ManagementAllocationDriverDraft { OrganizationId = 1, Code = "AREA", Name = "Area", TargetDimensionTypeCode = "Project" }, null, Now));
+            Assert.Equal(1, Exec("SELECT COUNT(*) FROM management_allocation_drivers;"));
+        }
     }
 }

@@ -67,9 +67,8 @@ namespace NorvaFen.Accounting.Data
         {
             PayrollPolicyRulePolicy.Demand(r);
             // The INSERT only takes rows from a revision still in Draft; for any other revision
-            // nothing is inserted and last_insert_rowid() returns whatever the connection last
-            // inserted, not a new rule id.
-            using(var c=_c.Open()) using(var k=c.CreateCommand()){k.CommandText="INSERT INTO payroll_policy_rules(stable_uid,policy_revision_id,rule_code,rule_kind,basis_kind,rate_numerator,rate_denominator,fixed_minor,sort_order) SELECT @u,@p,@c,@k,@b,@n,@d,@f,@s FROM payroll_policy_revisions p WHERE p.id=@p AND p.state='Draft';SELECT last_insert_rowid();";k.Parameters.AddWithValue("@u",Guid.NewGuid().ToString("D").ToUpperInvariant());k.Parameters.AddWithValue("@p",revision);k.Parameters.AddWithValue("@c",r.RuleCode.Trim());k.Parameters.AddWithValue("@k",r.RuleKind);k.Parameters.AddWithValue("@b",r.BasisKind);k.Parameters.AddWithValue("@n",r.RateNumerator);k.Parameters.AddWithValue("@d",r.RateDenominator);k.Parameters.AddWithValue("@f",r.FixedMinor);k.Parameters.AddWithValue("@s",r.SortOrder);return Convert.ToInt64(k.ExecuteScalar());}
+            // nothing is inserted, changes() is 0 and the query returns 0, not a new rule id.
+            using(var c=_c.Open()) using(var k=c.CreateCommand()){k.CommandText="INSERT INTO payroll_policy_rules(stable_uid,policy_revision_id,rule_code,rule_kind,basis_kind,rate_numerator,rate_denominator,fixed_minor,sort_order) SELECT @u,@p,@c,@k,@b,@n,@d,@f,@s FROM payroll_policy_revisions p WHERE p.id=@p AND p.state='Draft';SELECT CASE WHEN changes()=1 THEN last_insert_rowid() ELSE 0 END;";k.Parameters.AddWithValue("@u",Guid.NewGuid().ToString("D").ToUpperInvariant());k.Parameters.AddWithValue("@p",revision);k.Parameters.AddWithValue("@c",r.RuleCode.Trim());k.Parameters.AddWithValue("@k",r.RuleKind);k.Parameters.AddWithValue("@b",r.BasisKind);k.Parameters.AddWithValue("@n",r.RateNumerator);k.Parameters.AddWithValue("@d",r.RateDenominator);k.Parameters.AddWithValue("@f",r.FixedMinor);k.Parameters.AddWithValue("@s",r.SortOrder);return Convert.ToInt64(k.ExecuteScalar());}
         }
         public string Approve(long revision,long? user,DateTime utc)
         {

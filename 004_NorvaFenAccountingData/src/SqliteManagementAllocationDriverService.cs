@@ -34,7 +34,7 @@ namespace NorvaFen.Accounting.Data
                 cmd.Transaction = tx;
                 // The INSERT ... SELECT inserts nothing when the dimension type is missing or
                 // inactive.
-                cmd.CommandText = @"INSERT INTO management_allocation_drivers(stable_uid,organization_id,code,name,target_dimension_type_id,state,created_at_utc,created_by_user_id,updated_at_utc) SELECT @u,@o,@c,@n,t.id,'Active',@now,@by,@now FROM analytic_dimension_types t WHERE t.code=@d AND t.is_active=1;SELECT last_insert_rowid();";
+                cmd.CommandText = @"INSERT INTO management_allocation_drivers(stable_uid,organization_id,code,name,target_dimension_type_id,state,created_at_utc,created_by_user_id,updated_at_utc) SELECT @u,@o,@c,@n,t.id,'Active',@now,@by,@now FROM analytic_dimension_types t WHERE t.code=@d AND t.is_active=1;SELECT CASE WHEN changes()=1 THEN last_insert_rowid() ELSE 0 END;";
                 cmd.Parameters.AddWithValue("@u", Guid.NewGuid().ToString("D").ToUpperInvariant());
                 cmd.Parameters.AddWithValue("@o", draft.OrganizationId);
                 cmd.Parameters.AddWithValue("@c", code);
@@ -44,8 +44,8 @@ namespace NorvaFen.Accounting.Data
                 cmd.Parameters.AddWithValue("@by", (object)user ?? DBNull.Value);
 
                 long id = Convert.ToInt64(cmd.ExecuteScalar());
-                // With no row inserted, last_insert_rowid gives the connection's earlier rowid,
-                // which is 0 on a fresh connection; this check relies on that value.
+                // With no row inserted, changes() is 0 and the query returns 0 instead of the
+                // connection's earlier rowid; this check relies on that value.
                 if (id <= 0)
                     throw new InvalidOperationException("Allocation dimension not found.");
 
