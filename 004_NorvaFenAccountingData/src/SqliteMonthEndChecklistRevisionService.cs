@@ -19,9 +19,9 @@ namespace NorvaFen.Accounting.Data
             // Severity is compared after trimming and is case-sensitive. Only Blocker, Warning and
             // Info are accepted.
             var sev=(d.Severity??"").Trim();if(sev!="Blocker"&&sev!="Warning"&&sev!="Info")throw new InvalidOperationException("Month-end checklist severity is invalid.");
-            // This runs without a transaction or a state check, so nothing here stops tasks being
-            // added to a revision that is no longer Draft.
-            using(var c=_c.Open())using(var q=c.CreateCommand()){q.CommandText="INSERT INTO month_end_checklist_revision_tasks(revision_id,task_code,title,requirement_kind,severity,sort_order,is_required,instructions)VALUES(@r,@c,@t,@k,@s,@o,@req,@i);";q.Parameters.AddWithValue("@r",revision);q.Parameters.AddWithValue("@c",MonthEndControlPolicy.DemandCode(d.TaskCode));q.Parameters.AddWithValue("@t",d.Title.Trim());q.Parameters.AddWithValue("@k",MonthEndRequirementKinds.Demand(d.RequirementKind));q.Parameters.AddWithValue("@s",sev);q.Parameters.AddWithValue("@o",d.SortOrder);q.Parameters.AddWithValue("@req",d.Required?1:0);q.Parameters.AddWithValue("@i",(d.Instructions??"").Trim());q.ExecuteNonQuery();}
+            // The insert checks the revision state in the same statement, so tasks are only
+            // added to a revision that is still Draft.
+            using(var c=_c.Open())using(var q=c.CreateCommand()){q.CommandText="INSERT INTO month_end_checklist_revision_tasks(revision_id,task_code,title,requirement_kind,severity,sort_order,is_required,instructions)SELECT @r,@c,@t,@k,@s,@o,@req,@i WHERE EXISTS(SELECT 1 FROM month_end_checklist_revisions WHERE id=@r AND state='Draft');";q.Parameters.AddWithValue("@r",revision);q.Parameters.AddWithValue("@c",MonthEndControlPolicy.DemandCode(d.TaskCode));q.Parameters.AddWithValue("@t",d.Title.Trim());q.Parameters.AddWithValue("@k",MonthEndRequirementKinds.Demand(d.RequirementKind));q.Parameters.AddWithValue("@s",sev);q.Parameters.AddWithValue("@o",d.SortOrder);q.Parameters.AddWithValue("@req",d.Required?1:0);q.Parameters.AddWithValue("@i",(d.Instructions??"").Trim());if(q.ExecuteNonQuery()!=1)throw new InvalidOperationException("Draft month-end checklist revision not found.");}
         }
         public string Approve(long revision,long? user,DateTime utc)
         {
