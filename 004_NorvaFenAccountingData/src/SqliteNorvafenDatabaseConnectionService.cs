@@ -1352,6 +1352,34 @@ LIMIT 2;";
                     {
                         command.Transaction = tx;
                         command.CommandText =
+                            @"SELECT COUNT(*)
+FROM integration_organization_map
+WHERE connection_id=@connection
+  AND source_organization_key=@key
+  AND is_active=1
+  AND id<>@id
+  AND organization_id<>@organization
+  AND date(effective_from)<date(@currentFrom)
+  AND (effective_to IS NULL OR date(effective_to)>=date(@from));";
+                        command.Parameters.AddWithValue("@connection", connectionId);
+                        command.Parameters.AddWithValue("@key", sourceOrganizationKey);
+                        command.Parameters.AddWithValue("@id", openMappingId.Value);
+                        command.Parameters.AddWithValue("@organization", organizationId);
+                        command.Parameters.AddWithValue(
+                            "@currentFrom",
+                            NormalizeDate(openMappingFrom.Value));
+                        command.Parameters.AddWithValue(
+                            "@from",
+                            NormalizeDate(effectiveFromLocal));
+                        if (Convert.ToInt64(command.ExecuteScalar(), CultureInfo.InvariantCulture) > 0)
+                            throw new InvalidOperationException(
+                                "Це джерело NorvaFen уже прив'язане до іншої " +
+                                "бухгалтерської організації.");
+                    }
+                    using (var command = connection.CreateCommand())
+                    {
+                        command.Transaction = tx;
+                        command.CommandText =
                             @"UPDATE integration_organization_map
 SET effective_from=@from
 WHERE id=@id;";
