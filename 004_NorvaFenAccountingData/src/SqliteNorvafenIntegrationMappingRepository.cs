@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using Microsoft.Data.Sqlite;
 using NorvaFen.Accounting.Integration;
 using NorvaFen.Accounting.Core;
@@ -16,7 +17,7 @@ namespace NorvaFen.Accounting.Data
             if(connectionId<=0L || string.IsNullOrWhiteSpace(sourceOrganizationKey)) throw new InvalidOperationException("NorvaFen organization mapping identity is incomplete.");
             // The date is compared as text, so it must match the stored yyyy-MM-dd form of
             // effective_from and effective_to.
-            string date=accountingDateLocal.ToString("yyyy-MM-dd"); long? id=null; int n=0;
+            string date=accountingDateLocal.ToString("yyyy-MM-dd",CultureInfo.InvariantCulture); long? id=null; int n=0;
             using(var c=_connections.Open())
             using(var q=c.CreateCommand())
             {
