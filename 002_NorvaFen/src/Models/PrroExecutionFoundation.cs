@@ -5,7 +5,7 @@ using System.Linq;
 namespace NorvaFen.Models
 {
     /// <summary>
-    /// Stage 14 read model: фіскальна черга конкретного профілю ПРРО.
+    /// Read model: фіскальна черга конкретного профілю ПРРО.
     /// Основний лічильник для UI — Pending; Sending/Error/NeedsReview
     /// вимагають уваги, але не вважаються “порожньою” чергою.
     /// </summary>
@@ -38,7 +38,7 @@ namespace NorvaFen.Models
     }
 
     /// <summary>
-    /// Stage 14 read model: service orchestration job restore-рівня.
+    /// Read model: service orchestration job restore-рівня.
     /// </summary>
     public sealed class PrroNativeServiceJobRecord
     {
