@@ -120,7 +120,7 @@ namespace NorvaFen.Infrastructure.Prro
 			// preparation service, so both views use identical lookups.
 			DatabasePrroNativeProductFiscalMetadataResolver products = new DatabasePrroNativeProductFiscalMetadataResolver(_productsRepo);
 			DatabasePrroNativePaymentMapper payments = new DatabasePrroNativePaymentMapper(_paymentsRepo);
-			PrroNativeTaxInputFactory taxFactory = new PrroNativeTaxInputFactory(products as IPrroNativeProductFiscalMetadataResolver);
+			PrroNativeTaxInputFactory taxFactory = new PrroNativeTaxInputFactory(products);
 			PrroNativeTaxSummaryBuilder taxBuilder = new PrroNativeTaxSummaryBuilder(_taxCatalog, _reviewedTax);
 			// Taxes are built from the same Sale or Return that is being projected, so the
 			// projection and its tax rows come from one source.
