@@ -352,8 +352,7 @@ LEFT JOIN suppliers s ON s.id=p.supplier_id WHERE ps.status='Posted' AND pi.prod
                         if (d.Read())
                         {
                             if (d.GetString(1) != hash) throw new InvalidOperationException("Повтор операції містить інші дані.");
-                            long existing = d.GetInt64(0);
-                            return existing;
+                            return d.GetInt64(0);
                         }
                 }
                 // The group is re-read inside the write transaction and its revision compared with
