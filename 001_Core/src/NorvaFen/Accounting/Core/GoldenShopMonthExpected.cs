@@ -31,7 +31,7 @@ public static class GoldenShopMonthExpected
         return new System.Collections.Generic.Dictionary<string, long>
         {
             { "CASH", 870000L }, { "BANK", 2340000L }, { "ACQ_REC", 0L }, { "INVENTORY", 3900000L },
-            { "CUSTOMER_REC", CustomerReceivableMinor }, { "SUPPLIER_PAY", -800000L }, { "REVENUE", -1000000L },
+            { "CUSTOMER_REC", CustomerReceivableMinor }, { "SUPPLIER_PAY", -SupplierPayableMinor }, { "REVENUE", -1000000L },
             { "COGS", 600000L }, { "ACQ_FEE", 10000L }, { "OTHER_EXP", 80000L }, { "OTHER_INC", -50000L },
             { "EQUITY", -6000000L }
         };
