@@ -70,9 +70,9 @@ namespace NorvaFen.Infrastructure
                 // is left alone.
                 if (Database.IsDatabasePathOverridden)
                 {
-                    var override1 = Path.Combine(Path.GetDirectoryName(Database.EffectiveDatabasePath) ?? Path.GetTempPath(), "selftest-pre-import-" + Guid.NewGuid().ToString("N") + ".zip");
-                    CreateArchiveBackupAt(override1, "PRE_IMPORT");
-                    return ToInfo(override1, "Справна");
+                    var overrideBackupPath = Path.Combine(Path.GetDirectoryName(Database.EffectiveDatabasePath) ?? Path.GetTempPath(), "selftest-pre-import-" + Guid.NewGuid().ToString("N") + ".zip");
+                    CreateArchiveBackupAt(overrideBackupPath, "PRE_IMPORT");
+                    return ToInfo(overrideBackupPath, "Справна");
                 }
                 var result = CreateArchiveBackup("PRE_IMPORT");
                 CleanupByPrefix("NorvaFen_PRE_IMPORT_", EmergencyBackupRetention);
@@ -96,9 +96,9 @@ namespace NorvaFen.Infrastructure
             {
                 if (Database.IsDatabasePathOverridden)
                 {
-                    var override1 = Path.Combine(Path.GetDirectoryName(Database.EffectiveDatabasePath) ?? Path.GetTempPath(), "selftest-pre-repair-" + Guid.NewGuid().ToString("N") + ".zip");
-                    CreateArchiveBackupAt(override1, "PRE_REPAIR");
-                    return ToInfo(override1, "Справна");
+                    var overrideBackupPath = Path.Combine(Path.GetDirectoryName(Database.EffectiveDatabasePath) ?? Path.GetTempPath(), "selftest-pre-repair-" + Guid.NewGuid().ToString("N") + ".zip");
+                    CreateArchiveBackupAt(overrideBackupPath, "PRE_REPAIR");
+                    return ToInfo(overrideBackupPath, "Справна");
                 }
                 var result = CreateArchiveBackup("PRE_REPAIR");
                 CleanupByPrefix("NorvaFen_PRE_REPAIR_", EmergencyBackupRetention);
@@ -112,9 +112,9 @@ namespace NorvaFen.Infrastructure
             {
                 if (Database.IsDatabasePathOverridden)
                 {
-                    var override1 = Path.Combine(Path.GetDirectoryName(Database.EffectiveDatabasePath) ?? Path.GetTempPath(), "selftest-pre-negative-stock-audit-" + Guid.NewGuid().ToString("N") + ".zip");
-                    CreateArchiveBackupAt(override1, "PRE_NEGATIVE_STOCK_AUDIT");
-                    return ToInfo(override1, "Справна");
+                    var overrideBackupPath = Path.Combine(Path.GetDirectoryName(Database.EffectiveDatabasePath) ?? Path.GetTempPath(), "selftest-pre-negative-stock-audit-" + Guid.NewGuid().ToString("N") + ".zip");
+                    CreateArchiveBackupAt(overrideBackupPath, "PRE_NEGATIVE_STOCK_AUDIT");
+                    return ToInfo(overrideBackupPath, "Справна");
                 }
                 var result = CreateArchiveBackup("PRE_NEGATIVE_STOCK_AUDIT");
                 CleanupByPrefix("NorvaFen_PRE_NEGATIVE_STOCK_AUDIT_", EmergencyBackupRetention);
@@ -128,9 +128,9 @@ namespace NorvaFen.Infrastructure
             {
                 if (Database.IsDatabasePathOverridden)
                 {
-                    var override1 = Path.Combine(Path.GetDirectoryName(Database.EffectiveDatabasePath) ?? Path.GetTempPath(), "selftest-pre-unpost-" + Guid.NewGuid().ToString("N") + ".zip");
-                    CreateArchiveBackupAt(override1, "PRE_UNPOST");
-                    return ToInfo(override1, "Справна");
+                    var overrideBackupPath = Path.Combine(Path.GetDirectoryName(Database.EffectiveDatabasePath) ?? Path.GetTempPath(), "selftest-pre-unpost-" + Guid.NewGuid().ToString("N") + ".zip");
+                    CreateArchiveBackupAt(overrideBackupPath, "PRE_UNPOST");
+                    return ToInfo(overrideBackupPath, "Справна");
                 }
                 var result = CreateArchiveBackup("PRE_UNPOST");
                 CleanupByPrefix("NorvaFen_PRE_UNPOST_", EmergencyBackupRetention);
@@ -144,9 +144,9 @@ namespace NorvaFen.Infrastructure
             {
                 if (Database.IsDatabasePathOverridden)
                 {
-                    var override1 = Path.Combine(Path.GetDirectoryName(Database.EffectiveDatabasePath) ?? Path.GetTempPath(), "selftest-pre-bulk-products-" + Guid.NewGuid().ToString("N") + ".zip");
-                    CreateArchiveBackupAt(override1, "PRE_BULK_PRODUCTS");
-                    return ToInfo(override1, "Справна");
+                    var overrideBackupPath = Path.Combine(Path.GetDirectoryName(Database.EffectiveDatabasePath) ?? Path.GetTempPath(), "selftest-pre-bulk-products-" + Guid.NewGuid().ToString("N") + ".zip");
+                    CreateArchiveBackupAt(overrideBackupPath, "PRE_BULK_PRODUCTS");
+                    return ToInfo(overrideBackupPath, "Справна");
                 }
                 var result = CreateArchiveBackup("PRE_BULK_PRODUCTS");
                 CleanupByPrefix("NorvaFen_PRE_BULK_PRODUCTS_", EmergencyBackupRetention);
