@@ -43,7 +43,7 @@ namespace NorvaFen.Accounting.Data
                 long org=req.OrganizationId.Value; var date=DateTime.SpecifyKind(req.AccountingDateLocal,DateTimeKind.Unspecified);
                 // Passes only if exactly one Open period exists for that organization and calendar
                 // month. Duplicates count as a failure.
-                bool period=Count2(c,"SELECT COUNT(*) FROM accounting_periods WHERE organization_id=@org AND year=@year AND month=@month AND status='Open';",org,date.Year,date.Month)==1;
+                bool period=CountInPeriod(c,"SELECT COUNT(*) FROM accounting_periods WHERE organization_id=@org AND year=@year AND month=@month AND status='Open';",org,date.Year,date.Month)==1;
                 Add(r,"PERIOD","Відкритий період","Required",period,"Період відкритий.","Створіть/відкрийте бухгалтерський період.");
                 // Short-circuits, so rules are queried only when every core role is bound.
                 bool posting=HasCoreRoles(c,org,date)&&HasCoreRules(c,date);
@@ -113,7 +113,7 @@ namespace NorvaFen.Accounting.Data
         private static bool HasCoreRules(SqliteConnection c,DateTime date){string[] types={"RetailSale","CustomerReturn","GoodsReceipt","SupplierPayment","OpeningBalance","ManualOperation"};var d=date.ToString("yyyy-MM-dd");foreach(var t in types){using(var cmd=c.CreateCommand()){cmd.CommandText="SELECT COUNT(*) FROM posting_rules p JOIN posting_rule_revisions r ON r.posting_rule_id=p.id WHERE p.document_type=@type AND p.is_active=1 AND r.is_approved=1 AND r.effective_from<=@date AND (r.effective_to IS NULL OR r.effective_to>=@date);";cmd.Parameters.AddWithValue("@type",t);cmd.Parameters.AddWithValue("@date",d);if(Convert.ToInt64(cmd.ExecuteScalar())!=1)return false;}}return true;}
         private static long Count(SqliteConnection c,string sql,string p,long v){using(var cmd=c.CreateCommand()){cmd.CommandText=sql;cmd.Parameters.AddWithValue(p,v);return Convert.ToInt64(cmd.ExecuteScalar());}}
         private bool HasAppliedOpening(long org) { using(var c=_connections.Open()){ return Count(c,"SELECT COUNT(*) FROM opening_balance_batches WHERE organization_id=@id AND status='Applied';","@id",org)>0; } }
-        private static long Count2(SqliteConnection c,string sql,long org,int year,int month){using(var cmd=c.CreateCommand()){cmd.CommandText=sql;cmd.Parameters.AddWithValue("@org",org);cmd.Parameters.AddWithValue("@year",year);cmd.Parameters.AddWithValue("@month",month);return Convert.ToInt64(cmd.ExecuteScalar());}}
+        private static long CountInPeriod(SqliteConnection c,string sql,long org,int year,int month){using(var cmd=c.CreateCommand()){cmd.CommandText=sql;cmd.Parameters.AddWithValue("@org",org);cmd.Parameters.AddWithValue("@year",year);cmd.Parameters.AddWithValue("@month",month);return Convert.ToInt64(cmd.ExecuteScalar());}}
         /// <summary>
         /// Matching is on the trimmed key, the organization and an inclusive date window.
         /// </summary>
