@@ -6,7 +6,7 @@ using NorvaFen.Models;
 namespace NorvaFen.Infrastructure.Prro
 {
     /// <summary>
-    /// v0.25-E: pure post-response open-shift decision. Kept static/testable.
+    /// Pure post-response open-shift decision. Kept static/testable.
     /// </summary>
     public static class PrroDpsTestExecutionPolicy
     {
@@ -30,7 +30,7 @@ namespace NorvaFen.Infrastructure.Prro
         /// </summary>
         public static PrroDpsOpenShiftDecision ClassifyOpenShiftResult(bool providerSuccess, int? dpsStatusCode, bool? remoteOpenShift, bool signerMatches)
         {
-            // v0.28-C: treat a verified remote OpenShift=1 as authoritative even when the caller lost the
+            // Treat a verified remote OpenShift=1 as authoritative even when the caller lost the
             // original transport response.
             if (remoteOpenShift == true)
             {

@@ -4,7 +4,7 @@ using System;
 using NorvaFen.Models;
 
 /// <summary>
-/// v0.27-dev-1: детерминированные tests для TRANSPORT_ERROR conservative reconciliation decision.
+/// Детерминированные tests для TRANSPORT_ERROR conservative reconciliation decision.
 /// Tests намеренно не отправляют каких-либо fiscal/network calls и не логируют XML/TIN/secret.
 /// </summary>
 public static class PrroV027SelfTest

@@ -6,7 +6,7 @@ using System.Threading.Tasks;
 using NorvaFen.Models;
 
 /// <summary>
-/// v0.28-dev-1 deterministic tests for the v0.27 evidence collector and test-only reconciliation seam.
+/// Deterministic tests for the v0.27 evidence collector and test-only reconciliation seam.
 /// Tests do not contact DPS and do not expose local fiscal/KEP secrets.
 /// </summary>
 public static class PrroV028SelfTest

@@ -5,7 +5,7 @@ using System.Linq;
 using NorvaFen.Models;
 
 /// <summary>
-/// v0.29-dev-1 deterministic tests: concrete DPS TEST gRPC read-only adapter, protobuf codec,
+/// Deterministic tests: concrete DPS TEST gRPC read-only adapter, protobuf codec,
 /// registry production wiring, and fail-closed authority. No network is performed.
 /// </summary>
 public static class PrroV029SelfTest
