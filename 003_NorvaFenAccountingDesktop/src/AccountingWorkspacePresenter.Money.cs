@@ -140,18 +140,17 @@ namespace NorvaFen.Accounting.Desktop
             {
                 if (bank.SelectedItem is not MoneyAccountDirectoryRow bankAccount) return;
                 var periodStart = new DateTime(accountingDateLocal.Year, accountingDateLocal.Month, 1);
-                // Despite the name, this is the last day of the month, not the first day of the
-                // next one: for March 2024, periodStart is 01.03.2024, AddMonths(1) gives
-                // 01.04.2024 and AddDays(-1) gives 31.03.2024. That value is what is passed as the
-                // exclusive end of the reconciliation run.
-                var periodEndExclusive = periodStart.AddMonths(1).AddDays(-1);
+                // The last day of the month, not the first day of the next one: for March 2024,
+                // periodStart is 01.03.2024, AddMonths(1) gives 01.04.2024 and AddDays(-1) gives
+                // 31.03.2024. The reconciliation run includes its end day.
+                var periodEnd = periodStart.AddMonths(1).AddDays(-1);
                 if (MessageBox.Show($"Зафіксувати immutable reconciliation run за {periodStart:MM.yyyy} для рахунку {bankAccount.DisplayName}?\n\nЯкщо є необроблені рядки або різниця з головною книгою, результат буде Mismatch.", "Банківська звірка", MessageBoxButton.YesNo, MessageBoxImage.Question) != MessageBoxResult.Yes) return;
                 try
                 {
                     // The run is asked to confirm before it starts, because it is recorded as an
                     // immutable run. Unresolved lines or a difference with the ledger give a
                     // Mismatch result, not an exception.
-                    var run = _runtime.BankReconciliationRuns.Run(organizationId, bankAccount.Id, periodStart, periodEndExclusive, null, DateTime.UtcNow);
+                    var run = _runtime.BankReconciliationRuns.Run(organizationId, bankAccount.Id, periodStart, periodEnd, null, DateTime.UtcNow);
                     reload();
                     MessageBox.Show($"Reconciliation run #{run.RunId}: {run.Status}\nРядків: {run.Items.Count}\nНевирішених: {run.UnresolvedLineCount}\nВиписка: {SignedMoney(run.StatementSignedMinor)}\nVerified: {SignedMoney(run.VerifiedSignedMinor)}\nГоловна книга: {SignedMoney(run.LedgerSignedMinor)}\nРізниця: {SignedMoney(run.DifferenceMinor)}", "Результат банківської звірки", MessageBoxButton.OK, run.Status == "Match" ? MessageBoxImage.Information : MessageBoxImage.Warning);
                 }
