@@ -172,6 +172,22 @@ namespace NorvaFen.Tests
             finally { Thread.CurrentThread.CurrentCulture = culture; }
         }
 
+        [Fact]
+        public void AnOpenPrroEnvelopeUpsertedAgainTakesTheNewLocalNumber()
+        {
+            var repo = new PrroFiscalChainRepository();
+            var row = new PrroCheckEnvelopeRecord { FiscalJobId = 3, StoreId = 1, FiscalProfileId = 1, OperationType = "Sale", State = "Blocked" };
+            repo.UpsertEnvelope(row);
+            row.CheckLocalNumber = 5; row.State = "Ready";
+            repo.UpsertEnvelope(row);
+            using (var c = Database.OpenConnection())
+            using (var cmd = c.CreateCommand())
+            {
+                cmd.CommandText = "SELECT check_local_number FROM prro_native_check_envelopes WHERE fiscal_job_id=3;";
+                Assert.Equal(5L, cmd.ExecuteScalar());
+            }
+        }
+
         /// <summary>A native PRRO receipt whose submission and chain reservation are already final.</summary>
         private static void NativeReceipt(long job, long store, int local, string sha, string state, string chainState)
         {

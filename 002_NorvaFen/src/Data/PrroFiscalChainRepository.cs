@@ -177,14 +177,15 @@ ORDER BY j.created_at,j.id;";
             using (SqliteConnection c = Database.OpenConnection())
             using (SqliteCommand cmd = c.CreateCommand())
             {
-                // Once an envelope is Consumed or NeedsReview, its state, block reason and
-                // previous hash are kept and only the payload fields and updated_at follow the
-                // caller. check_local_number is never in the update list, so a conflicting write
-                // never changes the stored number. created_at keeps its first value.
+                // Once an envelope is Consumed or NeedsReview, its state, block reason, local
+                // number and previous hash are kept and only the payload fields and updated_at
+                // follow the caller; an open envelope takes the caller's number, so one cleared
+                // by a new anchor can be numbered again. created_at keeps its first value.
                 cmd.CommandText = @"INSERT INTO prro_native_check_envelopes(fiscal_job_id,store_id,fiscal_profile_id,operation_type,payload_snapshot_id,payload_sha256,check_local_number,previous_xml_sha256,state,block_reason,created_at,updated_at)
 VALUES(@job,@store,@profile,@op,@snapshot,@payload,@local,@previous,@state,@reason,@now,@now)
 ON CONFLICT(fiscal_job_id) DO UPDATE SET store_id=excluded.store_id,fiscal_profile_id=excluded.fiscal_profile_id,operation_type=excluded.operation_type,
  payload_snapshot_id=excluded.payload_snapshot_id,payload_sha256=excluded.payload_sha256,
+ check_local_number=CASE WHEN prro_native_check_envelopes.state IN ('Consumed','NeedsReview') THEN prro_native_check_envelopes.check_local_number ELSE excluded.check_local_number END,
  previous_xml_sha256=CASE WHEN prro_native_check_envelopes.state IN ('Consumed','NeedsReview') THEN prro_native_check_envelopes.previous_xml_sha256 ELSE excluded.previous_xml_sha256 END,
  state=CASE WHEN prro_native_check_envelopes.state IN ('Consumed','NeedsReview') THEN prro_native_check_envelopes.state ELSE excluded.state END,
  block_reason=CASE WHEN prro_native_check_envelopes.state IN ('Consumed','NeedsReview') THEN prro_native_check_envelopes.block_reason ELSE excluded.block_reason END,
