@@ -251,8 +251,8 @@ namespace NorvaFen.Views
         }
         private void Reset()
         {
-            _filter = new BatchFilter { SoonDays = _filter.SoonDays };
             _search.Text = "";
+            _filter = new BatchFilter { SoonDays = _filter.SoonDays };
             if (_snapshot != null) { SetChoices(); Filter(); }
         }
         private void Options()
