@@ -87,18 +87,19 @@ namespace NorvaFen.Views
             {
                 var ok = _service.SafeRollback(row.Id, _user.Id, "Safe rollback requested from v0.26 Transport Handoff UI.");
                 // A false result means the service refused, for example because the row changed
-                // after it was loaded; the UI reports it and reloads instead of retrying.
-                SummaryText.Text = ok
-                    ? "Handoff скасовано до transport start; fiscal job повернено в Pending. Потрібен новий Arm."
-                    : "Rollback відхилено: transport boundary уже міг бути перетнутий або стан змінився.";
+                // after it was loaded; the UI reloads instead of retrying and then reports it
+                // ahead of the reloaded summary.
                 Reload();
+                SummaryText.Text = (ok
+                    ? "Handoff скасовано до transport start; fiscal job повернено в Pending. Потрібен новий Arm."
+                    : "Rollback відхилено: transport boundary уже міг бути перетнутий або стан змінився.") + " · " + SummaryText.Text;
             }
             catch (Exception ex)
             {
-                SummaryText.Text = "Rollback error: " + ex.Message;
                 // Reloads after an error too, so the grid reflects whatever state the service
-                // left.
+                // left, and keeps the error ahead of the reloaded summary.
                 Reload();
+                SummaryText.Text = "Rollback error: " + ex.Message + " · " + SummaryText.Text;
             }
         }
 
