@@ -317,5 +317,49 @@ INSERT INTO accounting_document_components(accounting_document_id,component_code
             Assert.Throws<InvalidOperationException>(() => drivers.Create(new ManagementAllocationDriverDraft { OrganizationId = 1, Code = "AREA", Name = "Area", TargetDimensionTypeCode = "Project" }, null, Now));
             Assert.Equal(1, Exec("SELECT COUNT(*) FROM management_allocation_drivers;"));
         }
+
+        private sealed class PostingOnEachLaterOpen : IAccountingConnectionFactory
+        {
+            private readonly SqliteAccountingConnectionFactory _inner; private int _opens;
+            public PostingOnEachLaterOpen(SqliteAccountingConnectionFactory inner) { _inner = inner; }
+            public SqliteConnection Open()
+            {
+                if (_opens++ > 0)
+                    try { using (var c = _inner.Open()) using (var q = c.CreateCommand()) { q.CommandTimeout = 1; q.CommandText = "PRAGMA busy_timeout=0;INSERT INTO journal_entries(organization_id,state,entry_date_local) VALUES(1,'Posted','2026-08-15');"; q.ExecuteNonQuery(); } }
+                    catch (SqliteException) { }
+                return _inner.Open();
+            }
+        }
+
+        [Fact]
+        public void FinancialCloseRunHoldsOffABackDatedPostingUntilItCommits()
+        {
+            Exec(@"INSERT INTO journal_entries(id,organization_id,state,entry_date_local) VALUES(1,1,'Posted','2026-08-10');
+INSERT INTO financial_statement_packs(id,organization_id,year,month,state,source_max_journal_entry_id,source_max_journal_line_id,cash_unclassified_net_minor) VALUES(1,1,2026,8,'Sealed',1,0,0);
+INSERT INTO financial_statement_seals(pack_id) VALUES(1);");
+            var factory = new PostingOnEachLaterOpen(_connections);
+            long run = new SqliteFinancialCloseRunService(factory, new SqliteFinancialCloseHealthService(factory)).CreateAndFinalize(1, 2026, 8, 1, null, Now);
+            Assert.Equal(1, Exec("SELECT COUNT(*) FROM journal_entries;"));
+            Assert.Equal(1, Exec("SELECT COUNT(*) FROM financial_close_runs WHERE state='Finalized' AND id=" + run + ";"));
+        }
+
+        [Fact]
+        public void ProvisionWorkbenchFreshnessComesFromTheNewestReconciliationRun()
+        {
+            Exec(@"INSERT INTO provision_policies(id,organization_id,code,provision_kind,currency_code) VALUES(1,1,'P1','ExpenseProvision','UAH');
+INSERT INTO provision_reconciliation_runs(id,policy_id,status) VALUES(1,1,'Match'),(2,1,'Match');
+INSERT INTO provision_reconciliation_freshness(run_id,is_fresh) VALUES(1,1);");
+            Assert.False(new SqliteProvisionWorkbenchService(_connections).Get(1, new DateTime(2026, 8, 31)).Single().IsFresh);
+        }
+
+        [Fact]
+        public void IntercompanyHealthBlocksCloseWhenTheNewestRunOnPeriodEndDiffers()
+        {
+            Exec(@"INSERT INTO intercompany_partners(id,organization_id) VALUES(1,1);
+INSERT INTO intercompany_posting_evidence(id,organization_id,partner_id,currency_code) VALUES(1,1,1,'UAH');
+INSERT INTO intercompany_reconciliation_runs(id,organization_id,partner_id,currency_code,as_of_date_local,status,source_max_posting_evidence_id,source_max_opening_evidence_id,source_max_reversal_event_id,source_max_journal_line_id)
+VALUES(1,1,1,'UAH','2026-08-31','Match',0,0,0,0),(2,1,1,'UAH','2026-08-31','Difference',0,0,0,0);");
+            Assert.Equal(1, new SqliteIntercompanyHealthService(_connections).Check(1, 2026, 8).Items.Single(x => x.Code == "RECONCILIATION").Count);
+        }
     }
 }
