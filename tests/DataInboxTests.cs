@@ -361,5 +361,16 @@ INSERT INTO intercompany_reconciliation_runs(id,organization_id,partner_id,curre
 VALUES(1,1,1,'UAH','2026-08-31','Match',0,0,0,0),(2,1,1,'UAH','2026-08-31','Difference',0,0,0,0);");
             Assert.Equal(1, new SqliteIntercompanyHealthService(_connections).Check(1, 2026, 8).Items.Single(x => x.Code == "RECONCILIATION").Count);
         }
+
+        [Fact]
+        public void PeriodCloseIsBlockedWhenTheNewestIntercompanyRunOnPeriodEndDiffers()
+        {
+            Exec(@"INSERT INTO accounting_periods(organization_id,year,month,status) VALUES(1,2026,8,'Open');
+INSERT INTO intercompany_partners(id,organization_id) VALUES(1,1);
+INSERT INTO intercompany_posting_evidence(id,organization_id,partner_id,currency_code) VALUES(1,1,1,'UAH');
+INSERT INTO intercompany_reconciliation_runs(id,organization_id,partner_id,currency_code,as_of_date_local,status,source_max_posting_evidence_id,source_max_opening_evidence_id,source_max_reversal_event_id,source_max_journal_line_id)
+VALUES(1,1,1,'UAH','2026-08-31','Match',0,0,0,0),(2,1,1,'UAH','2026-08-31','Difference',0,0,0,0);");
+            Assert.False(new SqlitePeriodCloseService(_connections).Close(1, 2026, 8, null, Now).Checks.Single(x => x.Code == "INTERCOMPANY_CLOSE").Passed);
+        }
     }
 }
