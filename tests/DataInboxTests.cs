@@ -287,6 +287,15 @@ INSERT INTO journal_line_dimensions(journal_entry_line_id,dimension_type_id,dime
         }
 
         [Fact]
+        public void EquityStatementClosingKeepsThePriorResultThatOpeningIncludes()
+        {
+            Ledger();
+            var report = new SqliteEquityStatementService(_connections).Build(1, 2026, 4);
+            Assert.Equal(700, report.OpeningEquityMinor);
+            Assert.Equal(1200, report.ClosingEquityIncludingResultMinor);
+        }
+
+        [Fact]
         public void AccountCannotBeMovedUnderItsOwnChild()
         {
             Exec("INSERT INTO accounts(id,code,name,is_active) VALUES(1,'20','Parent',1);INSERT INTO accounts(id,code,name,is_active,parent_account_id) VALUES(2,'201','Child',1,1);");
