@@ -296,6 +296,28 @@ INSERT INTO journal_line_dimensions(journal_entry_line_id,dimension_type_id,dime
         }
 
         [Fact]
+        public void CashEvidenceDateStaysIsoTextUnderTheMachineCulture()
+        {
+            Exec(@"INSERT INTO accounts(id,code,account_type,is_active) VALUES(10,'301','Asset',1);
+INSERT INTO analytic_dimension_types(id,code,is_active) VALUES(1,'CashAccount',1);
+INSERT INTO analytic_dimension_values(id,dimension_type_id,stable_uid,is_active) VALUES(1,1,'CASH-1',1);
+INSERT INTO cash_accounts(id,stable_uid,organization_id,is_active) VALUES(1,'CASH-1',1,1);
+INSERT INTO organizations(id) VALUES(1);INSERT INTO accounting_documents(id,organization_id,status) VALUES(5,1,'Posted');
+INSERT INTO journal_entries(id,organization_id,accounting_document_id,state,entry_date_local) VALUES(1,1,5,'Posted','2026-08-25T10:15:00.000');
+INSERT INTO journal_entry_lines(id,journal_entry_id,line_no,account_id,debit_minor,credit_minor,currency_code) VALUES(1,1,1,10,250,0,'UAH');
+INSERT INTO journal_line_dimensions(journal_entry_line_id,dimension_type_id,dimension_value_id) VALUES(1,1,1);");
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fi-FI");
+            try
+            {
+                using (var c = _connections.Open())
+                using (var tx = c.BeginTransaction()) { Assert.Equal(1, new SqliteCashLedgerEvidenceWriter().InsertForPostedEntry(c, tx, 1, Now)); tx.Commit(); }
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+            Assert.Equal(1, Exec("SELECT COUNT(*) FROM cash_ledger_evidence WHERE datetime(entry_date_local)='2026-08-25 10:15:00';"));
+        }
+
+        [Fact]
         public void AccountCannotBeMovedUnderItsOwnChild()
         {
             Exec("INSERT INTO accounts(id,code,name,is_active) VALUES(1,'20','Parent',1);INSERT INTO accounts(id,code,name,is_active,parent_account_id) VALUES(2,'201','Child',1,1);");
