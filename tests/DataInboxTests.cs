@@ -333,6 +333,19 @@ INSERT INTO journal_entry_lines(id,journal_entry_id,line_no,account_id,debit_min
         }
 
         [Fact]
+        public void QuarterlyBankMatchIsCurrentForEachMonthItCovers()
+        {
+            Exec(@"INSERT INTO bank_accounts(id,stable_uid,organization_id,bank_name,iban,currency_code) VALUES(1,'BA-1',1,'Банк','UA00','UAH');
+INSERT INTO bank_statement_imports(id,organization_id,bank_account_id,source_name,source_file_sha256,imported_at_utc) VALUES(1,1,1,'bank','x','2026-04-01T00:00:00.0000000Z');
+INSERT INTO bank_statement_lines(id,import_id,state,transaction_date_local,direction,amount_minor,currency_code) VALUES(1,1,'Posted','2026-01-10T00:00:00.000','Income',100,'UAH'),(2,1,'Posted','2026-02-10T00:00:00.000','Income',200,'UAH');
+INSERT INTO bank_application_evidence(bank_statement_line_id,bank_debit_minor,bank_credit_minor) VALUES(1,100,0),(2,200,0);
+INSERT INTO bank_reconciliation_runs(id,organization_id,bank_account_id,statement_from_local,statement_to_local,line_count,unresolved_line_count,statement_signed_minor,verified_signed_minor,ledger_signed_minor,difference_minor,status,created_at_utc)
+VALUES(1,1,1,'2026-01-01','2026-03-31',2,0,300,300,300,0,'Match','2026-04-01T00:00:00.0000000Z');
+INSERT INTO bank_reconciliation_items(bank_reconciliation_run_id,bank_statement_line_id) VALUES(1,1),(1,2);");
+            Assert.True(new SqliteBankReconciliationWorkbenchService(_connections).Load(1, 1, 2026, 1).LatestReconciliationIsCurrent);
+        }
+
+        [Fact]
         public void AccountCannotBeMovedUnderItsOwnChild()
         {
             Exec("INSERT INTO accounts(id,code,name,is_active) VALUES(1,'20','Parent',1);INSERT INTO accounts(id,code,name,is_active,parent_account_id) VALUES(2,'201','Child',1,1);");

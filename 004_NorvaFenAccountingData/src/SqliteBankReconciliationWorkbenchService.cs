@@ -214,9 +214,12 @@ GROUP BY i.id ORDER BY i.imported_at_utc DESC,i.id DESC;";
         {
             using var command = connection.CreateCommand();
             // Only runs whose range fully covers the month are considered, and the highest id
-            // wins, so a broader later run can supersede a month-specific one.
+            // wins, so a broader later run can supersede a month-specific one. The line count is
+            // taken from the run's items for this month's lines, as a broader run's stored count
+            // spans all its months.
             command.CommandText = @"
-SELECT id,status,line_count,unresolved_line_count,statement_signed_minor,
+SELECT id,status,(SELECT COUNT(*) FROM bank_reconciliation_items it JOIN bank_statement_lines sl ON sl.id=it.bank_statement_line_id
+WHERE it.bank_reconciliation_run_id=bank_reconciliation_runs.id AND date(sl.transaction_date_local) BETWEEN date(@from) AND date(@to)),unresolved_line_count,statement_signed_minor,
 verified_signed_minor,ledger_signed_minor,difference_minor,created_at_utc
 FROM bank_reconciliation_runs
 WHERE organization_id=@organization AND bank_account_id=@bank
