@@ -346,6 +346,16 @@ INSERT INTO bank_reconciliation_items(bank_reconciliation_run_id,bank_statement_
         }
 
         [Fact]
+        public void InstallmentsCancelledFromAFutureMonthAreNotOverdue()
+        {
+            Exec(@"INSERT INTO accrual_schedules(id,organization_id,code,name,kind,currency_code,state,total_minor) VALUES(1,1,'A-1','Оренда','AccruedExpense','UAH','Active',300);
+INSERT INTO accrual_schedule_installments(id,schedule_id,installment_no,year,month,planned_minor) VALUES(1,1,1,2026,1,100),(2,1,2,2026,2,100),(3,1,3,2026,3,100);
+INSERT INTO accrual_recognition_evidence(installment_id,schedule_id,amount_minor) VALUES(1,1,100);");
+            new SqliteAccrualScheduleRevisionService(_connections).CancelFuture(1, 2026, 2, "Договір розірвано", null, Now);
+            Assert.Equal(0, new SqliteAccrualWorkbenchService(_connections).Load(1, new DateTime(2026, 4, 15)).Single().OverdueInstallments);
+        }
+
+        [Fact]
         public void AccountCannotBeMovedUnderItsOwnChild()
         {
             Exec("INSERT INTO accounts(id,code,name,is_active) VALUES(1,'20','Parent',1);INSERT INTO accounts(id,code,name,is_active,parent_account_id) VALUES(2,'201','Child',1,1);");
