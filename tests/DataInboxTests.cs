@@ -356,6 +356,22 @@ INSERT INTO accrual_recognition_evidence(installment_id,schedule_id,amount_minor
         }
 
         [Fact]
+        public void EquityAndAccrualDateBoundsIgnoreAThaiCalendarCulture()
+        {
+            Ledger();
+            Exec(@"INSERT INTO accrual_schedules(id,organization_id,code,name,kind,currency_code,state,total_minor) VALUES(1,1,'A-1','Оренда','AccruedExpense','UAH','Active',100);
+INSERT INTO accrual_schedule_installments(id,schedule_id,installment_no,year,month,planned_minor) VALUES(1,1,1,2026,5,100);");
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal(700, new SqliteEquityStatementService(_connections).Build(1, 2026, 4).OpeningEquityMinor);
+                Assert.Equal(0, new SqliteAccrualWorkbenchService(_connections).Load(1, new DateTime(2026, 4, 15)).Single().OverdueInstallments);
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
+        [Fact]
         public void AccountCannotBeMovedUnderItsOwnChild()
         {
             Exec("INSERT INTO accounts(id,code,name,is_active) VALUES(1,'20','Parent',1);INSERT INTO accounts(id,code,name,is_active,parent_account_id) VALUES(2,'201','Child',1,1);");
