@@ -287,6 +287,91 @@ INSERT INTO journal_line_dimensions(journal_entry_line_id,dimension_type_id,dime
         }
 
         [Fact]
+        public void EquityStatementClosingKeepsThePriorResultThatOpeningIncludes()
+        {
+            Ledger();
+            var report = new SqliteEquityStatementService(_connections).Build(1, 2026, 4);
+            Assert.Equal(700, report.OpeningEquityMinor);
+            Assert.Equal(1200, report.ClosingEquityIncludingResultMinor);
+        }
+
+        [Fact]
+        public void CashEvidenceDateStaysIsoTextUnderTheMachineCulture()
+        {
+            Exec(@"INSERT INTO accounts(id,code,account_type,is_active) VALUES(10,'301','Asset',1);
+INSERT INTO analytic_dimension_types(id,code,is_active) VALUES(1,'CashAccount',1);
+INSERT INTO analytic_dimension_values(id,dimension_type_id,stable_uid,is_active) VALUES(1,1,'CASH-1',1);
+INSERT INTO cash_accounts(id,stable_uid,organization_id,is_active) VALUES(1,'CASH-1',1,1);
+INSERT INTO organizations(id) VALUES(1);INSERT INTO accounting_documents(id,organization_id,status) VALUES(5,1,'Posted');
+INSERT INTO journal_entries(id,organization_id,accounting_document_id,state,entry_date_local) VALUES(1,1,5,'Posted','2026-08-25T10:15:00.000');
+INSERT INTO journal_entry_lines(id,journal_entry_id,line_no,account_id,debit_minor,credit_minor,currency_code) VALUES(1,1,1,10,250,0,'UAH');
+INSERT INTO journal_line_dimensions(journal_entry_line_id,dimension_type_id,dimension_value_id) VALUES(1,1,1);");
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("fi-FI");
+            try
+            {
+                using (var c = _connections.Open())
+                using (var tx = c.BeginTransaction()) { Assert.Equal(1, new SqliteCashLedgerEvidenceWriter().InsertForPostedEntry(c, tx, 1, Now)); tx.Commit(); }
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+            Assert.Equal(1, Exec("SELECT COUNT(*) FROM cash_ledger_evidence WHERE datetime(entry_date_local)='2026-08-25 10:15:00';"));
+        }
+
+        [Fact]
+        public void OlderDraftPostedInTheActualWindowStalesTheForecastAndIsCapturedAnew()
+        {
+            Exec(@"INSERT INTO accounts(id,code,account_type,is_active) VALUES(11,'702','Revenue',1);
+INSERT INTO budget_scenarios(id,organization_id,fiscal_year,currency_code,state,content_sha256) VALUES(1,1,2026,'UAH','Approved','S');
+INSERT INTO budget_lines(id,stable_uid,scenario_id,account_id,month,plan_minor) VALUES(1,'B-1',1,11,2,1000);
+INSERT INTO journal_entries(id,organization_id,state,entry_date_local) VALUES(1,1,'Draft','2026-02-10T00:00:00.000'),(2,1,'Posted','2026-02-11T00:00:00.000');
+INSERT INTO journal_entry_lines(id,journal_entry_id,line_no,account_id,debit_minor,credit_minor,currency_code) VALUES(1,1,1,11,0,300,'UAH'),(2,2,1,11,0,500,'UAH');");
+            var forecast = new SqliteBudgetForecastService(_connections);
+            var first = forecast.Capture(1, 2, null, Now);
+            Exec("UPDATE journal_entries SET state='Posted',posted_at_utc='" + Now.AddMinutes(1).ToString("o") + "' WHERE id=1;");
+            Assert.False(new SqliteBudgetFreshnessService(_connections).Check(first.Id, null, Now.AddMinutes(2)).IsFresh);
+            Assert.NotEqual(first.Id, forecast.Capture(1, 2, null, Now.AddMinutes(2)).Id);
+        }
+
+        [Fact]
+        public void QuarterlyBankMatchIsCurrentForEachMonthItCovers()
+        {
+            Exec(@"INSERT INTO bank_accounts(id,stable_uid,organization_id,bank_name,iban,currency_code) VALUES(1,'BA-1',1,'Банк','UA00','UAH');
+INSERT INTO bank_statement_imports(id,organization_id,bank_account_id,source_name,source_file_sha256,imported_at_utc) VALUES(1,1,1,'bank','x','2026-04-01T00:00:00.0000000Z');
+INSERT INTO bank_statement_lines(id,import_id,state,transaction_date_local,direction,amount_minor,currency_code) VALUES(1,1,'Posted','2026-01-10T00:00:00.000','Income',100,'UAH'),(2,1,'Posted','2026-02-10T00:00:00.000','Income',200,'UAH');
+INSERT INTO bank_application_evidence(bank_statement_line_id,bank_debit_minor,bank_credit_minor) VALUES(1,100,0),(2,200,0);
+INSERT INTO bank_reconciliation_runs(id,organization_id,bank_account_id,statement_from_local,statement_to_local,line_count,unresolved_line_count,statement_signed_minor,verified_signed_minor,ledger_signed_minor,difference_minor,status,created_at_utc)
+VALUES(1,1,1,'2026-01-01','2026-03-31',2,0,300,300,300,0,'Match','2026-04-01T00:00:00.0000000Z');
+INSERT INTO bank_reconciliation_items(bank_reconciliation_run_id,bank_statement_line_id) VALUES(1,1),(1,2);");
+            Assert.True(new SqliteBankReconciliationWorkbenchService(_connections).Load(1, 1, 2026, 1).LatestReconciliationIsCurrent);
+        }
+
+        [Fact]
+        public void InstallmentsCancelledFromAFutureMonthAreNotOverdue()
+        {
+            Exec(@"INSERT INTO accrual_schedules(id,organization_id,code,name,kind,currency_code,state,total_minor) VALUES(1,1,'A-1','Оренда','AccruedExpense','UAH','Active',300);
+INSERT INTO accrual_schedule_installments(id,schedule_id,installment_no,year,month,planned_minor) VALUES(1,1,1,2026,1,100),(2,1,2,2026,2,100),(3,1,3,2026,3,100);
+INSERT INTO accrual_recognition_evidence(installment_id,schedule_id,amount_minor) VALUES(1,1,100);");
+            new SqliteAccrualScheduleRevisionService(_connections).CancelFuture(1, 2026, 2, "Договір розірвано", null, Now);
+            Assert.Equal(0, new SqliteAccrualWorkbenchService(_connections).Load(1, new DateTime(2026, 4, 15)).Single().OverdueInstallments);
+        }
+
+        [Fact]
+        public void EquityAndAccrualDateBoundsIgnoreAThaiCalendarCulture()
+        {
+            Ledger();
+            Exec(@"INSERT INTO accrual_schedules(id,organization_id,code,name,kind,currency_code,state,total_minor) VALUES(1,1,'A-1','Оренда','AccruedExpense','UAH','Active',100);
+INSERT INTO accrual_schedule_installments(id,schedule_id,installment_no,year,month,planned_minor) VALUES(1,1,1,2026,5,100);");
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+            try
+            {
+                Assert.Equal(700, new SqliteEquityStatementService(_connections).Build(1, 2026, 4).OpeningEquityMinor);
+                Assert.Equal(0, new SqliteAccrualWorkbenchService(_connections).Load(1, new DateTime(2026, 4, 15)).Single().OverdueInstallments);
+            }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
+        }
+
+        [Fact]
         public void AccountCannotBeMovedUnderItsOwnChild()
         {
             Exec("INSERT INTO accounts(id,code,name,is_active) VALUES(1,'20','Parent',1);INSERT INTO accounts(id,code,name,is_active,parent_account_id) VALUES(2,'201','Child',1,1);");

@@ -104,11 +104,12 @@ namespace NorvaFen.Accounting.Data
             using(var k=_c.Open())using(var cmd=k.CreateCommand()){
                 // Recognized sums only evidence without a reversal event. Overdue counts
                 // installments whose month ended before the as-of date and whose unreversed
-                // evidence is below plan. For 2024/02 with as-of 2024-03-01, the month end is
-                // 2024-02-29, so the installment counts if underrecognized.
+                // evidence is below plan, leaving out those from a future cancellation's month on.
+                // For 2024/02 with as-of 2024-03-01, the month end is 2024-02-29, so the
+                // installment counts if underrecognized.
                 cmd.CommandText=
-                "SELECT s.id,s.code,s.name,s.kind,s.currency_code,s.state,s.total_minor,COALESCE((SELECT SUM(e.amount_minor) FROM accrual_recognition_evidence e WHERE e.schedule_id=s.id AND NOT EXISTS(SELECT 1 FROM accrual_recognition_reversal_events rv WHERE rv.recognition_evidence_id=e.id)),0),COALESCE((SELECT COUNT(*) FROM accrual_schedule_installments i WHERE i.schedule_id=s.id AND date(printf('%04d-%02d-01',i.year,i.month),'start of month','+1 month','-1 day')<date(@asof) AND i.planned_minor>COALESCE((SELECT SUM(e.amount_minor) FROM accrual_recognition_evidence e WHERE e.installment_id=i.id AND NOT EXISTS(SELECT 1 FROM accrual_recognition_reversal_events rv WHERE rv.recognition_evidence_id=e.id)),0)),0) FROM accrual_schedules s WHERE s.organization_id=@o ORDER BY s.state,s.code;";
-                cmd.Parameters.AddWithValue("@o",org);cmd.Parameters.AddWithValue("@asof",asOf.ToString("yyyy-MM-dd"));
+                "SELECT s.id,s.code,s.name,s.kind,s.currency_code,s.state,s.total_minor,COALESCE((SELECT SUM(e.amount_minor) FROM accrual_recognition_evidence e WHERE e.schedule_id=s.id AND NOT EXISTS(SELECT 1 FROM accrual_recognition_reversal_events rv WHERE rv.recognition_evidence_id=e.id)),0),COALESCE((SELECT COUNT(*) FROM accrual_schedule_installments i WHERE i.schedule_id=s.id AND date(printf('%04d-%02d-01',i.year,i.month),'start of month','+1 month','-1 day')<date(@asof) AND i.planned_minor>COALESCE((SELECT SUM(e.amount_minor) FROM accrual_recognition_evidence e WHERE e.installment_id=i.id AND NOT EXISTS(SELECT 1 FROM accrual_recognition_reversal_events rv WHERE rv.recognition_evidence_id=e.id)),0) AND NOT EXISTS(SELECT 1 FROM accrual_schedule_revision_events ev WHERE ev.schedule_id=s.id AND ev.event_kind='CancelFuture' AND (i.year>ev.effective_year OR (i.year=ev.effective_year AND i.month>=ev.effective_month)))),0) FROM accrual_schedules s WHERE s.organization_id=@o ORDER BY s.state,s.code;";
+                cmd.Parameters.AddWithValue("@o",org);cmd.Parameters.AddWithValue("@asof",asOf.ToString("yyyy-MM-dd",System.Globalization.CultureInfo.InvariantCulture));
                 using(var r=cmd.ExecuteReader())while(r.Read()){
                     var row=new AccrualWorkbenchRow{ScheduleId=r.GetInt64(0),Code=r.GetString(1),Name=r.GetString(2),Kind=r.GetString(3),CurrencyCode=r.GetString(4),State=r.GetString(5),TotalMinor=r.GetInt64(6),RecognizedMinor=r.GetInt64(7),OverdueInstallments=r.GetInt32(8)};
                     // Outstanding is derived here rather than in SQL; it goes negative if
