@@ -353,6 +353,7 @@ INSERT INTO accrual_schedule_installments(id,schedule_id,installment_no,year,mon
 INSERT INTO accrual_recognition_evidence(installment_id,schedule_id,amount_minor) VALUES(1,1,100);");
             new SqliteAccrualScheduleRevisionService(_connections).CancelFuture(1, 2026, 2, "Договір розірвано", null, Now);
             Assert.Equal(0, new SqliteAccrualWorkbenchService(_connections).Load(1, new DateTime(2026, 4, 15)).Single().OverdueInstallments);
+            Assert.Equal(0, new SqliteAccrualOutstandingService(_connections).Read(1, "UAH", new DateTime(2026, 4, 15)).OverdueInstallments);
         }
 
         [Fact]
