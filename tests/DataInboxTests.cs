@@ -320,11 +320,11 @@ INSERT INTO journal_line_dimensions(journal_entry_line_id,dimension_type_id,dime
         [Fact]
         public void OlderDraftPostedInTheActualWindowStalesTheForecastAndIsCapturedAnew()
         {
-            Exec(@"INSERT INTO accounts(id,code,account_type,is_active) VALUES(11,'702','Revenue',1);
+            Exec(@"INSERT INTO accounts(id,code,account_type,is_active) VALUES(11,'702','Revenue',1),(12,'703','Revenue',1);
 INSERT INTO budget_scenarios(id,organization_id,fiscal_year,currency_code,state,content_sha256) VALUES(1,1,2026,'UAH','Approved','S');
 INSERT INTO budget_lines(id,stable_uid,scenario_id,account_id,month,plan_minor) VALUES(1,'B-1',1,11,2,1000);
 INSERT INTO journal_entries(id,organization_id,state,entry_date_local) VALUES(1,1,'Draft','2026-02-10T00:00:00.000'),(2,1,'Posted','2026-02-11T00:00:00.000');
-INSERT INTO journal_entry_lines(id,journal_entry_id,line_no,account_id,debit_minor,credit_minor,currency_code) VALUES(1,1,1,11,0,300,'UAH'),(2,2,1,11,0,500,'UAH');");
+INSERT INTO journal_entry_lines(id,journal_entry_id,line_no,account_id,debit_minor,credit_minor,currency_code) VALUES(1,1,1,12,0,300,'UAH'),(2,2,1,11,0,500,'UAH');");
             var forecast = new SqliteBudgetForecastService(_connections);
             var first = forecast.Capture(1, 2, null, Now);
             Exec("UPDATE journal_entries SET state='Posted',posted_at_utc='" + Now.AddMinutes(1).ToString("o") + "' WHERE id=1;");
